@@ -1,0 +1,10 @@
+namespace Torvoza.Mobile.Library.AudioRecorder.Droid
+{
+    public class AudioRecorderAccesorDroid : IAudioRecorderAccessor
+    {
+        public IAudioRecorder GetAudioRecorder()
+        {
+            return new AudioRecorderDroid();
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Torvoza.Common.GNSS
+{
+    public interface ILeapSecondFileReader
+    {
+        void Reset();
+        string GetNextLine();
+    }
+}

@@ -1,0 +1,96 @@
+using Torvoza.Mobile.Library.GNSSDriver.NMEA;
+using System;
+using System.Threading.Tasks;
+
+namespace Torvoza.Mobile.Library.GNSSDriver.Ubx
+{
+	/// <summary>
+	/// Command Manager for ublox M8.
+	/// </summary>
+  class UbxM8PPCommandManager : CommandManagerAbstract
+  {
+		protected override void GenerateCommands()
+		{
+			base.GenerateCommands();
+			this.m_Commands.Add(new UbxLogRequest(UbxLogHelper.csLog_RxmRawX, 5));
+			this.m_Commands.Add(new UbxLogRequest(UbxLogHelper.csLog_PosLlh, 5));
+
+			this.m_Commands.Add(new UbxLogRequest(UbxLogHelper.csLog_RxmEph, 3600));
+			this.m_Commands.Add(new UbxLogRequest(UbxLogHelper.csLog_AidEph, 3600));
+
+		}
+  }
+	/// <summary>
+	/// Driver used for ublox M8 GNSS devices in Polypost PP mode.
+	/// </summary>
+	class UbxM8PPDriver : GNSSDriverAbstract
+	{
+		public UbxM8PPDriver() : base(GNSSDriverConnectionType.ceBluetooth)
+		{ }
+
+		protected override void CreateLogFinders()
+		{
+			this.m_LogManager.AddFinder(new UbxFinder());
+			this.m_LogManager.AddFinder(new NMEAFinder());
+		}
+		protected override void CreateLogDecoders()
+		{
+			this.m_LogManager.AddDecoder(new EphDecoder());
+			this.m_LogManager.AddDecoder(new RxmRawXDecoder());
+			this.m_LogManager.AddDecoder(new GGADecoder());
+			this.m_LogManager.AddDecoder(new GSTDecoder());
+			this.m_LogManager.AddDecoder(new VTGDecoder());
+			this.m_LogManager.AddDecoder(new GSADecoder());
+			this.m_LogManager.AddDecoder(new GSVDecoder());
+		}
+
+		protected override void CreateCommandManager()
+		{
+			this.m_CommandManager = new UbxM8PPCommandManager();
+			this.m_CommandManager.CommandRequests += CommandRequested;
+		}
+
+		public override async Task ProcessRawDataAsync(object GNSSSource)
+		{
+			try
+			{
+				IGNSSDataStream sr = GNSSSource as IGNSSDataStream;
+				if (sr != null)
+				{
+					await ProcessStreamData(sr);
+				}
+			}
+			catch
+			{
+			}
+		}
+
+		async Task ProcessStreamData(IGNSSDataStream dataStream)
+		{
+			try
+			{
+
+				this.m_CommandManager.TickCommandsInTime();
+				if (dataStream.Connected)
+				{
+					IGNSSDataReceived data = await dataStream.ReceiveAsync();
+					if (data.Status == GNSSDataStatus.eOK)
+					{
+						if (data.Data != null)
+							this.m_LogManager.ParseStream(data);
+					}
+
+					while (this.m_CommandsToSendToReceiverStack.Count > 0)
+					{
+						CommandRequiredEventArgs args = this.m_CommandsToSendToReceiverStack.Pop();
+						dataStream.SendAsync(args.Command).Wait();
+					}
+				}
+				
+			}
+			catch
+			{
+			}
+		}
+	}
+}

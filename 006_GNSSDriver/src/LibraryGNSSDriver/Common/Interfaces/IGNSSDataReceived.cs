@@ -1,0 +1,8 @@
+namespace Torvoza.Mobile.Library.GNSSDriver
+{
+    interface IGNSSDataReceived
+    {
+        GNSSDataStatus Status { get; }
+        byte[] Data { get; }
+    }
+}

@@ -1,0 +1,24 @@
+namespace Torvoza.Mobile.Include.Unit
+{
+    public enum Unit_Length : int
+    {
+        ceLENGTH_MAPPING = 0,
+        ceLENGTH_METER = 1,
+        ceLENGTH_KM = 2,
+        ceLENGTH_US_SURVEY_FEET = 3,
+        ceLENGTH_FEET = 4,
+        ceLENGTH_YARD = 5,
+        ceLENGTH_MILE = 6,
+        ceLENGTH_STATUTE_MILE = ceLENGTH_MILE,
+        ceLENGTH_NAUTICAL_MILE = 7,
+        ceLENGTH_NAUT_MILE = ceLENGTH_NAUTICAL_MILE, // Nautical
+        ceLENGTH_FATHOM = 8,
+        ceLENGTH_FURLONG = 9,
+        ceLENGTH_CHAIN = 10,
+        ceLENGTH_CM = 11,
+        ceLENGTH_MM = 12,
+        ceLENGTH_INCHES = 13,
+        ceLENGTH_END = 14,
+        ceLENGTH_SI = ceLENGTH_METER,
+    }
+}

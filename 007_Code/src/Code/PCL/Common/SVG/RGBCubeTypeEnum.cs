@@ -1,0 +1,9 @@
+namespace Torvoza.Common.SVG
+{
+    public enum RGBCubeTypeEnum
+    {
+        None = 0,
+        Small,
+        Large
+    }
+}

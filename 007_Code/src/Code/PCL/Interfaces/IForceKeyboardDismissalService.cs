@@ -1,0 +1,7 @@
+namespace Torvoza.Mobile.Application.EZCollector.Interfaces
+{
+    public interface IForceKeyboardDismissalService
+    {
+        void DismissKeyboard();
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Torvoza.Mobile.Application.EZCollector.DataModels
+{
+    public class ProjectReadEventArgs : EventArgs
+    {
+        public bool ProjectChanged { get; set; }
+
+        public ProjectReadEventArgs() : base() { }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Torvoza.Mobile.Application.EZCollector.DataManagement
+{
+    public class SymbologyChangedEventArgs : EventArgs
+    {
+        public int FormId { get; set; }
+    }
+}

@@ -1,0 +1,13 @@
+using Torvoza.Common.Enum;
+using System;
+
+namespace Torvoza.Mobile.Application.EZCollector.DataManagement
+{
+    public class UpdateFileInfo
+    {
+        public int Id { get; set; } = -1;
+        public string Version { get; set; } = "";
+        public string Name { get; set; } = "";
+        public UpdateItemType FileType { get; set; }
+    }
+}

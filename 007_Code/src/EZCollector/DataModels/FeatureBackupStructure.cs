@@ -1,0 +1,8 @@
+namespace Torvoza.Mobile.Application.EZCollector.DataModels
+{
+    public class FeatureBackupStructure
+    {
+        public HistoryItem History { get; set; }
+        public SessionItem Session { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Torvoza.Mobile.Application.EZCollector.Interfaces
+{
+    public interface IBackgroundLocationService
+    {
+        void Start();
+        void Stop();
+    }
+}

@@ -1,0 +1,10 @@
+namespace Torvoza.Mobile.Application.EZCollector.Interfaces
+{
+    public interface VersionAndBuildInfo
+    {
+        string GetVersionNumber();
+        string GetBuildNumber();
+        string GetBuildDate();
+        bool HaveBuildDate();
+    }
+}

@@ -1,0 +1,9 @@
+namespace Torvoza.Mobile.Application.EZCollector.CustomControls
+{
+    public enum SlidingPanelHeaderEnum
+    {
+        NoHeader = 0,
+        SlideIndicator = 1,
+        Buttons = 2
+    }
+}

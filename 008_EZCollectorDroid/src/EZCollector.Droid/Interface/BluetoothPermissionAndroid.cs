@@ -1,0 +1,40 @@
+using System;
+using System.Threading.Tasks;
+using Xamarin.Essentials;
+using Torvoza.Mobile.Application.EZCollector.Interfaces;
+
+namespace Torvoza.Mobile.Application.EZCollector.Droid.Interface
+{
+    public class BluetoothPermissionAndroid : IBluetoothPermission
+    {
+        async Task<PermissionStatus> IBluetoothPermission.CheckStatusAsync()
+        {
+            var status = await Permissions.CheckStatusAsync<BluetoothAndroid12Permission>();
+
+            return status;
+        }
+
+        async Task<PermissionStatus> IBluetoothPermission.RequestAsync()
+        {
+            var status = await Permissions.RequestAsync<BluetoothAndroid12Permission>();
+
+            return status; 
+        }
+    }
+
+    public class BluetoothAndroid12Permission : Xamarin.Essentials.Permissions.BasePlatformPermission
+    {
+        public override (string androidPermission, bool isRuntime)[] RequiredPermissions
+        {
+            get
+            {
+                var permissions = new System.Collections.Generic.List<(string androidPermission, bool isRuntime)>();
+
+                permissions.Add((Android.Manifest.Permission.BluetoothScan, true)); 
+                permissions.Add((Android.Manifest.Permission.BluetoothConnect, true));
+
+                return permissions.ToArray(); 
+            }
+        }
+    }
+}

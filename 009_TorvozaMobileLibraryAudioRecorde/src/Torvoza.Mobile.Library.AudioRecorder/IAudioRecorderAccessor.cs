@@ -1,0 +1,7 @@
+namespace Torvoza.Mobile.Library.AudioRecorder
+{
+    public interface IAudioRecorderAccessor
+    {
+        IAudioRecorder GetAudioRecorder();
+    }
+}
