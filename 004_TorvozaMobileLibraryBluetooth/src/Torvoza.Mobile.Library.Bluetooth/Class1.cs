@@ -23,6 +23,13 @@ namespace Torvoza.Mobile.Library.Bluetooth
         eDisconnected,
         eError,
         eConnectFailed,
+        csWaitForReconnect,
+
+        // the same states under the names the Android device and the GNSS driver use
+        Connected = eConnected,
+        csCanReceive = eConnected,
+        Disconnect = eDisconnected,
+        Error = eError,
     }
 
     public interface IBluetoothAccessor

@@ -48,7 +48,7 @@ namespace Torvoza.Mobile.Library.GNSSDriver.Novatel
             lastProcessed = DateTime.Now;
             Debug.WriteLine("Creating command at " + lastProcessed.ToString());
             // build command
-            string strCommand = string.Concat("LOG BLUETOOTH", _GetLogCommand);
+            string strCommand = string.Concat("LOG BLUETOOTH ", _GetLogCommand);
             byte[] logString = System.Text.Encoding.UTF8.GetBytes(strCommand);
             byte[] command = new byte[logString.Length + 4];
             command[0] = 0x0D;

@@ -99,7 +99,7 @@ namespace Torvoza.Mobile.Library.GNSSDriver.Septentrio
                     IGNSSDataReceived dataReceived = await dataStream.ReceiveAsync();
 
                     // if we received info
-                    if ((dataReceived.Status == GNSSDataStatusType.ssDataReceived) && (null != dataReceived.Data))
+                    if ((dataReceived.Status == GNSSDataStatus.eOK) && (null != dataReceived.Data))
                     {
                         // parse. will call back for generic logs
                         m_LogManager.ParseStream(dataReceived);
@@ -226,7 +226,7 @@ namespace Torvoza.Mobile.Library.GNSSDriver.Septentrio
                     IGNSSDataReceived dataReceived = await dataStream.ReceiveAsync();
 
                     // if we received info
-                    if ((dataReceived.Status == GNSSDataStatusType.ssDataReceived) && (null != dataReceived.Data))
+                    if ((dataReceived.Status == GNSSDataStatus.eOK) && (null != dataReceived.Data))
                     {
                         // parse. will call back for generic logs
                         m_LogManager.ParseStream(dataReceived);
@@ -408,7 +408,7 @@ namespace Torvoza.Mobile.Library.GNSSDriver.Septentrio
                     IGNSSDataReceived dataReceived = await dataStream.ReceiveAsync();
 
                     // if we received info
-                    if ((dataReceived.Status == GNSSDataStatusType.ssDataReceived) && (null != dataReceived.Data))
+                    if ((dataReceived.Status == GNSSDataStatus.eOK) && (null != dataReceived.Data))
                     {
                         // parse. will call back for generic logs
                         m_LogManager.ParseStream(dataReceived);
@@ -551,7 +551,7 @@ namespace Torvoza.Mobile.Library.GNSSDriver.Septentrio
                     IGNSSDataReceived dataReceived = await dataStream.ReceiveAsync();
 
                     // if we received info
-                    if ((dataReceived.Status == GNSSDataStatusType.ssDataReceived) && (null != dataReceived.Data))
+                    if ((dataReceived.Status == GNSSDataStatus.eOK) && (null != dataReceived.Data))
                     {
                         // parse. will call back for generic logs
                         m_LogManager.ParseStream(dataReceived);

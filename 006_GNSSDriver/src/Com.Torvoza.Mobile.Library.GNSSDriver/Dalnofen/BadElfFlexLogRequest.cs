@@ -57,7 +57,7 @@ namespace Torvoza.Mobile.Library.GNSSDriver.Dalnofen
             return finaldata;
         }
 
-        public override void UpdateReceivedLog(Common.File.RawLog Log)
+        public override void UpdateReceivedLog(RawLog Log)
         {
             int driverID = Log.ID;
             Int16 hemilogId = DalnofenLogHelper.HemiIdFromDriverLogID(driverID);

@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using Torvoza.Common.File;
 
 namespace Torvoza.Mobile.Library.GNSSDriver.Dalnofen
 {
@@ -60,7 +59,7 @@ namespace Torvoza.Mobile.Library.GNSSDriver.Dalnofen
                 if (dataStream.Connected == true)
                 {
                     IGNSSDataReceived receiveResult = await dataStream.ReceiveAsync();
-                    if (receiveResult.Status == Torvoza.Common.GNSS.ResultStatus.Success && receiveResult.Data != null)
+                    if (receiveResult.Status == GNSSDataStatus.eOK && receiveResult.Data != null)
                     {
                         m_LogManager.ParseStream(receiveResult);
                     }

@@ -1,4 +1,3 @@
-using Torvoza.Common.File;
 
 namespace Torvoza.Mobile.Library.GNSSDriver.Dalnofen
 {

@@ -33,6 +33,18 @@ namespace Torvoza.Mobile.Library.GNSSDriver.Dalnofen
         internal const Int16 csLog_BadElfAllRaw = 900;
         internal const Int16 csLog_BadElfIosProtocol = 901;
         
+        // log ids as the decoders and the command manager name them; the orbit logs are the 35, 45, 65 and 95 the finder accepts.
+        internal enum HemiLogCC : byte
+        {
+            CORRECTED_SATELLITE_OBSERVATIONS_COMPLETE = 0x10,
+            CASTER_BASE_STATION_ANTENNA = 0x4C,
+            CASTER_BASE_STATION_POSITION_TYPE1 = 0x60,
+            GPS_ORBIT_PARAMETERS = (byte)csLog_GpsOrb,
+            GLONASS_ORBIT_PARAMETERS = (byte)csLog_GlonassOrb,
+            QZSS_ORBIT_PARAMETERS = (byte)csLog_BeidouOrb,
+            SBAS_ORBIT_PARAMERTERS = (byte)csLog_GalileoOrb,
+        }
+
         internal static bool HasBin16;
         internal static bool HasBin76;
 

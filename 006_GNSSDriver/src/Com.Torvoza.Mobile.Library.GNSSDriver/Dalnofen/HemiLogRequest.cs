@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using System.Globalization;
-using Torvoza.Common.File;
 
 
 namespace Torvoza.Mobile.Library.GNSSDriver.Dalnofen
@@ -39,7 +38,7 @@ namespace Torvoza.Mobile.Library.GNSSDriver.Dalnofen
             return full_command; 
         }
 
-        public override void UpdateReceivedLog(Common.File.RawLog Log)
+        public override void UpdateReceivedLog(RawLog Log)
         {
             int driverID = Log.ID;
             Int16 hemilogId = DalnofenLogHelper.HemiIdFromDriverLogID(driverID);

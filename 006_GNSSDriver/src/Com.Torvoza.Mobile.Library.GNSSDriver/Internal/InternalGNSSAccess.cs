@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Text;
 using Torvoza.Mobile.Library.InternalGNSS;
-using Torvoza.Common.File;
 
 namespace Torvoza.Mobile.Library.GNSSDriver.Internal
 {

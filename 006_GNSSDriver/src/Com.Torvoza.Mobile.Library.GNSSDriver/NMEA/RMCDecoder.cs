@@ -1,5 +1,4 @@
 using System;
-using Torvoza.Common.File;
 using Torvoza.Common.GNSS;
 
 namespace Torvoza.Mobile.Library.GNSSDriver.NMEA

@@ -1,5 +1,4 @@
 using System;
-using Torvoza.Common.File;
 
 namespace Torvoza.Mobile.Library.GNSSDriver.NMEA
 {

@@ -1,6 +1,5 @@
 using System;
 using Torvoza.Mobile.Include.Unit;
-using Torvoza.Mobile.Library.GNSSDriver.GPhone;
 using Torvoza.Common.GNSS;
 
 namespace Torvoza.Mobile.Library.GNSSDriver.NMEA

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Torvoza.Mobile.Library.GNSSDriver.GPhone;
 
 namespace Torvoza.Mobile.Library.GNSSDriver.NMEA
 {

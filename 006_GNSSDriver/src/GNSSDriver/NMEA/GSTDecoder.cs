@@ -1,5 +1,4 @@
 using Torvoza.Mobile.Include.Unit;
-using Torvoza.Mobile.Library.GNSSDriver.GPhone;
 
 namespace Torvoza.Mobile.Library.GNSSDriver.NMEA
 {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 
-using Torvoza.Mobile.Library.GNSSDriver.GPhone;
 
 namespace Torvoza.Mobile.Library.GNSSDriver.NMEA
 {

@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.Text;
 using Torvoza.Mobile.Include.Unit;
-using Torvoza.Mobile.Library.GNSSDriver.GPhone;
 
 namespace Torvoza.Mobile.Library.GNSSDriver.NMEA
 {

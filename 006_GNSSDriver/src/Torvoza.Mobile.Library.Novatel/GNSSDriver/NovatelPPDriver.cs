@@ -58,7 +58,7 @@ namespace Torvoza.Mobile.Library.GNSSDriver.Novatel
                 if (dataStream.Connected)
                 {
                     IGNSSDataReceived dataReceived = await dataStream.ReceiveAsync();
-                    if ((dataReceived.Status == eStatusEnum.ceSuccessful) && dataReceived.Data != null)
+                    if ((dataReceived.Status == GNSSDataStatus.eOK) && dataReceived.Data != null)
                     {
                         m_LogManager.ParseStream(dataReceived);
                     }

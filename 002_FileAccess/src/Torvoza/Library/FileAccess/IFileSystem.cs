@@ -58,7 +58,22 @@ namespace Torvoza.Mobile.Library.FileAccess
 
         /// <summary>   An enum instance of this type. </summary>
 
-		eMyRecordings
+		eMyRecordings,
+
+        /// <summary>   The same folders under the names the Android accessor, the GNSS driver and the app use. </summary>
+
+		PrivateInternalRoaming = eLocal,
+		Temporary = eTemporary,
+		DebugLocal = eDebugLocal,
+		DebugTemporary = eDebugTemporary,
+		Documents = eMyDocuments,
+		Pictures = eMyPictures,
+		Download = eDownload,
+		GNSSData = eGNSSData,
+		Movies = eMyVideos,
+		SoundRecording = eMyRecordings,
+		ceDataFiles = eGNSSData,
+		Environment_SpecialFolder_Root = eLocal
 	};
 
     /// <summary>   Specifies open file modes: read only or read/write. </summary>
@@ -71,7 +86,13 @@ namespace Torvoza.Mobile.Library.FileAccess
 
         /// <summary>   An enum instance of this type. </summary>
 
-		ReadWrite = 1
+		ReadWrite = 1,
+
+        /// <summary>   The same modes under the names the GNSS driver and the app use. </summary>
+
+		ReadOnly = Read,
+		ReadAndWrite = ReadWrite,
+		Write = ReadWrite
 	}
 
     /// <summary>   Interface file system. </summary>

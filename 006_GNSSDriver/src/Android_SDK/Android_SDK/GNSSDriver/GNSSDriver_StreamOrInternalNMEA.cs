@@ -42,7 +42,7 @@ namespace Torvoza.Mobile.Library.GNSSDriver
                 if(dataStream.Connected) 
                 { 
                     IGNSSDataReceived aDataReceived=await dataStream.ReceiveAsync(); 
-                    if(aDataReceived.Status==GNSSDataStatus.ceOk && aDataReceived.Data!=null) 
+                    if(aDataReceived.Status==GNSSDataStatus.eOK && aDataReceived.Data!=null) 
                     {                        
                         m_LogManager.ParseStream(aDataReceived); 
                         m_boNMEADataProcessedOnce=true; 

@@ -1,0 +1,92 @@
+// Stand-in for Xamarin.Forms.DependencyService: finds the implementations named by [assembly: Dependency] in the loaded assemblies.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+
+namespace Xamarin.Forms
+{
+    [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
+    public class DependencyAttribute : Attribute
+    {
+        public DependencyAttribute(Type implementorType)
+        {
+            Implementor = implementorType;
+        }
+
+        public Type Implementor { get; }
+    }
+
+    public static class DependencyService
+    {
+        static readonly object s_lock = new object();
+        static readonly List<Type> s_types = new List<Type>();
+        static readonly Dictionary<Type, object> s_instances = new Dictionary<Type, object>();
+        static readonly HashSet<string> s_scanned = new HashSet<string>();
+
+        public static T Get<T>() where T : class
+        {
+            lock (s_lock)
+            {
+                Type found = Find(typeof(T));
+                if (found == null)
+                {
+                    Scan();
+                    found = Find(typeof(T));
+                }
+                if (found == null)
+                    return null;
+                if (!s_instances.TryGetValue(found, out object instance))
+                {
+                    instance = Activator.CreateInstance(found, true);
+                    s_instances[found] = instance;
+                }
+                return (T)instance;
+            }
+        }
+
+        public static void Register<T>() where T : class => Register(typeof(T));
+
+        public static void Register<T, TImpl>() where T : class where TImpl : class, T => Register(typeof(TImpl));
+
+        static void Register(Type implementor)
+        {
+            lock (s_lock)
+            {
+                s_types.Remove(implementor);
+                s_types.Insert(0, implementor);
+            }
+        }
+
+        static Type Find(Type wanted) => s_types.FirstOrDefault(t => wanted.IsAssignableFrom(t));
+
+        // Reads the Dependency attributes of every loaded assembly and of the assemblies they reference.
+        static void Scan()
+        {
+            var pending = new Queue<Assembly>(AppDomain.CurrentDomain.GetAssemblies());
+            while (pending.Count > 0)
+            {
+                Assembly assembly = pending.Dequeue();
+                string name = assembly.GetName().Name;
+                if (assembly.IsDynamic || !s_scanned.Add(name) || name.StartsWith("System") || name.StartsWith("Microsoft"))
+                    continue;
+                foreach (DependencyAttribute attribute in assembly.GetCustomAttributes<DependencyAttribute>())
+                {
+                    if (!s_types.Contains(attribute.Implementor))
+                        s_types.Add(attribute.Implementor);
+                }
+                foreach (AssemblyName reference in assembly.GetReferencedAssemblies())
+                {
+                    try
+                    {
+                        if (!s_scanned.Contains(reference.Name))
+                            pending.Enqueue(Assembly.Load(reference));
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
+            }
+        }
+    }
+}
