@@ -1,6 +1,7 @@
 // Stand-in for Xamarin.Forms.DependencyService: finds the implementations named by [assembly: Dependency] in the loaded assemblies.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 
@@ -60,31 +61,32 @@ namespace Xamarin.Forms
 
         static Type Find(Type wanted) => s_types.FirstOrDefault(t => wanted.IsAssignableFrom(t));
 
-        // Reads the Dependency attributes of every loaded assembly and of the assemblies they reference.
+        // Reads the Dependency attributes of the loaded assemblies and of the app's other assemblies, which Android loads with the app.
         static void Scan()
         {
-            var pending = new Queue<Assembly>(AppDomain.CurrentDomain.GetAssemblies());
-            while (pending.Count > 0)
+            var assemblies = new List<Assembly>(AppDomain.CurrentDomain.GetAssemblies());
+            foreach (string file in Directory.GetFiles(AppContext.BaseDirectory, "*.dll"))
             {
-                Assembly assembly = pending.Dequeue();
-                string name = assembly.GetName().Name;
-                if (assembly.IsDynamic || !s_scanned.Add(name) || name.StartsWith("System") || name.StartsWith("Microsoft"))
+                string name = Path.GetFileNameWithoutExtension(file);
+                if (!s_scanned.Contains(name) && !assemblies.Any(a => a.GetName().Name == name))
+                {
+                    try
+                    {
+                        assemblies.Add(Assembly.Load(new AssemblyName(name)));
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
+            }
+            foreach (Assembly assembly in assemblies)
+            {
+                if (assembly.IsDynamic || !s_scanned.Add(assembly.GetName().Name))
                     continue;
                 foreach (DependencyAttribute attribute in assembly.GetCustomAttributes<DependencyAttribute>())
                 {
                     if (!s_types.Contains(attribute.Implementor))
                         s_types.Add(attribute.Implementor);
-                }
-                foreach (AssemblyName reference in assembly.GetReferencedAssemblies())
-                {
-                    try
-                    {
-                        if (!s_scanned.Contains(reference.Name))
-                            pending.Enqueue(Assembly.Load(reference));
-                    }
-                    catch (Exception)
-                    {
-                    }
                 }
             }
         }

@@ -6,6 +6,8 @@ using Android.OS;
 using Environment = System.Environment;
 using System.Threading.Tasks;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Torvoza.Mobile.Library.FileAccess.Droid.AndroidFileAccessor))]
+
 
 namespace Torvoza.Mobile.Library.FileAccess.Droid
 {

@@ -1,3 +1,5 @@
+[assembly: Xamarin.Forms.Dependency(typeof(Torvoza.Mobile.Library.AudioRecorder.Droid.AudioRecorderAccesorDroid))]
+
 namespace Torvoza.Mobile.Library.AudioRecorder.Droid
 {
     public class AudioRecorderAccesorDroid : IAudioRecorderAccessor

@@ -17,6 +17,7 @@ namespace Torvoza.Mobile.Library.GNSSDriver.Ubx
 
 		public override byte[] GenerateCommand()
 		{
+			lastProcessed = DateTime.Now;
 			return UbxLogHelper.RequestUbxCommand(LogId, 1);
 		}
 

@@ -1,7 +1,8 @@
-using Torvoza.Mobile.Library.BackEnd;
 using System;
 using System.Collections.ObjectModel;
 using System.Threading.Tasks;
+
+[assembly: Xamarin.Forms.Dependency(typeof(Torvoza.Mobile.Library.Bluetooth.Droid.BluetoothAccess_Droid))]
 
 namespace Torvoza.Mobile.Library.Bluetooth.Droid
 {
