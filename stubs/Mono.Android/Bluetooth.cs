@@ -96,3 +96,11 @@ namespace Android.Bluetooth
         }
     }
 }
+
+namespace Android.Bluetooth
+{
+    public class BluetoothManager : Java.Lang.Object
+    {
+        public BluetoothAdapter Adapter => BluetoothAdapter.DefaultAdapter;
+    }
+}

@@ -68,6 +68,21 @@ namespace Android.Content
     public class Context : Java.Lang.Object
     {
         public const string LocationService = "location";
+        public const string NotificationService = "notification";
+        public const string BluetoothService = "bluetooth";
+
+        /// <summary>The activities and services started, as a run can read them.</summary>
+        public static System.Collections.Generic.List<Intent> Started { get; } = new System.Collections.Generic.List<Intent>();
+
+        public Context ApplicationContext => App.Application.Context;
+
+        public string PackageName => Runtime.DeviceStandIn.PackageName;
+
+        public PM.PackageManager PackageManager { get; } = new PM.PackageManager();
+
+        public Res.AssetManager Assets { get; } = new Res.AssetManager();
+
+        public Res.Resources Resources { get; } = new Res.Resources();
 
         public Java.IO.File[] GetExternalFilesDirs(string type)
         {
@@ -80,8 +95,38 @@ namespace Android.Content
 
         public virtual object GetSystemService(string name)
         {
-            return name == LocationService ? Locations.LocationManager.Instance : null;
+            switch (name)
+            {
+                case LocationService:
+                    return Locations.LocationManager.Instance;
+                case BluetoothService:
+                    return new Bluetooth.BluetoothManager();
+                case NotificationService:
+                    return new App.NotificationManager();
+                default:
+                    return null;
+            }
         }
+
+        public void StartActivity(Intent intent)
+        {
+            lock (Started)
+                Started.Add(intent);
+        }
+
+        /// <summary>Starts the service the intent names, as Android would: created once, then OnStartCommand.</summary>
+        public ComponentName StartService(Intent intent)
+        {
+            StartActivity(intent);
+            App.Service.Start(intent);
+            return new ComponentName();
+        }
+
+        public bool StopService(Intent intent) => App.Service.Stop(intent);
+    }
+
+    public class ComponentName : Java.Lang.Object
+    {
     }
 }
 
