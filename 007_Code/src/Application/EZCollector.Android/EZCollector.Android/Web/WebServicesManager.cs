@@ -37,7 +37,8 @@ namespace Torvoza.Mobile.Application.EZCollector.Web
         static readonly WebServicesManager _instance = new WebServicesManager();
         private WebServicesManager()
         {
-            WSUrl = AppSettings.LastServer = PRODUCTION_URL;
+            // keep the server a run stored in LastServer (e.g. a local stand-in of the web API), else the production one
+            WSUrl = AppSettings.LastServer = Uri.IsWellFormedUriString(AppSettings.LastServer, UriKind.Absolute) ? AppSettings.LastServer : PRODUCTION_URL;
             client.Timeout = new TimeSpan(0, 15, 00);
             var handler = new HttpClientHandler();
         }
