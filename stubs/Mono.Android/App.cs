@@ -195,6 +195,7 @@ namespace Android.App
 
         protected virtual void OnCreate(OS.Bundle savedInstanceState) { }
         protected virtual void OnStart() { }
+        protected virtual void OnRestart() { }
         protected virtual void OnResume() { }
         protected virtual void OnPause() { }
         protected virtual void OnStop() { }
@@ -209,6 +210,7 @@ namespace Android.App
         // What the Android system calls, for the host stand-in.
         public void PerformCreate(OS.Bundle savedInstanceState) => OnCreate(savedInstanceState);
         public void PerformStart() => OnStart();
+        public void PerformRestart() => OnRestart();
         public void PerformResume() => OnResume();
         public void PerformPause() => OnPause();
         public void PerformStop() => OnStop();
