@@ -20,5 +20,20 @@ namespace Torvoza.Mobile.Include.Unit
         ceLENGTH_INCHES = 13,
         ceLENGTH_END = 14,
         ceLENGTH_SI = ceLENGTH_METER,
+
+        // The names the app's UnitFormatHelper uses for the same units
+        Meter = ceLENGTH_METER,
+        Kilometer = ceLENGTH_KM,
+        US_Survey_Feet = ceLENGTH_US_SURVEY_FEET,
+        Feet = ceLENGTH_FEET,
+        Yard = ceLENGTH_YARD,
+        Mile = ceLENGTH_MILE,
+        Nautical_Mile = ceLENGTH_NAUTICAL_MILE,
+        Fathom = ceLENGTH_FATHOM,
+        Furlong = ceLENGTH_FURLONG,
+        Chain = ceLENGTH_CHAIN,
+        cm = ceLENGTH_CM,
+        mm = ceLENGTH_MM,
+        Inches = ceLENGTH_INCHES,
     }
 }

@@ -11,5 +11,12 @@ namespace Torvoza.Mobile.Include.Unit
         ceSPEED_KNOTS = 5,
         ceSPEED_END = 6,
         ceSPEED_SI = ceSPEED_METER_S,
+
+        // The names the app's UnitFormatHelper uses for the same units
+        Meter_s = ceSPEED_METER_S,
+        Km_h = ceSPEED_KM_H,
+        Feet_s = ceSPEED_FEET_S,
+        Mile_h = ceSPEED_MILE_H,
+        Knots = ceSPEED_KNOTS,
     }
 }

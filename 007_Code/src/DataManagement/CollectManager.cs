@@ -1,5 +1,5 @@
 using Torvoza.Common.Dictionary;
-using Torvoza.Common.Enum;
+using Torvoza.Common;
 using Torvoza.Common.Project;
 using Torvoza.Mobile.Application.EZCollector.DataModels;
 using Torvoza.Mobile.Application.EZCollector.Settings;

@@ -1,4 +1,4 @@
-using Torvoza.Common.Enum;
+using Torvoza.Common;
 using System;
 
 namespace Torvoza.Mobile.Application.EZCollector.DataManagement

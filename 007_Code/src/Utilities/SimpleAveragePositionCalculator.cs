@@ -83,9 +83,11 @@ namespace Torvoza.Mobile.Application.EZCollector.Utilities
                             stdDevEllips = itm.Position.RT.StdDev.EllipsoidHeightM != 0;
                         }
 
-                        var stdDevLat = stdDevLatSpecified ? itm.Position.RT.StdDev.LatitudeM : itm.Position.RT.HorizontalAccuracyM != 0 ? Math.Sqrt(((itm.Position.RT.HorizontalAccuracyM * itm.Position.RT.HorizontalAccuracyM) / 2)) : defaultStdDev;
-                        var stdDevLon = stdDevLonSpecified ? itm.Position.RT.StdDev.LongitudeM : itm.Position.RT.HorizontalAccuracyM != 0 ? Math.Sqrt(((itm.Position.RT.HorizontalAccuracyM * itm.Position.RT.HorizontalAccuracyM) / 2)) : defaultStdDev;
-                        var stdDevElip = stdDevEllips ? itm.Position.RT.StdDev.EllipsoidHeightM : stdDevLat * 2;
+                        // The flags may come from an earlier position: a position without standard deviations uses its accuracy
+                        var hasStdDev = itm.Position.RT.StdDev != null;
+                        var stdDevLat = stdDevLatSpecified && hasStdDev ? itm.Position.RT.StdDev.LatitudeM : itm.Position.RT.HorizontalAccuracyM != 0 ? Math.Sqrt(((itm.Position.RT.HorizontalAccuracyM * itm.Position.RT.HorizontalAccuracyM) / 2)) : defaultStdDev;
+                        var stdDevLon = stdDevLonSpecified && hasStdDev ? itm.Position.RT.StdDev.LongitudeM : itm.Position.RT.HorizontalAccuracyM != 0 ? Math.Sqrt(((itm.Position.RT.HorizontalAccuracyM * itm.Position.RT.HorizontalAccuracyM) / 2)) : defaultStdDev;
+                        var stdDevElip = stdDevEllips && hasStdDev ? itm.Position.RT.StdDev.EllipsoidHeightM : stdDevLat * 2;
 
                         var weightingLat = 1d / (stdDevLat * stdDevLat);
                         var weightingLon = 1d / (stdDevLon * stdDevLon);

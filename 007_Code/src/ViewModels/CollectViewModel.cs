@@ -45,7 +45,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
             var isInternalGNSS = (AppSettings.GNSS.DriverType == GNSSDriverReceiverType.intGNSS_SR20_44);
 
             // Set the source of the position received
-            ReceivedLocation.Source = (isInternalGNSS == true) ? Torvoza.Common.Location.LocationSource.INTERNAL_GNSS : Torvoza.Common.Location.LocationSource.DEVICE_GNSS;
+            ReceivedLocation.Source = (isInternalGNSS == true) ? Torvoza.Common.Location.LocationSource.GNSSInternal : Torvoza.Common.Location.LocationSource.GNSSExternal;
 
             // Check the validity of the received location
             if ((ReceivedLocation.Position.RT.LatitudeDD == 0.0 && ReceivedLocation.Position.RT.LongitudeDD == 0.0) ||
@@ -232,7 +232,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                     if (HasQualityAlarm && UseValidObsForPosition)
                     {
                         // Validation of alarms for cancel parameters
-                        GNSSLocationWithAlarm = LocationItem.CreateLocation(isInternalGNSS == true ? LocationSource.INTERNAL_GNSS : LocationSource.DEVICE_GNSS, ReceivedLocation.Position.RT.LongitudeDD, ReceivedLocation.Position.RT.LatitudeDD, ReceivedLocation.Position.RT.EllipsoidHeightM);
+                        GNSSLocationWithAlarm = LocationItem.CreateLocation(isInternalGNSS == true ? LocationSource.GNSSInternal : LocationSource.GNSSExternal, ReceivedLocation.Position.RT.LongitudeDD, ReceivedLocation.Position.RT.LatitudeDD, ReceivedLocation.Position.RT.EllipsoidHeightM);
 
                         if (ReceivedLocation.Position.RT.HorizontalAccuracyM != 0)
                         {
@@ -458,7 +458,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
             // Computing and updating the accuracy
             var accuracyMeters = avgLocationCalculator.GetAverage();
 
-            var completedLocation = Torvoza.Common.Location.LocationItem.CreateLocation(isInternalGNSS == true ? LocationSource.INTERNAL_GNSS : LocationSource.DEVICE_GNSS,
+            var completedLocation = Torvoza.Common.Location.LocationItem.CreateLocation(isInternalGNSS == true ? LocationSource.GNSSInternal : LocationSource.GNSSExternal,
                 accuracyMeters.LongitudeDD, accuracyMeters.LatitudeDD, accuracyMeters.EllipsoidHeightM);
 
             if (accuracyMeters.HorizontalAccuracyM != 0 )

@@ -1,4 +1,4 @@
-using Torvoza.Common.Enum;
+using Torvoza.Common;
 using Torvoza.Mobile.Application.EZCollector.DataManagement;
 using Torvoza.Mobile.Application.EZCollector.DataModels;
 using Torvoza.Mobile.Application.EZCollector.Interfaces;

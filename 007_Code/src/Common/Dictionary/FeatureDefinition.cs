@@ -3,6 +3,7 @@ using System.Xml.Serialization;
 using System.Collections.ObjectModel;
 using System.Collections.Generic;
 using System.Globalization;
+using Torvoza.Common.Project;
 
 namespace Torvoza.Common.Dictionary
 {
@@ -153,7 +154,7 @@ namespace Torvoza.Common.Dictionary
             get
             {
                 return HeightUnit != null &&
-                       HeightUnit.Unit != WorkingHeightUnit.Unknown;
+                       HeightUnit.Unit != MeasureUnitDefinition.Unknown;
             }
         }
 

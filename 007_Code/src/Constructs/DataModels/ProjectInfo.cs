@@ -12,7 +12,7 @@ using Torvoza.Common.Project;
 using Torvoza.Common.Dictionary;
 using Torvoza.Common.Location;
 using Torvoza.Common.Session;
-using Torvoza.Common.Enum;
+using Torvoza.Common;
 using Torvoza.Mobile.Application.EZCollector.Web;
 using Torvoza.Mobile.Application.EZCollector.DataManagement;
 using Torvoza.Mobile.Application.EZCollector.Utilities;

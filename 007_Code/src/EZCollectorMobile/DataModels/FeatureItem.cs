@@ -2,7 +2,7 @@ using Torvoza.Common.Dictionary;
 using Torvoza.Common.Location;
 using Torvoza.Common.SVG;
 using Torvoza.Common.RefSys;
-using Torvoza.Common.Enum;
+using Torvoza.Common;
 using Torvoza.Mobile.Application.EZCollector.DataManagement;
 using Torvoza.Mobile.Application.EZCollector.Projections;
 using Torvoza.Mobile.Application.EZCollector.Resources;

@@ -9,7 +9,7 @@ using Xamarin.Forms;
 
 using Torvoza.Common.Conversion;
 using Torvoza.Common.Dictionary;
-using Torvoza.Common.Enum;
+using Torvoza.Common;
 using Torvoza.Common.Geodesy;
 using Torvoza.Common.Location;
 

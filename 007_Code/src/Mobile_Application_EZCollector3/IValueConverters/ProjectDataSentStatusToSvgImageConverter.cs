@@ -15,7 +15,7 @@ namespace Torvoza.Mobile.Application.EZCollector.IValueConverters
 		public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
 		{
             LocalDataTransferStatusEnum projDataSendStatus = (LocalDataTransferStatusEnum)value;
-                if(projDataSendStatus == LocalDataTransferStatusEnum.EXISTING)
+                if(projDataSendStatus == LocalDataTransferStatusEnum.ALL_SENT)
                 {
                     return SvgImageSource.FromFile("status_Project_DataSent.svg");
                 }

@@ -24,7 +24,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Helpers
         public static FormattedCoordinatesElements GetFormattedCoordinatesForCurrentMapping(
             double latWGS84Degrees, double lonWGS84Degrees, double ellHgtWGS84Meters,
             double? mslHeightMeters = null,
-            Unit_Length distanceUnit = Unit_Length.METER,
+            Unit_Length distanceUnit = Unit_Length.Meter,
             int nbDecimalsForSeconds = 5,
             bool abbreviatedLabels = false)
         { 
@@ -46,17 +46,17 @@ namespace Torvoza.Mobile.Application.EZCollector.Helpers
             if (nbDecimalsForSeconds > 4)
                 nbDecimalsForXYinDistanceUnit = 3;
 
-            Unit_Length mappingDistanceUnit = Unit_Length.METER;
+            Unit_Length mappingDistanceUnit = Unit_Length.Meter;
             if (ProjectionManager.Singleton().CurrentMappingUnits != 1.0)
             {
                 // THIS SHOULD'NT OCCUR BUT JUST IN CASE...
                 if (Math.Abs(ProjectionManager.Singleton().CurrentMappingUnits - 0.3048) <= 0.000000000001)
                 {
-                    mappingDistanceUnit = Unit_Length.US_FEET;
+                    mappingDistanceUnit = Unit_Length.Feet;
                 }
                 else if (Math.Abs(ProjectionManager.Singleton().CurrentMappingUnits - 0.304800609601) <= 0.000000000001)
                 {
-                    mappingDistanceUnit = Unit_Length.INTERNATIONAL_FEET;
+                    mappingDistanceUnit = Unit_Length.US_Survey_Feet;
                 }
             }
 

@@ -179,6 +179,12 @@ namespace Torvoza.Mobile.Application.EZCollector.Resources {
             }
         }
         
+        internal static string Alert_GenericWarning {
+            get {
+                return ResourceManager.GetString("Alert_GenericWarning", resourceCulture);
+            }
+        }
+        
         internal static string Alert_GNSS_ConnectInternal {
             get {
                 return ResourceManager.GetString("Alert_GNSS_ConnectInternal", resourceCulture);

@@ -1,6 +1,5 @@
 using Torvoza.Common.Dictionary;
 using Torvoza.Common.Location;
-using Torvoza.Common.Logging;
 using Torvoza.Common.RefSys;
 using DotSpatial.Projections;
 using Torvoza.Common.Geodesy;

@@ -205,7 +205,7 @@ namespace Torvoza.Common.Session
     [Serializable()]
     public class SessionErrorDefinition
     {
-        private SessionError error = SessionError.NoError;
+        private SessionError error = SessionError.None;
         private string errorText = null;
         [XmlAttribute("Error")]
         [JsonProperty("Error")]
@@ -289,7 +289,7 @@ namespace Torvoza.Common.Session
 
         [JsonIgnore]
         [XmlIgnore]
-        public bool ErrorSpecified => Error.Error != SessionError.NoError;
+        public bool ErrorSpecified => Error.Error != SessionError.None;
 
         [XmlElement]
         public SessionMetadata Metadata { get; set; } = new SessionMetadata();

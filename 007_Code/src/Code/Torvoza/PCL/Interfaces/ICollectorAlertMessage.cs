@@ -4,6 +4,6 @@ namespace Torvoza.Mobile.Application.EZCollector.Interfaces
 {
     interface ICollectorAlertMessage
     {
-        Task<bool> DisplayAlertMessage(string Title, string Message, string Ok, string Cancel);
+        Task<bool> DisplayAlertMessage(string Title, string Message, string Ok, string Cancel = null);
     }
 }

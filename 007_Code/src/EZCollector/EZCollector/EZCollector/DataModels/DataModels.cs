@@ -8,7 +8,7 @@ using SQLite;
 
 using Torvoza.Common.Project;
 using Torvoza.Common.Dictionary;
-using Torvoza.Common.Enum;
+using Torvoza.Common;
 using Torvoza.Common.Session;
 
 using Torvoza.Mobile.Application.EZCollector.DataManagement;

@@ -12,7 +12,7 @@ using Torvoza.Mobile.Application.EZCollector.Resources;
 using Torvoza.Mobile.Application.EZCollector.Utilities;
 using Torvoza.Mobile.Application.EZCollector.Web;
 using Torvoza.Mobile.Application.EZCollector.DataManagement;
-using Torvoza.Common.Enum;
+using Torvoza.Common;
 
 namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
 {

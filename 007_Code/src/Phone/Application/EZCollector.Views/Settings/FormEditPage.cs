@@ -585,7 +585,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
 
                 if (m_Model.IsAutoVertexTypeDistance != initialIsAutoVertexTypeDistance)
                 {
-                    formToEdit.RecordingParameters.AutoVertex.FrequencyType = m_Model.IsAutoVertexTypeDistance ? AutoVertexFrequencyType.Distance : AutoVertexFrequencyType.Seconds;
+                    formToEdit.RecordingParameters.AutoVertex.FrequencyType = m_Model.IsAutoVertexTypeDistance ? AutoVertexFrequencyType.Distance : AutoVertexFrequencyType.Time;
                     isModified = true;
                 }
 

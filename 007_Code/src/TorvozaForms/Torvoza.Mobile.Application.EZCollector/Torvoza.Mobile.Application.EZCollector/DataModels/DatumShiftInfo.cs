@@ -4,7 +4,6 @@ using System.Linq;
 using Torvoza.Common.Dictionary;
 using Torvoza.Common.RefSys;
 using Newtonsoft.Json;
-using Torvoza.Common.Logging;
 
 namespace Torvoza.Mobile.Application.EZCollector.DataModels
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Torvoza.Common.Dictionary;
-using Torvoza.Common.Enum;
+using Torvoza.Common;
 using Torvoza.Common.Project;
 using Torvoza.Common.Pomme;
 using Torvoza.Mobile.Application.EZCollector.Controls;

@@ -6,7 +6,7 @@ using System.Linq;
 using Torvoza.Mobile.Application.EZCollector.DataModels;
 using Torvoza.Mobile.Application.EZCollector.DataManagement;
 
-using Torvoza.Common.Enum;
+using Torvoza.Common;
 using Torvoza.Common.Dictionary;
 using Torvoza.Common.Location;
 using Xamarin.Essentials;

@@ -1,0 +1,14 @@
+namespace Torvoza.Common.Location
+{
+    public enum LocationObsoleteSolutionType
+    {
+        Undefined = 0,
+        None,
+        GNSS,
+        DGNSS,
+        PPFixed,
+        PPFloat,
+        PPPSR,
+        User
+    }
+}

@@ -1,0 +1,11 @@
+namespace Torvoza.Common.Location
+{
+    public enum LocationObsoleteSource
+    {
+        None = 0,
+        Manual,
+        Auto,
+        SHPImport,
+        User
+    }
+}

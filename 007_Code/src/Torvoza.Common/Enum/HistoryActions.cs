@@ -1,0 +1,11 @@
+namespace Torvoza.Common
+{
+    public enum HistoryActions
+    {
+        Create = 1,
+        Modify = 2,
+        Delete = 3,
+        EZSurvPPUpdate = 4,
+        WipeFeatures = 5
+    }
+}

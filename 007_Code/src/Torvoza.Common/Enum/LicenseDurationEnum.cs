@@ -1,0 +1,7 @@
+namespace Torvoza.Common
+{
+    public enum LicenseDurationEnum
+    {
+        Demo = 0
+    }
+}

@@ -1,0 +1,10 @@
+namespace Torvoza.Common
+{
+    public enum LicenseSourceEnum
+    {
+        Demo = 1,
+        Unlimited,
+        Pomme,
+        Stripe
+    }
+}

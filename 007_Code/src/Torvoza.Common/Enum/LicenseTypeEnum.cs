@@ -1,0 +1,8 @@
+namespace Torvoza.Common
+{
+    public enum LicenseTypeEnum
+    {
+        Mobile = 1,
+        Premium = 2
+    }
+}

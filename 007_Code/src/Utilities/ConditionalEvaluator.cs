@@ -1,0 +1,171 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Globalization;
+using System.Linq;
+using Torvoza.Common.Dictionary;
+using Torvoza.Mobile.Application.EZCollector.DataModels;
+
+namespace Torvoza.Mobile.Application.EZCollector.Utilities
+{
+    /// <summary>
+    /// Evaluates the conditions of the conditional form nodes and of the conditional fill of a symbology.
+    /// A condition is true, false, or undecidable (null) while the attribute it tests has no answer.
+    /// </summary>
+    public static class ConditionalEvaluator
+    {
+        /// <summary>
+        /// Evaluates the items of a conditional node on the attributes of a feature: all the items must hold.
+        /// </summary>
+        /// <returns>true or false, or null when the answer depends on an attribute not answered (or not in the list)</returns>
+        public static bool? EvaluateCondition(Collection<ConditionItem> conditionItems, List<AttributeItem> attributes)
+        {
+            bool? result = true;
+            if (conditionItems == null)
+            {
+                return result;
+            }
+
+            foreach (var item in conditionItems)
+            {
+                var attribute = attributes?.FirstOrDefault(x => x.Id == item.LeftAttributeID);
+                bool? itemResult = attribute == null ? null : Evaluate(attribute.AttributeValue, item.Operator, item.RightValue);
+
+                if (itemResult == false)
+                {
+                    return false;
+                }
+                if (itemResult == null)
+                {
+                    result = null;
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Evaluates one condition on the text of a value (an empty text being no answer).
+        /// </summary>
+        public static bool? EvaluateSingleCondition(string value, ConditionOperator conditionOperator, string rightValue)
+        {
+            return Evaluate(string.IsNullOrEmpty(value) ? null : value, conditionOperator, rightValue);
+        }
+
+        private static bool? Evaluate(object value, ConditionOperator conditionOperator, string rightValue)
+        {
+            bool isEmpty = value == null || (value is string text && text.Length == 0);
+
+            switch (conditionOperator)
+            {
+                case ConditionOperator.IsEmpty:
+                    return isEmpty;
+                case ConditionOperator.IsNotEmpty:
+                    return !isEmpty;
+                case ConditionOperator.EQ:
+                case ConditionOperator.NE:
+                case ConditionOperator.LT:
+                case ConditionOperator.LE:
+                case ConditionOperator.GT:
+                case ConditionOperator.GE:
+                case ConditionOperator.Contains:
+                    break;
+                default:
+                    // None or Unknown: nothing to evaluate
+                    return null;
+            }
+
+            // No answer yet: neither branch of the condition applies
+            if (isEmpty || rightValue == null)
+            {
+                return null;
+            }
+
+            if (conditionOperator == ConditionOperator.Contains)
+            {
+                return ToInvariantText(value).IndexOf(rightValue, StringComparison.OrdinalIgnoreCase) >= 0;
+            }
+
+            int? comparison = Compare(value, rightValue);
+            switch (conditionOperator)
+            {
+                case ConditionOperator.EQ:
+                    return comparison == 0;
+                case ConditionOperator.NE:
+                    return comparison != 0;
+                case ConditionOperator.LT:
+                    return comparison.HasValue ? comparison < 0 : (bool?)null;
+                case ConditionOperator.LE:
+                    return comparison.HasValue ? comparison <= 0 : (bool?)null;
+                case ConditionOperator.GT:
+                    return comparison.HasValue ? comparison > 0 : (bool?)null;
+                default:
+                    return comparison.HasValue ? comparison >= 0 : (bool?)null;
+            }
+        }
+
+        /// <summary>
+        /// Compares a value with the text of the right operand, as the type of the value asks.
+        /// </summary>
+        /// <returns>The sign of value - right, or null when the right text is not of the value's type</returns>
+        private static int? Compare(object value, string rightValue)
+        {
+            switch (value)
+            {
+                case bool boolValue:
+                    if (bool.TryParse(rightValue.Trim(), out bool rightBool))
+                    {
+                        return boolValue.CompareTo(rightBool);
+                    }
+                    return null;
+
+                case DateTime dateValue:
+                    if (DateTime.TryParse(rightValue, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime rightDate))
+                    {
+                        return dateValue.CompareTo(rightDate);
+                    }
+                    return null;
+
+                case TimeSpan timeValue:
+                    if (TimeSpan.TryParse(rightValue, CultureInfo.InvariantCulture, out TimeSpan rightTime))
+                    {
+                        return timeValue.CompareTo(rightTime);
+                    }
+                    return null;
+
+                case string textValue:
+                    // A text holding a number (a value shown in the phone's culture, or typed in a text attribute) compares as a number
+                    if (TryParseNumber(textValue, out double leftNumber) && TryParseNumber(rightValue, out double rightNumber))
+                    {
+                        return leftNumber.CompareTo(rightNumber);
+                    }
+                    return string.Compare(textValue, rightValue, StringComparison.OrdinalIgnoreCase);
+
+                case double _:
+                case float _:
+                case int _:
+                case long _:
+                case decimal _:
+                    if (TryParseNumber(rightValue, out double rightOperand))
+                    {
+                        return Convert.ToDouble(value, CultureInfo.InvariantCulture).CompareTo(rightOperand);
+                    }
+                    return null;
+
+                default:
+                    // Other values (metadata enums...) compare by their text
+                    return Compare(ToInvariantText(value), rightValue);
+            }
+        }
+
+        private static bool TryParseNumber(string text, out double number)
+        {
+            return double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out number) ||
+                   double.TryParse(text, NumberStyles.Float, CultureInfo.CurrentCulture, out number);
+        }
+
+        private static string ToInvariantText(object value)
+        {
+            return Convert.ToString(value, CultureInfo.InvariantCulture);
+        }
+    }
+}
