@@ -18,6 +18,12 @@ namespace Xamarin.Forms
         public Type Implementor { get; }
     }
 
+    public enum DependencyFetchTarget
+    {
+        GlobalInstance,
+        NewInstance
+    }
+
     public static class DependencyService
     {
         static readonly object s_lock = new object();
@@ -25,7 +31,10 @@ namespace Xamarin.Forms
         static readonly Dictionary<Type, object> s_instances = new Dictionary<Type, object>();
         static readonly HashSet<string> s_scanned = new HashSet<string>();
 
-        public static T Get<T>() where T : class
+        public static T Get<T>() where T : class => Get<T>(DependencyFetchTarget.GlobalInstance);
+
+        // GlobalInstance: the instance shared by every caller; NewInstance: a new instance for this caller.
+        public static T Get<T>(DependencyFetchTarget fetchTarget) where T : class
         {
             lock (s_lock)
             {
@@ -37,6 +46,8 @@ namespace Xamarin.Forms
                 }
                 if (found == null)
                     return null;
+                if (fetchTarget == DependencyFetchTarget.NewInstance)
+                    return (T)Activator.CreateInstance(found, true);
                 if (!s_instances.TryGetValue(found, out object instance))
                 {
                     instance = Activator.CreateInstance(found, true);

@@ -16,9 +16,6 @@ namespace Torvoza.Mobile.Application.EZCollector
 {
     public partial class App : Xamarin.Forms.Application
     {
-        public static string AppName       { get { return "OnPOZCollect"; } }
-        public static string AppNameToShow { get { return "OnPOZ Collect"; } }
-
         const double MAX_DAYS_SINCE_LAST_LOGIN = 7;  //7 Days
 
         public App()

@@ -166,6 +166,16 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
             }
         }
 
+        /// <summary>
+        /// Puts the manager in the logged-in state when the app starts with the stored account instead of the login screen
+        /// (App, after SetClientAndUser and the stored token): as after a login answered by the server, the manager is online.
+        /// The date of the last login is not renewed, so the login screen comes back once it is too old.
+        /// </summary>
+        public void LoginImmediate()
+        {
+            OfflineMode = false;
+        }
+
         public async Task<bool> ReadMyProjects(bool initialRead = false)
         {
             ProjectsHaveBeenRead = false;

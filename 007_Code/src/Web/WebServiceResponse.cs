@@ -9,7 +9,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Web
         public SyncErrorEnum    LocalErrorCode { get; set; }
         public JToken Data { get; set; }
 
-        public WebServiceResponse(HttpStatusCode _HttpCode,  SyncErrorEnum _LocalErrorCode, JToken _Data)
+        public WebServiceResponse(HttpStatusCode _HttpCode,  SyncErrorEnum _LocalErrorCode, JToken _Data = null)
         {
             HttpCode = _HttpCode;
             LocalErrorCode = _LocalErrorCode;

@@ -53,7 +53,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataModels
         /// <summary>
         /// The sending progress of the local data
         /// </summary>
-        private LocalDataTransferStatusEnum _DataSentStatus = LocalDataTransferStatusEnum.None;
+        private LocalDataTransferStatusEnum _DataSentStatus = LocalDataTransferStatusEnum.ALL_SENT;
         public LocalDataTransferStatusEnum DataSentStatus
         {
             get { return _DataSentStatus; }
@@ -229,8 +229,8 @@ namespace Torvoza.Mobile.Application.EZCollector.DataModels
                             {
                                 // Check the delete was applied after the latest modification for that feature
                                 if (!(featureToEdit is null) &&
-                                    (!DateTime.TryParse(featureToEdit.LastUtcDateTime, out DateTime featClassUtcDate) ||
-                                    !DateTime.TryParse(historyEntry.UtcDateTime, out DateTime hEntryUtcDate) ||
+                                    (!DateTime.TryParse(featureToEdit.LastUtcDateTime, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime featClassUtcDate) ||
+                                    !DateTime.TryParse(historyEntry.UtcDateTime, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime hEntryUtcDate) ||
                                     hEntryUtcDate >= featClassUtcDate))
                                 {
                                     // Delete found features
@@ -279,8 +279,8 @@ namespace Torvoza.Mobile.Application.EZCollector.DataModels
                                 {
                                     updateOnFeat = false;
 
-                                    if (DateTime.TryParse(featureToEdit.LastUtcDateTime, out DateTime currLastUtcDate) &&
-                                        DateTime.TryParse(historyEntry.UtcDateTime, out DateTime histUtcDate))
+                                    if (DateTime.TryParse(featureToEdit.LastUtcDateTime, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime currLastUtcDate) &&
+                                        DateTime.TryParse(historyEntry.UtcDateTime, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime histUtcDate))
                                     {
                                         if (histUtcDate >= currLastUtcDate)
                                         {
@@ -396,7 +396,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataModels
                         if (lastHistoryTimeSavedOnServer > parsedTime)
                         {
                             // Update database local and remote date
-                            conn.Execute("UPDATE Info SET UtcDateTimeSavedOnServer = '" + lastHistoryTimeSavedOnServer.ToString("yyyy-MM-dd HH:mm:ss") + "'");
+                            conn.Execute("UPDATE Info SET UtcDateTimeSavedOnServer = '" + lastHistoryTimeSavedOnServer.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "'");
                             LastDataBaseUpdate = lastHistoryTimeSavedOnServer;
                         }
                     }
@@ -448,7 +448,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataModels
                         }
                         else
                         {
-                            JObject origAttVals = JsonConvert.DeserializeObject<JObject>(featureToEdit.AttributeValues);
+                            JObject origAttVals = JsonConvert.DeserializeObject<JObject>(featureToEdit.AttributeValues) ?? new JObject();
                             foreach (var pair in (JObject)jVals["AttributeValues"])
                             {
                                 string attName = pair.Key;
@@ -476,7 +476,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataModels
                                                                         easierToAccessLocationItems[i].SessionGUID == historyEntry.SessionGUID).ToList();
                             }
                             // If there isn't any GNSS time matches (or it se does not have one), fall back to UTC timestamp
-                            if (!(string.IsNullOrWhiteSpace(ppLoc.TimeStamp)) && locIndexesFound is null)
+                            if (!(string.IsNullOrWhiteSpace(ppLoc.TimeStamp)) && (locIndexesFound is null || !locIndexesFound.Any()))
                             {
                                 // Check for UTC timestamp match
                                 locIndexesFound = Enumerable.Range(0, easierToAccessLocationItems.Count)

@@ -230,7 +230,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataModels
                     return "?";
                 else
                 {
-                    return CoordinateFormatHelper.DDToDMS(this.BearingToGo, "", "");
+                    return CoordinateFormatHelper.DDToDMS(this.BearingToGo, "", "", 0);
                 }
             }
         }

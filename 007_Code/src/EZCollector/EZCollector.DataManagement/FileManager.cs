@@ -76,7 +76,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
                 {
                     // 2020-01-08 : Changed it from "PersonalFolder" to "Application data folder"
                     // This way, the data could be added to the export and backup process
-                    this.RootIFolder = await FileAccessSys.GetFolderAsync(FileAccessor.FolderEnum.ApplicationData);
+                    this.RootIFolder = await FileAccessSys.GetFolderAsync(FileAccessor_FolderEnum.PrivateInternalRoaming);
                 });
             }
         }
@@ -103,10 +103,10 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
             // 2020-01-08 : Changed it from "PersonalFolder" to "Application data folder"
             // This way, the data could be added to the export and backup process
             if (this.RootIFolder == null)
-                this.RootIFolder = await FileAccessSys.GetFolderAsync(FileAccessor.FolderEnum.ApplicationData);
+                this.RootIFolder = await FileAccessSys.GetFolderAsync(FileAccessor_FolderEnum.PrivateInternalRoaming);
 
             // This folder exist all the time
-            IFolder PublicFolder = await FileAccessSys.GetFolderAsync(FileAccessor.FolderEnum.Public);
+            IFolder PublicFolder = await FileAccessSys.GetFolderAsync(FileAccessor_FolderEnum.Documents);
 
             if (PublicFolder != null)
             {
@@ -173,8 +173,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
                         // Take only the one that start with the proper prefix
                         if (ProjectIFolder.Name.StartsWith(PROJECT_PREFIX))
                         {
-                            int ProjectId = int.Parse(ProjectIFolder.Name.Substring(PROJECT_PREFIX.Length));
-                            if (await GetProjectXmlFile(ProjectId, false) != null)
+                            if (int.TryParse(ProjectIFolder.Name.Substring(PROJECT_PREFIX.Length), out int ProjectId) && await GetProjectXmlFile(ProjectId, false) != null)
                                 ProjectIds.Add(ProjectId);
                         }
                     }
@@ -210,7 +209,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
 
                         // Retrieve the latest history date
                         string maxDateTime = DatabaseConnection.ExecuteScalar<string>("SELECT MAX(UtcDateTime) FROM History");
-                        if (maxDateTime != null && DateTime.TryParse(maxDateTime, out DateTime maxUtcDateTime))
+                        if (maxDateTime != null && DateTime.TryParse(maxDateTime, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out DateTime maxUtcDateTime))
                             thereWasRecentSend = (DateTime.UtcNow - maxUtcDateTime) < TimeSpan.FromDays(14);
                     }
 
@@ -554,13 +553,13 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
         public async Task<IFolder> GetLayersFolder()
         {
             // Get the Download IFolder
-            return await this.FileAccessSys.GetFolderAsync(FileAccessor.FolderEnum.Layers, this.AppSettings.UseRemovableStorage);
+            return await this.FileAccessSys.GetFolderAsync(FileAccessor_FolderEnum.Layers, this.AppSettings.UseRemovableStorage);
         }
 
         // Return the IFile of the layer file or null if file not exists and createIfAbsent=false
         public async Task<IFile> GetLayerBinaryFile(int layerId, bool createIfAbsent = false)
         {
-            IFolder downloadsIFolder = await this.FileAccessSys.GetFolderAsync(FileAccessor.FolderEnum.Layers, this.AppSettings.UseRemovableStorage);
+            IFolder downloadsIFolder = await this.FileAccessSys.GetFolderAsync(FileAccessor_FolderEnum.Layers, this.AppSettings.UseRemovableStorage);
 
             if (downloadsIFolder != null)
             {
@@ -575,7 +574,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
 
         public IFile GetLayerBinaryFileSync(int layerId, bool createIfAbsent = false)
         {
-            IFolder downloadsIFolder = this.FileAccessSys.GetFolder(FileAccessor.FolderEnum.Layers, this.AppSettings.UseRemovableStorage);
+            IFolder downloadsIFolder = this.FileAccessSys.GetFolder(FileAccessor_FolderEnum.Layers, this.AppSettings.UseRemovableStorage);
 
             if (downloadsIFolder != null)
             {
@@ -590,7 +589,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
 
         public async Task<IFile> CreateTemporalFile(string fileName)
         {
-            IFolder downloadsIFolder = await this.FileAccessSys.GetFolderAsync(FileAccessor.FolderEnum.Layers, this.AppSettings.UseRemovableStorage);
+            IFolder downloadsIFolder = await this.FileAccessSys.GetFolderAsync(FileAccessor_FolderEnum.Layers, this.AppSettings.UseRemovableStorage);
             if (downloadsIFolder != null)
             {
                 IFolder temporalIFolder = await downloadsIFolder.GetFolderAsync("Temporal", true);
@@ -606,7 +605,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
 
         public async Task ClearTemporalFiles()
         {
-            IFolder downloadsIFolder = await this.FileAccessSys.GetFolderAsync(FileAccessor.FolderEnum.Layers, this.AppSettings.UseRemovableStorage);
+            IFolder downloadsIFolder = await this.FileAccessSys.GetFolderAsync(FileAccessor_FolderEnum.Layers, this.AppSettings.UseRemovableStorage);
             if (downloadsIFolder != null)
             {
                 foreach (var file in await (await downloadsIFolder.GetFolderAsync("Temporal", true)).GetFilesAsync())
@@ -664,7 +663,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
             List<int> listToReturn = new List<int>();
 
             // Get the Download IFolder
-            IFolder downloadsIFolder = await this.FileAccessSys.GetFolderAsync(FileAccessor.FolderEnum.Layers, this.AppSettings.UseRemovableStorage);
+            IFolder downloadsIFolder = await this.FileAccessSys.GetFolderAsync(FileAccessor_FolderEnum.Layers, this.AppSettings.UseRemovableStorage);
             IEnumerable<IFile> layerFiles = await downloadsIFolder.GetFilesAsync();
 
             foreach (IFile layerFile in layerFiles)
@@ -684,7 +683,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
         // Return the Geoid Grid file (bin or surfer)
         internal async Task<Torvoza.Common.Grid.GeoidGridAbstract> GetGeoidManager(int geoidId)
         {
-            IFolder downloadsIFolder = await this.FileAccessSys.GetFolderAsync(FileAccessor.FolderEnum.Layers, this.AppSettings.UseRemovableStorage);
+            IFolder downloadsIFolder = await this.FileAccessSys.GetFolderAsync(FileAccessor_FolderEnum.Layers, this.AppSettings.UseRemovableStorage);
 
             if (downloadsIFolder != null)
             {
@@ -745,7 +744,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
 
         public async Task<IFile> GetDatumShiftFile(bool createIfAbsent = false)
         {
-            IFolder downloadsIFolder = await this.FileAccessSys.GetFolderAsync(FileAccessor.FolderEnum.Layers, this.AppSettings.UseRemovableStorage);
+            IFolder downloadsIFolder = await this.FileAccessSys.GetFolderAsync(FileAccessor_FolderEnum.Layers, this.AppSettings.UseRemovableStorage);
             if (downloadsIFolder != null)
             {
                 return await downloadsIFolder.GetFileAsync(DATUM_SHIFTS_FILE, createIfAbsent);
@@ -803,7 +802,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
             try
             {
                 // Get the IFile
-                IFolder privateFolder = await this.FileAccessSys.GetFolderAsync(FileAccessor.FolderEnum.Private, this.AppSettings.UseRemovableStorage);
+                IFolder privateFolder = await this.FileAccessSys.GetFolderAsync(FileAccessor_FolderEnum.PrivateInternalRoaming, this.AppSettings.UseRemovableStorage);
 
                 if (privateFolder != null)
                 {
@@ -832,7 +831,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
             try
             {
                 // Get the IFile
-                IFolder privateFolder = await this.FileAccessSys.GetFolderAsync(FileAccessor.FolderEnum.Private, this.AppSettings.UseRemovableStorage);
+                IFolder privateFolder = await this.FileAccessSys.GetFolderAsync(FileAccessor_FolderEnum.PrivateInternalRoaming, this.AppSettings.UseRemovableStorage);
                 if (privateFolder != null)
                 {
                     var metadataIFile = await privateFolder.GetFileAsync(FORMS_WITH_DATUM_SHIFTS_CHANGE, false);
@@ -1045,11 +1044,11 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
         {
             IFolder attrIFolder = null;
             if (attrFileType == AttributeFileTypeEnum.Video)
-                attrIFolder = await this.FileAccessSys.GetFolderAsync(FileAccessor.FolderEnum.Videos, this.AppSettings.UseRemovableStorage);
+                attrIFolder = await this.FileAccessSys.GetFolderAsync(FileAccessor_FolderEnum.Movies, this.AppSettings.UseRemovableStorage);
             else if (attrFileType == AttributeFileTypeEnum.Sound)
-                attrIFolder = await this.FileAccessSys.GetFolderAsync(FileAccessor.FolderEnum.Recordings, this.AppSettings.UseRemovableStorage);
+                attrIFolder = await this.FileAccessSys.GetFolderAsync(FileAccessor_FolderEnum.SoundRecording, this.AppSettings.UseRemovableStorage);
             else
-                attrIFolder = await this.FileAccessSys.GetFolderAsync(FileAccessor.FolderEnum.Pictures, this.AppSettings.UseRemovableStorage);
+                attrIFolder = await this.FileAccessSys.GetFolderAsync(FileAccessor_FolderEnum.Pictures, this.AppSettings.UseRemovableStorage);
             return attrIFolder;
         }
 
@@ -1109,7 +1108,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
             try
             {
                 // Picture folder
-                IFolder PictureIFolder = await this.FileAccessSys.GetFolderAsync(FileAccessor.FolderEnum.Pictures, false);
+                IFolder PictureIFolder = await this.FileAccessSys.GetFolderAsync(FileAccessor_FolderEnum.Pictures, false);
                 if (PictureIFolder != null)
                 {
                     IFolder AttributesFilesIFolder = await PictureIFolder.GetFolderAsync(CANDIDATE_ATTRIBUTES_FILES_FOLDER, true);
@@ -1122,7 +1121,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
                 }
 
                 // Videos folder
-                IFolder VideoIFolder = await this.FileAccessSys.GetFolderAsync(FileAccessor.FolderEnum.Videos, false);
+                IFolder VideoIFolder = await this.FileAccessSys.GetFolderAsync(FileAccessor_FolderEnum.Movies, false);
                 if (VideoIFolder != null)
                 {
                     IFolder VideoFilesIFolder = await VideoIFolder.GetFolderAsync(CANDIDATE_ATTRIBUTES_FILES_FOLDER, true);
@@ -1136,7 +1135,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
                 }
 
                 // Recordings folder
-                IFolder RecordIFolder = await this.FileAccessSys.GetFolderAsync(FileAccessor.FolderEnum.Recordings, false);
+                IFolder RecordIFolder = await this.FileAccessSys.GetFolderAsync(FileAccessor_FolderEnum.SoundRecording, false);
                 if (RecordIFolder != null)
                 { 
                     IFolder RecordFilesIFolder = await RecordIFolder.GetFolderAsync(CANDIDATE_ATTRIBUTES_FILES_FOLDER, true);
@@ -1317,7 +1316,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
 
         public async Task<IFile> GetTempDownloadedFile(string FileName, bool CreateIfAbsent = true)
         {
-            IFolder RootIFolder = await FileAccessSys.GetFolderAsync(FileAccessor.FolderEnum.Private, false);
+            IFolder RootIFolder = await FileAccessSys.GetFolderAsync(FileAccessor_FolderEnum.PrivateInternalRoaming, false);
             
             if (RootIFolder == null)
                 return null;
@@ -1545,7 +1544,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
         // Return the IFolder of GNSSRaw
         public async Task<IFolder> GetRawGNSSFolder()
         {
-            return await this.FileAccessSys.GetFolderAsync(FileAccessor.FolderEnum.RawGnss, this.AppSettings.UseRemovableStorage);
+            return await this.FileAccessSys.GetFolderAsync(FileAccessor_FolderEnum.GNSSData, this.AppSettings.UseRemovableStorage);
         }
 
         // Create the filename

@@ -1,6 +1,5 @@
 using Torvoza.Common.GNSS;
 using Torvoza.Common.Location;
-using Torvoza.Library.Mobile.GNSS.Driver;
 using Torvoza.Mobile.Application.EZCollector.DataManagement;
 using Torvoza.Mobile.Library.GNSSDriver;
 using System;
@@ -165,7 +164,7 @@ namespace Torvoza.Mobile.Application.EZCollector.GNSS
 						Data.Satellites,
 						m_SkyPlotListAll);
 
-					if (guessedConstellation == Constellation.None)
+					if (guessedConstellation == Constellation.Unknown)
 					{
 						//We have no other infos, so we put all the current infos without filters to all constellation
 						foreach (Constellation constel in allConstel)
@@ -180,12 +179,12 @@ namespace Torvoza.Mobile.Application.EZCollector.GNSS
 
 					foreach (var data in Data.Satellites)
 					{
-						if (data.Constel == Constellation.None)
+						if (data.Constel == Constellation.Unknown)
 						{
 							continue;
 						}
 
-						Constellation logicalConstel = (guessedConstellation == Constellation.None) ? data.Constel : guessedConstellation;
+						Constellation logicalConstel = (guessedConstellation == Constellation.Unknown) ? data.Constel : guessedConstellation;
 						m_SatCountPerConstel[logicalConstel]++;
 					}
 
@@ -240,11 +239,11 @@ namespace Torvoza.Mobile.Application.EZCollector.GNSS
 				{
 					if (AppSettings.GNSS.RTK_Selected)
 					{
-						if (Data.SolutionType == GNSSSolutionTypeEnum.RTKFixed)
+						if (Data.SolutionType == GNSSSolutionTypeEnum.ceRTKFixed)
 						{
 							ReceivedLocation.Position.RT.SolutionType = LocationSolutionType.RTKFixed;
 						}
-						else if (Data.SolutionType == GNSSSolutionTypeEnum.RTKFloat)
+						else if (Data.SolutionType == GNSSSolutionTypeEnum.ceRTKFloat)
 						{
 							ReceivedLocation.Position.RT.SolutionType = LocationSolutionType.RTKFloat;
 						}
@@ -269,9 +268,9 @@ namespace Torvoza.Mobile.Application.EZCollector.GNSS
 		{
 			MessagingCenter.Send(this, "GNSSReceiverStatusUpdate", status);
 
-			if ((status == GNSSDriverStatus.LinkError)
+			if ((status == GNSSDriverStatus.ceReconnecting)
 				&& (Device.RuntimePlatform == Device.iOS)
-				&& (AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.Bluetooth))
+				&& (AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.ceBluetooth))
 			{
 				//This to fix the constant logoff when bluetooth is disconnected
 				//Make sure we are in an exception due to BT connection not just some random error
@@ -357,11 +356,11 @@ namespace Torvoza.Mobile.Application.EZCollector.GNSS
 						GNSSSolutionTypeEnum solutionType = mockParser.GetSolutionType();
 						if (AppSettings.GNSS.RTK_Selected)
 						{
-							if (solutionType == GNSSSolutionTypeEnum.RTKFixed)
+							if (solutionType == GNSSSolutionTypeEnum.ceRTKFixed)
 							{
 								ReceivedLocation.Position.RT.SolutionType = LocationSolutionType.RTKFixed;
 							}
-							else if (solutionType == GNSSSolutionTypeEnum.RTKFloat)
+							else if (solutionType == GNSSSolutionTypeEnum.ceRTKFloat)
 							{
 								ReceivedLocation.Position.RT.SolutionType = LocationSolutionType.RTKFloat;
 							}
@@ -546,7 +545,7 @@ namespace Torvoza.Mobile.Application.EZCollector.GNSS
 				{
 					if (rawData.SessionGUID != null)
 					{
-						string filePath = m_FileMngr.GetRawGNSSFileName(CurrentProjectId, rawData.SessionGUID);
+						string filePath = m_FileMngr.GetRawGNSSFileName(rawData.ProjectId, rawData.SessionGUID);
 
 						if (!filePathToData.ContainsKey(filePath))
 						{

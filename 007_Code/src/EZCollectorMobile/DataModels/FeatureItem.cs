@@ -760,7 +760,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataModels
                 Entry.UtcDateTime = this.CreatedUtcDateTime;
             else if (ActionID == HistoryActions.Delete)
             {
-                Entry.UtcDateTime = TimeStamp?.ToString("yyyy-MM-dd HH:mm:ss") ?? DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
+                Entry.UtcDateTime = TimeStamp?.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) ?? DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
             }
             else
                 Entry.UtcDateTime = this.LastUtcDateTime;

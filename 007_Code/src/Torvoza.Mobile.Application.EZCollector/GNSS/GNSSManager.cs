@@ -24,7 +24,7 @@ namespace Torvoza.Mobile.Application.EZCollector.GNSS
         /// <summary>
         /// Last status reported by the driver
         /// </summary>
-        public GNSSDriverStatus LastStatus { get; private set; } = GNSSDriverStatus.Disconnected;
+        public GNSSDriverStatus LastStatus { get; private set; } = GNSSDriverStatus.ceDisconnected;
 
         /// <summary>
         /// Flag to state whether or not the manager detects data from the GNSS since the last DataTimeout
@@ -184,10 +184,10 @@ namespace Torvoza.Mobile.Application.EZCollector.GNSS
             LastStatus = args.Status;
             switch(args.Status)
             {
-                case GNSSDriverStatus.Initialized:
+                case GNSSDriverStatus.ceConnecting:
                     m_boDisconnectStartedByClient = false;
                     break;
-                case GNSSDriverStatus.Active_NoData:
+                case GNSSDriverStatus.ceConnected:
                     //Start looking for data
                     if(m_NoDataReceivedTimeOut.Active == false)
                         m_NoDataReceivedTimeOut.Start();
@@ -195,7 +195,7 @@ namespace Torvoza.Mobile.Application.EZCollector.GNSS
                     if(m_NoSkyPlotReceivedTimeOut.Active == false)
                         m_NoSkyPlotReceivedTimeOut.Start();
                     break;
-                case GNSSDriverStatus.Disconnected:
+                case GNSSDriverStatus.ceDisconnected:
                     //This is the place where we always end when diconnecting the GNSS driver
                     //Inform with a GNSS Data Interruption
                     if(m_boDisconnectStartedByClient)
@@ -211,15 +211,12 @@ namespace Torvoza.Mobile.Application.EZCollector.GNSS
                     InformGNSSDataInterrupted();
 
                     break;
-                case GNSSDriverStatus.Disconnecting:
+                case GNSSDriverStatus.ceDisconnectRequested:
                     m_boDisconnectStartedByClient = true;
                     break;
-                case GNSSDriverStatus.NotConnecting:
-                case GNSSDriverStatus.NotDisconnecting:
-                case GNSSDriverStatus.Connecting:
-                    break;
-                case GNSSDriverStatus.Error:
-                    if(m_GNSSDriverManager != null)
+                case GNSSDriverStatus.ceDriverStopped:
+                    //Last status of a driver, whether it was stopped or refused its parameters: the Stop request waits for it
+                    if(m_GNSSDriverManager != null && caller == m_GNSSDriverManager)
                     {
                         m_GNSSDriverManager.Disconnect();
                         m_GNSSDriverManager.DataEvent -= EventGNSSData;
@@ -247,7 +244,7 @@ namespace Torvoza.Mobile.Application.EZCollector.GNSS
 
             switch(Args.Data.DataType)
             {
-                case GNSSDecodedLogType.RTKTime:
+                case GNSSDecodedLogType.ceRTK_Time:
                     var rttime = Args.Data as DecodedRTKTime;
                     if(rttime != null)
                     {
@@ -261,7 +258,7 @@ namespace Torvoza.Mobile.Application.EZCollector.GNSS
                         }
                     }
                     break;
-                case GNSSDecodedLogType.PPTime:
+                case GNSSDecodedLogType.cePP_Time:
                     var pptime = Args.Data as DecodedPPTime;
                     if(pptime != null)
                     {
@@ -275,7 +272,7 @@ namespace Torvoza.Mobile.Application.EZCollector.GNSS
                         }
                     }
                     break;
-                case GNSSDecodedLogType.Position:
+                case GNSSDecodedLogType.cePosition:
                     var position = Args.Data as DecodedPosition;
                     if(position != null)
                     {
@@ -290,7 +287,7 @@ namespace Torvoza.Mobile.Application.EZCollector.GNSS
                     }
 
                     break;
-                case GNSSDecodedLogType.Speed:
+                case GNSSDecodedLogType.ceSpeedAndHeading:
                     var speed = Args.Data as DecodedSpeed;
                     if(speed != null)
                     {
@@ -304,7 +301,7 @@ namespace Torvoza.Mobile.Application.EZCollector.GNSS
                         }
                     }
                     break;
-                case GNSSDecodedLogType.StdDev:
+                case GNSSDecodedLogType.ceStdDev_Sigma:
                     var stddev = Args.Data as DecodedStdDev;
                     if(stddev != null)
                     {
@@ -318,7 +315,7 @@ namespace Torvoza.Mobile.Application.EZCollector.GNSS
                         }
                     }
                     break;
-                case GNSSDecodedLogType.DOPs:
+                case GNSSDecodedLogType.ceDops:
                     var dops = Args.Data as DecodedDOPs;
                     if(dops != null)
                     {
@@ -332,7 +329,7 @@ namespace Torvoza.Mobile.Application.EZCollector.GNSS
                         }
                     }
                     break;
-                case GNSSDecodedLogType.SolutionType:
+                case GNSSDecodedLogType.ceSolutionType:
                     var solType = Args.Data as DecodedSolutionType;
                     if(solType != null)
                     {
@@ -347,7 +344,7 @@ namespace Torvoza.Mobile.Application.EZCollector.GNSS
                         }
                     }
                     break;
-                case GNSSDecodedLogType.SatellitesList:
+                case GNSSDecodedLogType.ceSatellitesList:
                     var list = Args.Data as DecodedSatellitesList;
                     if(list != null)
                     {
@@ -361,7 +358,7 @@ namespace Torvoza.Mobile.Application.EZCollector.GNSS
                         }
                     }
                     break;
-                case GNSSDecodedLogType.SkyPlot:
+                case GNSSDecodedLogType.ceSkyPlot:
                     {
                         var skyPlot = Args.Data as DecodedSkyPlot;
                         if(skyPlot != null)
@@ -383,7 +380,7 @@ namespace Torvoza.Mobile.Application.EZCollector.GNSS
                         }
                         break;
                     }
-                case GNSSDecodedLogType.PPData:
+                case GNSSDecodedLogType.cePostProcessingData:
                     var pPData = Args.Data as PostProcessingData;
                     if(pPData != null)
                     {
@@ -397,7 +394,7 @@ namespace Torvoza.Mobile.Application.EZCollector.GNSS
                         }
                     }
                     break;
-                case GNSSDecodedLogType.MockLocationExtras:
+                case GNSSDecodedLogType.ceMockExtras:
                     var ppExtra = Args.Data as MockLocationExtraData;
                     if(ppExtra != null)
                     {
@@ -529,8 +526,8 @@ namespace Torvoza.Mobile.Application.EZCollector.GNSS
         void SetSettingsToUseInternalReceiver()
         {
             Settings.Application appSettings = Settings.Application.Singleton();
-            appSettings.GNSS.ConnectionType = GNSSDriverConnectionType.Bluetooth;
-            appSettings.GNSS.DriverType = GNSSDriverReceiverType.RedFish;
+            appSettings.GNSS.ConnectionType = GNSSDriverConnectionType.ceInternalAPI;
+            appSettings.GNSS.DriverType = GNSSDriverReceiverType.ceInternalAPI;
         }
 
 
@@ -543,7 +540,7 @@ namespace Torvoza.Mobile.Application.EZCollector.GNSS
 
                 Settings.Application appSettings = Settings.Application.Singleton();
 
-                if(appSettings.GNSS.ConnectedThrough == GNSSDriverConnectionType.None)
+                if(appSettings.GNSS.ConnectedThrough == GNSSDriverConnectionType.ceNone)
                     return;
 
                 m_GNSSDriverManager = m_GNSSCreator.GetDriver(appSettings.GNSS);

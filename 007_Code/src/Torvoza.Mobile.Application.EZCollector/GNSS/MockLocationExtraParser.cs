@@ -98,23 +98,24 @@ namespace Torvoza.Mobile.Application.EZCollector.GNSS
             {
                 if(Int32.TryParse(locationExtras["diffStatus"], out int diffStatus))
                 {
+                    //diffStatus is the GGA fix quality: 4 is RTK fixed, 5 is RTK float
                     switch(diffStatus)
                     {
                         case 1:
-                            return GNSSSolutionTypeEnum.Single_Point;
+                            return GNSSSolutionTypeEnum.ceGNSS;
                         case 2:
-                            return GNSSSolutionTypeEnum.Code_Base_Stabilized_Solution;
+                            return GNSSSolutionTypeEnum.ceDGNSS;
                         case 4:
-                            return GNSSSolutionTypeEnum.RT2_float;
+                            return GNSSSolutionTypeEnum.ceRTKFixed;
                         case 5:
-                            return GNSSSolutionTypeEnum.RT2_fixed;
+                            return GNSSSolutionTypeEnum.ceRTKFloat;
                         default:
-                            return GNSSSolutionTypeEnum.Code_Base_Solution;
+                            return GNSSSolutionTypeEnum.ceGNSS;
                     }
                 }
             }
 
-            return GNSSSolutionTypeEnum.Code_Base_Solution;
+            return GNSSSolutionTypeEnum.ceGNSS;
         }
     }
 
@@ -188,7 +189,7 @@ namespace Torvoza.Mobile.Application.EZCollector.GNSS
             if(Initialized)
                 return m_Parser.GetSolutionType();
 
-            return GNSSSolutionTypeEnum.Code_Base_Solution;
+            return GNSSSolutionTypeEnum.ceGNSS;
         }
     }
 }

@@ -60,7 +60,8 @@ namespace Torvoza.Mobile.Library.FileAccess
 
 		eMyRecordings,
 
-        /// <summary>   The same folders under the names the Android accessor, the GNSS driver and the app use. </summary>
+        /// <summary>   The same folders under the names the Android accessor, the GNSS driver and the app use
+        ///             (Layers: the app's offline maps, geoids and datum shifts, kept with the downloads). </summary>
 
 		PrivateInternalRoaming = eLocal,
 		Temporary = eTemporary,
@@ -73,7 +74,8 @@ namespace Torvoza.Mobile.Library.FileAccess
 		Movies = eMyVideos,
 		SoundRecording = eMyRecordings,
 		ceDataFiles = eGNSSData,
-		Environment_SpecialFolder_Root = eLocal
+		Environment_SpecialFolder_Root = eLocal,
+		Layers = eDownload
 	};
 
     /// <summary>   Specifies open file modes: read only or read/write. </summary>

@@ -308,9 +308,9 @@ namespace Torvoza.Mobile.Application.EZCollector.DataModels
                                         ProjectParameters.Presentation.Geoide = featureClassField.Geoid;
                                 }
 
-                                if (ProjectParameters.Presentation.HeightUnit == MeasureUnitEnum.Unknown || ProjectParameters.Presentation.HeightUnit == MeasureUnitDefinition.Unknown)
+                                if (ProjectParameters.Presentation.HeightUnit == MeasureUnitDefinition.Unknown)
                                 {
-                                    if (featureClassField.HeightUnit != null && featureClassField.HeightUnit.Unit != MeasureUnitEnum.Unknown && featureClassField.HeightUnit.Unit != MeasureUnitDefinition.Unknown)
+                                    if (featureClassField.HeightUnit != null && featureClassField.HeightUnit.Unit != MeasureUnitDefinition.Unknown)
                                         ProjectParameters.Presentation.HeightUnit = featureClassField.HeightUnit.Unit;
                                 }
                             }
@@ -331,7 +331,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataModels
                 if (ProjectParameters.Presentation.Mapping == null)
                     ProjectParameters.Presentation.Mapping = ReferenceSystemDefinition.WGS84;
 
-                if (ProjectParameters.Presentation.HeightUnit == MeasureUnitEnum.Unknown || ProjectParameters.Presentation.HeightUnit == MeasureUnitDefinition.Unknown)
+                if (ProjectParameters.Presentation.HeightUnit == MeasureUnitDefinition.Unknown)
                     ProjectParameters.Presentation.HeightUnit = MeasureUnitDefinition.Metric;
 
                 // Init the projection engine with the current project mapping projection
@@ -617,7 +617,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataModels
                     CurrentSession = new SessionItem(collectMngrObj.UserID, collectMngrObj.MySelectedProject.ID, lastDateTimeUtc);
                     if (sessionUpdateMode == SessionUpdateModeEnum.UpdateEndTime)
                     {
-                        CurrentSession.EndUtcDateTime = lastDateTimeUtc.AddSeconds(1d).ToString("yyyy-MM-dd HH:mm:ss");
+                        CurrentSession.EndUtcDateTime = lastDateTimeUtc.AddSeconds(1d).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
                     }
 
                     InsertOrReplaceEntryToDB(null, null, CurrentSession);
@@ -626,7 +626,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataModels
                 {
                     if (CurrentSession != null && !CurrentSession.Closed)
                     {
-                        CurrentSession.EndUtcDateTime = lastDateTimeUtc.ToString("yyyy-MM-dd HH:mm:ss");
+                        CurrentSession.EndUtcDateTime = lastDateTimeUtc.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
                         if (CurrentSession.StartUtcDateTime == String.Empty ||
                             CurrentSession.StartUtcDateTime.StartsWith("0001") ||
                             CurrentSession.StartUtcDateTime.StartsWith("1980"))
@@ -662,7 +662,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataModels
                         CurrentSession.EndUtcDateTime.StartsWith("0001") ||
                         CurrentSession.EndUtcDateTime.StartsWith("1980"))
                     {
-                        CurrentSession.EndUtcDateTime = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
+                        CurrentSession.EndUtcDateTime = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
                     }
 
                     if (CurrentSession.StartUtcDateTime == String.Empty ||

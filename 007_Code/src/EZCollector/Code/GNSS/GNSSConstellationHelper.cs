@@ -8,7 +8,7 @@ namespace Torvoza.Mobile.Application.EZCollector.GNSS
     {
         public static Constellation GuessWhichConstellation(IEnumerable<SatelliteInfo> satList, IEnumerable<SkyPlotInfo> skyPlotList)
         {
-            Dictionary<Constellation, int> dicConstelCount = new Dictionary<Constellation, int>  { { Constellation.GPS, 0 }, {Constellation.GLONASS, 0 }, { Constellation.GALILEO, 0},{Constellation.BAIDOU, 0 }, {Constellation.IRNSS,0 }, {Constellation.QZSS,0 } };
+            Dictionary<Constellation, int> dicConstelCount = new Dictionary<Constellation, int>  { { Constellation.GPS, 0 }, {Constellation.GLONASS, 0 }, { Constellation.Galileo, 0},{Constellation.BEIDOU, 0 }, {Constellation.QZSS,0 } };
 
             IEnumerable<Constellation> distinctConstels = satList.Select(x => x.Constel).Distinct();
 
@@ -16,7 +16,7 @@ namespace Torvoza.Mobile.Application.EZCollector.GNSS
             {
                 if (distinctConstels.Count() == 0)
                 {
-                    return Constellation.Undefined;
+                    return Constellation.Unknown;
                 }
                 else
                 {
@@ -26,14 +26,14 @@ namespace Torvoza.Mobile.Application.EZCollector.GNSS
 
             foreach (var info in skyPlotList)
             {
-                if(satList.Any(x=> x.PRN == info.PRN))
+                if(satList.Any(x=> x.PRN == info.PRN) && dicConstelCount.ContainsKey(info.Constel))//SBAS and unknown satellites have no list of their own
                 {
                     dicConstelCount[info.Constel]++;
                 }
             }
 
             int iMaxCount = 0;
-            Constellation mostlyUsedConstel = Constellation.Undefined;
+            Constellation mostlyUsedConstel = Constellation.Unknown;
             foreach (var kvpConstelCount in dicConstelCount)
             {
                 if (kvpConstelCount.Value > iMaxCount)
@@ -43,7 +43,7 @@ namespace Torvoza.Mobile.Application.EZCollector.GNSS
                 }
                 else if (kvpConstelCount.Value == iMaxCount)
                 {
-                    mostlyUsedConstel = Constellation.Undefined;        // multiple constellations have the same number of satellites in view
+                    mostlyUsedConstel = Constellation.Unknown;        // multiple constellations have the same number of satellites in view
                 }
             }
 

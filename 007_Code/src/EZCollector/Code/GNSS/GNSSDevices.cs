@@ -15,7 +15,7 @@ namespace Torvoza.Mobile.Application.EZCollector.GNSS
 
         public bool HasPostProcessing
         {
-            get { return PostProcessDriverType != GNSSDriverReceiverType.Driver_Undefined; }
+            get { return PostProcessDriverType != GNSSDriverReceiverType.ceNone; }
         }
 
         public bool IsAvailableInIOS { get; private set; }
@@ -25,80 +25,80 @@ namespace Torvoza.Mobile.Application.EZCollector.GNSS
         public GNSSDevice(GNSSDeviceModel _Id)
         {
             Id = _Id;
-            BaseDriverType = GNSSDriverReceiverType.Driver_NMEA;
+            BaseDriverType = GNSSDriverReceiverType.ceNMEA;
             switch (_Id)
             {
-                case GNSSDeviceModel.NMEAGeneric:
+                case GNSSDeviceModel.NMEACompatible:
                     Model = "NMEA compatible";
-                    PostProcessDriverType = GNSSDriverReceiverType.Driver_Undefined;
+                    PostProcessDriverType = GNSSDriverReceiverType.ceNone;
                     IsAvailableInIOS = true;
                     break;
-                case GNSSDeviceModel.EOS_ARROW:
+                case GNSSDeviceModel.EOSArrow:
                     Model = "EOS Arrow";
                     KeywordsForDescription.Add("arrow");
                     KeywordsForDescription.Add("eos gnss");
-                    PostProcessDriverType = GNSSDriverReceiverType.Driver_ARROW;
+                    PostProcessDriverType = GNSSDriverReceiverType.ceDalnofenPP;
                     IsAvailableInIOS = true;
                     break;
-                case GNSSDeviceModel.JUNIPER_GEODE:
+                case GNSSDeviceModel.JuniperGeode:
                     Model = "Juniper Geode";
                     KeywordsForDescription.Add("geode");
-                    PostProcessDriverType = GNSSDriverReceiverType.Driver_ARROW;
+                    PostProcessDriverType = GNSSDriverReceiverType.ceDalnofenPP;
                     IsAvailableInIOS = true;
                     break;
-                case GNSSDeviceModel.DALNOFEN:
+                case GNSSDeviceModel.DalnofenCompatible:
                     Model = "Dalnofen compatible";
                     KeywordsForDescription.Add("hemi");
-                    PostProcessDriverType = GNSSDriverReceiverType.Driver_ARROW;
+                    PostProcessDriverType = GNSSDriverReceiverType.ceDalnofenPP;
                     IsAvailableInIOS = false;
                     break;
-                case GNSSDeviceModel.ONPOZ_SUBX:
+                case GNSSDeviceModel.SubX:
                     Model = "OnPOZ SubX";
                     KeywordsForDescription.Add("sub-x");
-                    PostProcessDriverType = GNSSDriverReceiverType.Driver_OnPOZX;
+                    PostProcessDriverType = GNSSDriverReceiverType.ceSubXPP;
                     IsAvailableInIOS = false;
                     break;
-                case GNSSDeviceModel.GENEQ_SXBLUE:
+                case GNSSDeviceModel.SXblue:
                     Model = "Geneq SXblue";
                     KeywordsForDescription.Add("sxblue");
                     KeywordsForDescription.Add("isxblue");
                     KeywordsForDescription.Add("geneq");
-                    PostProcessDriverType = GNSSDriverReceiverType.Driver_ARROW;
+                    PostProcessDriverType = GNSSDriverReceiverType.ceDalnofenPP;
                     IsAvailableInIOS = true;
                     break;
-                case GNSSDeviceModel.SEPTENTRIO_AltusNR3:
+                case GNSSDeviceModel.Septentrio:
                     Model = "Septentrio Altus NR3";
                     KeywordsForDescription.Add("altus");
                     KeywordsForDescription.Add("nr3");
                     KeywordsForDescription.Add("septentrio");
-                    BaseDriverType = GNSSDriverReceiverType.Driver_SEPTENTRIO;
-                    PostProcessDriverType = GNSSDriverReceiverType.Driver_Septentrio_AltusNR3;
+                    BaseDriverType = GNSSDriverReceiverType.ceSeptentrioNMEA;
+                    PostProcessDriverType = GNSSDriverReceiverType.ceSeptentrioPP;
                     IsAvailableInIOS = false;
                     break;
-                case GNSSDeviceModel.BADELF_FLEX:
+                case GNSSDeviceModel.BadElfFlex:
                     Model = "Bad Elf Flex";
                     KeywordsForDescription.Add("bad elf flex");
-                    PostProcessDriverType = GNSSDriverReceiverType.Driver_BadElf_uBlox;
+                    PostProcessDriverType = GNSSDriverReceiverType.ceBadElfFlexPP;
                     IsAvailableInIOS = true;
                     break;
-                case GNSSDeviceModel.BADELF_GNSS_SURVEYOR:
+                case GNSSDeviceModel.BadElfSurveyor:
                     Model = "Bad Elf GNSS Surveyor";
                     KeywordsForDescription.Add("bad elf g");
                     KeywordsForDescription.Add("bad elf gps");
                     KeywordsForDescription.Add("bad elf gnss");
-                    PostProcessDriverType = GNSSDriverReceiverType.Driver_BadElf_NovatelOEM;
+                    PostProcessDriverType = GNSSDriverReceiverType.ceBadElfSurveyorPP;
                     IsAvailableInIOS = true;
                     break;
-                case GNSSDeviceModel.CHCNAV_I73:
+                case GNSSDeviceModel.CHCNAVi73:
                     Model = "CHCNav i73";
                     KeywordsForDescription.Add("gnss-");
-                    PostProcessDriverType = GNSSDriverReceiverType.Driver_CHCNAV_i73;
+                    PostProcessDriverType = GNSSDriverReceiverType.ceNovatelPP;
                     IsAvailableInIOS = false;
                     break;
-                case GNSSDeviceModel.UBLOX:
+                case GNSSDeviceModel.UBloxM8Compatible:
                     Model = "UBloxM8 compatible";
                     KeywordsForDescription.Add("ublox");
-                    PostProcessDriverType = GNSSDriverReceiverType.Driver_UBLOX_Raw;
+                    PostProcessDriverType = GNSSDriverReceiverType.ceUbloxM8PP;
                     IsAvailableInIOS = false;
                     break;
             }

@@ -27,29 +27,30 @@ namespace Torvoza.Mobile.Application.EZCollector.Settings
         {
             try
             {
-                m_ConnectionType = (GNSSDriverConnectionType)Enum.Parse(typeof(GNSSDriverConnectionType), LoadSetting(GNSSDriverConnectionType.Internal.ToString(), nameof(ConnectionType)));
+                m_ConnectionType = (GNSSDriverConnectionType)Enum.Parse(typeof(GNSSDriverConnectionType), LoadSetting(GNSSDriverConnectionType.ceInternalAPI.ToString(), nameof(ConnectionType)));
             }
             catch
             {
-                m_ConnectionType = GNSSDriverConnectionType.Internal;
+                m_ConnectionType = GNSSDriverConnectionType.ceInternalAPI;
             }
 
             try
             {
-                m_DriverType = (GNSSDriverReceiverType)Enum.Parse(typeof(GNSSDriverReceiverType), LoadSetting(GNSSDriverReceiverType.NMEA0183.ToString(), nameof(DriverType)));
+                //The default connection is the phone's receiver, which the driver reads only with its internal driver
+                m_DriverType = (GNSSDriverReceiverType)Enum.Parse(typeof(GNSSDriverReceiverType), LoadSetting(GNSSDriverReceiverType.ceInternalAPI.ToString(), nameof(DriverType)));
             }
             catch
             {
-                m_DriverType = GNSSDriverReceiverType.NMEA0183;
+                m_DriverType = GNSSDriverReceiverType.ceInternalAPI;
             }
 
             try
             {
-                m_DeviceModel = (GNSSDeviceModel)Enum.Parse(typeof(GNSSDeviceModel), LoadSetting(GNSSDeviceModel.Others.ToString(), nameof(DeviceModel)));
+                m_DeviceModel = (GNSSDeviceModel)Enum.Parse(typeof(GNSSDeviceModel), LoadSetting(GNSSDeviceModel.NMEACompatible.ToString(), nameof(DeviceModel)));
             }
             catch
             {
-                m_DeviceModel = GNSSDeviceModel.Others;
+                m_DeviceModel = GNSSDeviceModel.NMEACompatible;
             }
 
             m_strBTName = LoadSetting("", nameof(BluetoothDeviceName));
@@ -61,6 +62,9 @@ namespace Torvoza.Mobile.Application.EZCollector.Settings
 
             m_SerialPortId = LoadSetting("", nameof(SerialPortId));
             m_SerialPortBaudRate = LoadSetting(57600, nameof(SerialPortBaudRate));
+
+            //Playback reads the file at this rate, at 0 it delivers nothing
+            PlaybackBytesPersSecond = 1000;
         }
 
         #region IGNSSDriverConfiguration
@@ -68,17 +72,17 @@ namespace Torvoza.Mobile.Application.EZCollector.Settings
         public object ConnectionParameters { 
             get
             {
-                if (ConnectionType == GNSSDriverConnectionType.ExternalBluetooth)
+                if (ConnectionType == GNSSDriverConnectionType.ceBluetooth)
                 {
                     return new BluetoothDeviceInfo() { Name = BluetoothDeviceName, ConnectID = BluetoothConnectString }; 
                 }
-                else if (ConnectionType == GNSSDriverConnectionType.ExternalNetwork)
+                else if (ConnectionType == GNSSDriverConnectionType.ceNetwork)
                 {
                     return new NetworkDeviceInfo() { ServerName = NetworkIP, Port = NetworkPort };
                 }
-                else if (ConnectionType == GNSSDriverConnectionType.GNSSReceiver)
+                else if (ConnectionType == GNSSDriverConnectionType.ceSerial)
                 {
-                    return new SerialDeviceInfo() { Id = SerialPortId };
+                    return new SerialDeviceInfo() { Id = SerialPortId, BaudRate = SerialPortBaudRate };
                 }
                 else
                     return null;
@@ -106,7 +110,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Settings
         }
 
         public bool GNSSDriverConnectionTypeIsExternal 
-        { get { return ConnectionType == GNSSDriverConnectionType.ExternalBluetooth || ConnectionType == GNSSDriverConnectionType.ExternalNetwork || ConnectionType == GNSSDriverConnectionType.GNSSReceiver; } }
+        { get { return ConnectionType == GNSSDriverConnectionType.ceBluetooth || ConnectionType == GNSSDriverConnectionType.ceNetwork || ConnectionType == GNSSDriverConnectionType.ceSerial; } }
 
         public string BluetoothDeviceName
         {

@@ -1,9 +1,7 @@
 using Torvoza.Common.Dictionary;
 using Torvoza.Common;
 using Torvoza.Common.Project;
-using Torvoza.Geospatial.Feature;
 using Torvoza.Mobile.Application.EZCollector.DataModels;
-using Torvoza.Mobile.Application.EZCollector.Recorder;
 using Torvoza.Mobile.Application.EZCollector.Settings;
 using Torvoza.Mobile.Application.EZCollector.Web;
 using Torvoza.Mobile.Library.FileAccess;
@@ -348,7 +346,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
                                 }
                                 if (remainingGUIDs.Count() > 0)
                                 {
-                                    currentProject.DataSentStatus = LocalDataTransferStatusEnum.STAGED + remainingGUIDs.Count();
+                                    currentProject.DataSentStatus = LocalDataTransferStatusEnum.SOME_UNSENT + remainingGUIDs.Count();
                                     continue;
                                 }
 
@@ -500,7 +498,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
             {
                 await CheckLocalUpdatesToSend();
 
-                if (SyncMode == SyncModeEnum.LIGHT)
+                if (SyncMode == SyncModeEnum.SEND_ONLY)
                 {
                     syncAnalysisLog.SyncResult = SyncResultEnum.SUCCESS;
                     return syncAnalysisLog;
@@ -535,7 +533,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
 
         private readonly SemaphoreSlim syncSemaphore;
 
-        public async Task<SyncLog> PerformSync(IEnumerable<ProjectInfo> projectsList, IProgress<SyncProgress> ProgressReporter, CancellationToken cancelToken = new CancellationToken(), ProjectItem SelectedProject = null)
+        public async Task<SyncLog> PerformSync(IEnumerable<ProjectInfo> projectsList, IProgress<SyncProgress> ProgressReporter = null, CancellationToken cancelToken = new CancellationToken(), ProjectItem SelectedProject = null)
         {
             var syncMutexAcquired = false;
             var NumberOfUpdatesToSend = 0;
@@ -1066,7 +1064,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
                                 using (var conn = new SQLiteConnection(databasePath, SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.FullMutex))
                                 {
                                     conn.Execute("DELETE FROM Features");
-                                    conn.Execute($"UPDATE Info SET UtcDateTimeSavedOnServer = '{DateTime.MinValue.ToString(@"yyyy-MM-dd HH:mm:ss")}'");
+                                    conn.Execute($"UPDATE Info SET UtcDateTimeSavedOnServer = '{DateTime.MinValue.ToString(@"yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)}'");
                                 }
 
                                 var listOfDeleted = PreviousProjDef.FeatureClasses.Where(x => !newProjectDefinition.FeatureClasses.Any(y => x.Id == y.Id));
@@ -1113,6 +1111,8 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
                             {
                                 bool downloadSqliteSuccessful = false;
                                 bool sqliteDownloadFailed = false;
+                                // Only the projects counted in projectsToDownloadCount move the progress
+                                bool countedForDownload = currentProject.LastServerDataBaseUpdate > currentProject.LastDataBaseUpdate || currentProject.DataSentStatus == LocalDataTransferStatusEnum.REMOTE_ONLY;
                                 try
                                 {
                                     var databasePath = await FileMngr.GetDatabasePath(currentProject.ID, false);
@@ -1185,7 +1185,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
 
                                     if (!downloadSqliteSuccessful && (currentProject.LastServerDataBaseUpdate > currentProject.LastDataBaseUpdate || currentProject.DataSentStatus == LocalDataTransferStatusEnum.REMOTE_ONLY))
                                     {
-                                        var projectModificationsResponse = await m_WebManager.GetHistoryEntries(currentProject.ID, currentProject.LastDataBaseUpdate.ToString(@"yyyy-MM-dd HH:mm:ss"), cancelToken);
+                                        var projectModificationsResponse = await m_WebManager.GetHistoryEntries(currentProject.ID, currentProject.LastDataBaseUpdate.ToString(@"yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture), cancelToken);
                                         if (projectModificationsResponse.IsSuccess())
                                         {
                                             var jsonHistoryEntries = (JArray)projectModificationsResponse.Data;
@@ -1223,9 +1223,12 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
                                 }
                                 finally
                                 {
-                                    numberDownloaded++;
-                                    SyncProgressReport.SetReceivedBytes(numberDownloaded, projectsToDownloadCount);
-                                    ProgressReporter?.Report(SyncProgressReport);
+                                    if (countedForDownload)
+                                    {
+                                        numberDownloaded++;
+                                        SyncProgressReport.SetReceivedBytes(numberDownloaded, projectsToDownloadCount);
+                                        ProgressReporter?.Report(SyncProgressReport);
+                                    }
                                 }
 
 

@@ -330,6 +330,9 @@ namespace Torvoza.Mobile.Application.EZCollector.Web
                             response?.Dispose();
                         }))
                         {
+                            // The file may already hold an older, longer download
+                            fileStream.SetLength(0);
+
                             long receivedBytes = 0;
                             long? totalBytes = response.Content.Headers.ContentLength;
 
@@ -557,6 +560,9 @@ namespace Torvoza.Mobile.Application.EZCollector.Web
                         using (var contentStream = await response.Content.ReadAsStreamAsync())
                         using (var fileStream = await DestinationIFile.OpenAsync(OpenFileAccess.ReadWrite))
                         {
+                            // The file may already hold an older, longer download
+                            fileStream.SetLength(0);
+
                             long receivedBytes = 0;
                             long? totalBytes = response.Content.Headers.ContentLength;
 
@@ -730,6 +736,9 @@ namespace Torvoza.Mobile.Application.EZCollector.Web
                             response?.Dispose();
                         }))
                         {
+                            // The file may already hold an older, longer download
+                            fileStream.SetLength(0);
+
                             long receivedBytes = 0;
                             long? totalBytes = response.Content.Headers.ContentLength;
 

@@ -12,7 +12,6 @@ using Torvoza.Common;
 using Torvoza.Common.Session;
 
 using Torvoza.Mobile.Application.EZCollector.DataManagement;
-using Torvoza.Mobile.Application.EZCollector.DI;
 using Torvoza.Mobile.Application.EZCollector.Interfaces;
 using Torvoza.Mobile.Application.EZCollector.IValueConverters;
 using Torvoza.Mobile.Application.EZCollector.Projections;
@@ -167,7 +166,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataModels
             UserID = _UserID;
             ProjectID = _ProjectID;
             StartTimeStamp = new DateTime(_StartTime.Ticks);
-            StartUtcDateTime = _StartTime.ToString("yyyy-MM-dd HH:mm:ss");
+            StartUtcDateTime = _StartTime.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
             EndUtcDateTime = StartUtcDateTime;
 
             SessionSubID = CreateRandomSubID();

@@ -1,0 +1,315 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using SQLite;
+using Torvoza.Common;
+using Torvoza.Common.Dictionary;
+using Torvoza.Common.Location;
+using Torvoza.Mobile.Application.EZCollector.DataManagement;
+using Torvoza.Mobile.Application.EZCollector.DataModels;
+using Torvoza.Mobile.Application.EZCollector.Utilities;
+using Torvoza.Mobile.Application.EZCollector.Web;
+using Xunit;
+
+namespace App.Tests
+{
+    // The app's data layer against the web service stand-in: the login as the login page does it, the HARD sync of the
+    // project page, a feature saved as the collect page saves it and sent by the SEND_ONLY sync.
+    [Collection("ProjectionManager")]
+    public class SyncTests
+    {
+        internal const string Email = "surveyor@example.com";
+        const string Password = "collect123";
+        const int SampleProject = 1;
+        internal const int TreeForm = 11;
+        static readonly int[] SampleForms = { 11, 12, 13 };
+
+        readonly AppDevice m_Device;
+
+        public SyncTests(AppDevice device)
+        {
+            m_Device = device;
+        }
+
+        // The run's login and first HARD sync; every test of the device starts from there.
+        internal static Task<SyncLog> FirstSync => s_FirstSync.Value;
+        static readonly Lazy<Task<SyncLog>> s_FirstSync = new Lazy<Task<SyncLog>>(LogInAndSync);
+
+        static async Task<SyncLog> LogInAndSync()
+        {
+            // LoginViewModel.DoLogin
+            WebServiceResponse response = await WebServicesManager.Instance().Login(Email, Password);
+            Assert.True(response.IsSuccess(), $"login answered {response.HttpCode} {response.LocalErrorCode}");
+            JObject reply = (JObject)response.Data;
+            JObject user = (JObject)reply["UserInfo"];
+            await CredentialsService.DeleteCredentialsForUser(Email);
+            await CredentialsService.SaveCredentials(Email, Password, (int)user["UserId"], (int)reply["ClientId"], (string)reply["ClientGUID"],
+                $"{user["FirstName"]} {user["LastName"]}", false, (string)reply["Token"]["access_token"]);
+            OnPOZAccount account = await CredentialsService.GetLastAccount();
+            CollectManager manager = CollectManager.Instance();
+            manager.OfflineMode = false;
+            Assert.True(await manager.SetClientAndUser(account), "SetClientAndUser");
+
+            // ProjectViewModel.DoSyncProcess(HARD)
+            SyncDataManager sync = SyncDataManager.Instance();
+            SyncLog analysis = await sync.AnalyzeSyncStatus(manager, SyncModeEnum.HARD);
+            Assert.True(analysis.SyncResult == SyncResultEnum.SUCCESS, Describe(analysis));
+            SyncLog log = await sync.PerformSync(manager.MyProjectsList, null, default, manager.MySelectedProject);
+            await manager.ReadMyProjects();
+            return log;
+        }
+
+        internal static string Describe(SyncLog log) =>
+            log.SyncResult + ": " + string.Join("; ", log.LogEntries.Select(x => $"{x.Step} {x.Comment} {x.HttpCode} {x.LocalErrorCode}"));
+
+        [Fact]
+        public async Task TheLoginKeepsTheAccountAndAHardSyncBringsTheProjectItsFormsItsDatabaseAndItsMapsAllSent()
+        {
+            SyncLog log = await FirstSync;
+            Assert.True(log.SyncResult == SyncResultEnum.SUCCESS, Describe(log));
+
+            OnPOZAccount account = await CredentialsService.GetLastAccount();
+            Assert.Equal((Email, 101, 7, "Sam Surveyor"), (account.UserName, account.UserId, account.ClientId, account.FullName));
+            Assert.Equal(account.AccessToken, (await CredentialsService.GetAccountForUser(Email.ToUpperInvariant())).AccessToken);
+            Assert.False(string.IsNullOrEmpty(account.AccessToken));
+
+            CollectManager manager = CollectManager.Instance();
+            FileManager files = FileManager.Instance();
+            Assert.Equal(new[] { SampleProject }, await files.GetProjectsIds());
+            Assert.True(File.Exists(Path.Combine(files.UserIFolder.Path, "Project.1", "Project.1.xml")));
+            foreach (int form in SampleForms)
+                Assert.True(File.Exists(Path.Combine(files.ClientIFolder.Path, "FeatureClasses", $"FeatureClass.{form}.xml")), $"form {form}");
+            Assert.Equal(SampleForms, manager.MyFormsList.Select(x => x.FeatureClassID).OrderBy(x => x));
+
+            string database = await files.GetDatabasePath(SampleProject);
+            Assert.StartsWith(Android.Runtime.DeviceStandIn.Folder, database);
+            using (var conn = new SQLiteConnection(database, SQLiteOpenFlags.ReadOnly))
+            {
+                var tables = conn.QueryScalars<string>("SELECT name FROM sqlite_master WHERE type = 'table'");
+                Assert.Superset(new[] { "Features", "History", "Info", "Positions", "Sessions" }.ToHashSet(), tables.ToHashSet());
+            }
+            Assert.True(await files.LayerBinaryFileExists(1), "offline map 1");
+            Assert.Contains(1, await files.GetCurrentGeoidIds());
+
+            // the project page's status of the project: the analysis it runs after a sync
+            ProjectInfo project = manager.MyProjectsList.Single(x => x.ID == SampleProject);
+            Assert.Equal("Sample survey", project.Name);
+            await SyncDataManager.Instance().AnalyzeSyncStatus(manager, SyncModeEnum.SEND_ONLY);
+            Assert.Equal(LocalDataTransferStatusEnum.ALL_SENT, project.DataSentStatus);
+            Assert.False(project.NeedToSendUpdates);
+        }
+
+        [Fact]
+        public async Task APointSavedWithItsAttributesIsSentBySendOnlySyncAndItsHistoryIsOnTheServer()
+        {
+            await FirstSync;
+            CollectManager manager = CollectManager.Instance();
+            ProjectInfo info = manager.MyProjectsList.Single(x => x.ID == SampleProject);
+            ProjectItem project = manager.MySelectedProject;
+            Assert.True(await project.ReadProjectData(info, true));
+            FeatureDefinition tree = project.FeatureClassesList.Single(x => x.FeatureClassID == TreeForm);
+
+            // CollectViewModel: a new feature in the current session, its position and its answers, then Save
+            project.UpdateSessionList(SessionUpdateModeEnum.CreateNewIfNeededAndLock);
+            var feature = new FeatureItem(tree, project.CurrentSession, project)
+            {
+                CreatedSessionGUID = project.CurrentSession.SessionGUID,
+                CreatedUserID = project.CurrentSession.UserID
+            };
+            LocationItem position = LocationItem.CreateLocation(LocationSource.User, -73.5673, 45.5017, 32.5);
+            position.TimeStampAsDateTime = DateTime.UtcNow;
+            feature.LocationObject.Locations.Add(position);
+            feature.AttributesList.Single(x => x.Id == 1).AttributeValue = "Oak";
+            feature.AttributesList.Single(x => x.Id == 2).AttributeValue = 12.5;
+            feature.AttributesList.Single(x => x.Id == 4).AttributeValue = 250d;
+            feature.SerializeAttributes(true);
+            feature.SerializeLocation();
+            feature.LastSessionGUID = project.CurrentSession.SessionGUID;
+            feature.LastUserID = project.CurrentSession.UserID;
+            feature.LastUtcDateTime = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+            project.UpdateSessionList(SessionUpdateModeEnum.UpdateEndTime);
+            feature.CreatedUtcDateTime = feature.LocationObject.Locations[0].TimeStamp;
+            project.TagCollection.Add(feature);
+            HistoryItem created = feature.CreateHistoryEntry(HistoryActions.Create);
+            project.HistoryList.Add(created);
+            project.CurrentSession.HasData = true;
+            Assert.True(await project.InsertOrReplaceEntryToDBAsync(feature, created, project.CurrentSession));
+            Assert.True(await project.VerifyInsertionToDBAsync(feature, created, project.CurrentSession));
+
+            // ProjectViewModel's automatic send
+            SyncDataManager sync = SyncDataManager.Instance();
+            await sync.AnalyzeSyncStatus(manager, SyncModeEnum.SEND_ONLY);
+            Assert.Equal(LocalDataTransferStatusEnum.SOME_UNSENT + 1, info.DataSentStatus);
+            SyncLog log = await sync.PerformSync(manager.MyProjectsList, null, default, project);
+            Assert.True(log.SyncResult == SyncResultEnum.SUCCESS, Describe(log));
+
+            JArray onServer = await ServerHistoryOf(feature.FeatureGUID);
+            JObject entry = (JObject)Assert.Single(onServer);
+            Assert.Equal((int)HistoryActions.Create, (int)entry["ActionID"]);
+            Assert.Equal((project.CurrentSession.SessionGUID, 101, TreeForm), ((string)entry["SessionGUID"], (int)entry["UserID"], (int)entry["FeatureClassID"]));
+            JObject answers = (JObject)entry["Values"]["AttributeValues"];
+            Assert.Equal(("Oak", 12.5, 250d), ((string)answers["1"], (double)answers["2"], (double)answers["4"]));
+            var location = entry["Values"]["Location"].ToObject<LocationDefinition>();
+            Assert.Equal(45.5017, location.Locations.Single().Position.Latest.LatitudeDD, 6);
+            Assert.Equal(-73.5673, location.Locations.Single().Position.Latest.LongitudeDD, 6);
+
+            // sent: nothing left to send
+            await sync.AnalyzeSyncStatus(manager, SyncModeEnum.SEND_ONLY);
+            Assert.Equal(LocalDataTransferStatusEnum.ALL_SENT, info.DataSentStatus);
+            Assert.True(project.HistoryList.Single(x => x.FeatureGUID == feature.FeatureGUID).Sent);
+        }
+
+        async Task<JArray> ServerHistoryOf(string featureGuid)
+        {
+            OnPOZAccount account = await CredentialsService.GetLastAccount();
+            using (var http = new HttpClient())
+            {
+                http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", account.AccessToken);
+                return JArray.Parse(await http.GetStringAsync($"{m_Device.ServerUrl}v2/History/Feature/{featureGuid}"));
+            }
+        }
+    }
+
+    // How ProjectInfo.UpdateDatabaseWithHistoryEntries applies the server's history to a project database (of a project
+    // the server does not know, so that nothing else touches it).
+    [Collection("ProjectionManager")]
+    public class HistoryMergeTests
+    {
+        const string Session = "ServerSess01";
+        const int OtherUser = 102;
+
+        static JObject Answers(string species, double? height)
+        {
+            var answers = new JObject();
+            if (species != null)
+                answers["1"] = species;
+            if (height != null)
+                answers["2"] = height;
+            return answers;
+        }
+
+        static JObject Created(string species, double height, double latitude, double longitude)
+        {
+            var location = new LocationDefinition(GeometryType.Point);
+            location.Locations.Add(LocationItem.CreateLocation(LocationSource.User, longitude, latitude, 10));
+            return new JObject
+            {
+                ["Location"] = JObject.Parse(JsonConvert.SerializeObject(location)),
+                ["AttributeValues"] = Answers(species, height),
+                ["FeatureFlags"] = 0
+            };
+        }
+
+        // one entry of v2/History as the server sends it
+        static JObject Entry(string guid, HistoryActions action, string utc, string saved, JObject values = null) => new JObject
+        {
+            ["FeatureGUID"] = guid,
+            ["FeatureClassID"] = SyncTests.TreeForm,
+            ["SessionGUID"] = Session,
+            ["UserID"] = OtherUser,
+            ["UtcDateTime"] = utc,
+            ["ActionID"] = (int)action,
+            ["UtcDateTimeSavedOnServer"] = saved,
+            ["Values"] = values ?? new JObject()
+        };
+
+        static FeatureItem[] Features(string database)
+        {
+            using (var conn = new SQLiteConnection(database, SQLiteOpenFlags.ReadOnly))
+                return conn.Query<FeatureItem>("SELECT * FROM Features ORDER BY FeatureGUID").ToArray();
+        }
+
+        static (string, double?) SpeciesAndHeight(FeatureItem feature)
+        {
+            JObject answers = JObject.Parse(feature.AttributeValues);
+            return ((string)answers["1"], (double?)answers["2"]);
+        }
+
+        [Fact]
+        public async Task ServerEntriesCreateModifyAndDeleteFeaturesInTheirOrderAndMoveTheDatabaseTime()
+        {
+            await SyncTests.FirstSync;
+            var project = new ProjectInfo(9001, "Merge");
+
+            Assert.True(await project.UpdateDatabaseWithHistoryEntries(new JArray(
+                Entry("MergeFeatA01", HistoryActions.Create, "2024-05-02 10:00:00", "2024-05-03 08:00:00", Created("Maple", 8, 45.5, -73.6)),
+                Entry("MergeFeatB01", HistoryActions.Create, "2024-05-02 10:01:00", "2024-05-03 08:00:00", Created("Pine", 15, 45.6, -73.7))), true));
+            string database = await FileManager.Instance().GetDatabasePath(project.ID);
+            FeatureItem[] features = Features(database);
+            Assert.Equal(new[] { "MergeFeatA01", "MergeFeatB01" }, features.Select(x => x.FeatureGUID));
+            Assert.Equal(("Maple", 8d), SpeciesAndHeight(features[0]));
+            Assert.Equal((Session, OtherUser, "2024-05-02 10:00:00"), (features[0].CreatedSessionGUID, features[0].CreatedUserID, features[0].LastUtcDateTime));
+            JObject geometry = JObject.Parse(features[0].GeoJsonGeometry);
+            Assert.Equal(new[] { -73.6, 45.5 }, geometry["geometry"]["coordinates"].Take(2).Select(x => (double)x));
+            Assert.Equal("MergeFeatA01", (string)geometry["properties"]["id"]);
+            Assert.Equal(new DateTime(2024, 5, 3, 8, 0, 0), project.LastDataBaseUpdate);
+
+            // a later change merges its answers; a create of a feature already there, and a delete older than the feature's
+            // last change, change nothing
+            Assert.True(await project.UpdateDatabaseWithHistoryEntries(new JArray(
+                Entry("MergeFeatA01", HistoryActions.Modify, "2024-05-02 10:05:00", "2024-05-03 09:00:00", new JObject { ["AttributeValues"] = Answers(null, 9.5) }),
+                Entry("MergeFeatA01", HistoryActions.Create, "2024-05-02 10:06:00", "2024-05-03 09:00:00", Created("Oak", 1, 0, 0)),
+                Entry("MergeFeatB01", HistoryActions.Delete, "2024-05-02 09:59:00", "2024-05-03 09:00:00"))));
+            features = Features(database);
+            Assert.Equal(2, features.Length);
+            Assert.Equal(("Maple", 9.5), SpeciesAndHeight(features[0]));
+            Assert.Equal("2024-05-02 10:05:00", features[0].LastUtcDateTime);
+            Assert.Equal(("Pine", 15d), SpeciesAndHeight(features[1]));
+
+            // a delete after the last change removes the feature
+            Assert.True(await project.UpdateDatabaseWithHistoryEntries(new JArray(
+                Entry("MergeFeatB01", HistoryActions.Delete, "2024-05-02 10:10:00", "2024-05-03 10:00:00"))));
+            Assert.Equal(new[] { "MergeFeatA01" }, Features(database).Select(x => x.FeatureGUID));
+            using (var conn = new SQLiteConnection(database, SQLiteOpenFlags.ReadOnly))
+                Assert.Equal("2024-05-03 10:00:00", conn.ExecuteScalar<string>("SELECT UtcDateTimeSavedOnServer FROM Info"));
+        }
+
+        [Fact]
+        public async Task AServerChangeOlderThanAnUnsentLocalChangeIsReplayedFromTheFullHistoryWithTheLocalOne()
+        {
+            await SyncTests.FirstSync;
+            const string guid = "MergeFeatC01";
+            JObject create = Entry(guid, HistoryActions.Create, "2024-06-01 10:00:00", "", Created("Maple", 8, 46.8, -71.2));
+            JObject serverChange = Entry(guid, HistoryActions.Modify, "2024-06-01 10:10:00", "", new JObject { ["AttributeValues"] = Answers("Pine", 20) });
+            // another device sent both to the server
+            WebServiceResponse upload = await WebServicesManager.Instance().UploadData(new JObject
+            {
+                ["Sessions"] = new JArray(),
+                ["History"] = new JArray(create, serverChange),
+                ["Positions"] = new JArray()
+            }.ToString());
+            Assert.True(upload.IsSuccess());
+
+            // this device got the create, then changed the species at 10:20 without sending it yet
+            var project = new ProjectInfo(9002, "Merge conflict");
+            Assert.True(await project.UpdateDatabaseWithHistoryEntries(new JArray(create), true));
+            var local = new ProjectItem { ID = project.ID, SQLitePath = await FileManager.Instance().GetDatabasePath(project.ID) };
+            FeatureItem feature = Features(local.SQLitePath).Single();
+            feature.AttributeValues = new JObject { ["1"] = "Oak", ["2"] = 8d }.ToString(Formatting.None);
+            feature.LastSessionGUID = "LocalSess001";
+            feature.LastUserID = 101;
+            feature.LastUtcDateTime = "2024-06-01 10:20:00";
+            HistoryItem localChange = feature.CreateHistoryEntry(HistoryActions.Modify, new JObject { ["AttributeValues"] = Answers("Oak", null) }.ToString());
+            Assert.True(local.InsertOrReplaceEntryToDB(feature, localChange));
+
+            // the server's 10:10 change arrives: both changes hold, in their order (the local species is the later one)
+            Assert.True(await project.UpdateDatabaseWithHistoryEntries(new JArray(serverChange)));
+            feature = Features(local.SQLitePath).Single();
+            Assert.Equal(("Oak", 20d), SpeciesAndHeight(feature));
+            Assert.Equal(("2024-06-01 10:20:00", "LocalSess001"), (feature.LastUtcDateTime, feature.LastSessionGUID));
+            using (var conn = new SQLiteConnection(local.SQLitePath, SQLiteOpenFlags.ReadOnly))
+                Assert.Equal(1, conn.ExecuteScalar<int>("SELECT Count(*) FROM History WHERE Sent = 0"));
+
+            // a change of a feature this device does not have yet brings it from its full history
+            var other = new ProjectInfo(9003, "Merge unknown feature");
+            Assert.True(await other.UpdateDatabaseWithHistoryEntries(new JArray(serverChange), true));
+            Assert.Equal(("Pine", 20d), SpeciesAndHeight(Features(await FileManager.Instance().GetDatabasePath(other.ID)).Single()));
+        }
+    }
+}
