@@ -19,6 +19,12 @@ using Android.Util;
 using Xamarin.CommunityToolkit.UI.Views;
 using Xamarin.CommunityToolkit.Extensions;
 
+[assembly: ExportRenderer(typeof(Torvoza.Mobile.Application.EZCollector.CustomControls.CustomMediaElement), typeof(Torvoza.Mobile.Application.EZCollector.Droid.CustomRenderers.CustomMediaElementRenderer))]
+[assembly: ExportRenderer(typeof(Torvoza.Mobile.Application.EZCollector.CustomControls.CustomNumericEntry), typeof(Torvoza.Mobile.Application.EZCollector.Droid.CustomRenderers.CustomNumericEntryRender))]
+[assembly: ExportRenderer(typeof(Torvoza.Mobile.Application.EZCollector.CustomControls.CustomTabletTextEntry), typeof(Torvoza.Mobile.Application.EZCollector.Droid.CustomRenderers.CustomTabletTextEntryRender))]
+[assembly: ExportRenderer(typeof(Torvoza.Mobile.Application.EZCollector.CustomControls.LabelPressedEffect), typeof(Torvoza.Mobile.Application.EZCollector.Droid.CustomRenderers.LabelPressedEffectRender))]
+[assembly: ExportRenderer(typeof(Torvoza.Mobile.Application.EZCollector.CustomControls.RoundButtonSvg), typeof(Torvoza.Mobile.Application.EZCollector.Droid.CustomRenderers.RoundButtonSvgRender))]
+
 namespace Torvoza.Mobile.Application.EZCollector.Droid.CustomRenderers
 {
     public class CustomMediaElementRenderer : MediaElementRenderer, MediaPlayer.IOnPreparedListener

@@ -3,6 +3,8 @@ using System.IO;
 using System.Reflection;
 using Torvoza.Mobile.Application.EZCollector.Interfaces;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Torvoza.Mobile.Application.EZCollector.Droid.Interface.VersionAndBuildInfoAndroid))]
+
 namespace Torvoza.Mobile.Application.EZCollector.Droid.Interface
 {
     public class VersionAndBuildInfoAndroid : VersionAndBuildInfo

@@ -3,6 +3,8 @@ using Android.App;
 using Torvoza.Mobile.Application.EZCollector.Interfaces;
 using Torvoza.Mobile.Application.EZCollector.Droid.Services;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Torvoza.Mobile.Application.EZCollector.Droid.Interface.BackgroundLocationServiceAndroid))]
+
 namespace Torvoza.Mobile.Application.EZCollector.Droid.Interface
 {
     public class BackgroundLocationServiceAndroid : IBackgroundLocationService

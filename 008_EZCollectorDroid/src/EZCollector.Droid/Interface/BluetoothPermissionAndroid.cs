@@ -3,6 +3,8 @@ using System.Threading.Tasks;
 using Xamarin.Essentials;
 using Torvoza.Mobile.Application.EZCollector.Interfaces;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Torvoza.Mobile.Application.EZCollector.Droid.Interface.BluetoothPermissionAndroid))]
+
 namespace Torvoza.Mobile.Application.EZCollector.Droid.Interface
 {
     public class BluetoothPermissionAndroid : IBluetoothPermission

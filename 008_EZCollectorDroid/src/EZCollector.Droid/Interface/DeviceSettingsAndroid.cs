@@ -5,6 +5,8 @@ using Android.Content;
 using Android.Locations;
 using Android.Bluetooth; 
 
+[assembly: Xamarin.Forms.Dependency(typeof(Torvoza.Mobile.Application.EZCollector.Droid.Interface.DeviceSettingsAndroid))]
+
 namespace Torvoza.Mobile.Application.EZCollector.Droid.Interface
 {
     public class DeviceSettingsAndroid : IDeviceSettings

@@ -3,6 +3,8 @@ using Plugin.CurrentActivity;
 using Android.Content;
 using Android.Views.InputMethods;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Torvoza.Mobile.Application.EZCollector.Droid.Interface.ForceKeyboardDismissalServiceAndroid))]
+
 
 namespace Torvoza.Mobile.Application.EZCollector.Droid.Interface
 {

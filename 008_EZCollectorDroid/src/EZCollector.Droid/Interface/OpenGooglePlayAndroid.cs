@@ -3,6 +3,8 @@ using Torvoza.Mobile.Application.EZCollector.Interfaces;
 using Android.Net;
 using Android.App;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Torvoza.Mobile.Application.EZCollector.Droid.Interface.OpenGooglePlayAndroid))]
+
 
 namespace Torvoza.Mobile.Application.EZCollector.Droid.Interface
 {

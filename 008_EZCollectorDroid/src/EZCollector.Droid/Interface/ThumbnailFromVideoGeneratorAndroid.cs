@@ -5,6 +5,8 @@ using Android.Media;
 using Torvoza.Mobile.Application.EZCollector.Interfaces;
 using System.IO;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Torvoza.Mobile.Application.EZCollector.Droid.Interface.ThumbnailFromVideoGeneratorAndroid))]
+
 
 namespace Torvoza.Mobile.Application.EZCollector.Droid.Interface
 {

@@ -7,6 +7,8 @@ using Xamarin.Forms;
 using Torvoza.Mobile.Application.EZCollector.Interfaces;
 using System.Collections.Generic;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Torvoza.Mobile.Application.EZCollector.Droid.AssetTransferDroid))]
+
 namespace Torvoza.Mobile.Application.EZCollector.Droid
 {
     public class AssetTransferDroid : AssetTransfer

@@ -6,6 +6,8 @@ using Android.Content;
 using Android.Content.Res;
 using Android.Graphics;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Torvoza.Mobile.Application.EZCollector.Droid.Interface.ImageResizerAndroid))]
+
 namespace Torvoza.Mobile.Application.EZCollector.Droid.Interface
 {
     class ImageResizerAndroid : IImageResizer

@@ -491,6 +491,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Droid
 			public const int Tile_Mtl = 2131165672;
 			public const int tooltip_frame_dark = 2131165673;
 			public const int tooltip_frame_light = 2131165674;
+			public const int logo = 2131165675;
 			
 			static Drawable()
 			{
