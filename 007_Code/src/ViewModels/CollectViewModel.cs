@@ -9,14 +9,9 @@ using Newtonsoft.Json;
 using Xamarin.Forms;
 
 using Torvoza.Mobile.Application.EZCollector.DataModels;
-using Torvoza.Mobile.Application.EZCollector.Emlid;
-using Torvoza.Mobile.Application.EZCollector.Models;
-using Torvoza.Mobile.Application.EZCollector.Repo;
-using Torvoza.Mobile.Application.EZCollector.Repo.Dictionary;
 using Torvoza.Mobile.Application.EZCollector.Utilities;
 using Torvoza.Mobile.Library.GNSSDriver;
 using Torvoza.Common.Location;
-using Torvoza.Common.Text;
 using Torvoza.Common.Dictionary;
 using Torvoza.Common.Geodesy;
 
@@ -42,7 +37,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
             }
 
             var ReceivedLocation = (Torvoza.Common.Location.LocationItem)sender;
-            var isInternalGNSS = (AppSettings.GNSS.DriverType == GNSSDriverReceiverType.intGNSS_SR20_44);
+            var isInternalGNSS = (AppSettings.GNSS.DriverType == GNSSDriverReceiverType.ceInternalAPI);
 
             // Set the source of the position received
             ReceivedLocation.Source = (isInternalGNSS == true) ? Torvoza.Common.Location.LocationSource.GNSSInternal : Torvoza.Common.Location.LocationSource.GNSSExternal;
@@ -109,7 +104,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                             ReceivedLocation.Position.RT.NumberOfSatellites < Manager.MySelectedProject.ProjectParameters.Alarms.Satellites.Min;
             
             var hasPPAnomaly = false;
-            if ((int)AppSettings.GNSS.DriverType >= (int)GNSSDriverReceiverType.etalon && ReceivedLocation.GNSSTime == null)
+            if ((int)AppSettings.GNSS.DriverType >= (int)GNSSDriverReceiverType.ceDalnofenPP && ReceivedLocation.GNSSTime == null)
             {
                 //still PP anomaly
                 m_PPAnomalyCounter++;
@@ -268,7 +263,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                             GNSSLocationWithAlarm.PackVertices();
                         }
 
-                        if ((int)AppSettings.GNSS.DriverType >= (int)GNSSDriverReceiverType.etalon)
+                        if ((int)AppSettings.GNSS.DriverType >= (int)GNSSDriverReceiverType.ceDalnofenPP)
                         {
                             if (ReceivedLocation.GNSSTime != null && !ReceivedLocation.GNSSTime.Empty)
                             {
@@ -453,7 +448,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
         {
             if (avgLocationCalculator.GetNumberOfPositions() == 0) { return null; }
 
-            var isInternalGNSS = (AppSettings.GNSS.DriverType == GNSSDriverReceiverType.intGNSS_SR20_44);
+            var isInternalGNSS = (AppSettings.GNSS.DriverType == GNSSDriverReceiverType.ceInternalAPI);
 
             // Computing and updating the accuracy
             var accuracyMeters = avgLocationCalculator.GetAverage();
@@ -495,7 +490,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                 completedLocation.Position.RT.NumberOfSatellites = location.Position.RT.NumberOfSatellites;
             }
 
-            if ((int)AppSettings.GNSS.DriverType >= (int)GNSSDriverReceiverType.etalon)
+            if ((int)AppSettings.GNSS.DriverType >= (int)GNSSDriverReceiverType.ceDalnofenPP)
             {
                 completedLocation.GNSSTime = new GNSSTimeSpan();
                 if (avgLocationCalculator.GetNumberOfPositions() > 1)

@@ -29,7 +29,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
         private readonly CollectManager collectManager = CollectManager.Instance();
         private readonly WebServicesManager WebManager = WebServicesManager.Instance();
         private readonly SyncDataManager m_SyncManager = SyncDataManager.Instance();
-        private readonly Settings.Application AppSettings = Settings.Application.Singleton();
+        private readonly Torvoza.Mobile.Application.EZCollector.Settings.Application AppSettings = Torvoza.Mobile.Application.EZCollector.Settings.Application.Singleton();
         private readonly CancellableTimer m_PeriodicCheckAndSync;
         private CancellationTokenSource SyncCancellationTokenSource;
         private readonly SemaphoreSlim m_SyncSemaphore;
@@ -342,7 +342,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                 {
                     collectManager.MySelectedProject.CloseSession(); //Finish the session of the current project
                 }
-                if (!await collectManager.MySelectedProject.ReadProjectData(SelectedProjectInfo, ProjectChanged: ProjectChanged))
+                if (!await collectManager.MySelectedProject.ReadProjectData(SelectedProjectInfo, projectChanged: ProjectChanged))
                 {
                     //The project cannot be selected, so it is taken out of the list
                     if (SelectedProjectInfo != null)
@@ -388,7 +388,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
             }
 
             //Can get the session is open warning for instance if we are using some other collection software (POZ-511)
-            if (AppSettings.GNSS.GNSSDriverConnectionTypeIsExternal && AppSettings.GNSS.DriverType >= GNSSDriverTypeEnum.GARMIN_GLO &&
+            if (AppSettings.GNSS.GNSSDriverConnectionTypeIsExternal && AppSettings.GNSS.DriverType >= Torvoza.Mobile.Library.GNSSDriver.GNSSDriverReceiverType.ceDalnofenPP &&
                 collectManager.MySelectedProject.SessionIsOpen && collectManager.MySelectedProject.CurrentSession.HasData)
             {
                 if (!await m_AlertMessage.DisplayAlertMessage(Language.Alert_GenericTitle, Language.Alert_Collect_Finished,
@@ -597,8 +597,8 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                 };
 
                 //Here, the code upon return must wait
-                thisSyncLog = await m_SyncManager.PerformSync(collectManager.MyProjectsList, progress: progress, cancelToken: SyncCancellationTokenSource?.Token ?? default,
-                    selectedProject: collectManager.MySelectedProject);
+                thisSyncLog = await m_SyncManager.PerformSync(collectManager.MyProjectsList, ProgressReporter: progress, cancelToken: SyncCancellationTokenSource?.Token ?? default,
+                    SelectedProject: collectManager.MySelectedProject);
 
                 //If the sync was OK but the analyzer failed, make sure to upgrade the file
                 if (syncAnalysisResult.SyncResult == SyncResultEnum.INCOMPLETE)
@@ -626,7 +626,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
 
                 if (syncMode != SyncModeEnum.SEND_ONLY)
                 {
-                    await collectManager.ReadMyProjects(downloadThumbnails: false);
+                    await collectManager.ReadMyProjects(initialRead: false);
                     UpdateListOfProjectsShown();
                 }
                 else if (SelectedProjectInfo != null)

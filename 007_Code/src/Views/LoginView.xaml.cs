@@ -1,6 +1,7 @@
 using Torvoza.Mobile.Application.EZCollector.Interfaces;
 using Torvoza.Mobile.Application.EZCollector.ViewModels;
 using Torvoza.Mobile.Application.EZCollector.Settings;
+using DepLang = Torvoza.Mobile.Application.EZCollector.Resources.Language;
 
 using System;
 using Xamarin.Forms;
@@ -15,7 +16,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views
 	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class LoginView : ContentPage, ICollectorNavigation, ICollectorAlertMessage
 	{
-		private readonly Settings.Application AppSettings = Settings.Application.Singleton();
+		private readonly Torvoza.Mobile.Application.EZCollector.Settings.Application AppSettings = Torvoza.Mobile.Application.EZCollector.Settings.Application.Singleton();
 		bool Appeared;
 		private readonly LoginViewModel m_Model;
 		double MAINCONTENT_DEFAULT_WIDTH = (Device.Idiom == TargetIdiom.Phone) ? 264 : 450;
@@ -66,26 +67,26 @@ namespace Torvoza.Mobile.Application.EZCollector.Views
 				{
 					string sCopyright = attribute.Copyright.Substring(0, monIndex);
 
-					labelCopyright.Text = sCopyright + Resources.Language.Login_Copyright;
+					labelCopyright.Text = sCopyright + DepLang.Login_Copyright;
 				}
 			}
 
 			OnPozLogo.Source = FFImageLoading.Svg.Forms.SvgImageSource.FromFile("logo_OnPOZ_Collect.svg");
 			if(Device.RuntimePlatform == Device.iOS)
 			{
-				labelNewUserInfo.Text = Resources.Language.Login_NewUserInfo_iOS;
+				labelNewUserInfo.Text = DepLang.Login_NewUserInfo_iOS;
 			}
 			else
 			{
 
 				FormattedString formattedString = new FormattedString();
-				formattedString.Spans.Add(new Span { Text = $"{Resources.Language.Login_NewUser1Of2} " });
+				formattedString.Spans.Add(new Span { Text = $"{DepLang.Login_NewUser1Of2} " });
 				Span secondSpan = new Span { Text = "cloud.fieldportal.example", TextDecorations = TextDecorations.Underline, TextColor = Color.Blue };
 				TapGestureRecognizer tapGestureRecognizer = new TapGestureRecognizer();
 				tapGestureRecognizer.SetBinding(TapGestureRecognizer.CommandProperty, new Binding("GoToOnPozComCommand"));
 				secondSpan.GestureRecognizers.Add(tapGestureRecognizer);
 				formattedString.Spans.Add(secondSpan);
-				formattedString.Spans.Add(new Span { Text = $" {Resources.Language.Login_NewUser2Of2}" });
+				formattedString.Spans.Add(new Span { Text = $" {DepLang.Login_NewUser2Of2}" });
 				labelNewUserInfo.FormattedText = formattedString;
 			}
 		}
@@ -117,14 +118,14 @@ namespace Torvoza.Mobile.Application.EZCollector.Views
 					var backgroundAccessStatus = await Permissions.CheckStatusAsync<Permissions.LocationAlways>();
 					if (backgroundAccessStatus != PermissionStatus.Granted)
 					{
-						await DisplayAlert(Resources.Language.Alert_BackgroundLocation_Title, Resources.Language.Alert_BackgroundLocation, Resources.Language.Alert_Continue);
+						await DisplayAlert(DepLang.Alert_BackgroundLocation_Title, DepLang.Alert_BackgroundLocation, DepLang.Alert_Continue);
 						backgroundAccessStatus = await Permissions.RequestAsync<Permissions.LocationAlways>();
 						if (backgroundAccessStatus != PermissionStatus.Granted || Device.RuntimePlatform == Device.iOS)
 						{
 							Appeared = true;
-							string message = (Device.RuntimePlatform == Device.iOS) ? Resources.Language.Alert_Location_GoToSettings_iOS :
-								(Device.RuntimePlatform == "UWP") ? Resources.Language.Alert_Location_GoToSettings_UWP : Resources.Language.Alert_Location_GoToSettings;
-							if (await DisplayAlert(Resources.Language.Alert_Location_Needed, message, Resources.Language.Alert_LocationSettings, Resources.Language.Alert_GenericCancel))
+							string message = (Device.RuntimePlatform == Device.iOS) ? DepLang.Alert_Location_GoToSettings_iOS :
+								(Device.RuntimePlatform == "UWP") ? DepLang.Alert_Location_GoToSettings_UWP : DepLang.Alert_Location_GoToSettings;
+							if (await DisplayAlert(DepLang.Alert_Location_Needed, message, DepLang.Alert_LocationSettings, DepLang.Alert_GenericCancel))
 							{
 								DependencyService.Get<IDeviceSettings>().OpenLocationSettings();
 							}

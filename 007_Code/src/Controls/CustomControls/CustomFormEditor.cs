@@ -51,7 +51,7 @@ namespace Torvoza.Mobile.Application.EZCollector.CustomControls
             base.OnPropertyChanged(propertyName);
             if (propertyName == CustomFormEntryAbstract.StatusProperty.PropertyName)
             {
-                if (Status == EntryStatusEnum.EMPTY || Status == EntryStatusEnum.INVALID)
+                if (Status == EntryStatusEnum.UNCHANGED || Status == EntryStatusEnum.INVALID)
                 {
                     _contentEditor.TextColor = Color.Gray;
                 }

@@ -132,7 +132,7 @@ namespace Torvoza.Mobile.Application.EZCollector.CustomControls
             base.OnPropertyChanged(propertyName);
             if (propertyName == CustomFormEntryAbstract.StatusProperty.PropertyName)
             {
-                if (Status == EntryStatusEnum.EMPTY || Status == EntryStatusEnum.INVALID)
+                if (Status == EntryStatusEnum.UNCHANGED || Status == EntryStatusEnum.INVALID)
                 {
                     ContentPicker.TextColor = Color.Gray;
                 }

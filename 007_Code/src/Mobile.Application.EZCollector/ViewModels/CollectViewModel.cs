@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 
-using Torvoza.Common.Conversion;
 using Torvoza.Common.Dictionary;
 using Torvoza.Common;
 using Torvoza.Common.Geodesy;
@@ -21,7 +20,6 @@ using Torvoza.Mobile.Application.EZCollector.Interfaces;
 using Torvoza.Mobile.Application.EZCollector.DataManagement;
 using Torvoza.Mobile.Application.EZCollector.DataModels;
 using Torvoza.Mobile.Application.EZCollector.Settings;
-using Torvoza.Mobile.Application.EZCollector.Tiles;
 using Torvoza.Mobile.Application.EZCollector.Resources;
 
 using Newtonsoft.Json;

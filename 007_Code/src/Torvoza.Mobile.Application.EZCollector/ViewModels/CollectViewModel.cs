@@ -2,7 +2,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Torvoza.Mobile.Application.EZCollector.DataManagement;
 using Torvoza.Mobile.Application.EZCollector.DataModels;
-using Torvoza.Mobile.Application.EZCollector.ViewModels.Support;
 using Torvoza.Mobile.Application.EZCollector.Views.Collect;
 using Torvoza.Mobile.Application.EZCollector.Web;
 using Xamarin.CommunityToolkit.Extensions;
@@ -12,11 +11,11 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
 {
     internal partial class CollectViewModel : ViewModelBase
     {
-        public async Task SelectFeature(FeatureItem selectedFeature, bool featureWasScanned)
+        public async Task ShowActionsForSelectedFeature(FeatureItem selectedFeature, bool featureWasScanned = false)
         {
             selectedFeature.JustScanned = featureWasScanned;
 
-            var featureClassDefinition = Manager.MySelectedProject.ProjectParameters.FeatureClasses.FirstOrDefault(x => x.Name == selectedFeature.FeatureClass.FeatureClassName);
+            var featureClassDefinition = Manager.MySelectedProject.ProjectParameters.FeatureClasses.FirstOrDefault(x => x.Id == selectedFeature.FeatureClass.FeatureClassID);
             int accessLevel = 0;
             if (featureClassDefinition?.ReadOnly ?? true)
             {

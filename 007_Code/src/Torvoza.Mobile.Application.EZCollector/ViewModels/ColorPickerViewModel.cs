@@ -1,16 +1,13 @@
-using Torvoza.Mobile.Application.EZCollector.Utility;
 using Torvoza.Mobile.Application.EZCollector.Resources;
 using xForms = Xamarin.Forms;
 using Torvoza.Mobile.Application.EZCollector.Interfaces;
 using Torvoza.Mobile.Application.EZCollector.DataManagement;
 using Rg.Plugins.Popup.Extensions;
-using Torvoza.Mobile.Application.EZCollector.Models;
 using System.Collections.Generic;
 using Torvoza.Mobile.Application.EZCollector.Views.Settings;
 using static Torvoza.Common.Dictionary.FeatureDefinition;
 using Torvoza.Common.Dictionary;
 using Xamarin.Essentials;
-using Xamarin.CommunityToolkit.ObjectModel;
 using System;
 using FFImageLoading.Svg.Forms;
 using Torvoza.Common.SVG;
@@ -42,7 +39,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
         public int Opacity {
             get { return m_Opacity; }
             set { 
-                SetProperty(ref m_Opacity, value < 0 ? 0 : value > 255 ? 255 : value);
+                SetProperty(ref m_Opacity, value < 0 ? 0 : value > 100 ? 100 : value);
             }
         }
 

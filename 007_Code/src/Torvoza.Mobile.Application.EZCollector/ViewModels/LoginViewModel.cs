@@ -21,7 +21,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
     {
         private readonly WebServicesManager WebManager = WebServicesManager.Instance();
         private readonly CollectManager Manager = CollectManager.Instance();
-        private readonly Settings.Application m_AppSettings = Settings.Application.Singleton();
+        private readonly Torvoza.Mobile.Application.EZCollector.Settings.Application m_AppSettings = Torvoza.Mobile.Application.EZCollector.Settings.Application.Singleton();
 
         private readonly ICollectorNavigation m_Navigator;
         private readonly ICollectorAlertMessage m_AlertMessage;
@@ -195,7 +195,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                         JObject ReturnedData = (JObject)webResponse.Data;
                         if (ReturnedData.TryGetValue("ClientStatus", out JToken clientStatus))
                         {
-                            if ((int)clientStatus == (int)Settings.Account.ClientStatus.Inactive || (int)clientStatus == (int)Settings.Account.ClientStatus.Suspended)
+                            if ((int)clientStatus == (int)Torvoza.Common.ClientStatus.Inactive || (int)clientStatus == (int)Torvoza.Common.ClientStatus.Suspended)
                             {
                                 bool specialCaseAppleSubscription = false;
 
@@ -231,7 +231,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
 
                             if (((JObject)userInfo).TryGetValue("RoleId", out JToken role))
                             {
-                                if ((int)role == (int)Settings.Account.c_RoleEnum.user_disabled)
+                                if ((int)role == (int)Torvoza.Common.UserRoleEnum.None)
                                 {
                                     LoginStatus = LoginStatusInfoEnum.loginDeactivatedUser;
                                     canProceed = false;

@@ -7,12 +7,12 @@ using Xamarin.Forms.PlatformConfiguration.WindowsSpecific;
 using Xamarin.Forms.PlatformConfiguration.AndroidSpecific;
 using Rg.Plugins.Popup.Extensions;
 using Torvoza.Mobile.Library.GNSSDriver;
+using DepLang = Torvoza.Mobile.Application.EZCollector.Resources.Language;
 
 namespace Torvoza.Mobile.Application.EZCollector.Views
 {
     using CustomControls;
     using DataManagement;
-    using Torvoza.Mobile.Application.EZCollector.Navigation;
     using Torvoza.Mobile.Application.EZCollector.GNSS;
     using Interfaces;
     using ViewModels;
@@ -148,12 +148,12 @@ namespace Torvoza.Mobile.Application.EZCollector.Views
                 }
                 else if (IsInCollectMode)
                 {
-                    await DisplayAlertMessage(Resources.Language.Alert_UnsavedChanges_Title, Resources.Language.Alert_Logout_IsCollecting, Resources.Language.Alert_GenericOK);
+                    await DisplayAlertMessage(DepLang.Alert_UnsavedChanges_Title, DepLang.Alert_Logout_IsCollecting, DepLang.Alert_GenericOK);
                     this.CurrentPage = Children[1];
                 }
                 else
                 {
-                    if (await DisplayAlert(Resources.Language.Alert_GenericTitle, Resources.Language.MainPage_LogoutWarning, Resources.Language.Alert_GenericOK, Resources.Language.Alert_GenericCancel))
+                    if (await DisplayAlert(DepLang.Alert_GenericTitle, DepLang.MainPage_LogoutWarning, DepLang.Alert_GenericOK, DepLang.Alert_GenericCancel))
                     {
                         // If a gnss process is running when logout by back button take no action on quit.
                         CleanUpBeforePop();
@@ -229,9 +229,9 @@ namespace Torvoza.Mobile.Application.EZCollector.Views
                     // when the app goes to background and come back to foreground exception was thrown
                     if (stack.Count > 0 && stack[stack.Count - 1].GetType() != typeof(GNSSDevicePage))
                     {
-                        var message = (AppSettings.GNSS.DeviceModel == GNSSDeviceModel.CHCHCP400) ? Resources.Language.Alert_GNSS_PPNotReceived_CHC : Resources.Language.Alert_GNSS_PPNotReceived;
+                        var message = (AppSettings.GNSS.DeviceModel == GNSSDeviceModel.CHCNAVi73) ? DepLang.Alert_GNSS_PPNotReceived_CHC : DepLang.Alert_GNSS_PPNotReceived;
 
-                        var okPressed = await DisplayAlert("", message, Resources.Language.Alert_GenericOK, Resources.Language.Alert_GenericCancel);
+                        var okPressed = await DisplayAlert("", message, DepLang.Alert_GenericOK, DepLang.Alert_GenericCancel);
                         {
                             if (okPressed == true && stack.Count > 0 && stack[stack.Count - 1].GetType() != typeof(GNSSDevicePage))
                             {

@@ -16,43 +16,22 @@ using Rg.Plugins.Popup.Services;
 using Plugin.SimpleAudioPlayer;
 
 
-using NReco.LambdaParser;
 
 using Torvoza.Common.Project;
 using Torvoza.Mobile.Library.FileAccess;
-using Torvoza.Mobile.Library.FileAccess.Interfaces;
-using Torvoza.Geospatial;
-using Torvoza.Mobile.Application.EZCollector.BackgroundMap;
 using Torvoza.Mobile.Application.EZCollector.CustomControls;
-using Torvoza.Mobile.Application.EZCollector.CustomRenderers;
 using Torvoza.Mobile.Application.EZCollector.DataModels;
-using Torvoza.Mobile.Application.EZCollector.DisplayMessage;
-using Torvoza.Mobile.Application.EZCollector.EZCollectorEngine;
-using Torvoza.Mobile.Application.EZCollector.ErrorController;
-using Torvoza.Mobile.Application.EZCollector.FileManager;
 using Torvoza.Mobile.Application.EZCollector.Interfaces;
-using Torvoza.Mobile.Application.EZCollector.Layers;
-using Torvoza.Mobile.Application.EZCollector.Map;
-using Torvoza.Mobile.Application.EZCollector.Models;
 using Torvoza.Mobile.Application.EZCollector.Projections;
-using Torvoza.Mobile.Application.EZCollector.RoundProgressBar;
 using Torvoza.Mobile.Application.EZCollector.ViewModels;
-using Torvoza.Mobile.Application.EZCollector.Views.Map;
 using AppResources = Torvoza.Mobile.Application.EZCollector.Resources.Language;
 
 using SkiaSharp;
 using SkiaSharp.Views.Forms;
-using Torvoza.Raster;
 using Torvoza.Mobile.Application.EZCollector.IValueConverters;
 using Torvoza.Mobile.Library.AudioRecorder;
 using Torvoza.Common.Dictionary;
-using Torvoza.Common.Geometry;
-using Torvoza.Mobile.Application.EZCollector.NFC;
 using Torvoza.Mobile.Library.GNSSDriver;
-using Torvoza.Mobile.Library.GNSSDriver.Ntrip;
-using Torvoza.Mobile.Library.GNSSDriver.Ntrip.Contracts;
-using Torvoza.Mobile.Library.GNSSDriver.Extensions;
-using Torvoza.Mobile.Library.GNSSDriver.Models;
 using GeoJSON.Net.Geometry;
 
 namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
@@ -160,8 +139,8 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                 attributeContainer.SetBinding(CustomFormNumericEntry.TextProperty, new Binding("AttributeValue", BindingMode.OneWayToSource, converter: new ConverterFloatNumericToString()));
                 attributeContainer.BindingContext = currentAttribute;
 
-                ((CustomFormNumericEntry)attributeContainer).TextChanged += OnDoubleAttribute_TextChanged;
-                ((CustomFormNumericEntry)attributeContainer).TextUnfocused += OnDoubleAttribute_TextUnfocused;
+                ((CustomFormNumericEntry)attributeContainer).TextChanged += EditAttribute_EditAttributeNumberTextChanged;
+                ((CustomFormNumericEntry)attributeContainer).TextUnfocused += EditAttribute_EditAttributeNumberUnfocused;
                 ((CustomFormNumericEntry)attributeContainer).TextCompleted += (object sender, EventArgs e) =>
                 {
                     CustomFormNumericEntry textEntry = (CustomFormNumericEntry)sender;
@@ -183,8 +162,8 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                     attributeContainer.SetBinding(CustomFormEditor.TextProperty, new Binding("AttributeValue", BindingMode.OneWayToSource));
                     attributeContainer.BindingContext = currentAttribute;
 
-                    ((CustomFormEditor)attributeContainer).TextChanged += OnAttribute_TextChanged;
-                    ((CustomFormEditor)attributeContainer).TextCompleted += OnMultiLinesAttribute_TextCompleted;
+                    ((CustomFormEditor)attributeContainer).TextChanged += EditAttribute_TextChanged;
+                    ((CustomFormEditor)attributeContainer).TextCompleted += EditAttribute_EditAttributeEditorUnfocused;
                 }
                 else
                 {
@@ -204,24 +183,14 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                         InfoMessage = infoMessage
                     };
 
-                    ((CustomFormTextEntry)attributeContainer).ActionButtonClicked += (object sender, EventArgs e) =>
-                    {
-                        if (m_Model.CurrentCollectorMode is GnssCollectorMode || m_Model.CurrentCollectorMode is OffsetCollectorMode || m_Model.CurrentCollectorMode is OffsetCollectorModeAzimuthOffset)
-                        {
-                            ((CustomFormTextEntry)attributeContainer).Text = currentAttribute.AttributeValue = StaticConfiguration.BarcodeSampleValue;
-                        }
-                        else
-                        {
-                            DisplayAlert(AppResources.Media_Not_Supported_Mode, AppResources.Media_Not_Supported_Mode, AppResources.INFO_OK_Button);
-                        }
-                    };
+                    ((CustomFormTextEntry)attributeContainer).ActionButtonClicked += EditAttributeBarcode_Clicked; // the barcode scanner
 
                     attributeContainer.BindingContext = currentAttribute;
 
                     attributeContainer.SetBinding(CustomFormTextEntry.TextProperty, new Binding("AttributeValue", BindingMode.OneWayToSource));
 
-                    ((CustomFormTextEntry)attributeContainer).TextChanged += OnAttribute_TextChanged;
-                    ((CustomFormTextEntry)attributeContainer).TextUnfocused += OnSingleLineAttribute_Unfocused;
+                    ((CustomFormTextEntry)attributeContainer).TextChanged += EditAttribute_TextChanged;
+                    ((CustomFormTextEntry)attributeContainer).TextUnfocused += EditAttribute_Unfocused;
                     ((CustomFormTextEntry)attributeContainer).TextCompleted += (object sender, EventArgs e) =>
                     {
                         CustomFormTextEntry textEntry = (CustomFormTextEntry)sender;
@@ -249,7 +218,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                 attributeContainer.SetBinding(CustomFormBooleanSegmentedControl.IsTrueProperty, new Binding("AttributeValue", BindingMode.OneWayToSource));
                 attributeContainer.BindingContext = currentAttribute;
 
-                ((CustomFormBooleanSegmentedControl)attributeContainer).Toggled += OnBooleanAttribute_Toggled;
+                ((CustomFormBooleanSegmentedControl)attributeContainer).Toggled += EditAttribute_SelectedChanged;
             }
             else if (currentAttribute.AttrDef.Format == AttributeFormat.Date)
             {
@@ -270,7 +239,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                 attributeContainer.SetBinding(CustomFormDatePicker.DateProperty, new Binding("AttributeValue", BindingMode.OneWayToSource));
                 attributeContainer.BindingContext = currentAttribute;
 
-                ((CustomFormDatePicker)attributeContainer).DateSelected += OnDateAttribute_DateSelected;
+                ((CustomFormDatePicker)attributeContainer).DateSelected += EditAttribute_DateChanged;
             }
             else if (currentAttribute.AttrDef.Format == AttributeFormat.Time)
             {
@@ -291,7 +260,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                 attributeContainer.SetBinding(CustomFormTimePicker.TimeProperty, new Binding("AttributeValue", BindingMode.OneWayToSource));
                 attributeContainer.BindingContext = currentAttribute;
 
-                ((CustomFormTimePicker)attributeContainer).TimeChanged += OnTimeAttribute_TimeChanged;
+                ((CustomFormTimePicker)attributeContainer).TimeChanged += EditAttribute_TimeChanged;
             }
             else if (currentAttribute.AttrDef.Format == AttributeFormat.Picture)
             {
@@ -324,7 +293,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                 attributeContainer.SetBinding(CustomFormImage.IsSavingProperty, "IsBusy", BindingMode.Default);
 
                 ((CustomFormPhotoImage)attributeContainer).Tapped += PictureAttribute_Tapped;
-                ((CustomFormPhotoImage)attributeContainer).ImageSourceChanged += OnPictureAttribute_ImageSourceChanged;
+                ((CustomFormPhotoImage)attributeContainer).ImageSourceChanged += EditAttribute_ImageChanged;
 
                 m_Model?.CheckIfAnyAttributeHasChanged();
             }
@@ -359,7 +328,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                 attributeContainer.SetBinding(CustomFormImage.IsSavingProperty, "IsBusy", BindingMode.Default);
 
                 ((CustomFormVideo)attributeContainer).Tapped += VideoAttribute_Tapped;
-                ((CustomFormVideo)attributeContainer).ImageSourceChanged += OnVideoAttribute_ImageSourceChanged;
+                ((CustomFormVideo)attributeContainer).ImageSourceChanged += EditAttribute_ImageChanged;
 
                 m_Model?.CheckIfAnyAttributeHasChanged();
             }
@@ -387,13 +356,13 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                     {
                         var task = Task.Run(async () =>
                         {
-                            await ActionPlaySoundAsync(null, attrValue);
+                            await ActionPlaySoundAsync(attributeContainer, attrValue);
                         });
                     }
                 }
 
                 attributeContainer.BindingContext = currentAttribute;
-                ((CustomFormAudio)attributeContainer).SoundSourceChanged += OnSoundAttribute_AudioSourceChanged;
+                ((CustomFormAudio)attributeContainer).SoundSourceChanged += EditAttribute_AudioChanged;
 
                 m_Model?.CheckIfAnyAttributeHasChanged();
             }
@@ -531,7 +500,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                     var b1 = new Binding("AttributeValue", BindingMode.OneWay, converter, converterp);
                     attributeContainer.SetBinding(CustomFormEntryReadOnly.TextProperty, b1);
 
-                    ((CustomFormEntryAbstract)attributeContainer).Status = m_Model != null && m_Model.CheckIfAttributeChanged(currentAttribute.Id) ? CustomFormEntryAbstract.EntryStatusEnum.Modified : CustomFormEntryAbstract.EntryStatusEnum.Initial;
+                    ((CustomFormEntryAbstract)attributeContainer).Status = m_Model != null && m_Model.CheckIfAttributeChanged(currentAttribute.Id) ? CustomFormEntryAbstract.EntryStatusEnum.CHANGED : CustomFormEntryAbstract.EntryStatusEnum.UNCHANGED;
                 }
             }
             else if(currentAttribute.AttrDef.Format == AttributeFormat.Unknown)
@@ -556,5 +525,29 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
         }
 
         #endregion
+    
+        /// <summary>
+        /// An attribute value changed in the form: the view model checks what changed, and the form shows the attributes its conditions now allow.
+        /// </summary>
+        private void OnAttributeValueChanged()
+        {
+            m_Model?.CheckIfAnyAttributeHasChanged();
+            UpdateAttributeList();
+        }
+
+        private void OnAttributeValueChanged(object sender, EventArgs e)
+        {
+            OnAttributeValueChanged();
+        }
+
+        /// <summary>
+        /// Gives the sound control of an attribute its recorded file (on the main thread).
+        /// </summary>
+        private Task ActionPlaySoundAsync(object container, string fileName)
+        {
+            if (container is CustomFormEntryAbstract attributeContainer && !string.IsNullOrEmpty(fileName))
+                return Device.InvokeOnMainThreadAsync(() => UpdateSoundControl(attributeContainer, fileName));
+            return Task.CompletedTask;
+        }
     }
 }

@@ -8,25 +8,18 @@ using System.Linq;
 using System.Text;
 using Torvoza.Common.Library.geojson_vt_csharp;
 using Torvoza.Common.Library.geojson_vt_csharp.FeatureData;
-using Torvoza.Mobile.Application.EZCollector.Control;
 using Torvoza.Mobile.Application.EZCollector.DataModels;
-using Torvoza.Mobile.Application.EZCollector.DataModels.ArcGIS.EzSync;
-using Torvoza.Mobile.Application.EZCollector.DataModels.MsgPack;
 using Torvoza.Mobile.Application.EZCollector.Helpers;
 using Torvoza.Mobile.Application.EZCollector.Interfaces;
 using Torvoza.Mobile.Application.EZCollector.Resources;
-using Torvoza.Mobile.Application.EZCollector.Tools;
 using Torvoza.Mobile.Application.EZCollector.ViewModels;
-using Torvoza.Mobile.Application.EZCollector.ViewModels.Collect;
 using Torvoza.Mobile.Library.GNSSDriver;
-using Torvoza.Mobile.Library.GNSSDriver.Tools;
 using ProtoBuf;
 using Rg.Plugins.Popup.Extensions;
 using SQLite;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using CycleMultiplexer = Torvoza.Mobile.Application.EZCollector.Control.CycleMultiplexer;
 
 namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
 {
@@ -205,7 +198,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                             int desiredVertexNumber = int.Parse(pnt[0]);
 
                             //is edit vertex mode
-                            if (m_Model.CollectingStatusCurrentFeature.Action == StatusChoices.NotSavingNotCollecting
+                            if (m_Model.CollectingStatusCurrentFeature.Action == CollectActionEnum.NONE
                                 && m_Model.CollectingStatusCurrentFeature.VertexEditMode)
                             {
                                 //move req 4.5.8 <- we want to be able to move 
@@ -259,7 +252,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                         int desiredVertexNumber = int.Parse(pnt[0]);
 
                         //is edit vertex mode
-                        if (m_Model.CollectingStatusCurrentFeature.Action == StatusChoices.NotSavingNotCollecting
+                        if (m_Model.CollectingStatusCurrentFeature.Action == CollectActionEnum.NONE
                             && m_Model.CollectingStatusCurrentFeature.VertexEditMode)
                         {
                             Device.BeginInvokeOnMainThread(() =>

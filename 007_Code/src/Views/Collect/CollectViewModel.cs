@@ -1,14 +1,10 @@
 using Torvoza.Common.Dictionary;
-using Torvoza.Common.Geometry;
 using Torvoza.Common.Location;
 using Torvoza.Common.Project;
-using Torvoza.Common.Utility.LocationFormat;
-using Torvoza.Common.Validation;
 using Torvoza.Mobile.Application.EZCollector.CustomControls;
 using Torvoza.Mobile.Application.EZCollector.DataManagement;
 using Torvoza.Mobile.Application.EZCollector.DataModels;
 using Torvoza.Mobile.Application.EZCollector.GNSS;
-using Torvoza.Mobile.Application.EZCollector.Helper;
 using Torvoza.Mobile.Application.EZCollector.Interfaces;
 using Torvoza.Mobile.Application.EZCollector.Resources;
 using Torvoza.Mobile.Application.EZCollector.Settings;
@@ -95,7 +91,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
 
             m_JS = navigateTo as IJavaSriptCommand;
 
-            AppSettings = Settings.Application.Singleton();
+            AppSettings = EZCollector.Settings.Application.Singleton();
 
             CurrentFeatureList = new ObservableCollectionFast<FeatureItem>();
             SearchResultFeatureList = new ObservableCollectionFast<FeatureItem>();
@@ -504,7 +500,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
             MessagingCenter.Subscribe<GNSSHelperClient, GNSSDriverStatus>(this, "GNSSReceiverStatusUpdate", (sender, status) =>
             {
                 // if device got disconnected, close current session - but only if app is in background (not in collect). 
-                if (status == GNSSDriverStatus.Disabled || status == GNSSDriverStatus.Error || status == GNSSDriverStatus.DeviceDisconnected)
+                if (status == GNSSDriverStatus.ceDriverStopped || status == GNSSDriverStatus.ceError_UnableToConnect || status == GNSSDriverStatus.ceDisconnected)
                 {
                     if (!this.IsInCollectMode && this.Manager.MySelectedProject.CurrentSession != null && !Manager.MySelectedProject.CurrentSession.Closed)
                     {
@@ -516,7 +512,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                 }
 
                 // If device is reconnected - then stop timer. will close project if not in collection mode. 
-                if (status == GNSSDriverStatus.WaitingForCorrections)
+                if (status == GNSSDriverStatus.ceConnected)
                 {
                     this.m_CloseSessionTimer.Stop();
                 }

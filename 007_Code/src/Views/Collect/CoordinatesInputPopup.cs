@@ -46,11 +46,11 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
             {
                 if (Math.Abs(ProjectionManager.Singleton().CurrentMappingUnits - 0.3048) <= 1e-12)
                 {
-                    this.m_DistanceUnit = Unit_Length.LENGTH_FEET_INTERNATIONAL;
+                    this.m_DistanceUnit = Unit_Length.ceLENGTH_FEET;
                 }
                 else if (Math.Abs(ProjectionManager.Singleton().CurrentMappingUnits - 0.304800609601) <= 1e-12)
                 {
-                    this.m_DistanceUnit = Unit_Length.LENGTH_FEET_US;
+                    this.m_DistanceUnit = Unit_Length.ceLENGTH_US_SURVEY_FEET;
                 }
                 this.m_IsMetric = false;
             }
@@ -75,11 +75,11 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
             if (this.m_CurrentMapping != null && !ProjectionManager.Singleton().CurrentMappingIsGeo)
             {
                 string unitSymbol = "(m)";
-                if (m_DistanceUnit == Unit_Length.LENGTH_FEET_INTERNATIONAL)
+                if (m_DistanceUnit == Unit_Length.ceLENGTH_FEET)
                 {
                     unitSymbol = "(" + EZCollector.Resources.Units.Length_Symbol_Feet_Chars + ")";
                 }
-                else if (m_DistanceUnit == Unit_Length.LENGTH_FEET_US)
+                else if (m_DistanceUnit == Unit_Length.ceLENGTH_US_SURVEY_FEET)
                 {
                     unitSymbol = "(" + EZCollector.Resources.Units.Length_Symbol_US_Survey_Feet_Chars + ")";
                 }
@@ -319,7 +319,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
         double m_InitialY;
 
         bool m_IsMetric = true;
-        Unit_Length m_DistanceUnit = Unit_Length.LENGTH_METER;
+        Unit_Length m_DistanceUnit = Unit_Length.ceLENGTH_METER;
 
         private readonly StackLayout stackCoordinatesInput;
 

@@ -5,7 +5,6 @@ using Torvoza.Common.Project;
 using Torvoza.Mobile.Application.EZCollector.CustomControls;
 using Torvoza.Mobile.Application.EZCollector.DataManagement;
 using Torvoza.Mobile.Application.EZCollector.Resources;
-using Xamarin.CommunityToolkit.ObjectModel;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
@@ -114,20 +113,20 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
                    {
                         valueChanged = true;
                         m_PDOPEntry.FormatText();
-                        Manager.MySelectedProject.ProjectParameters.Alarms.DOP.PDOPMax = PDOP;
+                        (Manager.MySelectedProject.ProjectParameters.Alarms.DOP ??= new DOPAlarmDefinition()).PDOPMax = PDOP;
                     }
 
                     if (m_HDOPEntry.Status == CustomFormEntryAbstract.EntryStatusEnum.CHANGED)
                     {
                         valueChanged = true;
                         m_HDOPEntry.FormatText();
-                        Manager.MySelectedProject.ProjectParameters.Alarms.DOP.HDOPMax = HDOP;
+                        (Manager.MySelectedProject.ProjectParameters.Alarms.DOP ??= new DOPAlarmDefinition()).HDOPMax = HDOP;
                     }
 
                     if (m_NbSatsEntry.Status == CustomFormEntryAbstract.EntryStatusEnum.CHANGED)
                     {
                         valueChanged = true;
-                        Manager.MySelectedProject.ProjectParameters.Alarms.Satellites.Min = NbSats;
+                        (Manager.MySelectedProject.ProjectParameters.Alarms.Satellites ??= new SatAlarmDefinition()).Min = NbSats;
                     }
                     if(m_MinimumAccuracyEntry.Status == CustomFormEntryAbstract.EntryStatusEnum.CHANGED)
                     {
@@ -148,12 +147,13 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
 
    
 
-            m_InitialPDOP = PDOP = Manager.MySelectedProject.ProjectParameters.Alarms.DOP.PDOPMax;
-            m_InitialHDOP = HDOP = Manager.MySelectedProject.ProjectParameters.Alarms.DOP.HDOPMax;
+            // a project may have no DOP or satellite alarm ("Off" in the settings): they are edited from their defaults
+            m_InitialPDOP = PDOP = (Manager.MySelectedProject.ProjectParameters.Alarms.DOP ?? new DOPAlarmDefinition()).PDOPMax;
+            m_InitialHDOP = HDOP = (Manager.MySelectedProject.ProjectParameters.Alarms.DOP ?? new DOPAlarmDefinition()).HDOPMax;
             MinimumAccuracyMeters = Manager.MySelectedProject.ProjectParameters.Alarms.HorizontalAccuracy.Max;
             m_InitialMinimumAccuracy = MinimumAccuracy = Math.Round(MinimumAccuracyMeters / (IsMetric ? 1 : ONE_FEET_IN_METER), 2);
 
-            m_InitialNbSats = NbSats = Manager.MySelectedProject.ProjectParameters.Alarms.Satellites.Min;
+            m_InitialNbSats = NbSats = (Manager.MySelectedProject.ProjectParameters.Alarms.Satellites ?? new SatAlarmDefinition()).Min;
 
             AlarmEntryElements.BindingContext = this;
 

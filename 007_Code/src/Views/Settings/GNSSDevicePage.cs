@@ -31,7 +31,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
 			this.m_Model = ViewModelManager.GetGNSSDeviceViewModel();
 			AppSettings = EZCollector.Settings.Application.Singleton();
 			this.BindingContext = this.m_Model;
-			Title = Resources.Language.Setting_GNSS_Device;
+			Title = EZCollector.Resources.Language.Setting_GNSS_Device;
 			var mainStackLayout = new StackLayout()
 			{
 				Margin = new Thickness(12, 0, 12, 0),
@@ -41,28 +41,28 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
 						Orientation = StackOrientation.Horizontal,
 						Children =
 						{
-							new AutoSizeLabel(){Text=Resources.Language.Setting_GNSS_Source, HorizontalOptions =LayoutOptions.FillAndExpand, Margin=new Thickness (0,10,0,10), FontAttributes=FontAttributes.Bold,PhoneFontSize=16 },
+							new AutoSizeLabel(){Text=EZCollector.Resources.Language.Setting_GNSS_Source, HorizontalOptions =LayoutOptions.FillAndExpand, Margin=new Thickness (0,10,0,10), FontAttributes=FontAttributes.Bold,PhoneFontSize=16 },
 							new Button {WidthRequest = 30, HeightRequest = 30, CornerRadius = 15, BorderWidth = 1, BorderColor = Color.Gray, Text = "?", Padding = 0, BackgroundColor= Color.Transparent, VerticalOptions = LayoutOptions.Center, HorizontalOptions=LayoutOptions.End}.Invoke(b=> b.Clicked += RTK_Info_Button_Clicked)
 						}
 					},
 					new CustomListItem().Bind(CustomListItem.ImageFileNameProperty,"CurrentGNSSConnection.ImageFilename").Bind(CustomListItemBasic.TitleProperty,"CurrentGNSSConnection.Description").Bind(CustomListItemBasic.SubTitleProperty,"GNSSConnectionStatus").Bind<CustomListItem, bool, string>(CustomListItem.ValueProperty, "CurrentGNSSConnection.HasPostProcessing", convert: (hasPP) => hasPP ? "PP" : "").Assign(out currentReceiverListItem),
 
-					new CustomListItem{Title=Resources.Language.Setting_GNSS_RTKMode, Margin = new Thickness(40,0,0,0)}.Bind(CustomListItem.BooleanValueProperty, "RTKSelected", BindingMode.TwoWay),
+					new CustomListItem{Title=EZCollector.Resources.Language.Setting_GNSS_RTKMode, Margin = new Thickness(40,0,0,0)}.Bind(CustomListItem.BooleanValueProperty, "RTKSelected", BindingMode.TwoWay),
 					new AutoSizeLabel(){
-								Text=Resources.Language.Setting_GNSS_ThisDevice,
+								Text=EZCollector.Resources.Language.Setting_GNSS_ThisDevice,
 								Margin= new Thickness(0,10,0,10),
 								FontAttributes=FontAttributes.Bold,
 								PhoneFontSize=16,
 					}.Bind(IsVisibleProperty, "CurrentGNSSIsNotInternal"),
 					new CustomListItem{
 						ImageFileName="icon_smartphone.svg",
-						Title= Resources.Language.Setting_GNSS_InternalReceiver,
+						Title= EZCollector.Resources.Language.Setting_GNSS_InternalReceiver,
 					}.Bind(IsVisibleProperty,"CurrentGNSSIsNotInternal").Assign(out internalReceiverListItem),
 					new StackLayout {
 						Orientation = StackOrientation.Horizontal,
 						Children =
 						{
-							new AutoSizeLabel(){Text=Resources.Language.Setting_GNSS_BTDevices, HorizontalOptions =LayoutOptions.FillAndExpand, Margin=new Thickness (0,10,0,10), FontAttributes=FontAttributes.Bold,PhoneFontSize=16 },
+							new AutoSizeLabel(){Text=EZCollector.Resources.Language.Setting_GNSS_BTDevices, HorizontalOptions =LayoutOptions.FillAndExpand, Margin=new Thickness (0,10,0,10), FontAttributes=FontAttributes.Bold,PhoneFontSize=16 },
 							new Button {WidthRequest = 30, HeightRequest = 30, CornerRadius = 15, BorderWidth = 1, BorderColor = Color.Gray, Text = "?", Padding = 0, BackgroundColor= Color.Transparent, VerticalOptions = LayoutOptions.Center, HorizontalOptions=LayoutOptions.End}.Invoke(b=> b.Clicked += Info_Button_Clicked)
 						}
 					},
@@ -71,7 +71,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
 						Orientation = StackOrientation.Horizontal,
 						Children =
 						{
-							new AutoSizeLabel(){Text=Resources.Language.Setting_GNSS_Network_TCPIP, HorizontalOptions =LayoutOptions.FillAndExpand, Margin=new Thickness (0,10,0,10), FontAttributes=FontAttributes.Bold,PhoneFontSize=16 },
+							new AutoSizeLabel(){Text=EZCollector.Resources.Language.Setting_GNSS_Network_TCPIP, HorizontalOptions =LayoutOptions.FillAndExpand, Margin=new Thickness (0,10,0,10), FontAttributes=FontAttributes.Bold,PhoneFontSize=16 },
 							new Button {WidthRequest = 30, HeightRequest = 30, CornerRadius = 15, BorderWidth = 1, BorderColor = Color.Gray, Text = "?", Padding = 0, BackgroundColor= Color.Transparent, VerticalOptions = LayoutOptions.Center, HorizontalOptions=LayoutOptions.End}.Invoke(b=> b.Clicked += Network_Info_Button_Clicked)
 						}
 					}.Bind(IsVisibleProperty, nameof(m_Model.ShowNetworkConnection)),
@@ -82,7 +82,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
 						Orientation = StackOrientation.Horizontal,
 						Children =
 						{
-							new AutoSizeLabel(){Text=Resources.Language.Setting_GNSS_SerialPortDevice, HorizontalOptions =LayoutOptions.FillAndExpand, Margin=new Thickness (0,10,0,10), FontAttributes=FontAttributes.Bold,PhoneFontSize=16 },
+							new AutoSizeLabel(){Text=EZCollector.Resources.Language.Setting_GNSS_SerialPortDevice, HorizontalOptions =LayoutOptions.FillAndExpand, Margin=new Thickness (0,10,0,10), FontAttributes=FontAttributes.Bold,PhoneFontSize=16 },
 							new Button {WidthRequest = 30, HeightRequest = 30, CornerRadius = 15, BorderWidth = 1, BorderColor = Color.Gray, Text = "?", Padding = 0, BackgroundColor= Color.Transparent, VerticalOptions = LayoutOptions.Center, HorizontalOptions=LayoutOptions.End}.Invoke(b=> b.Clicked += Serial_Info_Button_Clicked)
 						}
 					}.Bind(IsVisibleProperty, nameof(m_Model.ShowSerialConnection)),
@@ -141,17 +141,17 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
 			//Are they not allowed to use internal receiver
 			if (Manager.MySelectedProject.ProjectParameters.GNSSSourceRestriction == Common.Project.GNSSSourceRestrictionDefinition.External || Manager.MySelectedProject.ProjectParameters.GNSSSourceRestriction == Common.Project.GNSSSourceRestrictionDefinition.ExternalWithPP)
 			{
-				await DisplayAlert("", Resources.Language.Alert_GNSS_InternalReceiverBlocked, Resources.Language.Alert_GenericOK);
+				await DisplayAlert("", EZCollector.Resources.Language.Alert_GNSS_InternalReceiverBlocked, EZCollector.Resources.Language.Alert_GenericOK);
 				return;
 			}
 			//Are they currently collecting, do not let them...
 
 			if (Manager.IsInCollectMode)
 			{
-				await DisplayAlert(Resources.Language.Alert_UnsavedChanges_Title, Resources.Language.Alert_GNSSDevice_IsCollecting, Resources.Language.Alert_GenericOK);
+				await DisplayAlert(EZCollector.Resources.Language.Alert_UnsavedChanges_Title, EZCollector.Resources.Language.Alert_GNSSDevice_IsCollecting, EZCollector.Resources.Language.Alert_GenericOK);
 				return;
 			}
-			if (await DisplayAlert("", Resources.Language.Alert_GNSS_ConnectInternal, Resources.Language.Alert_GenericOK, Resources.Language.Alert_GenericCancel))
+			if (await DisplayAlert("", EZCollector.Resources.Language.Alert_GNSS_ConnectInternal, EZCollector.Resources.Language.Alert_GenericOK, EZCollector.Resources.Language.Alert_GenericCancel))
 			{
 				var SessionOpen = Manager.MySelectedProject.SessionIsOpen;
 				if (SessionOpen)
@@ -181,12 +181,12 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
 			{
 				if (Device.RuntimePlatform == "UWP")
 				{
-					if (AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.Bluetooth)
+					if (AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.ceBluetooth)
 					{
 						if (await DependencyService.Get<IDeviceSettings>().IsBluetoothEnabledAsync() == false)
 						{
 
-							if (await DisplayAlert(Resources.Language.Alert_Bluetooth_Needed, Resources.Language.Alert_Bluetooth_GoToSettings, Resources.Language.Alert_GenericOK, Resources.Language.Alert_GenericCancel))
+							if (await DisplayAlert(EZCollector.Resources.Language.Alert_Bluetooth_Needed, EZCollector.Resources.Language.Alert_Bluetooth_GoToSettings, EZCollector.Resources.Language.Alert_GenericOK, EZCollector.Resources.Language.Alert_GenericCancel))
 							{
 								DependencyService.Get<IDeviceSettings>().OpenBluetoothSettings();
 							}
@@ -197,7 +197,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
 				else if (DependencyService.Get<IDeviceSettings>().IsBluetoothEnabled() == false)
 				{
 
-					if (await DisplayAlert(Resources.Language.Alert_Bluetooth_Needed, Resources.Language.Alert_Bluetooth_GoToSettings, Resources.Language.Alert_GenericOK, Resources.Language.Alert_GenericCancel))
+					if (await DisplayAlert(EZCollector.Resources.Language.Alert_Bluetooth_Needed, EZCollector.Resources.Language.Alert_Bluetooth_GoToSettings, EZCollector.Resources.Language.Alert_GenericOK, EZCollector.Resources.Language.Alert_GenericCancel))
 					{
 						DependencyService.Get<IDeviceSettings>().OpenBluetoothSettings();
 					}
@@ -260,13 +260,13 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
 			userTappedItem = true;
 			try
 			{
-				if (AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.Internal || AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.Internal_RTK)
+				if (AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.ceInternalAPI)
 				{
 					await AskConnectToInternalReceiver();
 					return;
 				}
 				//External Bluetooth
-				if (AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.Bluetooth && m_Model.CurrentGNSSConnection != null)
+				if (AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.ceBluetooth && m_Model.CurrentGNSSConnection != null)
 				{
 					Device.BeginInvokeOnMainThread(async () =>
 					{
@@ -274,7 +274,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
 					});
 					return;
 				}
-				if (AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.Network && m_Model.CurrentGNSSConnection != null)
+				if (AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.ceNetwork && m_Model.CurrentGNSSConnection != null)
 				{
 					Device.BeginInvokeOnMainThread(async () =>
 					{
@@ -282,7 +282,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
 					});
 					return;
 				}
-				if (AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.Serial && m_Model.CurrentGNSSConnection != null)
+				if (AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.ceSerial && m_Model.CurrentGNSSConnection != null)
 				{
 					Device.BeginInvokeOnMainThread(async () =>
 					{
@@ -305,14 +305,14 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
 
 		private async void Info_Button_Clicked(object sender, EventArgs e)
 		{
-			var InfoMessage = Resources.Language.Alert_Bluetooth_Pairing;
+			var InfoMessage = EZCollector.Resources.Language.Alert_Bluetooth_Pairing;
 			//On IOS paring is not possible you can only connect
 			if (Device.RuntimePlatform == Device.iOS)
 			{
-				InfoMessage = Resources.Language.Alert_Bluetooth_PairingAndConnecting;
+				InfoMessage = EZCollector.Resources.Language.Alert_Bluetooth_PairingAndConnecting;
 			}
 
-			if (await DisplayAlert("", InfoMessage, Resources.Language.Alert_GenericOK, Resources.Language.Alert_GenericCancel))
+			if (await DisplayAlert("", InfoMessage, EZCollector.Resources.Language.Alert_GenericOK, EZCollector.Resources.Language.Alert_GenericCancel))
 			{
 				DependencyService.Get<IDeviceSettings>().OpenBluetoothSettings();
 			}
@@ -409,7 +409,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
 																		if (isBluetoothEnabled == false)
 																		{
 
-																			if (await DisplayAlert(Resources.Language.Alert_Bluetooth_Needed, Resources.Language.Alert_Bluetooth_GoToSettings, Resources.Language.Alert_GenericOK, Resources.Language.Alert_GenericCancel))
+																			if (await DisplayAlert(EZCollector.Resources.Language.Alert_Bluetooth_Needed, EZCollector.Resources.Language.Alert_Bluetooth_GoToSettings, EZCollector.Resources.Language.Alert_GenericOK, EZCollector.Resources.Language.Alert_GenericCancel))
 																			{
 																				DependencyService.Get<IDeviceSettings>().OpenBluetoothSettings();
 																			}
@@ -447,15 +447,15 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
 
 		private async void Network_Info_Button_Clicked(object sender, EventArgs e)
 		{
-			if (await DisplayAlert("", Resources.Language.Alert_GNSS_Network_Info, Resources.Language.Alert_MoreInfo, Resources.Language.Alert_GenericCancel))
+			if (await DisplayAlert("", EZCollector.Resources.Language.Alert_GNSS_Network_Info, EZCollector.Resources.Language.Alert_MoreInfo, EZCollector.Resources.Language.Alert_GenericCancel))
 			{
-				await Xamarin.Essentials.Browser.OpenAsync(new Uri($"https://help.example/{Resources.Language.Https_LCID}/blog/field/gnss-receiver-modes/"));
+				await Xamarin.Essentials.Browser.OpenAsync(new Uri($"https://help.example/{EZCollector.Resources.Language.Https_LCID}/blog/field/gnss-receiver-modes/"));
 			}
 		}
 
 		private async void Serial_Info_Button_Clicked(object sender, EventArgs e)
 		{
-			if (await DisplayAlert("", Resources.Language.Alert_GNSS_Serial_Info, Resources.Language.Alert_MoreInfo, Resources.Language.Alert_GenericCancel))
+			if (await DisplayAlert("", EZCollector.Resources.Language.Alert_GNSS_Serial_Info, EZCollector.Resources.Language.Alert_MoreInfo, EZCollector.Resources.Language.Alert_GenericCancel))
 			{
 				await Xamarin.Essentials.Browser.OpenAsync(new Uri($"https://support.microsoft.com/en-us/windows/open-device-manager-a7f2db46-faaf-24f0-8b7b-9e4a6032fc8c"));
 			}
@@ -463,7 +463,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
 
 		private async void RTK_Info_Button_Clicked(object sender, EventArgs e)
 		{
-			await DisplayAlert("", Resources.Language.Alert_GNSS_RTK_Info, Resources.Language.Alert_GenericOK);
+			await DisplayAlert("", EZCollector.Resources.Language.Alert_GNSS_RTK_Info, EZCollector.Resources.Language.Alert_GenericOK);
 		}
 
 	}

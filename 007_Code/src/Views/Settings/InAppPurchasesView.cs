@@ -186,7 +186,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
                                     },
                                     new AutoSizeLabel
                                     {
-                                        Text = product.Price.ToString("C2",new CultureInfo(product.PriceLocaleId)),
+                                        Text = product.Price.ToString("C2", PriceCulture(product.PriceLocaleId)),
                                         PhoneFontSize = 18
                                     }
                                 }
@@ -337,6 +337,22 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
                     }
                 }
             });
+        }
+
+        /// <summary>
+        /// Apple gives locale ids such as "en_US@currency=USD", which CultureInfo does not take as they are
+        /// </summary>
+        private static CultureInfo PriceCulture(string priceLocaleId)
+        {
+            try
+            {
+                string name = (priceLocaleId ?? string.Empty).Split('@')[0].Replace('_', '-');
+                return new CultureInfo(name);
+            }
+            catch (CultureNotFoundException)
+            {
+                return CultureInfo.InvariantCulture;
+            }
         }
     }
 

@@ -43,6 +43,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
         public NetworkDeviceSelectorPage(GNSSDriverInfo networkDriver, bool isCurrentlySelected = false)
         {            
             AppSettings = EZCollector.Settings.Application.Singleton();
+            Manager = CollectManager.Instance();
 
             Content = new StackLayout
             {
@@ -50,22 +51,22 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
                 {
                     new CustomFormPicker
                     {                        
-                        Title = Resources.Language.Setting_GNSS_DeviceModel,
+                        Title = EZCollector.Resources.Language.Setting_GNSS_DeviceModel,
                         PropertyToDisplay = "Model"
                     }.Bind(CustomFormPicker.ItemsSourceProperty, "DevicesList")
                      .Assign(out pickerDrivers),
                     new CustomFormSwitch
                     {
-                        Title = Resources.Language.Setting_GNSS_WithPostprocessing,
+                        Title = EZCollector.Resources.Language.Setting_GNSS_WithPostprocessing,
                     }.Assign(out switchPostProcess),
                     new CustomFormTextEntry
                     {
-                        Title = Resources.Language.Setting_GNSS_ServerName,
+                        Title = EZCollector.Resources.Language.Setting_GNSS_ServerName,
                         Placeholder = "xxx.xxx.xxx.xxx"
                     }.Assign(out textServerName),
                     new CustomFormNumericEntry
                     {
-                        Title = Resources.Language.Settings_GNSS_Port,
+                        Title = EZCollector.Resources.Language.Settings_GNSS_Port,
                         NbDecimals = 0
                     }.Assign(out textPort),
                      new StackLayout
@@ -76,7 +77,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
                             new AutoSizeLabel
                             {
                                 Margin = 12,
-                                Text = Resources.Language.Setting_GNSS_Network_Warning_UWP,
+                                Text = EZCollector.Resources.Language.Setting_GNSS_Network_Warning_UWP,
                                 TextColor = Color.FromHex("#FF3333"),
                                 PhoneFontSize=14,
                                 IsVisible = Device.RuntimePlatform == "UWP"
@@ -92,7 +93,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
                             new Button
                             {
                                 Margin=new Thickness(0,0,0,20),
-                                Text = Resources.Language.Setting_GNSS_Connect,
+                                Text = EZCollector.Resources.Language.Setting_GNSS_Connect,
                                 WidthRequest=200,
                                 HorizontalOptions=LayoutOptions.Center,
                                 HeightRequest = 50,
@@ -108,7 +109,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
             BindingContext = this;
             m_SelectedNetworkDriver = networkDriver;
 
-            Title = Resources.Language.Setting_GNSS_Network_TCPIP;
+            Title = EZCollector.Resources.Language.Setting_GNSS_Network_TCPIP;
 
             // Build the list of GNSSDevices from GNSSDeviceModel enumeration.
             var devicesList = new List<GNSSDevice>();
@@ -138,7 +139,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
             if (selectedItem != null)
                 pickerDrivers.SelectedItem = selectedItem;
             else
-                pickerDrivers.SelectedItem = DevicesList.FirstOrDefault(x => x.Id == GNSSDeviceModel.Generic);
+                pickerDrivers.SelectedItem = DevicesList.FirstOrDefault(x => x.Id == GNSSDeviceModel.NMEACompatible);
 
             m_SelectedDevice = (GNSSDevice)pickerDrivers.SelectedItem;
             switchPostProcess.IsVisible = m_SelectedDevice.HasPostProcessing;
@@ -151,7 +152,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
             m_InitialPortValue = AppSettings.GNSS.NetworkPort;
             textPort.Text = AppSettings.GNSS.NetworkPort.ToString();
             AppSettings.GNSS.NetworkPort = AppSettings.GNSS.NetworkPort;
-            textPort.WarningMessage = String.Format(Resources.Language.Collecting_Warning_NumAttributeValidityRange, 0, 65535);
+            textPort.WarningMessage = String.Format(EZCollector.Resources.Language.Collecting_Warning_NumAttributeValidityRange, 0, 65535);
 
             textPort.TextChanged += TextPort_TextChanged;
             pickerDrivers.SelectedIndexChanged += PickerDrivers_SelectedIndexChanged;
@@ -198,7 +199,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
                     // Show an alert because the device can't be selected while a session is currently in use.
                     Device.BeginInvokeOnMainThread(async () =>
                     {
-                        await DisplayAlert(Resources.Language.Alert_UnsavedChanges_Title, Resources.Language.Alert_GNSSDevice_IsCollecting, Resources.Language.Alert_GenericOK);
+                        await DisplayAlert(EZCollector.Resources.Language.Alert_UnsavedChanges_Title, EZCollector.Resources.Language.Alert_GNSSDevice_IsCollecting, EZCollector.Resources.Language.Alert_GenericOK);
                     });                    
                     return;
                 }
@@ -211,7 +212,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
                 {
                     Device.BeginInvokeOnMainThread(async () =>
                     {
-                        await DisplayAlert("", Resources.Language.Alert_GNSS_WiFiConnectionIssue, Resources.Language.Alert_GenericOK);
+                        await DisplayAlert("", EZCollector.Resources.Language.Alert_GNSS_WiFiConnectionIssue, EZCollector.Resources.Language.Alert_GenericOK);
                     });
                     return;
                 }
@@ -239,8 +240,9 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
                             connected = false;
                         }
 
-                        // If the first attempt failed, try one more trip to set the port.
-                        if (!connected && m_SelectedDevice.Id == GNSSDeviceModel.Gianttech)
+                        // If the first attempt failed, try one more trip to set the port (Gianttech receivers only;
+                        // GNSSDeviceModel has no Gianttech model, so this never runs).
+                        if (!connected && false)
                         {
                             using (var http = new System.Net.Http.HttpClient())
                             {
@@ -265,7 +267,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
                             GNSSManager.Singleton().Stop();
 
                             // Change Settings!
-                            AppSettings.GNSS.ConnectionType = GNSSDriverConnectionType.Generic_Socket;
+                            AppSettings.GNSS.ConnectionType = GNSSDriverConnectionType.ceNetwork;
                             AppSettings.GNSS.NetworkIP = textServerName.Text;
                             AppSettings.GNSS.NetworkPort = int.Parse(textPort.Text);
 
@@ -309,7 +311,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
                     {
                         Device.BeginInvokeOnMainThread(async () =>
                         {
-                            await DisplayAlert("", Resources.Language.Alert_GNSS_WiFiConnectionIssue, Resources.Language.Alert_GenericOK);
+                            await DisplayAlert("", EZCollector.Resources.Language.Alert_GNSS_WiFiConnectionIssue, EZCollector.Resources.Language.Alert_GenericOK);
                         });
                     }
 

@@ -5,6 +5,7 @@ using Rg.Plugins.Popup.Pages;
 using Xamarin.CommunityToolkit.Markup;
 using Torvoza.Mobile.Application.EZCollector.Resources;
 using Torvoza.Mobile.Application.EZCollector.Interfaces;
+using DepLang = Torvoza.Mobile.Application.EZCollector.Resources.Language;
 
 namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
 {
@@ -53,17 +54,17 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
                         {
                             Margin = 10,
                             FontSize = 18,
-                            Text = Resources.Language.Alert_PowerOptions_Title
+                            Text = DepLang.Alert_PowerOptions_Title
                         }.Assign(out labelTitle),
                         new Label
                         {
-                            Text = Resources.Language.Alert_PowerOptions_Msg_1Of3,
+                            Text = DepLang.Alert_PowerOptions_Msg_1Of3,
                             Margin = new Thickness(10, 10, 10, 10),
                             FontSize = 14
                         }.Assign(out labelMainMessage),
                         new Button
                         {
-                            Text = " ↪ " + Resources.Language.Alert_PowerOptions_Msg_2Of3,
+                            Text = " ↪ " + DepLang.Alert_PowerOptions_Msg_2Of3,
                             Margin = new Thickness(10, 0, 10, 0),
                             HorizontalOptions = LayoutOptions.Start,
                             BackgroundColor = Color.Transparent,
@@ -71,7 +72,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
                         }.Invoke(b => { b.Clicked += GoToPowerOptions_Tapped; }),
                         new Label
                         {
-                            Text = Resources.Language.Alert_PowerOptions_Msg_3Of3,
+                            Text = DepLang.Alert_PowerOptions_Msg_3Of3,
                             Margin = new Thickness(10, 10, 10, 30),
                             FontSize = 14
                         }.Assign(out labelMainMessage),
@@ -82,12 +83,12 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
                             {
                                 new Button
                                 {
-                                    Text = Resources.Language.Alert_Confirm,
+                                    Text = DepLang.Alert_Confirm,
                                     HorizontalOptions = LayoutOptions.FillAndExpand
                                 }.Invoke(b => { b.Clicked += Confirm_Clicked; }),
                                 new Button
                                 {
-                                    Text = Resources.Language.Alert_GenericCancel,
+                                    Text = DepLang.Alert_GenericCancel,
                                     HorizontalOptions = LayoutOptions.FillAndExpand
                                 }.Invoke(b => { b.Clicked += Cancel_Clicked; })
                             },

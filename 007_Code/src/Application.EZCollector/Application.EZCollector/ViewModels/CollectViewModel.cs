@@ -4,22 +4,18 @@ using System.Linq;
 using System.Threading.Tasks;
 using Torvoza.Common.Dictionary;
 using Torvoza.Common.Geodesy;
-using Torvoza.Common.Geometry;
 using Torvoza.Common.Location;
 using Torvoza.Common.RefSys;
 using Torvoza.Mobile.Application.EZCollector.DataManagement;
 using Torvoza.Mobile.Application.EZCollector.DataModels;
 using Torvoza.Mobile.Application.EZCollector.Helpers;
 using Torvoza.Mobile.Application.EZCollector.Interfaces;
-using Torvoza.Mobile.Application.EZCollector.Persistence;
-using Torvoza.Mobile.Application.EZCollector.Resources.Styles;
 using Torvoza.Mobile.Application.EZCollector.Utilities;
 using Torvoza.Mobile.Application.EZCollector.Views.Collect;
 using Xamarin.CommunityToolkit.Extensions;
 using Xamarin.CommunityToolkit.UI.Views;
 using Xamarin.Essentials;
 using Xamarin.Forms;
-using static Torvoza.Mobile.Application.EZCollector.Persistence.DBHelper;
 using Color = Xamarin.Forms.Color;
 
 namespace Torvoza.Mobile.Application.EZCollector.ViewModels

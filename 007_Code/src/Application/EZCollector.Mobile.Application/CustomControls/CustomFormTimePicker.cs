@@ -126,7 +126,7 @@ namespace Torvoza.Mobile.Application.EZCollector.CustomControls
             base.OnPropertyChanged(propertyName);
             if (propertyName == StatusProperty.PropertyName)
             {
-                if (Status == EntryStatusEnum.EMPTY || Status == EntryStatusEnum.INVALID)
+                if (Status == EntryStatusEnum.UNCHANGED || Status == EntryStatusEnum.INVALID)
                 {
                     _timeEntry.TextColor = Color.Gray;
                 }

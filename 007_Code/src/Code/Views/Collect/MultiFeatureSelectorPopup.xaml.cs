@@ -5,7 +5,6 @@ using System;
 using Xamarin.Forms.Xaml;
 using FFImageLoading.Svg.Forms;
 using Torvoza.Mobile.Application.EZCollector.CustomControls;
-using Torvoza.Mobile.Application.EZCollector.APIUtilities;
 using Torvoza.Mobile.Application.EZCollector.Resources;
 using Torvoza.Mobile.Application.EZCollector.Utilities;
 using System.Collections.Generic;

@@ -16,7 +16,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
 				{
 					new Label()
 					{
-						Text = Resources.Language.Collecting_Nfc_ReadyToScan,
+						Text = EZCollector.Resources.Language.Collecting_Nfc_ReadyToScan,
 						FontSize = 20,
 						FontAttributes = FontAttributes.Bold,
 						HorizontalOptions = LayoutOptions.Center
@@ -29,13 +29,13 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
 					},
 					new Label()
 					{
-						Text = Resources.Language.Collecting_Nfc_HoldPhone,
+						Text = EZCollector.Resources.Language.Collecting_Nfc_HoldPhone,
 						FontSize = 18,
 						HorizontalOptions = LayoutOptions.Center
 					},
 					new Button()
 					{
-						Text = Resources.Language.Alert_GenericCancel
+						Text = EZCollector.Resources.Language.Alert_GenericCancel
 					}.Invoke(x => x.Clicked += (sender, e) => Dismiss("cancel"))
 				}
 

@@ -9,10 +9,6 @@ using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using FFImageLoading.Svg.Forms;
-using Torvoza.Mobile.Application.EZCollector.Models;
-using Torvoza.Mobile.Application.EZCollector.Views.Login;
-using Torvoza.Mobile.Application.EZCollector.Views.Features;
-using FFImageLoading.Helpers.Exif;
 
 namespace Torvoza.Mobile.Application.EZCollector.Views.Project
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using Torvoza.Mobile.Application.EZCollector.CustomControls;
-using Torvoza.Mobile.Application.EZCollector.Utils;
 using Torvoza.Mobile.Application.EZCollector.ViewModels;
 using Torvoza.Mobile.Application.EZCollector.Views.Settings;
 using FFImageLoading.Svg.Forms;
@@ -9,7 +8,6 @@ using Rg.Plugins.Popup.Extensions;
 using Rg.Plugins.Popup.Pages;
 using Xamarin.Essentials;
 using Xamarin.Forms;
-using Xamarin.Forms.Markup;
 using Xamarin.Forms.Xaml;
 using DepLang = Torvoza.Mobile.Application.EZCollector.Resources.Language;
 using DataManager = Torvoza.Mobile.Application.EZCollector.DataManagement.CollectManager;
@@ -42,6 +40,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Project
         public ProjectPage()
         {
             InitializeComponent();
+            listProjects.ItemTemplate = CreateProjectItemTemplate();
             m_Model = ViewModelManager.GetProjectViewModel(this);
             BindingContext = m_Model;
             m_Model.Initialize(this);
@@ -178,8 +177,8 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Project
                     var mainView = (MainView)Parent;
                     mainView.CleanUpBeforePop();
                     MessagingCenter.Send(this, "SyncBeforeLogout");
-                    if (appSettings.GNSS.ConnectionType == Library.GNSSDriver.GNSSDriverConnectionType.BT_INTEGRATED)
-                        GNSS.GNSSManager.Singleton().Stop();
+                    if (appSettings.GNSS.ConnectionType == Library.GNSSDriver.GNSSDriverConnectionType.ceBluetooth)
+                        Torvoza.Mobile.Application.EZCollector.GNSS.GNSSManager.Singleton().Stop();
                     Navigation.InsertPageBefore(newLoginPager, mainView);
                     await Navigation.PopAsync();
 

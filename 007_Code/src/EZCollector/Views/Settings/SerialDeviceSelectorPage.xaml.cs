@@ -1,4 +1,3 @@
-using Torvoza.Mobile.Application.EZCollector.Pages.Popup;
 using Torvoza.Mobile.Application.EZCollector.Resources;
 using Torvoza.Mobile.Application.EZCollector.Settings;
 using Torvoza.Mobile.Application.EZCollector.ViewModels.Settings;
@@ -182,7 +181,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
             }
             else
             {
-                pickerDrivers.SelectedItem = DevicesList.FirstOrDefault(x => x.Id == GNSSDeviceModel.GN_DriverNotSet);
+                pickerDrivers.SelectedItem = DevicesList.FirstOrDefault(x => x.Id == GNSSDeviceModel.NMEACompatible);
             }
 
             m_SelectedDevice = (GNSSDevice)pickerDrivers.SelectedItem;
@@ -278,7 +277,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
 
                 using (var device = serialPortHelper.GetDevice(info))
                 {
-                    if ((selectedPortByUser == AppSettings.GNSS.SerialPortId && AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.Serial) || device.Connect())
+                    if ((selectedPortByUser == AppSettings.GNSS.SerialPortId && AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.ceSerial) || device.Connect())
                     {
 
                         device.Disconnect();
@@ -295,7 +294,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
                         var gnssManager = GNSSManager.Singleton();
                         gnssManager.Stop();
 
-                        AppSettings.GNSS.ConnectionType = GNSSDriverConnectionType.Serial;
+                        AppSettings.GNSS.ConnectionType = GNSSDriverConnectionType.ceSerial;
 
 
                         if (m_SelectedSerialDriver.SerialInfo == null)

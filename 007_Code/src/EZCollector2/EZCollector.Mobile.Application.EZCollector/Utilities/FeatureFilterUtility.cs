@@ -19,10 +19,10 @@ namespace Torvoza.Mobile.Application.EZCollector.Utilities
             if (filterParameters.UserFilter == UserFilterEnum.Me)
                 resultList = resultList.Where(x => x.CreatedUserID == CollectManager.Instance().UserID || x.LastUserID == CollectManager.Instance().UserID).ToList();
             else if (filterParameters.UserFilter == UserFilterEnum.Other)
-                resultList = resultList.Where(x => x.CreatedUserID != CollectManager.Instance().UserID || x.LastUserID != CollectManager.Instance().UserID).ToList();
+                resultList = resultList.Where(x => x.CreatedUserID != CollectManager.Instance().UserID && x.LastUserID != CollectManager.Instance().UserID).ToList();
 
             // filter 2 : time
-            if (filterParameters.DateFilter != DateFilterEnum.AnyTime)
+            if (filterParameters.DateFilter != DateFilterEnum.Any)
             {
                 //Filter based on Time if any options other than Any Time is selected
                 var now = DateTime.Now;
@@ -53,7 +53,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Utilities
                     default:
                         break;
                 }
-                resultList = resultList.Where(x => DateTime.TryParse(x.CreatedUtcDateTime, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out DateTime createdLocalDateTime) && createdLocalDateTime >= beginTimeUtc && createdLocalDateTime < endTimeUtc).ToList();
+                resultList = resultList.Where(x => DateTime.TryParse(x.CreatedUtcDateTime, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out DateTime createdLocalDateTime) && createdLocalDateTime >= beginTimeUtc && createdLocalDateTime < endTimeUtc).ToList();
             }
 
             // filters 3 : Form 

@@ -227,7 +227,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Utilities
                     UnsubscribeToWriteEvents();
                     nfcWritePopup?.Dismiss(null);
                     timeOutTimer.Stop();
-                    tcs.SetResult(false);
+                    tcs.TrySetResult(false);
                 }
             };
 

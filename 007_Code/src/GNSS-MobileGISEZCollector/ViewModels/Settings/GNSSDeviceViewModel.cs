@@ -50,9 +50,9 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.Settings
             set
             {
                 SetProperty(ref m_CurrentGNSSConnection, value);
-                CurrentGNSSIsNotInternal = CurrentGNSSConnection.ConnectionType != GNSSDriverConnectionType.Internal;
-                ShowNetworkConnection = CurrentGNSSConnection.ConnectionType != GNSSDriverConnectionType.Network;
-                ShowSerialConnection = Device.RuntimePlatform == "UWP" && CurrentGNSSConnection.ConnectionType != GNSSDriverConnectionType.Serial;
+                CurrentGNSSIsNotInternal = CurrentGNSSConnection.ConnectionType != GNSSDriverConnectionType.ceInternalAPI;
+                ShowNetworkConnection = CurrentGNSSConnection.ConnectionType != GNSSDriverConnectionType.ceNetwork;
+                ShowSerialConnection = Device.RuntimePlatform == "UWP" && CurrentGNSSConnection.ConnectionType != GNSSDriverConnectionType.ceSerial;
             }
         }
 
@@ -107,8 +107,8 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.Settings
             AppSettings = EZCollector.Settings.Application.Singleton();
             InternalConnection = new GNSSDriverInfo()
             {
-                ConnectionType = GNSSDriverConnectionType.Internal,
-                ReceiverType = GNSSDriverReceiverType.InternalUBlox,
+                ConnectionType = GNSSDriverConnectionType.ceInternalAPI,
+                ReceiverType = GNSSDriverReceiverType.ceInternalAPI,
                 Description = Language.Setting_GNSS_InternalReceiver,
                 ImageFilename = "icon_smartphone.svg"
             };
@@ -118,8 +118,8 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.Settings
 
             NetworkConnection = new GNSSDriverInfo
             {
-                ConnectionType = GNSSDriverConnectionType.Network,
-                ReceiverType = GNSSDriverReceiverType.uBloxUBXAsynchronousProtocol,
+                ConnectionType = GNSSDriverConnectionType.ceNetwork,
+                ReceiverType = GNSSDriverReceiverType.ceUbloxM8PP,
                 Description = description,
                 ImageFilename = "icon_TCPIP_Network.png",
                 NetworkInfo = new NetworkDeviceInfo()
@@ -135,8 +135,8 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.Settings
 
             SerialConnection = new GNSSDriverInfo
             {
-                ConnectionType = GNSSDriverConnectionType.Serial,
-                ReceiverType = GNSSDriverReceiverType.uBloxUBXAsynchronousProtocol,
+                ConnectionType = GNSSDriverConnectionType.ceSerial,
+                ReceiverType = GNSSDriverReceiverType.ceUbloxM8PP,
                 Description = description2,
                 ImageFilename = "icon_Settings_SerialPort.svg",
                 SerialInfo = device
@@ -150,7 +150,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.Settings
                         RTKSelected = false;
                     }
                     CurrentGNSSConnection = arg;
-                    if (Xamarin.Forms.Device.RuntimePlatform == "iOS" && AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.Bluetooth)
+                    if (Xamarin.Forms.Device.RuntimePlatform == "iOS" && AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.ceBluetooth)
                     {
                         Device.StartTimer(TimeSpan.FromSeconds(2), () =>
                         {
@@ -258,8 +258,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.Settings
             }
 
             var isDriverActive = false;
-            if (AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.Internal ||
-                AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.TestApp)
+            if (AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.ceInternalAPI)
             {
                 CurrentGNSSConnection = InternalConnection;
                 isDriverActive = true;
@@ -291,7 +290,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.Settings
             }
             MessagingCenter.Send(this, "BTDevicesListLoaded");
 
-            if (AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.Network)
+            if (AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.ceNetwork)
             {
                 NetworkConnection.NetworkInfo.ServerName = AppSettings.GNSS.NetworkIP;
                 NetworkConnection.NetworkInfo.Port = AppSettings.GNSS.NetworkPort;
@@ -300,7 +299,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.Settings
                 CurrentGNSSConnection = NetworkConnection;
                 isDriverActive = true;
             }
-            if (AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.Serial)
+            if (AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.ceSerial)
             {
                 SerialConnection.ReceiverType = AppSettings.GNSS.DriverType;
                 SerialConnection.Description = AppSettings.GNSS.SerialPortId;
@@ -322,7 +321,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.Settings
                     };
                     switch (AppSettings.GNSS.ConnectedThrough)
                     {
-                        case GNSSDriverConnectionType.Bluetooth:
+                        case GNSSDriverConnectionType.ceBluetooth:
                             CurrentGNSSConnection.BTInfo =
                                 new BluetoothDeviceInfo()
                                 {
@@ -332,13 +331,13 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.Settings
                             CurrentGNSSConnection.Description = CurrentGNSSConnection.BTInfo.Name;
                             CurrentGNSSConnection.ImageFilename = "Bluetooth.svg";
                             break;
-                        case GNSSDriverConnectionType.Serial:
+                        case GNSSDriverConnectionType.ceSerial:
                             CurrentGNSSConnection.SerialInfo =
                                 new SerialDeviceInfo() { Id = AppSettings.GNSS.SerialPortId };
                             CurrentGNSSConnection.Description = CurrentGNSSConnection.SerialInfo.Name;
                             CurrentGNSSConnection.ImageFilename = "icon_Settings_SerialPort.svg";
                             break;
-                        case GNSSDriverConnectionType.Playback:
+                        case GNSSDriverConnectionType.cePlayback:
                             CurrentGNSSConnection.PlaybackInfo =
                                 new PlayBackFileInfo()
                                 {
@@ -352,7 +351,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.Settings
                 }
 
                 CurrentGNSSConnection.Available = false;
-                GNSSConnectionStatus = GetStatusText(GNSSDriverStatus.Available);
+                GNSSConnectionStatus = GetStatusText(GNSSDriverStatus.ceNone);
             }
 
             GNSSConnectionStatus = GetStatusText(GNSSManager.Singleton().LastStatus);
@@ -366,7 +365,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.Settings
                 AllBTConnections.Add(new GNSSDriverInfo()
                 {
                     BTInfo = device,
-                    ConnectionType = GNSSDriverConnectionType.Bluetooth,
+                    ConnectionType = GNSSDriverConnectionType.ceBluetooth,
                     ReceiverType = default(GNSSDriverReceiverType),
                     Description = device.Name,
                     ImageFilename = "Bluetooth.svg"
@@ -400,12 +399,11 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.Settings
             GNSSStatusTextColor = (m_NoData || m_NoPPData) ? Color.Red : Color.Black;
             switch (_status)
             {
-                case GNSSDriverStatus.DriverConnecting:
-                case GNSSDriverStatus.ConnectingToDevice:
-                case GNSSDriverStatus.Connecting:
+                case GNSSDriverStatus.ceReconnecting:
+                case GNSSDriverStatus.ceConnecting:
                     return Language.Setting_GNSS_Connecting;
 
-                case GNSSDriverStatus.Connected:
+                case GNSSDriverStatus.ceConnected:
                     if (m_NoPPData)
                     {
                         return Language.Setting_GNSS_ConnectedNoPP;
@@ -417,17 +415,17 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.Settings
                     }
                     return Language.Setting_GNSS_Connected;
 
-                case GNSSDriverStatus.Disconnecting:
-                case GNSSDriverStatus.DriverDisconnecting:
+                case GNSSDriverStatus.ceDisconnecting:
+                case GNSSDriverStatus.ceDisconnectRequested:
                     return Language.Setting_GNSS_Disconnecting;
 
-                case GNSSDriverStatus.Disconnected:
-                case GNSSDriverStatus.Closed:
+                case GNSSDriverStatus.ceDisconnected:
+                case GNSSDriverStatus.ceDriverStopped:
                     return Language.Setting_GNSS_Disconnected;
-                case GNSSDriverStatus.ConnectionError:
-                case GNSSDriverStatus.DeviceDeniedAccess:
-                case GNSSDriverStatus.NoDeviceDetected:
-                case GNSSDriverStatus.NoDriverDetected:
+                case GNSSDriverStatus.ceError_UnableToConnect:
+                case GNSSDriverStatus.ceError_BadConnectionParameter:
+                case GNSSDriverStatus.ceError_UnableToCreateDriver:
+                case GNSSDriverStatus.ceError_UnknownDriverType:
                     return Language.Setting_GNSS_ConnectionError;
                 default:
                     return Language.Setting_GNSS_Unknown;
@@ -436,20 +434,20 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.Settings
         public void ConnectToInternalReceiver()
         {
             GNSSManager.Singleton().Stop();
-            if (CurrentGNSSConnection.ConnectionType != GNSSDriverConnectionType.Internal)
+            if (CurrentGNSSConnection.ConnectionType != GNSSDriverConnectionType.ceInternalAPI)
             {
                 RTKSelected = false;
             }
-            AppSettings.GNSS.ConnectionType = GNSSDriverConnectionType.Bluetooth;
-            AppSettings.GNSS.DriverType = GNSSDriverReceiverType.uBloxUBXAsynchronousProtocol;
+            AppSettings.GNSS.ConnectionType = GNSSDriverConnectionType.ceBluetooth;
+            AppSettings.GNSS.DriverType = GNSSDriverReceiverType.ceUbloxM8PP;
             AppSettings.GNSS.BluetoothDeviceName = "Dummy";
             AppSettings.GNSS.BluetoothConnectString = "Dummy";
             GNSSManager.Singleton().Start();
             Device.StartTimer(TimeSpan.FromSeconds(1), () =>
             {
                 GNSSManager.Singleton().Stop();
-                AppSettings.GNSS.ConnectionType = GNSSDriverConnectionType.Internal;
-                AppSettings.GNSS.DriverType = GNSSDriverReceiverType.InternalUBlox;
+                AppSettings.GNSS.ConnectionType = GNSSDriverConnectionType.ceInternalAPI;
+                AppSettings.GNSS.DriverType = GNSSDriverReceiverType.ceInternalAPI;
                 CurrentGNSSConnection = InternalConnection;
                 RefreshBluetoothDevicesList();
                 GNSSManager.Singleton().Start();
@@ -458,13 +456,13 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.Settings
         }
         public override Task StatusUpdateAsync(GNSSDriverStatus _status)
         {
-            if (_status is not GNSSDriverStatus.Connected)
+            if (_status is not GNSSDriverStatus.ceConnected)
             {
                 m_NoPPData = false;
                 m_NoData = false;
             }
 
-            if (_status is GNSSDriverStatus.Connected && !CurrentGNSSConnection.Available)
+            if (_status is GNSSDriverStatus.ceConnected && !CurrentGNSSConnection.Available)
             {
                 CurrentGNSSConnection.Available = true;
             }
@@ -480,7 +478,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.Settings
 
         public override Task GNSSDataInterruptedAsync()
         {
-            GNSSConnectionStatus = GetStatusText(GNSSDriverStatus.Disconnected);
+            GNSSConnectionStatus = GetStatusText(GNSSDriverStatus.ceDisconnected);
             return Task.CompletedTask;
         }
 
@@ -495,7 +493,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.Settings
             if ((int)AppSettings.GNSS.DriverType < 100)
             {
                 m_NoData = false;
-                GNSSConnectionStatus = GetStatusText(GNSSDriverStatus.Connected);
+                GNSSConnectionStatus = GetStatusText(GNSSDriverStatus.ceConnected);
             }
 
             return Task.CompletedTask;
@@ -506,7 +504,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.Settings
             if ((int)AppSettings.GNSS.DriverType >= 100)
             {
                 m_NoPPData = false;
-                GNSSConnectionStatus = GetStatusText(GNSSDriverStatus.Connected);
+                GNSSConnectionStatus = GetStatusText(GNSSDriverStatus.ceConnected);
             }
 
             return Task.CompletedTask;

@@ -1,33 +1,17 @@
 using DotSpatial.Projections;
-using Torvoza.BlueToothLib.DuplicateCode.CSharp4;
-using Torvoza.Common.ColorParser;
-using Torvoza.Common.CoordinateSystem;
 using Torvoza.Common.Dictionary;
-using Torvoza.Common.GDAL;
-using Torvoza.Common.GeoJSON;
-using Torvoza.Common.Geometry;
-using Torvoza.Common.Geometry2D;
 using Torvoza.Common.Location;
-using Torvoza.Common.MapHelper;
-using Torvoza.Common.Projection;
 using Torvoza.Common.Project;
 using Torvoza.Common.SVG;
-using Torvoza.Common.VectorTile.geojsonvt;
-using Torvoza.Mobile.Application.EZCollector.Api;
 using Torvoza.Mobile.Application.EZCollector.DataManagement;
 using Torvoza.Mobile.Application.EZCollector.DataModels;
-using Torvoza.Mobile.Application.EZCollector.DataModels.Surveys;
-using Torvoza.Mobile.Application.EZCollector.Extensions;
 using Torvoza.Mobile.Application.EZCollector.GNSS;
 using Torvoza.Mobile.Application.EZCollector.Helpers;
 using Torvoza.Mobile.Application.EZCollector.Interfaces;
-using Torvoza.Mobile.Application.EZCollector.Services;
-using Torvoza.Mobile.Application.EZCollector.Styles;
 using Torvoza.Mobile.Library.AudioRecorder;
 using Torvoza.Mobile.Library.Bluetooth;
 using Torvoza.Mobile.Library.FileAccess;
 using Torvoza.Mobile.Library.GNSSDriver;
-using Torvoza.Mobile.Library.GNSSDriver.Raw;
 using FFImageLoading.Forms;
 using FFImageLoading.Svg.Forms;
 using Newtonsoft.Json;
@@ -92,19 +76,19 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
         {
             bool bProjectChanged = ((ProjectReadEventArgs)e).ProjectChanged;
 
-            if (AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.ExternalStreaming)
+            if (AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.ceInternalAPI)
             {
                 if (((this.Manager.MySelectedProject.ProjectParameters.GNSSSourceRestriction == GNSSSourceRestrictionDefinition.External) ||
                      (this.Manager.MySelectedProject.ProjectParameters.GNSSSourceRestriction == GNSSSourceRestrictionDefinition.ExternalWithPP)))
                 {
                     // Connection of type bluetooth would make no sense because the projet wants driver type to be external
-                    // This is in free-text mode where there is AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.ExternalStreaming
+                    // This is in free-text mode where there is AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.ceInternalAPI
                     // and the settings/GNSS are not defined by project.
                     GNSSManager.Singleton().Stop();
 
                     // Reverting to defaults
-                    AppSettings.GNSS.ConnectionType = GNSSDriverConnectionType.None;
-                    AppSettings.GNSS.DriverType = GNSSDriverReceiverType.None;
+                    AppSettings.GNSS.ConnectionType = GNSSDriverConnectionType.ceNone;
+                    AppSettings.GNSS.DriverType = GNSSDriverReceiverType.ceNone;
                 }
             }
 
@@ -113,8 +97,8 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
             {
                 // Reverting to defaults.  A driver in store and forward (class < 100 means it was not blue tooth) cannot be used with post processing.
                 GNSSManager.Singleton().Stop();
-                AppSettings.GNSS.ConnectionType = GNSSDriverConnectionType.None;
-                AppSettings.GNSS.DriverType = GNSSDriverReceiverType.None;
+                AppSettings.GNSS.ConnectionType = GNSSDriverConnectionType.ceNone;
+                AppSettings.GNSS.DriverType = GNSSDriverReceiverType.ceNone;
             }
 
             m_HiddenFormIds.Clear();
@@ -227,7 +211,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                         if (Device.RuntimePlatform == Device.Android)
                             DependencyService.Get<IBackgroundLocationService>().Start();
                         if (((int)AppSettings.GNSS.DriverType >= 100) &&
-                            (AppSettings.GNSS.ConnectedThrough == GNSSDriverConnectionType.Bluetooth) &&
+                            (AppSettings.GNSS.ConnectedThrough == GNSSDriverConnectionType.ceBluetooth) &&
                             (Device.RuntimePlatform == Device.iOS))
                         {
                             Device.BeginInvokeOnMainThread(() =>
@@ -708,7 +692,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                 }
             }
 
-            await this.m_MutexFeatureSave.WaitAsync();
+            await m_MutexFeatureSave.WaitAsync();
 
             try
             {
@@ -746,7 +730,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                         // bug-fix (#26020): weakness in iOS keeping location updates from the BT receiver.
                         // Ensures that there is some delay between location updates.
                         if (Xamarin.Essentials.DeviceInfo.Platform == Xamarin.Essentials.DevicePlatform.iOS &&
-                            AppSettings.GNSS.DriverType == GNSSDriverReceiverType.StrProprietary &&
+                            (int)AppSettings.GNSS.DriverType >= (int)GNSSDriverReceiverType.ceDalnofenPP &&
                             lastNFCWriteDate != null &&
                             (DateTime.UtcNow - lastNFCWriteDate) < TimeSpan.FromSeconds(5.0))
                         {
@@ -789,7 +773,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
             }
             finally
             {
-                this.m_MutexFeatureSave.Release();
+                m_MutexFeatureSave.Release();
             }
         }
 

@@ -1,19 +1,11 @@
 using DotSpatial.Projections;
-using Torvoza.Common.Converters;
 using Torvoza.Common.Dictionary;
-using Torvoza.Common.Geometry;
 using Torvoza.Common.Location;
-using Torvoza.Common.Settings;
-using Torvoza.Common.Utilities;
 using Torvoza.Mobile.Application.EZCollector.CustomControls;
-using Torvoza.Mobile.Application.EZCollector.DataAccess.Features;
-using Torvoza.Mobile.Application.EZCollector.DataAccess.Maps;
 using Torvoza.Mobile.Application.EZCollector.DataManagement;
 using Torvoza.Mobile.Application.EZCollector.DataModels;
-using Torvoza.Mobile.Application.EZCollector.Enums;
 using Torvoza.Mobile.Application.EZCollector.GNSS;
 using Torvoza.Mobile.Application.EZCollector.Interfaces;
-using Torvoza.Mobile.Application.EZCollector.ProjectionHelpers;
 using Torvoza.Mobile.Application.EZCollector.Settings;
 using Torvoza.Mobile.Application.EZCollector.Utilities;
 using FFImageLoading.Svg.Forms;
@@ -39,7 +31,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
         private ICollectorActionSheet m_ActionSheet;
         private readonly GNSSHelperClient m_GNSSHelper;
         private IJavaSriptCommand m_JS;
-        private readonly Settings.Application AppSettings;
+        private readonly EZCollector.Settings.Application AppSettings;
 
         //Members to keep track of changes in the form
         private int m_InitialFeatureFlags;

@@ -7,7 +7,6 @@ using Xamarin.Forms;
 using Xamarin.Essentials;
 using Xamarin.CommunityToolkit.Markup;
 using Xamarin.CommunityToolkit.UI.Views;
-using Torvoza.Common.DataStore;
 using Torvoza.Common.SVG;
 using Torvoza.Mobile.Application.EZCollector.CustomControls;
 using Torvoza.Mobile.Application.EZCollector.DataManagement;

@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.CommunityToolkit.Markup;
+using static Xamarin.CommunityToolkit.Markup.GridRowsColumns;
 using Xamarin.CommunityToolkit.UI.Views;
 using Xamarin.Essentials;
 using Plugin.BLE;

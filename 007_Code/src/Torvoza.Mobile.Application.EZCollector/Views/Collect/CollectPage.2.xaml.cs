@@ -23,8 +23,8 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
             DataModels.AttributeItem attrItem =
                 (DataModels.AttributeItem)attributeContainer.BindingContext;
             attributeContainer.Status = m_Model?.CheckIfAttributeChanged(attrItem.Id) ?? false
-                ? CustomControls.CustomFormEntryAbstract.EntryStatusEnum.MANUAL_CHANGE
-                : CustomControls.CustomFormEntryAbstract.EntryStatusEnum.NONE;
+                ? CustomControls.CustomFormEntryAbstract.EntryStatusEnum.CHANGED
+                : CustomControls.CustomFormEntryAbstract.EntryStatusEnum.UNCHANGED;
             if (!attrItem.IsValidAttribute(false, null))
             {
                 attributeContainer.WarningMessage = attrItem.InvalidityMessage;
@@ -111,7 +111,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                         if (attrIFile != null)
                         {
                             // Retreive media from server
-                            Web.WebServicesResult webResult =
+                            Web.WebServiceResponse webResult =
                                 await m_WebManager.GetMediaFromServer(
                                     m_Model.CurrentFeature.FeatureClass.FeatureClassID,
                                     imageFileName, attrIFile, true);
@@ -176,8 +176,8 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                 await CrossMedia.Current.Initialize();
                 if (!CrossMedia.Current.IsCameraAvailable)
                 {
-                    await DisplayAlert(null, Resources.Language.Collecting_NoCamera_Msg,
-                                        Resources.Language.Alert_GenericOK);
+                    await DisplayAlert(null, EZCollector.Resources.Language.Collecting_NoCamera_Msg,
+                                        EZCollector.Resources.Language.Alert_GenericOK);
                     m_UserTappedEditPicture = false;
                     return;
                 }
@@ -279,12 +279,12 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                 {
                     // User refused to give permission to the camera
                     string permissionMessage = Device.RuntimePlatform == Device.iOS ?
-                                Resources.Language.Collecting_PhotoPermissionIos_Msg :
-                                Resources.Language.Collecting_PhotoPermission_Msg;
+                                EZCollector.Resources.Language.Collecting_PhotoPermissionIos_Msg :
+                                EZCollector.Resources.Language.Collecting_PhotoPermission_Msg;
 
                     if (await DisplayAlert(null, permissionMessage,
-                                        Resources.Language.Alert_Button_GoToSettings,
-                                        Resources.Language.Alert_GenericOK))
+                                        EZCollector.Resources.Language.Alert_Button_GoToSettings,
+                                        EZCollector.Resources.Language.Alert_GenericOK))
                     {
                         Interfaces.IDeviceSettings settings = DependencyService.Get<Interfaces.IDeviceSettings>();
                         settings.OpenPrivacySettings();
@@ -392,12 +392,12 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                 {
                     // User refused to give permission to the gallery
                     string permissionMessage = Device.RuntimePlatform == Device.iOS ?
-                                Resources.Language.Collecting_PhotoPermissionIos_Msg :
-                                Resources.Language.Collecting_PhotoPermission_Msg;
+                                EZCollector.Resources.Language.Collecting_PhotoPermissionIos_Msg :
+                                EZCollector.Resources.Language.Collecting_PhotoPermission_Msg;
 
                     if (await DisplayAlert(null, permissionMessage,
-                                        Resources.Language.Alert_Button_GoToSettings,
-                                        Resources.Language.Alert_GenericOK))
+                                        EZCollector.Resources.Language.Alert_Button_GoToSettings,
+                                        EZCollector.Resources.Language.Alert_GenericOK))
                     {
                         Interfaces.IDeviceSettings settings = DependencyService.Get<Interfaces.IDeviceSettings>();
                         settings.OpenPrivacySettings();
@@ -417,8 +417,8 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
 
         private async void ActionDeletePhoto_Clicked(object sender, System.EventArgs e)
         {
-            if (await DisplayAlertMessage("", Resources.Language.Alert_Photo_Delete,
-                Resources.Language.Alert_Delete, Resources.Language.Alert_GenericCancel))
+            if (await DisplayAlertMessage("", EZCollector.Resources.Language.Alert_Photo_Delete,
+                EZCollector.Resources.Language.Alert_Delete, EZCollector.Resources.Language.Alert_GenericCancel))
             {
                 CustomControls.CustomFormImage sourceContainer =
                     (CustomControls.CustomFormImage)((ImageButton)sender).CommandParameter;
@@ -475,8 +475,8 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                 await CrossMedia.Current.Initialize();
                 if (!CrossMedia.Current.IsCameraAvailable)
                 {
-                    await DisplayAlert(null, Resources.Language.Collecting_NoCamera_Msg,
-                                        Resources.Language.Alert_GenericOK);
+                    await DisplayAlert(null, EZCollector.Resources.Language.Collecting_NoCamera_Msg,
+                                        EZCollector.Resources.Language.Alert_GenericOK);
                     return;
                 }
 
@@ -575,12 +575,12 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                 {
                     // User refused to give permission to the camera
                     string permissionMessage = Device.RuntimePlatform == Device.iOS ?
-                                Resources.Language.Collecting_VideoPermissionIos_Msg :
-                                Resources.Language.Collecting_PhotoPermission_Msg;
+                                EZCollector.Resources.Language.Collecting_VideoPermissionIos_Msg :
+                                EZCollector.Resources.Language.Collecting_PhotoPermission_Msg;
 
                     if (await DisplayAlert(null, permissionMessage,
-                                        Resources.Language.Alert_Button_GoToSettings,
-                                        Resources.Language.Alert_GenericOK))
+                                        EZCollector.Resources.Language.Alert_Button_GoToSettings,
+                                        EZCollector.Resources.Language.Alert_GenericOK))
                     {
                         Interfaces.IDeviceSettings settings = DependencyService.Get<Interfaces.IDeviceSettings>();
                         settings.OpenPrivacySettings();
@@ -681,12 +681,12 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                 {
                     // User refused to give permission to the gallery
                     string permissionMessage = Device.RuntimePlatform == Device.iOS ?
-                                Resources.Language.Collecting_VideoPermissionIos_Msg :
-                                Resources.Language.Collecting_PhotoPermission_Msg;
+                                EZCollector.Resources.Language.Collecting_VideoPermissionIos_Msg :
+                                EZCollector.Resources.Language.Collecting_PhotoPermission_Msg;
 
                     if (await DisplayAlert(null, permissionMessage,
-                                        Resources.Language.Alert_Button_GoToSettings,
-                                        Resources.Language.Alert_GenericOK))
+                                        EZCollector.Resources.Language.Alert_Button_GoToSettings,
+                                        EZCollector.Resources.Language.Alert_GenericOK))
                     {
                         Interfaces.IDeviceSettings settings = DependencyService.Get<Interfaces.IDeviceSettings>();
                         settings.OpenPrivacySettings();

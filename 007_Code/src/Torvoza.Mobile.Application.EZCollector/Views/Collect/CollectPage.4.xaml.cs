@@ -33,7 +33,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
 
             foreach (FeatureDefinition fdef in Manager.MySelectedProject.FeatureClassesList)
             {               
-                var currentFeatClasses = Manager.MySelectedProject.ProjectParameters.FeatureClasses.Where(c => c.ClassId == fdef.ClassId).FirstOrDefault();
+                var currentFeatClasses = Manager.MySelectedProject.ProjectParameters.FeatureClasses.Where(c => c.Id == fdef.FeatureClassID).FirstOrDefault();
                 if (!(currentFeatClasses?.ReadOnly ?? true) && fdef.Visible && fdef.Geometry != GeometryType.Unknown)
                 {
                     var colDef = new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) };
@@ -49,7 +49,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
             int FCLabelHeight = 35;
             foreach (var FeatureClass in Manager.MySelectedProject.FeatureClassesList.OrderBy(x => x.Name))
             {
-                var currentFeatClasses = Manager.MySelectedProject.ProjectParameters.FeatureClasses.Where(c => c.ClassId == FeatureClass.ClassId).FirstOrDefault();
+                var currentFeatClasses = Manager.MySelectedProject.ProjectParameters.FeatureClasses.Where(c => c.Id == FeatureClass.FeatureClassID).FirstOrDefault();
                 if (!(currentFeatClasses?.ReadOnly ?? true) && FeatureClass.Visible && FeatureClass.Geometry != GeometryType.Unknown)
                 {
                     RelativeLayout panel = new RelativeLayout
@@ -67,7 +67,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                         WidthRequest = FCButtonWidth,
                         HeightRequest = FCButtonWidth,
                         BackgroundColor = Color.Transparent,
-                        Source = ImageSource.FromStream(() => CreateButtonImage(FeatureClass.SymbologyMarkerType ?? 0, FeatureClass.SymbologyMarkerColor ?? "FF000000", 90, 90, FCButtonWidth, FeatureClass.Name, FeatureClass.Geometry, (byte)(FeatureClass.SymbologyOpacityLevel * 255).GetValueOrDefault(0xff))),
+                        Source = ImageSource.FromStream(() => GetFeatureClassSymbolStream(FeatureClass, FCButtonWidth)),
                         VerticalOptions = LayoutOptions.CenterAndExpand,
                         TappedCommandParameter = FeatureClass,
                     };
@@ -132,7 +132,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
             int iCount = 0;
             foreach (var FeatureClass in Manager.MySelectedProject.FeatureClassesList)
             {
-                var currentFeatClasses = Manager.MySelectedProject.ProjectParameters.FeatureClasses.Where(c => c.ClassId == FeatureClass.ClassId).FirstOrDefault();
+                var currentFeatClasses = Manager.MySelectedProject.ProjectParameters.FeatureClasses.Where(c => c.Id == FeatureClass.FeatureClassID).FirstOrDefault();
                 if (!(currentFeatClasses?.ReadOnly ?? true) && FeatureClass.Visible && FeatureClass.Geometry == GeometryType.Point)
                 {
                     var colDef = new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) };
@@ -156,7 +156,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
             int FCLabelHeight = 35;
             foreach (var FeatureClass in Manager.MySelectedProject.FeatureClassesList)
             {
-                var currentFeatClasses = Manager.MySelectedProject.ProjectParameters.FeatureClasses.Where(c => c.ClassId == FeatureClass.ClassId).FirstOrDefault();
+                var currentFeatClasses = Manager.MySelectedProject.ProjectParameters.FeatureClasses.Where(c => c.Id == FeatureClass.FeatureClassID).FirstOrDefault();
                 if (!(currentFeatClasses?.ReadOnly ?? true) && FeatureClass.Visible && FeatureClass.Geometry == GeometryType.Point)
                 {
                     RelativeLayout panel = new RelativeLayout
@@ -174,7 +174,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                         WidthRequest = FCButtonWidth,
                         HeightRequest = FCButtonWidth,
                         BackgroundColor = Color.Transparent,
-                        Source = ImageSource.FromStream(() => CreateButtonImage(FeatureClass.SymbologyMarkerType ?? 0, FeatureClass.SymbologyMarkerColor ?? "FF000000", 90, 90,     FCButtonWidth, FeatureClass.Name, FeatureClass.Geometry, (byte)(FeatureClass.SymbologyOpacityLevel * 255).GetValueOrDefault(0xff))),
+                        Source = ImageSource.FromStream(() => GetFeatureClassSymbolStream(FeatureClass, FCButtonWidth)),
                         VerticalOptions = LayoutOptions.CenterAndExpand,
                         TappedCommandParameter = FeatureClass,
                         BindingContext = m_Model

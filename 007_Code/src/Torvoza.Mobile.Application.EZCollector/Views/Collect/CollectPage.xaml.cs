@@ -5,29 +5,18 @@ using System.Threading.Tasks;
 using System.Timers;
 using DotSpatial.Projections;
 using Torvoza.Common.Dictionary;
-using Torvoza.Geometry;
-using Torvoza.Mobile.Application.EZCollector.Controllers;
 using Torvoza.Mobile.Application.EZCollector.CustomControls;
 using Torvoza.Mobile.Application.EZCollector.DataModels;
 using Torvoza.Mobile.Application.EZCollector.Interfaces;
-using Torvoza.Mobile.Application.EZCollector.InternalMessages;
-using Torvoza.Mobile.Application.EZCollector.Messages.EziMessages;
 using Torvoza.Mobile.Application.EZCollector.Resources;
 using Torvoza.Mobile.Application.EZCollector.ViewModels;
-using Torvoza.Mobile.Application.EZCollector.Views.Help;
-using Torvoza.Mobile.Application.EZCollector.Views.ProjectManagement;
 using Torvoza.Mobile.Library.GNSSDriver;
-using Torvoza.Mobile.Library.Logging;
 using Newtonsoft.Json;
-using Point = Torvoza.Geometry.Point;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using Geometry = Torvoza.Geometry.Geometry;
-using AlertMessage = Torvoza.Mobile.Application.EZCollector.CustomControls.AlertMessage;
 
 namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class CollectPage : ContentPage,
         IJavaSriptCommand, ICollectorNavigation, ICollectorAlertMessage, ICollectorActionSheet
     {

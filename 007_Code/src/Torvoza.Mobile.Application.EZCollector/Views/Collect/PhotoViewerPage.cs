@@ -5,7 +5,6 @@ using Torvoza.Mobile.Application.EZCollector.CustomControls;
 using Torvoza.Mobile.Application.EZCollector.DataManagement;
 using Torvoza.Mobile.Application.EZCollector.DataModels;
 using Torvoza.Mobile.Application.EZCollector.Resources;
-using Torvoza.Mobile.Application.EZCollector.Views.Buffer;
 using Torvoza.Mobile.Library.FileAccess;
 using FFImageLoading.Forms;
 using Xamarin.CommunityToolkit.Markup;
@@ -14,7 +13,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using SQLite;
 using Torvoza.Mobile.Application.EZCollector.Web;
-using Torvoza.Mobile.Application.EZCollector.DataModels.SelectCode;
 
 
 namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
@@ -53,7 +51,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                         HeightRequest = 30,
                         WidthRequest = 30
                     }.CenterHorizontal().CenterExpandVertical()
-                    .Bind(ActivityIndicator.IsRunningProperty, nameof(FrmChildChoiceValueItem.IsLoading)),
+                    .Bind(ActivityIndicator.IsRunningProperty, "IsLoading"),
                     new StackLayout
                     {
                         IsVisible = false,

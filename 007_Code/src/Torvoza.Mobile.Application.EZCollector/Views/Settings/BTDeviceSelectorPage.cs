@@ -87,7 +87,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
             }
             else
             {
-                pickerDrivers.SelectedItem = DevicesList.FirstOrDefault(x => x.Id == GNSSDeviceModel.Generic);
+                pickerDrivers.SelectedItem = DevicesList.FirstOrDefault(x => x.Id == GNSSDeviceModel.NMEACompatible);
             }
 
 
@@ -95,7 +95,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
 
             if (isCurrentlySelected == true)
             {
-                switchPostProcess.IsOn = BTDriver.ConnectionType == GNSSDriverConnectionType.Windows_Bluetooth &&
+                switchPostProcess.IsOn = BTDriver.ConnectionType == GNSSDriverConnectionType.ceBluetooth &&
                     (int)AppSettings.GNSS.DriverType >= 100;
 
                 if (switchPostProcess.IsOn && Manager.MySelectedProject.ProjectParameters.GNSSSourceRestriction == Common.Project.GNSSSourceRestrictionDefinition.ExternalWithPP)
@@ -110,7 +110,8 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
 
         bool CheckIfDeviceNeedsManualPPConfiguration()
         {
-            return (m_SelectedDevice.Id == GNSSDeviceModel.Emlid && Device.RuntimePlatform == Device.iOS) || m_SelectedDevice.Id == GNSSDeviceModel.TrimbleR1;
+            // Emlid (on iOS) and Trimble R1 need it, but GNSSDeviceModel has neither, so no model of the list does
+            return false;
         }
 
         void SwitchPostProcess_Toggled(object sender, EventArgs e)
@@ -161,8 +162,8 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
                 Manager.MySelectedProject.CloseSession();    //if device is stopped in the middle of a session
 
             }
-            GNSS.GNSSManager.Singleton().Stop();
-            AppSettings.GNSS.ConnectionType = GNSSDriverConnectionType.Windows_Bluetooth;
+            EZCollector.GNSS.GNSSManager.Singleton().Stop();
+            AppSettings.GNSS.ConnectionType = GNSSDriverConnectionType.ceBluetooth;
             AppSettings.GNSS.BluetoothDeviceName = m_SelectedBTDriver.BTInfo.Name;
             AppSettings.GNSS.BluetoothConnectString = m_SelectedBTDriver.BTInfo.ConnectID;
 

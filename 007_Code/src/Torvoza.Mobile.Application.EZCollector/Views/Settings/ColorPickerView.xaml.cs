@@ -1,4 +1,3 @@
-using Torvoza.Mobile.Application.EZCollector.Controls;
 using Torvoza.Mobile.Application.EZCollector.CustomControls;
 using Torvoza.Mobile.Application.EZCollector.ViewModels;
 using System;
@@ -94,7 +93,8 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
         {
             Frame colorBox = sender as Frame;
 
-            m_Model.RGBHexCode = colorBox.BackgroundColor.ToHex();
+            // ToHex gives #AARRGGBB with the box's full alpha: keep the opacity already chosen
+            m_Model.RGBHexCode = string.Format("#{0:X2}", m_Model.Alpha) + colorBox.BackgroundColor.ToHex().Substring(3);
 
         }
 

@@ -36,16 +36,14 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.GNSS
                 {
                     case Constellation.GLONASS:
                         return 1000 + this.PRNNumber;
-                    case Constellation.unknown:
+                    case Constellation.Unknown:
                     default:
                         return 2000 + this.PRNNumber;
                     case Constellation.QZSS:
                         return 3000 + this.PRNNumber;
-                    case Constellation.IRNSS:
-                        return 4000 + this.PRNNumber;
                     case Constellation.Galileo:
                         return 5000 + this.PRNNumber;
-                    case Constellation.Beidou:
+                    case Constellation.BEIDOU:
                         return 6000 + this.PRNNumber;
                     case Constellation.GPS:
                         return 7000 + this.PRNNumber;
@@ -61,15 +59,13 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.GNSS
                 {
                     case Constellation.GPS:
                         return 1000 + this.PRNNumber;
-                    case Constellation.Beidou:
+                    case Constellation.BEIDOU:
                         return 2000 + this.PRNNumber;
                     case Constellation.Galileo:
                         return 3000 + this.PRNNumber;
-                    case Constellation.IRNSS:
-                        return 4000 + this.PRNNumber;
                     case Constellation.QZSS:
                         return 5000 + this.PRNNumber;
-                    case Constellation.unknown:
+                    case Constellation.Unknown:
                     default:
                         return 6000 + this.PRNNumber;
                     case Constellation.GLONASS:

@@ -6,7 +6,6 @@ using Xamarin.Forms.Xaml;
 
 using Newtonsoft.Json.Linq;
 
-using Torvoza.Mobile.Application.EZCollector.Database;
 using Torvoza.Mobile.Application.EZCollector.Interfaces;
 using Torvoza.Mobile.Application.EZCollector.Resources;
 using Torvoza.Mobile.Application.EZCollector.Utilities;

@@ -29,10 +29,10 @@ namespace Torvoza.Mobile.Application.EZCollector.Helpers
             DatumShiftUtility datumShiftUtility = new DatumShiftUtility(locationItem, featureLocation.DatumShiftLatLonH);
             var shiftedPosition = datumShiftUtility.GetShiftedPosition();
             string htmlString = "<div onclick='map.closePopup()'>";
-            Unit_Length lengthUnit = Unit_Length.Metre;
+            Unit_Length lengthUnit = Unit_Length.Meter;
             if (presentationDefinition.MeasureUnit == MeasureUnitDefinition.Imperial || presentationDefinition.MeasureUnit == MeasureUnitDefinition.USSurvey)
             {
-                lengthUnit = Unit_Length.Inch;
+                lengthUnit = Unit_Length.Feet;
             }
 
             double ellipsoidHeight = shiftedPosition.EllipsoidHeightM - locationItem.AntennaHeightM;
@@ -56,10 +56,10 @@ namespace Torvoza.Mobile.Application.EZCollector.Helpers
                 }
             }
 
-            var heightUnit = Unit_Length.Metre;
+            var heightUnit = Unit_Length.Meter;
             if (presentationDefinition.HeightUnit == MeasureUnitDefinition.Imperial)
             {
-                heightUnit = Unit_Length.Inch;
+                heightUnit = Unit_Length.Feet;
             }
 
             var formattedCoordinates = CoordinateFormatHelper.GetFormattedCoordinatesForCurrentMapping(shiftedPosition.LatitudeDD, shiftedPosition.LongitudeDD, ellipsoidHeight, mslHeight,
@@ -107,7 +107,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Helpers
             }
             if (geometryType == GeometryType.Polygon)
             {
-                Unit_Area areaUnit = presentationDefinition.AreaUnit;
+                Unit_Area areaUnit = (Unit_Area)presentationDefinition.AreaUnit;
                 var areaText = UnitFormatHelper.FormatArea(featureLocation.AreaM2, areaUnit, -1, UnitFormatHelper.OutputType.ShortUnit, false);
                 htmlString += string.Format("<label>{0}&nbsp;&nbsp;{1}</label><br>", TextUtils.AddColon(Language.Geometry_TotalArea), areaText);
                 htmlString += "</div>";
@@ -151,10 +151,10 @@ namespace Torvoza.Mobile.Application.EZCollector.Helpers
             body.Append(($"<h1 style=\"display:inline-block; vertical-align:middle;\">{WebUtility.HtmlEncode(featureToShare.FeatureClass.Name)}</h1>\n"));
             body.Append("</div>\n");
 
-            Unit_Length heightUnit = Unit_Length.Metre;
+            Unit_Length heightUnit = Unit_Length.Meter;
             if (presentationDefinition.HeightUnit == MeasureUnitDefinition.Imperial)
             {
-                heightUnit = Unit_Length.Inch;
+                heightUnit = Unit_Length.Feet;
             }
 
             if (featureToShare.LocationObject.Locations.Count > 0)

@@ -141,7 +141,7 @@ namespace Torvoza.Mobile.Application.EZCollector.CustomControls
                     this.initialized = true;
                 }
 
-                Status = Value == this.initialValue ? EntryStatusEnum.NORMAL : EntryStatusEnum.CHANGED;
+                Status = Value == this.initialValue ? EntryStatusEnum.UNCHANGED : EntryStatusEnum.CHANGED;
 
                 if (Value < Minimum || Value > Maximum)
                 {

@@ -49,6 +49,35 @@ namespace Torvoza.Mobile.Application.EZCollector.CustomControls
             set => SetValue(FontAttributesProperty, value);
         }
 
+        public CustomListItemBasic()
+        {
+            // one row: [icon] title (and subtitle) [value], the icon and the value being added by CustomListItem
+            this.Orientation = StackOrientation.Horizontal;
+            this.Padding = new Thickness(10, 5, 10, 5);
+
+            this.titleLabel = new AutoSizeLabel
+            {
+                Text = this.Title,
+                PhoneFontSize = this.TitleFontSize,
+                TextColor = this.TextColor,
+                FontAttributes = this.FontAttributes,
+                HorizontalOptions = LayoutOptions.FillAndExpand,
+                VerticalOptions = LayoutOptions.Center,
+            };
+
+            this.titleStack = new StackLayout
+            {
+                Spacing = 0,
+                HorizontalOptions = LayoutOptions.FillAndExpand,
+                VerticalOptions = LayoutOptions.Center,
+            };
+            this.titleStack.Children.Add(this.titleLabel);
+            this.Children.Add(this.titleStack);
+
+            this.TapGesture = new TapGestureRecognizer();
+            this.GestureRecognizers.Add(this.TapGesture);
+        }
+
         protected override void OnPropertyChanged(string propertyName = null)
         {
             base.OnPropertyChanged(propertyName);

@@ -1,6 +1,7 @@
 using FFImageLoading.Forms;
 using FFImageLoading.Svg.Forms;
 using Xamarin.CommunityToolkit.Markup;
+using Torvoza.Mobile.Application.EZCollector.DataModels;
 using Xamarin.Forms;
 
 namespace Torvoza.Mobile.Application.EZCollector.CustomControls
@@ -20,13 +21,13 @@ namespace Torvoza.Mobile.Application.EZCollector.CustomControls
                         WidthRequest = Device.Idiom == TargetIdiom.Phone ? 20: 30,
                         HeightRequest = Device.Idiom == TargetIdiom.Phone ? 20: 30,
                         VerticalOptions = LayoutOptions.CenterAndExpand
-                    }.Bind(CachedImage.SourceProperty, nameof(FeatureViewModel.SymbolSvgSource)),
+                    }.Bind(CachedImage.SourceProperty, nameof(FeatureItem.SymbolSvgSource)),
                     new AutoSizeLabel
                     {
                         PhoneFontSize = 14,
                         VerticalTextAlignment = TextAlignment.Center,
                         HorizontalOptions = LayoutOptions.FillAndExpand
-                    }.Bind(Label.TextProperty, nameof(FeatureViewModel.Label), BindingMode.OneWay),
+                    }.Bind(Label.TextProperty, nameof(FeatureItem.Label), BindingMode.OneWay),
                }
             };
 

@@ -329,7 +329,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
                                         .Bind(
                                             CustomFormEntryAbstract.TitleProperty,
                                             "IsPointAverageWithValidPositions",
-                                            converter:
+                                            convert:
                                             (bool isPointAverage) => isPointAverage
                                                 ? Language.Setting_FC_RecordingValidEpochs
                                                 : Language.Setting_FC_RecordingDuration)
@@ -359,7 +359,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
                                         AutoTrimTrailingZeros = true
                                     }.Assign(out autoVertexSecondsEntry)
                                         .Bind(CustomFormNumericEntry.TextProperty, "AutoVertexValueSeconds", BindingMode.TwoWay, stringFormat: "{0}")
-                                        .Bind(IsVisibleProperty, "IsAutoVertexTypeDistance", converter: (bool isAutoVertexTypeDistance) => !isAutoVertexTypeDistance)
+                                        .Bind(IsVisibleProperty, "IsAutoVertexTypeDistance", convert: (bool isAutoVertexTypeDistance) => !isAutoVertexTypeDistance)
                                         .Invoke(x => x.TextChanged += AutoVertexSecondsChanged),
                                     new CustomFormNumericEntry
                                     {
@@ -540,9 +540,9 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
                 if (formToEdit.Symbology.Shape.DrawForm != initialSymbolShapeDrawForm ||
                     formToEdit.Symbology.Shape.Scale != initialShapeScale ||
                     formToEdit.Symbology.Fill.HexColor != initialFillColor ||
-                    formToEdit.Symbology.Fill.Opacity != initialFillOpacity ||
+                    Math.Round(formToEdit.Symbology.Fill.Opacity, 3) != initialFillOpacity ||
                     formToEdit.Symbology.Stroke.HexColor != initialStrokeColor ||
-                    formToEdit.Symbology.Stroke.Opacity != initialStrokeOpacity ||
+                    Math.Round(formToEdit.Symbology.Stroke.Opacity, 3) != initialStrokeOpacity ||
                     formToEdit.Symbology.Stroke.Weight != initialStrokeWeight ||
                     m_Model.FillColorHexForConditionals != initialConditionalFillColors)
                     isModified = true;
@@ -627,6 +627,9 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
             }
             finally
             {
+                // the model is shared by every FormEditPage (ViewModelManager): this page no longer listens once it leaves
+                m_Model.PropertyChanged -= Model_PropertyChanged;
+
                 if (Device.RuntimePlatform != Device.UWP)
                 {
                     Device.BeginInvokeOnMainThread(async () =>
@@ -801,7 +804,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
             initialConditionalFillColors = m_Model.FillColorHexForConditionals;
 
 
-            var clickableView = new CustomFormClickableView(colorTable)
+            var clickableView = new CustomFormClickableView(colorTable, null)
             {
                 Title = Language.Setting_FC_Symbology_ConditionalsValueAndColor,
                 Margin = new Thickness(60, 0, 16, 0),

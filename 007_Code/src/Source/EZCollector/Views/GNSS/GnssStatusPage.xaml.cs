@@ -5,7 +5,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Torvoza.Mobile.Library.GNSSDriver;
 using Torvoza.Mobile.Application.EZCollector.ViewModels.GNSS;
-using Torvoza.Mobile.Application.EZCollector.Resources.Language;
 using SkiaSharp.Views.Forms;
 
 namespace Torvoza.Mobile.Application.EZCollector.Views.GNSS
@@ -16,7 +15,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.GNSS
         {
             SkiaSharp.SKCanvas canvas = e.Surface.Canvas;
             canvas.Clear(SkiaSharp.SKColors.White);
-            double origw = m_SkyPlotCanvas.Width;
+            double origw = m_SNRCanvas.Width;
             SkiaSharp.SKRect rt = new SkiaSharp.SKRect();
 
             if (canvas.GetLocalClipBounds(out rt))
@@ -88,7 +87,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.GNSS
                         List<PRNInfoForSkyPlot> tempallProcessed = new List<PRNInfoForSkyPlot>();
                         foreach (SkyPlotInfo4Display obj in tempall)
                         {
-                            if ((obj.ElevationDeg > 0.1) && (obj.Constel != Constellation.Unknow))
+                            if ((obj.ElevationDeg > 0.1) && (obj.Constel != Constellation.Unknown))
                             {
                                 PRNInfoForSkyPlot info = new PRNInfoForSkyPlot  
                                 {

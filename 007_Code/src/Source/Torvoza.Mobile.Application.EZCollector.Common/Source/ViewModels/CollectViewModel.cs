@@ -11,13 +11,10 @@ using Torvoza.Common.Dictionary;
 using Torvoza.Common.Library.geojson_vt_csharp;
 using Torvoza.Common.Location;
 using Torvoza.Common.Project;
-using Torvoza.Common.Quality;
 using Torvoza.Mobile.Application.EZCollector.DataManagement;
 using Torvoza.Mobile.Application.EZCollector.DataModels;
 using Torvoza.Mobile.Application.EZCollector.Helpers;
 using Torvoza.Mobile.Application.EZCollector.Interfaces;
-using Torvoza.Mobile.Application.EZCollector.Services;
-using Torvoza.Mobile.Application.EZCollector.Services.DataAccess;
 using Torvoza.Mobile.Application.EZCollector.Settings;
 using Torvoza.Mobile.Application.EZCollector.Utilities;
 using Torvoza.Mobile.Library.AudioRecorder;
@@ -66,7 +63,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
         public void CheckWiFiIOSCase()
         {
             // Manage screen always on when collecting with WiFi
-            if (AppSettings.GNSS.ConnectedThrough == GNSSDriverConnectionType.WiFi)
+            if (AppSettings.GNSS.ConnectedThrough == GNSSDriverConnectionType.ceNetwork)
                 Device.BeginInvokeOnMainThread(() =>
                 {
                     if (CollectingStatusCurrentFeature.IsCollectingGNSS && Device.RuntimePlatform == Device.iOS)
@@ -193,7 +190,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
             {
                 if( featureItem.FeatureClassID == formId )
                 {
-                    featureItem.DeserializeAttributes( updateCurrentFeature: false );
+                    featureItem.DeserializeAttributes();
                 }
             }
             await AddConditionalSymbology(null, formId);

@@ -1,16 +1,9 @@
 using Torvoza.Common.Dictionary;
-using Torvoza.Common.Enumerations;
-using Torvoza.Common.Geometry;
 using Torvoza.Common.Project;
 using Torvoza.Mobile.Application.EZCollector.CustomControls;
 using Torvoza.Mobile.Application.EZCollector.DataManagement;
 using Torvoza.Mobile.Application.EZCollector.DataModels;
-using Torvoza.Mobile.Application.EZCollector.Config;
 using Torvoza.Mobile.Application.EZCollector.Interfaces;
-using Torvoza.Mobile.Application.EZCollector.RemoteAccess;
-using Torvoza.Mobile.Application.EZCollector.ToolBox;
-using Torvoza.Mobile.Application.EZCollector.ToolsProvider;
-using Torvoza.Mobile.Application.EZCollector.ToolsProvider.Collect;
 using Torvoza.Mobile.Library.FileAccess;
 using FFImageLoading.Forms;
 using FFImageLoading.Svg.Forms;
@@ -38,42 +31,9 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
         #region CodeBehind control management
         private string scannedBarcode = "";
 
-        private async void ScanPage_OnScanResult(ZXingScannerPage scanPage, Result result)
-        {
-            scanPage.IsScanning = false;
-            Device.BeginInvokeOnMainThread(async () => await Navigation.PopModalAsync());
-
-            if (result != null)
-            {
-                scannedBarcode = result.Text;
-                var tagFeature = this.Manager.MySelectedProject.TagCollection.Where(feature => feature.UserFields[feature.UserFields.Count-1].Equals(scannedBarcode));
-                if(tagFeature.Count() == 0)
-                {
-                    await DisplayAlertMessage("", Resources.Language.Collect_FeatureFilter_BarcodeScan_NotFound, Resources.Language.Alert_GenericOK);
-                }
-                else if(tagFeature.Count() == 1)
-                {
-                    var tagField = tagFeature.FirstOrDefault();
-                    if (tagField != null)
-                    {
-                        //Set one filtered scanned result as the tag for current Feature
-                        this.m_Model.ChangeSelection(tagField.FeatureGUID);
-                        if (m_Model.SelectedFeatureInList != null)
-                            Device.BeginInvokeOnMainThread(() => NavigateToEditFeature());
-                    }
-                }
-                else
-                {
-                    PopupPage popup = new MultiFeatureSelectorPopup(tagFeature.ToList());
-                    //This will present a selector of all FeatureItem sharing same tag
-                    await Navigation.PushPopupAsync(popup);
-                }
-            }
-        }
-
         private void EditAttribute_TextChanged(object sender, EventArgs e)
         {
-            var thisEntry = (CustomFormTextEntry)sender;
+            var thisEntry = (CustomFormEntryAbstract)sender; // a text entry or an editor
             this.CheckAttributeContainerStatus(thisEntry, false);
         }
 
@@ -103,7 +63,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                     {
                         HorizontalOptions = LayoutOptions.Start,
                         VerticalOptions = LayoutOptions.End,
-                        Text = Resources.Language.Alert_GenericCancel,
+                        Text = EZCollector.Resources.Language.Alert_GenericCancel,
                         TextColor = Xamarin.Forms.Color.White,
                         FontSize = 20,
                         BackgroundColor = Xamarin.Forms.Color.Transparent

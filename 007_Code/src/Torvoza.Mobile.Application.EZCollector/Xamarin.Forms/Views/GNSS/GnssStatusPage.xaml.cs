@@ -129,7 +129,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.GNSS
                     }
                 }
                 else{
-                    if (!DependencyService.Get<IDeviceSettings>().IsLocationEnabled() && AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.Internal) {
+                    if (!DependencyService.Get<IDeviceSettings>().IsLocationEnabled() && AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.ceInternalAPI) {
                         string txtAlert = Language.Alert_Location_GoToSettings;
                         if (Device.RuntimePlatform == Device.iOS) {
                             txtAlert = Language.Alert_Location_GoToSettings_iOS;
@@ -141,7 +141,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.GNSS
                     }
                 }
                 if (Device.RuntimePlatform == Device.UWP) {
-                    if (AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.Bluetooth) {
+                    if (AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.ceBluetooth) {
                         bool isBlueToothEnabled = await DependencyService.Get<IDeviceSettings>().IsBluetoothEnabledAsync();;
                         if (!isBlueToothEnabled) {
                             bool answer = await DisplayAlert(Language.Alert_Bluetooth_Needed, Language.Alert_Bluetooth_GoToSettings, Language.Alert_GenericOK, Language.Alert_GenericCancel );
@@ -152,7 +152,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.GNSS
                     }
                 }
                 else{
-                    if (AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.Bluetooth && !DependencyService.Get<IDeviceSettings>().IsBluetoothEnabled()) {
+                    if (AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.ceBluetooth && !DependencyService.Get<IDeviceSettings>().IsBluetoothEnabled()) {
                         bool answer = await DisplayAlert(Language.Alert_Bluetooth_Needed, Language.Alert_Bluetooth_GoToSettings, Language.Alert_GenericOK, Language.Alert_GenericCancel );
                         if (answer) {
                             DependencyService.Get<IDeviceSettings>().OpenBluetoothSettings();
@@ -251,7 +251,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.GNSS
                     return SKColor.Parse("#051e28");
                 case Constellation.BEIDOU:
                     return SKColor.Parse("#86759f");
-                case Constellation.GALILEO:
+                case Constellation.Galileo:
                     return SKColor.Parse("#3a8841");
                 case Constellation.QZSS:
                     return SKColors.Azure;
@@ -269,7 +269,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.GNSS
                     return "SBAS";
                 case Constellation.BEIDOU:
                     return "BeiDou";
-                case Constellation.GALILEO:
+                case Constellation.Galileo:
                     return "Galileo";
                 case Constellation.QZSS:
                     return "QZSS";
@@ -327,7 +327,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.GNSS
                 case Constellation.BEIDOU:
                     constel = m_strConstelBeidou;
                     break;
-                case Constellation.GALILEO:
+                case Constellation.Galileo:
                     constel = m_strConstelGalileo;
                     break;
                 case Constellation.QZSS:
@@ -412,7 +412,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.GNSS
                     foreach (SkyPlotInfo4Display tempSkyPlotInfo4Display in tempSkyPlotList) {
                         double azimuth = tempSkyPlotInfo4Display.AzimuthDeg;
                         double eleva = tempSkyPlotInfo4Display.ElevationDeg;
-                        if (eleva > 0.1 && tempSkyPlotInfo4Display.Constel != Constellation.UNKNOWN) {
+                        if (eleva > 0.1 && tempSkyPlotInfo4Display.Constel != Constellation.Unknown) {
                             double len = radius - (radius/90 * eleva);
                             double angle = (azimuth / 180) * Math.PI;
                             double sin1 = Math.Sin(angle);

@@ -207,7 +207,7 @@ namespace Torvoza.Mobile.Application.EZCollector.CustomControls
             base.OnPropertyChanged(propertyName);
             if (propertyName == StatusProperty.PropertyName)
             {
-                if (Status == EntryStatusEnum.INITIAL || Status == EntryStatusEnum.INVALID)
+                if (Status == EntryStatusEnum.UNCHANGED || Status == EntryStatusEnum.INVALID)
                 {
                     _contentEntry.TextColor = Color.Gray; 
                 }

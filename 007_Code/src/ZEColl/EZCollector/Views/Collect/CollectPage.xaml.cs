@@ -486,7 +486,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                     scannedBarcode = scanResponse.Text;
 
                     var matches = Manager.MySelectedProject.TagCollection
-                        .Where(item => item.AttributesList.Any(x => x.AttributeValue != null && !x.AttrDef.Deleted && !x.AttrDef.Hidden && x.AttrDef.IsBarcode && x.AttributeValue.ToString().Equals(scannedBarcode)));
+                        .Where(item => item.AttributesList.Any(x => x.AttributeValue != null && !x.AttrDef.Deleted && !x.AttrDef.Hidden && (x.AttrDef.Text?.Barcode ?? false) && x.AttributeValue.ToString().Equals(scannedBarcode)));
 
                     if (matches.Count() == 0)
                     {
@@ -542,7 +542,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                     scanPage.IsScanning = false;
 
                     var matches = Manager.MySelectedProject.TagCollection
-                        .Where(item => item.AttributesList.Any(x => !x.AttrDef.Deleted && !x.AttrDef.Hidden && x.AttrDef.IsBarcode && x.AttributeValue != null && x.AttributeValue.ToString()
+                        .Where(item => item.AttributesList.Any(x => !x.AttrDef.Deleted && !x.AttrDef.Hidden && (x.AttrDef.Text?.Barcode ?? false) && x.AttributeValue != null && x.AttributeValue.ToString()
                             .Equals(result.Text)));
 
                     Device.BeginInvokeOnMainThread(async () =>
@@ -629,7 +629,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                 }
 
                 // Need to invoke on main thread as we are doing UI stuff
-                await AsyncUtilities.BeginInvokeOnMainThreadAsync(async () =>
+                await Device.InvokeOnMainThreadAsync(async () =>
                 {
                     if (m_webViewCollect != null)
                     {

@@ -10,17 +10,14 @@ using Torvoza.Mobile.Application.EZCollector.DataManagement;
 using Torvoza.Mobile.Application.EZCollector.Settings;
 using Torvoza.Mobile.Application.EZCollector.Resources;
 using Torvoza.Mobile.Application.EZCollector.GNSS;
-using Torvoza.Mobile.Application.EZCollector.BluetoothManagement;
 using Torvoza.Mobile.Application.EZCollector.Utilities;
 using Torvoza.Mobile.Application.EZCollector.Views.Settings;
 
 using Torvoza.Mobile.Library.GNSSDriver;
 using Torvoza.Mobile.Library.Bluetooth;
-using Torvoza.Mobile.Library.Bluetooth.Utils;
 using Torvoza.Mobile.Library.Projection;
 
 using Torvoza.Mobile.Include.Unit;
-using Torvoza.Mobile.Include.Math;
 using Torvoza.Mobile.Application.EZCollector.Projections;
 using Torvoza.Mobile.Application.EZCollector.Helpers;
 
@@ -32,7 +29,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.GNSS
     public class GnssStatusViewModel : ViewModel_IGNSSClient_Base
     {
         private readonly CollectManager Manager = CollectManager.Instance();
-        private readonly Settings.Application AppSettings = Settings.Application.Singleton();
+        private readonly EZCollector.Settings.Application AppSettings = EZCollector.Settings.Application.Singleton();
 
         private GNSSTime m_LastReceivedGNSSTime = null;
         private DateTime m_LastReceivedStdDevTimeStamp;
@@ -57,7 +54,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.GNSS
             Manager.MySelectedProject.OnProjectDataRead += (sender, e) => { if (this != null) SetMappingAndUnitSytem(); };
             m_RTKTimeTimeout = new CancellableTimer(TimeSpan.FromSeconds(NMEA_TIMEOUT_SECONDS), () =>
             {
-                if (Torvoza.Mobile.Application.EZCollector.GNSS.GNSSManager.Singleton().LastStatus == GNSSDriverStatus.ReceiveNewGGA)
+                if (Torvoza.Mobile.Application.EZCollector.GNSS.GNSSManager.Singleton().LastStatus == GNSSDriverStatus.ceConnected)
                 {
                     NoNMEAData = true;
                     MessagingCenter.Send(this, "NoNMEAData");
@@ -65,7 +62,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.GNSS
             }, false, false);
             m_PPTimeTimeout = new CancellableTimer(TimeSpan.FromSeconds(PPDATA_TIMEOUT_SECONDS), () =>
             {
-                if (Torvoza.Mobile.Application.EZCollector.GNSS.GNSSManager.Singleton().LastStatus == GNSSDriverStatus.ReceiveNewGGA)
+                if (Torvoza.Mobile.Application.EZCollector.GNSS.GNSSManager.Singleton().LastStatus == GNSSDriverStatus.ceConnected)
                 {
                     PPAnomaly = true;
                     MessagingCenter.Send(this, "PPAnomaly");
@@ -115,37 +112,37 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.GNSS
             {
                 if (Manager.MySelectedProject.ProjectParameters.Presentation.MeasureUnit == Common.Project.MeasureUnitDefinition.Imperial || Manager.MySelectedProject.ProjectParameters.Presentation.MeasureUnit == Common.Project.MeasureUnitDefinition.USSurvey)
                 {
-                    SetDistUnit(Unit_Length.INTERNAL_TO_INTERNATIONALFOOT);
+                    SetDistUnit(Unit_Length.Feet);
                 }
                 else
                 {
-                    SetDistUnit(Unit_Length.METER);
+                    SetDistUnit(Unit_Length.Meter);
                 }
             }
             else
-                SetDistUnit(Unit_Length.METER);
+                SetDistUnit(Unit_Length.Meter);
 
             if (Manager.MySelectedProject != null && Manager.MySelectedProject.ProjectParameters.Presentation.HeightUnit == Common.Project.MeasureUnitDefinition.Imperial)
             {
-                SetVerticalUnit(Unit_Length.INTERNAL_TO_INTERNATIONALFOOT);
+                SetVerticalUnit(Unit_Length.Feet);
             }
             else
             {
-                SetVerticalUnit(Unit_Length.METER);
+                SetVerticalUnit(Unit_Length.Meter);
             }
 
-            SetProjectionUnit(Unit_Length.METER);
+            SetProjectionUnit(Unit_Length.Meter);
             if (ProjectionManager.Singleton().CurrentMappingUnits != 1)
             {
                 if (Math.Abs(ProjectionManager.Singleton().CurrentMappingUnits - 0.3048) <= 0.000000000001)
                 {
-                    SetProjectionUnit(Unit_Length.INTERNAL_TO_INTERNATIONALFOOT);
+                    SetProjectionUnit(Unit_Length.Feet);
                 }
                 else
                 {
                     if (Math.Abs(ProjectionManager.Singleton().CurrentMappingUnits - 0.304800609601) <= 0.000000000001)
                     {
-                        SetProjectionUnit(Unit_Length.INTERNAL_TO_USFOOT);
+                        SetProjectionUnit(Unit_Length.US_Survey_Feet);
                     }
                 }
             }
@@ -166,10 +163,10 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.GNSS
 
         private void UpdateGNSSSource()
         {
-            bool isCorrected = ((int)AppSettings.GNSS.DriverType >= (int)GNSSDriverType.MOTIONAPP);
+            bool isCorrected = ((int)AppSettings.GNSS.DriverType >= (int)GNSSDriverReceiverType.ceDalnofenPP);
             switch (AppSettings.GNSS.ConnectedThrough)
             {
-                case GNSSDriverConnectionType.MOCK:
+                case GNSSDriverConnectionType.ceInternalAPI:
                     {
                         if (m_LastReceivedGNSSTime != null && Math.Abs((m_LastReceivedMockExtrasTimeStamp - m_LastReceivedGNSSTime.UTC).TotalSeconds) < 2.0)
                             SlnSource = Resources.Language.View_GNSSPosition_GNSSSource_Mock;
@@ -178,25 +175,25 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.GNSS
                         break;
                     }
 
-                case GNSSDriverConnectionType.BLUETOOTH:
+                case GNSSDriverConnectionType.ceBluetooth:
                     {
                         SlnSource = Resources.Language.View_GNSSPosition_GNSSSource_Bluetooth + (isCorrected ? " (PP)" : "");
                         break;
                     }
 
-                case GNSSDriverConnectionType.NETWORK:
+                case GNSSDriverConnectionType.ceNetwork:
                     {
                         SlnSource = Resources.Language.View_GNSSPosition_GNSSSource_Network + (isCorrected ? " (PP)" : "");
                         break;
                     }
 
-                case GNSSDriverConnectionType.SERIAL:
+                case GNSSDriverConnectionType.ceSerial:
                     {
                         SlnSource = Resources.Language.View_GNSSPosition_GNSSSource_Serial + (isCorrected ? " (PP)" : "");
                         break;
                     }
 
-                case GNSSDriverConnectionType.COLLECTORFILE:
+                case GNSSDriverConnectionType.cePlayback:
                     {
                         SlnSource = Resources.Language.View_GNSSPosition_GNSSSource_Playback;
                         break;
@@ -634,7 +631,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.GNSS
                     // GSA with 22,80 as Used PRNs and GGV with GPS,(QZSS,GLONASS) for satellites in view
                     IEnumerable<Constellation> constelsFromSatList = Data.Satellites.Select(x => x.Constel).Distinct();
                     Constellation detectedConstel = GNSSConstellationHelper.GuessWhichConstellation(Data.Satellites, m_SkyPlotListAll); // if a mapping problem occurs, the guess will be used
-                    if (detectedConstel == Constellation.UNDEFINED)
+                    if (detectedConstel == Constellation.Unknown)
                     {
                         foreach (Constellation cst in constelsFromSatList)
                             m_SatCountPerConstel[cst] = 0;
@@ -644,9 +641,9 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.GNSS
 
                     foreach (SatelliteInfo sat in Data.Satellites)
                     {
-                        if (sat.Constel != Constellation.UNDEFINED)
+                        if (sat.Constel != Constellation.Unknown)
                         {
-                            Constellation realConstel = (detectedConstel != Constellation.UNDEFINED) ? detectedConstel : sat.Constel;
+                            Constellation realConstel = (detectedConstel != Constellation.Unknown) ? detectedConstel : sat.Constel;
                             m_SatCountPerConstel[realConstel]++;
                         }
                     }
@@ -794,9 +791,9 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.GNSS
 
         override public Task StatusUpdateAsync(GNSSDriverStatus _status)
         {
-            if (_status == GNSSDriverStatus.ReceiveNewGGA)
+            if (_status == GNSSDriverStatus.ceConnected)
             {
-                if ((int)AppSettings.GNSS.DriverType >= (int)GNSSDriverType.MOTIONAPP)
+                if ((int)AppSettings.GNSS.DriverType >= (int)GNSSDriverReceiverType.ceDalnofenPP)
                 {
                     if (!m_PPTimeTimeout.IsRunning)
                     {
@@ -806,7 +803,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.GNSS
                         });
                     }
                 }
-                if ((int)AppSettings.GNSS.DriverType < (int)GNSSDriverType.MOTIONAPP)
+                if ((int)AppSettings.GNSS.DriverType < (int)GNSSDriverReceiverType.ceDalnofenPP)
                 {
                     if (!m_RTKTimeTimeout.IsRunning)
                     {
@@ -870,7 +867,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.GNSS
         #endregion
         private string GetStatusText(GNSSDriverStatus _status)
         {
-            if (_status == GNSSDriverStatus.ReceiveNewGGA)
+            if (_status == GNSSDriverStatus.ceConnected)
                 return Resources.Language.Setting_GNSS_Connected;
             else
                 return Resources.Language.Setting_GNSS_Disconnected;
@@ -880,23 +877,23 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.GNSS
         {
             switch (solutionType)
             {
-                case GNSSSolutionTypeEnum.NoPositionFix:
+                case GNSSSolutionTypeEnum.ceNoPositionFix:
                     SlnFixType = Torvoza.Mobile.Application.EZCollector.Resources.Language.View_GNSSPosition_SlnType_NoPosFix;
                     break;
 
-                case GNSSSolutionTypeEnum.SatelliteFix:
+                case GNSSSolutionTypeEnum.ceGNSS:
                     SlnFixType = Torvoza.Mobile.Application.EZCollector.Resources.Language.View_GNSSPosition_SlnType_GNSS;
                     break;
 
-                case GNSSSolutionTypeEnum.DGNSS:
+                case GNSSSolutionTypeEnum.ceDGNSS:
                     SlnFixType = Torvoza.Mobile.Application.EZCollector.Resources.Language.View_GNSSPosition_SlnType_DGNSS;
                     break;
 
-                case GNSSSolutionTypeEnum.RTKFixed:
+                case GNSSSolutionTypeEnum.ceRTKFixed:
                     SlnFixType = Torvoza.Mobile.Application.EZCollector.Resources.Language.View_GNSSPosition_SlnType_RTKFixed;
                     break;
 
-                case GNSSSolutionTypeEnum.RTKFloat:
+                case GNSSSolutionTypeEnum.ceRTKFloat:
                     SlnFixType = Torvoza.Mobile.Application.EZCollector.Resources.Language.View_GNSSPosition_SlnType_RTKFloat;
                     break;
 

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 
 using SkiaSharp;
 using Xamarin.Forms;
+using Xamarin.Forms.PlatformConfiguration;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
 using Xamarin.Forms.Xaml;
 using Xamarin.Essentials;
@@ -17,13 +18,10 @@ using Torvoza.Mobile.Application.EZCollector.CustomControls;
 using ZXing;
 using Rg.Plugins.Popup.Extensions;
 using Plugin.Media.Abstractions;
-using Media.Plugin;
 using Torvoza.Mobile.Application.EZCollector.ViewModels;
 using Torvoza.Mobile.Application.EZCollector.Views.Settings;
 using Torvoza.Mobile.Application.EZCollector.GNSS;
 using Torvoza.Mobile.Library.GNSSDriver;
-using Torvoza.Mobile.Application.EZCollector.Providers;
-using Torvoza.Mobile.Application.EZCollector.Processing;
 using Torvoza.Mobile.Application.EZCollector.Resources;
 using Torvoza.Mobile.Application.EZCollector.Interfaces;
 using Plugin.SimpleAudioPlayer;
@@ -68,15 +66,15 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                 m_FirstTimeLoad = false;
 
                 // ~~~~~~~~~~~~~~~ Modification of UI for capture buttons ~~~~~~~~~~~~~~~~~
-                if (Resources.Language.Collecting_Feature_Save.Length <= 6)
+                if (EZCollector.Resources.Language.Collecting_Feature_Save.Length <= 6)
                 {
                     buttonSave.FontSize = buttonSave2.FontSize = Device.Idiom == TargetIdiom.Phone ? 16 : 24;
                 }
-                else if (Resources.Language.Collecting_Feature_Save.Length <= 8)
+                else if (EZCollector.Resources.Language.Collecting_Feature_Save.Length <= 8)
                 {
                     buttonSave.FontSize = buttonSave2.FontSize = Device.Idiom == TargetIdiom.Phone ? 14 : 20;
                 }
-                else if (Resources.Language.Collecting_Feature_Save.Length > 10)
+                else if (EZCollector.Resources.Language.Collecting_Feature_Save.Length > 10)
                 {
                     buttonSave.FontSize = buttonSave2.FontSize = Device.Idiom == TargetIdiom.Phone ? 10 : 15;
                 }
@@ -86,7 +84,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                 }
 
                 // ~~~~~~~~~~~~~~~ Check location and bluetooth mode availability ~~~~~~~~~~~~~~~~~
-                if (AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.NMEAExternal)
+                if (AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.ceInternalAPI)
                 {
                     var status = await Permissions.CheckStatusAsync<Permissions.LocationWhenInUse>();
 
@@ -106,7 +104,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
 
                         if (!enabled)
                         {
-                            if (await DisplayAlert(Resources.Language.Alert_Location_Needed, Resources.Language.Alert_Location_GoToSettings_UWP, Resources.Language.Alert_LocationSettings, Resources.Language.Alert_GenericCancel))
+                            if (await DisplayAlert(EZCollector.Resources.Language.Alert_Location_Needed, EZCollector.Resources.Language.Alert_Location_GoToSettings_UWP, EZCollector.Resources.Language.Alert_LocationSettings, EZCollector.Resources.Language.Alert_GenericCancel))
                             {
                                 DependencyService.Get<IDeviceSettings>().OpenLocationSettings();
                             }
@@ -114,9 +112,9 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                     } 
                     else if (!(DependencyService.Get<IDeviceSettings>().IsLocationEnabled() && statusAlways == PermissionStatus.Granted) || (permissionRequested && Device.RuntimePlatform == Device.iOS))
                     {
-                        string message = Device.RuntimePlatform == Device.iOS ? Resources.Language.Alert_Location_GoToSettings_iOS : Resources.Language.Alert_Location_GoToSettings;
+                        string message = Device.RuntimePlatform == Device.iOS ? EZCollector.Resources.Language.Alert_Location_GoToSettings_iOS : EZCollector.Resources.Language.Alert_Location_GoToSettings;
 
-                        if (await DisplayAlert(Resources.Language.Alert_Location_Needed, message, Resources.Language.Alert_LocationSettings, Resources.Language.Alert_GenericCancel))
+                        if (await DisplayAlert(EZCollector.Resources.Language.Alert_Location_Needed, message, EZCollector.Resources.Language.Alert_LocationSettings, EZCollector.Resources.Language.Alert_GenericCancel))
                         {
                             DependencyService.Get<IDeviceSettings>().OpenLocationSettings();
                         }
@@ -131,22 +129,22 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
 
                 if (Device.RuntimePlatform == Device.UWP)
                 {
-                    if (AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.Bluetooth)
+                    if (AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.ceBluetooth)
                     {
                         bool enabled = await DependencyService.Get<IDeviceSettings>().IsBluetoothEnabledAsync();
 
                         if (!enabled)
                         {
-                            if (await DisplayAlert(Resources.Language.Alert_Bluetooth_Needed, Resources.Language.Alert_Bluetooth_GoToSettings, Resources.Language.Alert_GenericOK, Resources.Language.Alert_GenericCancel))
+                            if (await DisplayAlert(EZCollector.Resources.Language.Alert_Bluetooth_Needed, EZCollector.Resources.Language.Alert_Bluetooth_GoToSettings, EZCollector.Resources.Language.Alert_GenericOK, EZCollector.Resources.Language.Alert_GenericCancel))
                             {
                                 DependencyService.Get<IDeviceSettings>().OpenBluetoothSettings();
                             }
                         }
                     }
                 }
-                else if (AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.Bluetooth && !DependencyService.Get<IDeviceSettings>().IsBluetoothEnabled())
+                else if (AppSettings.GNSS.ConnectionType == GNSSDriverConnectionType.ceBluetooth && !DependencyService.Get<IDeviceSettings>().IsBluetoothEnabled())
                 {
-                    if (await DisplayAlert(Resources.Language.Alert_Bluetooth_Needed, Resources.Language.Alert_Bluetooth_GoToSettings, Resources.Language.Alert_GenericOK, Resources.Language.Alert_GenericCancel))
+                    if (await DisplayAlert(EZCollector.Resources.Language.Alert_Bluetooth_Needed, EZCollector.Resources.Language.Alert_Bluetooth_GoToSettings, EZCollector.Resources.Language.Alert_GenericOK, EZCollector.Resources.Language.Alert_GenericCancel))
                     {
                         DependencyService.Get<IDeviceSettings>().OpenBluetoothSettings();
                     }
@@ -233,7 +231,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
             // make sure that alarms are not given if keeping open the ViewNested screen
             await EvalJavaScriptCommand("stopMeasuringTool()", false);
 
-            if (nestedMode == NestedModeEnum.NONE)
+            if (nestedMode == NestedModeEnum.MAIN)
             {
                 // Setup visibility binding for the edit vertex button. 
                 editVertexModeButton.SetBinding(View.IsVisibleProperty, "CollectingStatusMainFeature.CanEnterVertexEditMode");
@@ -378,142 +376,16 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
             });
         }
 
-        private void ConstructFeatureClassRibbon()
-        {
-            lock (m_ConstructRibbonLock)
-            {
-                Device.BeginInvokeOnMainThread(() => // IMPORTANT : this has to be done from the main thread...
-                {
-                    foreach (View view in m_ButtonFeatureClasses)
-                        buttonsStack.Children.Remove(view);
-                    m_ButtonFeatureClasses.Clear();
-
-                    // Add a button for each different feature class
-                    var listOfFeatureClasses = m_Model.CurrentProject.ListOfFeatureClassesWithForms;
-                    int index = 0;
-                    int columnWidth = (int)Math.Min(Device.Idiom == TargetIdiom.Tablet ? 90 : (Device.Idiom == TargetIdiom.Phone ? 70 : 150), pageCollect.Width / Math.Min(listOfFeatureClasses.Count, 5));
-
-                    foreach (var featureClass in listOfFeatureClasses)
-                    {
-                        var gridCell = new StackLayout()
-                        {
-                            WidthRequest = columnWidth,
-                            VerticalOptions = LayoutOptions.Center
-                        };
-                        // Create the image
-                        var tapCommand = new TapGestureRecognizer();
-                        IntPtr cIndex = new IntPtr(index); // c-style int that will fit the lifetime of the command
-                        tapCommand.Command = new Command(() => OnFeatureClassSelected(cIndex));
-
-                        StackLayout container = new StackLayout();
-                        container.GestureRecognizers.Add(tapCommand);
-
-                        var image = new Image()
-                        {
-                            Source = ImageSource.FromFile("circle_green_outline.png"),
-                            Aspect = Aspect.AspectFit,
-                            Margin = new Thickness(gridCell.WidthRequest / 2.5 - 25, -25, gridCell.WidthRequest / 4 - 30, 0), // value -25 because of the text automatically inserted by Android...
-                            HorizontalOptions = LayoutOptions.Center,
-                            VerticalOptions = LayoutOptions.Start,
-                            HeightRequest = 50
-                        };
-
-                        if (Manager.MyImageCache.ExistsSymbol(featureClass.SymbolID))
-                        {
-                            image = Manager.MyImageCache.GetImageFromSymbolID(featureClass.SymbolID, image.WidthRequest, image.HeightRequest);
-                            image.Aspect = Aspect.AspectFit;
-                            image.Margin = new Thickness(gridCell.WidthRequest / 3.3 - 20, -20, gridCell.WidthRequest / 3.3 - 20, 0);
-                        }
-
-                        gridCell.Children.Add(image);
-                        gridCell.Children.Add(new Label { Text = featureClass.AliasName, TextColor = Color.Black, BackgroundColor = Color.White, WidthRequest = gridCell.WidthRequest / 1.5, HeightRequest = 27, FontSize = m_Model.ButtonTextSize, Margin = new Thickness(gridCell.WidthRequest / 6, 2, gridCell.WidthRequest / 4, 0), LineBreakMode = LineBreakMode.WordWrap, MaxLines = 2, HorizontalTextAlignment = TextAlignment.Center, VerticalTextAlignment = TextAlignment.Center, HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.Start });
-                        container.Children.Add(gridCell);
-
-                        m_ButtonFeatureClasses.Add(container);
-                        buttonsStack.Children.Add(container);
-
-                        ++index;
-                    }
-                });
-            }
-        }
-
         private void ConstructNestedFormsRibbon()
         {
-            lock (m_ConstructRibbonLock)
+            // The nested forms ribbon is built by ConstructNestedFeatureClassRibbon (CollectPage.4), on the main thread
+            Device.BeginInvokeOnMainThread(() =>
             {
-                Device.BeginInvokeOnMainThread(() => // IMPORTANT : this has to be done from the main thread...
+                lock (m_ConstructRibbonLock)
                 {
-                    foreach (View view in m_ButtonNestedForms)
-                        buttonsNestedFormsStack.Children.Remove(view);
-                    m_ButtonNestedForms.Clear();
-
-                    // Add a button for each different feature class
-                    var currentFeature = m_Model.CurrentFeature;
-                    var listOfNestedForms = currentFeature.NestedForms;
-                    int index = 0;
-                    int columnWidth = (int)Math.Min(Device.Idiom == TargetIdiom.Tablet ? 90 : (Device.Idiom == TargetIdiom.Phone ? 70 : 150), pageCollect.Width / Math.Min(listOfNestedForms.Count, 5));
-
-                    var defaultFormItem = new Button() { Text = Manager.MySelectedProject.BetweenLanguages(currentFeature.Alias), BackgroundColor = m_Model.MapeColor, TextColor = Color.White, CornerRadius = 10, FontSize = m_Model.ButtonTextSize, WidthRequest = Device.Idiom == TargetIdiom.Tablet ? 100 : 80, HeightRequest = 40, BorderColor = Color.Black, BorderWidth = 1, Padding = new Thickness(2), IsEnabled = false };
-
-                    buttonsNestedFormsStack.Children.Add(defaultFormItem);
-                    m_ButtonNestedForms.Add(defaultFormItem);
-
-                    if (m_Model.CollectingStatusMainFeature.VertexEditMode)
-                    {
-                        defaultFormItem.BackgroundColor = Color.White;
-                    }
-
-                    foreach (var featureClass in listOfNestedForms)
-                    {
-                        StackLayout container = new StackLayout();
-
-                        var gridCell = new StackLayout()
-                        {
-                            WidthRequest = columnWidth,
-                            VerticalOptions = LayoutOptions.Center
-                        };
-
-                        var tapCommand = new TapGestureRecognizer();
-
-                        IntPtr cIndex = new IntPtr(index); // c-style int that will fit the lifetime of the command
-
-                        tapCommand.Command = new Command(() => OnNestedFormSelected(cIndex));
-
-                        container.GestureRecognizers.Add(tapCommand);
-
-                        var image = new Image()
-                        {
-                            Source = ImageSource.FromFile("circle_green_outline.png"),
-                            Aspect = Aspect.AspectFit,
-                            Margin = new Thickness(gridCell.WidthRequest / 2.5 - 25, -25, gridCell.WidthRequest / 4 - 30, 0),// value -25 because of the text automatically inserted by Android...
-                            HorizontalOptions = LayoutOptions.Center,
-                            VerticalOptions = LayoutOptions.Start,
-                            HeightRequest = 50
-                        };
-
-                        if (Manager.MyImageCache.ExistsSymbol(featureClass.SymbolID))
-                        {
-                            image = Manager.MyImageCache.GetImageFromSymbolID(featureClass.SymbolID, image.WidthRequest, image.HeightRequest);
-                            image.Aspect = Aspect.AspectFit;
-                            image.Margin = new Thickness(gridCell.WidthRequest / 2.5 - 25, -25, gridCell.WidthRequest / 4 - 30, 0);// value -25 because of the text automatically inserted by Android...
-                        }
-
-                        gridCell.Children.Add(image);
-
-                        var label = new Label { Text = Manager.MySelectedProject.BetweenLanguages(featureClass.Alias), TextColor = Color.Black, BackgroundColor = Color.White, WidthRequest = gridCell.WidthRequest / 1.5, HeightRequest = 54, FontSize = m_Model.ButtonTextSize, Margin = new Thickness(gridCell.WidthRequest / 6, 2, gridCell.WidthRequest / 4, 0), LineBreakMode = LineBreakMode.WordWrap, MaxLines = 3, HorizontalTextAlignment = TextAlignment.Center, VerticalTextAlignment = TextAlignment.Center, HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.Start };
-                        gridCell.Children.Add(label);
-
-                        container.Children.Add(gridCell);
-
-                        m_ButtonNestedForms.Add(container);
-                        buttonsNestedFormsStack.Children.Add(container);
-
-                        ++index;
-                    }
-                    viewNestedStack.IsVisible = m_Model.MyFeature.ShowNestedForms;
-                });
-            }
+                    ConstructNestedFeatureClassRibbon();
+                }
+            });
         }
 
         private void FeatureSelected(object sender, SelectedItemChangedEventArgs e)

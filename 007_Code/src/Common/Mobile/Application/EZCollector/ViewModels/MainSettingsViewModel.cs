@@ -6,7 +6,6 @@ using Torvoza.Common.Dictionary;
 using Torvoza.Common;
 using Torvoza.Common.Project;
 using Torvoza.Common.Pomme;
-using Torvoza.Mobile.Application.EZCollector.Controls;
 using Torvoza.Mobile.Application.EZCollector.DataManagement;
 using Torvoza.Mobile.Application.EZCollector.Helpers;
 using Torvoza.Mobile.Application.EZCollector.Interfaces;
@@ -36,7 +35,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
     private string m_InAppDebug;
     private bool inAppUserPurchaseAction;
     private ICollectorAlertMessage m_AlertMessage;
-    private readonly Settings.Application AppSettings;
+    private readonly Torvoza.Mobile.Application.EZCollector.Settings.Application AppSettings;
     private string m_FeatureSyncLabel;
     private string m_MediaSyncLabel;
     private string m_MaxPDOP;
@@ -220,10 +219,10 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
             {
               if (res.TryGetValue("LicenseSource", out JToken sourceToken) && res.TryGetValue("LicenseType", out JToken typeToken) && res.TryGetValue("Duration", out JToken durationToken))
               {
-                LicenseType licenceType = (LicenseType)(int)typeToken;
-                _ = (LicenseSource)(int)sourceToken;
+                LicenseTypeEnum licenceType = (LicenseTypeEnum)(int)typeToken;
+                _ = (LicenseSourceEnum)(int)sourceToken;
                 LicenseDurationEnum licenceDuration = (LicenseDurationEnum)(int)durationToken;
-                if (licenceType == LicenseType.Mobile)
+                if (licenceType == LicenseTypeEnum.Mobile)
                 {
                   isDemo = false;
                   if (licenceDuration == LicenseDurationEnum.Demo)
@@ -588,7 +587,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
       }
     }
 
-    public bool IsDev { get; } = !Xamarin.Essentials.AppInfo.PackageName.Equals("com.torvoza.collector", StringComparison.OrdinalIgnoreCase);
+    public bool IsDev { get; } = !Xamarin.Essentials.AppInfo.PackageName.Equals("com.torvoza.onpozcollect", StringComparison.OrdinalIgnoreCase);
 
     public string SelectedProjectLabel
     {
@@ -621,7 +620,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
     public MainSettingsViewModel(ICollectorAlertMessage alertMessage)
     {
       m_AlertMessage = alertMessage;
-      AppSettings = Settings.Application.Singleton();
+      AppSettings = Torvoza.Mobile.Application.EZCollector.Settings.Application.Singleton();
       CellularDataEnabledOnOfflineMaps = AppSettings.UseCellularForOfflineMapsAndGeoids;
       CellularDataEnabledOnMedia = AppSettings.UseCellularForMedia;
       DeleteMediaAfterSync = AppSettings.DeleteMediaAfterSync;
@@ -743,9 +742,9 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
       }
       MinAccuracy =
       (isImperial ? String.Format("{0:F" + decimals.ToString() + "} {1}", acc,
-                                                      UnitFormatHelper.GetLengthUnitShort(Unit_Length.Unit_Ft))
+                                                      UnitFormatHelper.GetLengthUnitShort(Unit_Length.Feet))
       : String.Format("{0:F" + decimals.ToString() + "} {1}", acc,
-                                                      UnitFormatHelper.GetLengthUnitShort(Unit_Length.Unit_M)));
+                                                      UnitFormatHelper.GetLengthUnitShort(Unit_Length.Meter)));
     }
 
     private void SetAntennaHeight()
@@ -772,9 +771,9 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
         decimals = 2;
       }
       AntennaHeight = (isImperial ? String.Format("{0:F" + decimals.ToString() + "} {1}", height,
-                                                UnitFormatHelper.GetLengthUnitShort(Unit_Length.Unit_Ft))
+                                                UnitFormatHelper.GetLengthUnitShort(Unit_Length.Feet))
       : String.Format("{0:F" + decimals.ToString() + "} {1}", height,
-                                                UnitFormatHelper.GetLengthUnitShort(Unit_Length.Unit_M)));
+                                                UnitFormatHelper.GetLengthUnitShort(Unit_Length.Meter)));
     }
 
     private void SetUnits()
@@ -793,25 +792,25 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
           break;
         case AreaUnitDefinition.Unknown:
         case AreaUnitDefinition.SquareMeter:
-          AreaUnits = UnitFormatHelper.GetAreaUnitLongAndShort(Unit_Area.Unit_M2);
+          AreaUnits = UnitFormatHelper.GetAreaUnitLongAndShort(Unit_Area.Meters_2);
           return;
         case AreaUnitDefinition.Hectare:
-          AreaUnits = UnitFormatHelper.GetAreaUnitLongAndShort(Unit_Area.Unit_Ha);
+          AreaUnits = UnitFormatHelper.GetAreaUnitLongAndShort(Unit_Area.Hectare);
           return;
         case AreaUnitDefinition.SquareKilometer:
-          AreaUnits = UnitFormatHelper.GetAreaUnitLongAndShort(Unit_Area.Unit_Km2);
+          AreaUnits = UnitFormatHelper.GetAreaUnitLongAndShort(Unit_Area.KM_2);
           return;
         case AreaUnitDefinition.SquareFoot:
-          AreaUnits = UnitFormatHelper.GetAreaUnitLongAndShort(Unit_Area.Unit_Ft2);
+          AreaUnits = UnitFormatHelper.GetAreaUnitLongAndShort(Unit_Area.Feet_2);
           return;
         case AreaUnitDefinition.SquareYard:
-          AreaUnits = UnitFormatHelper.GetAreaUnitLongAndShort(Unit_Area.Unit_Yd2);
+          AreaUnits = UnitFormatHelper.GetAreaUnitLongAndShort(Unit_Area.Yard_2);
           return;
         case AreaUnitDefinition.Acre:
-          AreaUnits = UnitFormatHelper.GetAreaUnitLongAndShort(Unit_Area.Unit_Acre);
+          AreaUnits = UnitFormatHelper.GetAreaUnitLongAndShort(Unit_Area.Acre);
           return;
         case AreaUnitDefinition.SquareMile:
-          AreaUnits = UnitFormatHelper.GetAreaUnitLongAndShort(Unit_Area.Unit_Ml2);
+          AreaUnits = UnitFormatHelper.GetAreaUnitLongAndShort(Unit_Area.Miles_2);
           return;
       }
       AreaUnits = "?";
@@ -840,19 +839,19 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
     {
       switch (AppSettings.GNSS.ConnectionType)
       {
-        case GNSSDriverConnectionType.InternalGNSS:
+        case GNSSDriverConnectionType.ceInternalAPI:
           SelectedGNSSSource = Language.View_GNSSPosition_GNSSSource_Internal;
           break;
-        case GNSSDriverConnectionType.Bluetooth:
+        case GNSSDriverConnectionType.ceBluetooth:
           SelectedGNSSSource = Language.View_GNSSPosition_GNSSSource_Bluetooth;
           break;
-        case GNSSDriverConnectionType.Network:
+        case GNSSDriverConnectionType.ceNetwork:
           SelectedGNSSSource = Language.View_GNSSPosition_GNSSSource_Network;
           break;
-        case GNSSDriverConnectionType.Serial:
+        case GNSSDriverConnectionType.ceSerial:
           SelectedGNSSSource = Language.View_GNSSPosition_GNSSSource_Serial;
           break;
-        case GNSSDriverConnectionType.File:
+        case GNSSDriverConnectionType.cePlayback:
           SelectedGNSSSource = Language.View_GNSSPosition_GNSSSource_Playback;
           break;
         default:

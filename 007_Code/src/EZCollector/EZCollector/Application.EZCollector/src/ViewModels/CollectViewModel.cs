@@ -12,17 +12,13 @@ using Torvoza.Common.Location;
 using Xamarin.Essentials;
 using Torvoza.Mobile.Application.EZCollector.Interfaces;
 using Torvoza.Mobile.Application.EZCollector.Helpers;
-using Torvoza.Mobile.Application.EZCollector.Custom_Controls;
 using Xamarin.Forms;
 using Torvoza.Mobile.Application.EZCollector.Web;
 using Torvoza.Mobile.Library.FileAccess;
 using System.Globalization;
 using Torvoza.Common.Project;
 using Newtonsoft.Json.Linq;
-using Torvoza.Mobile.Application.EZCollector.Pages;
 using Torvoza.Mobile.Application.EZCollector.Resources;
-using Torvoza.GNSS;
-using Torvoza.Common.GeometryAttributes;
 
 namespace Torvoza.Mobile.Application.EZCollector.ViewModels
 {
@@ -193,16 +189,16 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                 HistoryItem historyEntry = MyFeature.CreateHistoryEntry(HistoryActions.Delete, null, deleteUtcTimeStamp);
                 Manager.MySelectedProject.HistoryList.Add(historyEntry);
                 Manager.MySelectedProject.CurrentSession.HasData = true;
-                bool bSuccess = await Manager.MySelectedProject.InsertOrReplaceEntryToDBAsync(featureItem: null, historyItem: historyEntry, sessionItem: Manager.MySelectedProject.CurrentSession);
+                bool bSuccess = await Manager.MySelectedProject.InsertOrReplaceEntryToDBAsync(featureToInsert: null, historyToInsert: historyEntry, sessionToInsert: Manager.MySelectedProject.CurrentSession);
                 if (bSuccess)
                 {
                     // verify that everything has been saved into the DB:
-                    bSuccess = await Manager.MySelectedProject.VerifyInsertionToDBAsync(featureItem: null, historyItem: historyEntry, sessionItem: Manager.MySelectedProject.CurrentSession);
+                    bSuccess = await Manager.MySelectedProject.VerifyInsertionToDBAsync(featureToTest: null, historyToTest: historyEntry, sessionToTest: Manager.MySelectedProject.CurrentSession);
                 }
                 if (bSuccess)
                 {
                     // if feature info is successfully stored in history table, then delete feature+metadata  
-                    await Manager.MySelectedProject.DeleteEntryFromDBAsync(featureItem: MyFeature, taggedPhoto: null, ConversationAudio: null);
+                    await Manager.MySelectedProject.DeleteEntryFromDBAsync(featureToDelete: MyFeature);
                 }
 
                 MessagingCenter.Send<CollectViewModel, string>(this, "FeatureChangedId", MyFeature.FeatureGUID);
@@ -533,7 +529,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                 }
                 else if (FeatureGeometryType == GeometryType.Polygon)
                 {
-                    CollectingStatusCurrentFeature.CollectedStatus = CurrentFeature.LocationObject.Locations.Count > 2 ? CollectStatusEnum.COLLECTED_POLYGON : CollectStatusEnum.NOT_COLLECTED;
+                    CollectingStatusCurrentFeature.CollectedStatus = CurrentFeature.LocationObject.Locations.Count > 2 ? CollectStatusEnum.COLLECTED_POLY : CollectStatusEnum.NOT_COLLECTED;
                 }
                 CollectingStatusCurrentFeature.Action = CollectActionEnum.NONE;
             }

@@ -3,7 +3,6 @@ using Torvoza.Common.Project;
 using Torvoza.Mobile.Application.EZCollector.CustomControls;
 using Torvoza.Mobile.Application.EZCollector.DataManagement;
 using Torvoza.Mobile.Application.EZCollector.Interfaces;
-using Torvoza.Mobile.Application.EZCollector.Utilities.Base;
 using Torvoza.Mobile.Application.EZCollector.ViewModels;
 using Torvoza.Mobile.Application.EZCollector.Views.Settings;
 using Torvoza.Mobile.Application.EZCollector.Web;

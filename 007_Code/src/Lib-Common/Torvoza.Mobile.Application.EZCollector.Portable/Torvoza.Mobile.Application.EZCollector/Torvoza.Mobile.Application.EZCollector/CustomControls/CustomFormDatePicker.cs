@@ -151,7 +151,7 @@ namespace Torvoza.Mobile.Application.EZCollector.CustomControls
             if (propertyName == StatusProperty.PropertyName)
             {
 
-                if (Status == EntryStatusEnum.VALID || Status == EntryStatusEnum.INVALID)
+                if (Status == EntryStatusEnum.UNCHANGED || Status == EntryStatusEnum.INVALID)
                 {
                     _dateEntry.TextColor = Color.Gray;
                 }

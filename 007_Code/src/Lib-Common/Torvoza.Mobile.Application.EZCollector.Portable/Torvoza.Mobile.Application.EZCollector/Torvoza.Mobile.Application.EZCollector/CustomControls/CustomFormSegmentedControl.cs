@@ -4,7 +4,6 @@ using System.Collections.Generic;
 
 using Xamarin.Forms;
 
-using Xamarin.CommunityToolkit.ObjectModel;
 
 using Plugin.Segmented.Control;
 using Xamarin.Essentials;

@@ -294,13 +294,12 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
 
 			MappingEntryElements.Children.Add(m_UnitsEntry);
 
-			AreaUnitsList.Add(AreaUnitDefinition.Meter.AsInt(), UnitFormatHelper.GetAreaUnitLongAndShort((Unit_Area)AreaUnitDefinition.Meter));
+			AreaUnitsList.Add(AreaUnitDefinition.SquareMeter.AsInt(), UnitFormatHelper.GetAreaUnitLongAndShort((Unit_Area)AreaUnitDefinition.SquareMeter));
 			AreaUnitsList.Add(AreaUnitDefinition.Hectare.AsInt(), UnitFormatHelper.GetAreaUnitLongAndShort((Unit_Area)AreaUnitDefinition.Hectare));
-			AreaUnitsList.Add(AreaUnitDefinition.Feet.AsInt(), UnitFormatHelper.GetAreaUnitLongAndShort((Unit_Area)AreaUnitDefinition.Feet));
+			AreaUnitsList.Add(AreaUnitDefinition.SquareFoot.AsInt(), UnitFormatHelper.GetAreaUnitLongAndShort((Unit_Area)AreaUnitDefinition.SquareFoot));
 			AreaUnitsList.Add(AreaUnitDefinition.Acre.AsInt(), UnitFormatHelper.GetAreaUnitLongAndShort((Unit_Area)AreaUnitDefinition.Acre));
-			AreaUnitsList.Add(AreaUnitDefinition.Mile.AsInt(), UnitFormatHelper.GetAreaUnitLongAndShort((Unit_Area)AreaUnitDefinition.Mile));
-			AreaUnitsList.Add(AreaUnitDefinition.Kilometer.AsInt(), UnitFormatHelper.GetAreaUnitLongAndShort((Unit_Area)AreaUnitDefinition.Kilometer));
-			AreaUnitsList.Add(AreaUnitDefinition.USSurveyAcre.AsInt(), UnitFormatHelper.GetAreaUnitLongAndShort((Unit_Area)AreaUnitDefinition.USSurveyAcre));
+			AreaUnitsList.Add(AreaUnitDefinition.SquareMile.AsInt(), UnitFormatHelper.GetAreaUnitLongAndShort((Unit_Area)AreaUnitDefinition.SquareMile));
+			AreaUnitsList.Add(AreaUnitDefinition.SquareKilometer.AsInt(), UnitFormatHelper.GetAreaUnitLongAndShort((Unit_Area)AreaUnitDefinition.SquareKilometer));
 
 			m_AreaUnitsEntry = new CustomFormPicker
 			{
@@ -537,24 +536,28 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
 					}
 				}
 
-				m_GeoidEntry.ItemsSource = u_GeoidsList;
-				m_GeoidEntry.PropertyToDisplay = "Name";
-				m_GeoidEntry.SelectedItem = SelectedGeoid ?? DefaultGeoid;
-
-				m_GeoidEntry.SelectedIndexChanged += (sender, e) =>
+				// the picker belongs to the UI: filled on the main thread
+				Device.BeginInvokeOnMainThread(() =>
 				{
-					var v = ((CustomFormPicker)sender);
-					SelectedGeoid = (GeoidDefinition)v.SelectedItem;
+					m_GeoidEntry.ItemsSource = u_GeoidsList;
+					m_GeoidEntry.PropertyToDisplay = "Name";
+					m_GeoidEntry.SelectedItem = SelectedGeoid ?? DefaultGeoid;
 
-					if (SelectedGeoid.Name != m_InitialGeoidName)
+					m_GeoidEntry.SelectedIndexChanged += (sender, e) =>
 					{
-						v.Status = CustomFormEntryAbstract.EntryStatusEnum.CHANGED;
-					}
-					else
-					{
-						v.Status = CustomFormEntryAbstract.EntryStatusEnum.UNCHANGED;
-					}
-				};
+						var v = ((CustomFormPicker)sender);
+						SelectedGeoid = (GeoidDefinition)v.SelectedItem;
+
+						if (SelectedGeoid.Name != m_InitialGeoidName)
+						{
+							v.Status = CustomFormEntryAbstract.EntryStatusEnum.CHANGED;
+						}
+						else
+						{
+							v.Status = CustomFormEntryAbstract.EntryStatusEnum.UNCHANGED;
+						}
+					};
+				});
 			});
 
 

@@ -14,6 +14,7 @@ using Torvoza.Common.Project;
 using Torvoza.Common.SVG;
 using Torvoza.Common.Dictionary;
 using Torvoza.Mobile.Application.EZCollector.DataModels;
+using DepLang = Torvoza.Mobile.Application.EZCollector.Resources.Language;
 
 namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
 {   
@@ -59,12 +60,12 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
             ItemLabelBaseMap = new AutoSizeLabel();
 
             UnitContainerHeight = 50;
-            Title = Resources.Language.Layers_LayersListTitle;                               
+            Title = DepLang.Layers_LayersListTitle;                               
 
             var scrollView = new ScrollView();
             var container = new StackLayout { Spacing = 0 };
 
-            container.Children.Add(new CustomListItem { Title = Resources.Language.MainSettings_Item_Forms, ImageFileName = "icon_Project_FeatureClasses.svg" });
+            container.Children.Add(new CustomListItem { Title = DepLang.MainSettings_Item_Forms, ImageFileName = "icon_Project_FeatureClasses.svg" });
             container.Children.Add(new StackLayout { Spacing = 0 }.Margin(new Thickness(35, 0, 0, 0)).Assign(out formsMenu));
             container.Children.Add(new StackLayout()
             {
@@ -72,7 +73,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
                 BackgroundColor = Color.FromHex("#EEEEEE")
             });
 
-            container.Children.Add(new CustomListItem { Title = Resources.Language.Setting_Layers_Maps, ImageFileName = "icon_Project_Layers.svg" });
+            container.Children.Add(new CustomListItem { Title = DepLang.Setting_Layers_Maps, ImageFileName = "icon_Project_Layers.svg" });
             container.Children.Add(new StackLayout()
             {
                 HeightRequest = 1,
@@ -90,7 +91,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
             container.Children.Add(new StackLayout { Spacing = 0 }.Margin(new Thickness(35, 0, 0, 0)).Assign(out wmsMenu));
             container.Children.Add(new StackLayout { Spacing = 0 }.Margin(new Thickness(35, 0, 0, 0)).Assign(out offlineMenu));
 
-            container.Children.Add(new CustomListItem { Title = Resources.Language.MapToolsAndControls, ImageFileName = "icon_Map_Tools.svg" });
+            container.Children.Add(new CustomListItem { Title = DepLang.MapToolsAndControls, ImageFileName = "icon_Map_Tools.svg" });
             container.Children.Add(new StackLayout()
             {
                 HeightRequest = 1,
@@ -280,7 +281,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
                                                            });
             trackContainer.Children.Add(new AutoSizeLabel
             {
-                Text = Resources.Language.Layers_Item_Track,
+                Text = DepLang.Layers_Item_Track,
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 VerticalOptions = LayoutOptions.Center
             });
@@ -344,7 +345,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
 
                 var UnavailableLabel = new Label()
                 {
-                    Text = Resources.Language.Setting_Layers_Unavailable,
+                    Text = DepLang.Setting_Layers_Unavailable,
                     IsVisible = false,
                     HorizontalOptions = LayoutOptions.End,
                     VerticalOptions = LayoutOptions.Center
@@ -422,7 +423,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
 
             var mapName = new AutoSizeLabel
             {
-                Text = Resources.Language.Setting_Layers_BaseMap,
+                Text = DepLang.Setting_Layers_BaseMap,
                 HorizontalOptions = LayoutOptions.StartAndExpand,
                 VerticalOptions = LayoutOptions.Center,
                 TextColor = Color.Black,
@@ -486,7 +487,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
 
             var mapItemName1 = new AutoSizeLabel
             {
-                Text = Resources.Language.MapZoomControl,
+                Text = DepLang.MapZoomControl,
                 HorizontalOptions = LayoutOptions.StartAndExpand,
                 VerticalOptions = LayoutOptions.Center,
                 TextColor = Color.Black,
@@ -524,7 +525,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
 
             var mapItemName2 = new AutoSizeLabel
             {
-                Text = Resources.Language.MapMeasureTool,
+                Text = DepLang.MapMeasureTool,
                 HorizontalOptions = LayoutOptions.StartAndExpand,
                 VerticalOptions = LayoutOptions.Center,
                 TextColor = Color.Black,
@@ -565,7 +566,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
 
             var mapItemName3 = new AutoSizeLabel
             {
-                Text = Resources.Language.MapLabels,
+                Text = DepLang.MapLabels,
                 HorizontalOptions = LayoutOptions.StartAndExpand,
                 VerticalOptions = LayoutOptions.Center,
                 TextColor = Color.Black,
