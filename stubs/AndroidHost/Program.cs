@@ -136,8 +136,12 @@ namespace AndroidHost
         static string Render()
         {
             var text = new StringBuilder();
+            // the pages on screen, from the top one down through the navigation and tabbed pages to the current one
+            var chain = new List<string>();
+            for (Page shownPage = Screen.TopPage; shownPage != null; shownPage = (shownPage as IPageContainer<Page>)?.CurrentPage)
+                chain.Add(Describe(shownPage));
             Page page = Screen.CurrentPage;
-            text.AppendLine("== " + (page == null ? "(no page)" : Describe(page)));
+            text.AppendLine("== " + (chain.Count == 0 ? "(no page)" : string.Join(" > ", chain)));
             if (page != null)
                 RenderChildren(page, text, 1);
             foreach (Element popup in Popups())

@@ -50,7 +50,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
 
                 if (WebPageHasInitialized)
                 {
-                    await m_JS?.EvalJavaScriptCommand($"removeUserMarker()");
+                    await (m_JS ?? s_NoMap).EvalJavaScriptCommand($"removeUserMarker()");
                 }
 
                 return;
@@ -148,7 +148,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
 
                 if (!m_FirstPositionReceived)
                 {
-                    await m_JS?.EvalJavaScriptCommand($"centerMapOnUser(17)");
+                    await (m_JS ?? s_NoMap).EvalJavaScriptCommand($"centerMapOnUser(17)");
                     m_FirstPositionReceived = true;
                 }
 
@@ -202,7 +202,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
 
                     if (isAdded && WebPageHasInitialized)
                     {
-                        await m_JS?.EvalJavaScriptCommand(string.Format(CultureInfo.InvariantCulture, "addPointToTrace([{0}, {1}])", CurrentLocation.LatitudeDegree, CurrentLocation.LongitudeDegree));
+                        await (m_JS ?? s_NoMap).EvalJavaScriptCommand(string.Format(CultureInfo.InvariantCulture, "addPointToTrace([{0}, {1}])", CurrentLocation.LatitudeDegree, CurrentLocation.LongitudeDegree));
                     }
                 }
             }
@@ -519,6 +519,21 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
             return completedLocation;
         }
 
+        // A number attribute value as a double (boxed int, double or text); NaN when it is no number
+        private static double? ToNullableDouble(object value)
+        {
+            if (value == null || (value is string text && string.IsNullOrWhiteSpace(text)))
+                return null;
+            try
+            {
+                return Convert.ToDouble(value, System.Globalization.CultureInfo.InvariantCulture);
+            }
+            catch (Exception)
+            {
+                return double.NaN;
+            }
+        }
+
         public void CheckIfAnyAttributeHasChanged()
         {
             Boolean hasChangedAttr = false;
@@ -533,7 +548,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                     {
                         if (item.AttrDef.Format == AttributeFormat.Double)
                         {
-                            if (((double?)item.AttributeValue) != ((double?)savedValue))
+                            if (ToNullableDouble(item.AttributeValue) != ToNullableDouble(savedValue))
                             {
                                 hasChangedAttr = true;
                                 item.HasChanged = hasChangedAttr;
@@ -561,7 +576,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                         {
                             if (item.AttrDef.Metadata.Info == MetadataInfo.AntennaHeightM)
                             {
-                                if (((double?)item.AttributeValue) != ((double?)savedValue))
+                                if (ToNullableDouble(item.AttributeValue) != ToNullableDouble(savedValue))
                                 {
                                     hasChangedAttr = true;
                                     item.HasChanged = hasChangedAttr;

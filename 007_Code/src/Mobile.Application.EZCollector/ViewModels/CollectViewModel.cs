@@ -157,6 +157,8 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                                         retry = false;
                                         if (CurrentFeature.LocationObject != null)
                                         {
+                                            if (CurrentFeature.LocationObject.NFCWrite == null)
+                                                CurrentFeature.LocationObject.NFCWrite = new NFCWriteDefinition();
                                             CurrentFeature.LocationObject.NFCWrite.DateTimeUTCAsDateTime = DateTime.UtcNow;
                                             LocationHasChanged = true;
                                         }
@@ -394,10 +396,12 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                     MessagingCenter.Send(this, "FeatureListChanged");
 
                     // Call StopCollect after features have been recreated from history
+                    // (StopCollect goes back to the parent of a nested feature: remember which one was saved)
+                    bool savedNestedFeature = IsNestedFeature;
                     await StopCollect(false);
 
                     await Task.Delay(2000); //give a few more second to display the image in FormView
-                    if (IsNestedFeature)
+                    if (savedNestedFeature)
                     {
                         IsSavingNestedFeature = false;
                     }

@@ -224,11 +224,11 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                             //Description v4.5.8 and v4.6
                             else
                             {
-                                if (desiredVertexNumber < m_Model.MyFeature.LocationObject.Locations.Count)
+                                if (desiredVertexNumber < m_Model.CurrentFeature.LocationObject.Locations.Count)
                                 {
-                                    string targetLat = m_Model.MyFeature.LocationObject.Locations[desiredVertexNumber]
+                                    string targetLat = m_Model.CurrentFeature.LocationObject.Locations[desiredVertexNumber]
                                         .Position.Latest.LatitudeDD.ToString(CultureInfo.InvariantCulture);
-                                    string targetLon = m_Model.MyFeature.LocationObject.Locations[desiredVertexNumber]
+                                    string targetLon = m_Model.CurrentFeature.LocationObject.Locations[desiredVertexNumber]
                                         .Position.Latest.LongitudeDD.ToString(CultureInfo.InvariantCulture);
                                     m_Model.WebViewNavigatingUrl = "MapAndFeatureClicked:" + pnt[1] + "," +
                                                                    pnt[2] + "," + targetLat + "," + targetLon;
@@ -303,7 +303,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                         sbQueryResult.Append("]");
                         
 
-                        return Encoding.ASCII.GetBytes(sbQueryResult.ToString());
+                        return Encoding.UTF8.GetBytes(sbQueryResult.ToString());
                     }
                 }
                 catch (Exception e)
@@ -338,7 +338,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                             // Check if MBTILES zoom level is supported
                             int minZoom = db.ExecuteScalar<int>("SELECT value FROM metadata WHERE name = 'minzoom'");
                             int maxZoom = db.ExecuteScalar<int>("SELECT value FROM metadata WHERE name = 'maxzoom'");
-                            if (z >= minZoom || z <= maxZoom)
+                            if (z >= minZoom && z <= maxZoom)
                             {
                                 // https://github.com/mapbox/mbtiles-spec/blob/master/1.2/spec.md#content
                                 // Convert from OSM or SlippyMap Y to TMS

@@ -19,7 +19,7 @@ public partial class CollectPage : ContentPage
 			customFormTextEntry.Text = attributeItem.AttrDef.Text?.Default?.Value ?? "";
 			return;
 		}
-		if (attributeView is CustomNumericEntry customNumericEntry)
+		if (attributeView is CustomFormNumericEntry customNumericEntry)
 		{
 			if (attributeItem.AttrDef.Double != null && attributeItem.AttrDef.Double.Default != null)
 			{

@@ -381,7 +381,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
 
             MessagingCenter.Subscribe<MapsSelectorPage>(this, "BaseMapChanged",  async (sender) =>
             {
-                await m_JS?.EvalJavaScriptCommand(String.Format("setTileProvider('{0}')", Enum.GetName(typeof(BaseMapProvider), (BaseMapProvider)AppSettings.BaseMap)));
+                await (m_JS ?? s_NoMap).EvalJavaScriptCommand(String.Format("setTileProvider('{0}')", Enum.GetName(typeof(BaseMapProvider), (BaseMapProvider)AppSettings.BaseMap)));
             });
 
 
@@ -390,11 +390,11 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
             {
                 if (arg)
                 {
-                    await m_JS?.EvalJavaScriptCommand("showTrace()");
+                    await (m_JS ?? s_NoMap).EvalJavaScriptCommand("showTrace()");
                 }
                 else
                 {
-                    await m_JS?.EvalJavaScriptCommand("hideTrace()");
+                    await (m_JS ?? s_NoMap).EvalJavaScriptCommand("hideTrace()");
                 }
             });
 
@@ -402,11 +402,11 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
             {
                 if (arg)
                 {
-                    await m_JS?.EvalJavaScriptCommand("addZoomControl()");
+                    await (m_JS ?? s_NoMap).EvalJavaScriptCommand("addZoomControl()");
                 }
                 else
                 {
-                    await m_JS?.EvalJavaScriptCommand("removeZoomControl()");
+                    await (m_JS ?? s_NoMap).EvalJavaScriptCommand("removeZoomControl()");
                 }
             });
 
@@ -414,11 +414,11 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
             {
                 if (arg)
                 {
-                    await m_JS?.EvalJavaScriptCommand("addMeasureTool()");
+                    await (m_JS ?? s_NoMap).EvalJavaScriptCommand("addMeasureTool()");
                 }
                 else
                 {
-                    await m_JS?.EvalJavaScriptCommand("removeMeasureTool()");
+                    await (m_JS ?? s_NoMap).EvalJavaScriptCommand("removeMeasureTool()");
                 }
             });
 
@@ -432,7 +432,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                 }
                 else
                 {
-                    await m_JS?.EvalJavaScriptCommand("removeAllLabels()");
+                    await (m_JS ?? s_NoMap).EvalJavaScriptCommand("removeAllLabels()");
                 }
             });
 
@@ -456,7 +456,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                 this.GNSSAvailable = false;
 
                 // no more position
-                await m_JS?.EvalJavaScriptCommand("removeUserMarker()");
+                await (m_JS ?? s_NoMap).EvalJavaScriptCommand("removeUserMarker()");
             });
 
             // symbology visibility (forms)
@@ -467,7 +467,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                     int formId = kvp.Key;
                     if (kvp.Value)
                     {
-                        await m_JS?.EvalJavaScriptCommand(String.Format("showForm({0})", formId));
+                        await (m_JS ?? s_NoMap).EvalJavaScriptCommand(String.Format("showForm({0})", formId));
 
                         // Remove this form id from the list of hidden forms
                         int index = m_HiddenFormIds.IndexOf(formId);
@@ -478,7 +478,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                     }
                     else
                     {
-                        await m_JS?.EvalJavaScriptCommand(String.Format("hideForm({0})", formId));
+                        await (m_JS ?? s_NoMap).EvalJavaScriptCommand(String.Format("hideForm({0})", formId));
 
                         // Add this form id to the list of hidden forms
                         if (m_HiddenFormIds.IndexOf(formId) == -1)

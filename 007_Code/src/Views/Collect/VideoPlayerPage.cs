@@ -83,7 +83,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
             if (string.IsNullOrWhiteSpace(videoFilename))
             {
                 stackInfo.IsVisible = true;
-                messageLabel.Text = Language.Collecting_Image_Unavailable;
+                messageLabel.Text = Language.Collecting_Video_Unavailable;
                 return;
             }
 

@@ -162,7 +162,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                               CollectingStatusCurrentFeature.CurrentVertexIndex < CurrentFeature.LocationObject.Locations.Count)
                         {
                             m_JS?.EvalJavaScriptCommand(
-                                string.Format("setVertexMarker(\"{0}\",{1},{2})",
+                                string.Format("setVertexMarker(\"{0}\",{1},{2},\"{3}\")",
                                     CurrentFeature.FeatureGUID,
                                     CollectingStatusCurrentFeature.CurrentVertexIndex,
                                     CollectingStatusCurrentFeature.EditGeometryMode ? "true" : "false",
@@ -328,7 +328,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                     }
 
                     VertexSliderMin = (CurrentFeature.LocationObject.Locations.Count) <= 1 ? -1 : 0;
-                    VertexSliderMax = (CurrentFeature.LocationObject.Locations.Count) > 1 ? CurrentFeature.LocationObject.Locations.Count - 1 : 1;
+                    VertexSliderMax = (CurrentFeature.LocationObject.Locations.Count) > 1 ? CurrentFeature.LocationObject.Locations.Count - 1 : 0;
                     VertexSliderValue = CollectingStatusCurrentFeature.CurrentVertexIndex; 
 
                     locationHasChanged = LocationHasChanged = true;

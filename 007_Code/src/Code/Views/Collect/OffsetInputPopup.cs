@@ -1,3 +1,4 @@
+using System;
 using Xamarin.CommunityToolkit.Markup;
 using Xamarin.CommunityToolkit.UI.Views;
 using Xamarin.Forms;
@@ -31,7 +32,8 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
             isImperial = Manager.MySelectedProject.ProjectParameters.Presentation.MeasureUnit == MeasureUnitDefinition.Imperial || Manager.MySelectedProject.ProjectParameters.Presentation.MeasureUnit == MeasureUnitDefinition.USSurvey;
             if (isImperial)
             {
-                conversionFactor = 0.3048; //Same as CustomFormNumericEntry.cs, but we need it here for offset validations.
+                // feet to metres (international or US survey foot), for the offset validations, which are done in metres
+                conversionFactor = Manager.MySelectedProject.ProjectParameters.Presentation.MeasureUnit == MeasureUnitDefinition.USSurvey ? 0.304800609601 : 0.3048;
             }
             if (currentOffset != null)
             {
@@ -144,7 +146,8 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
             CustomFormNumericEntry offsetDistanceEntry = (CustomFormNumericEntry)sender;
             if (double.TryParse(offsetDistanceEntry.Text, out double value))
             {
-                if (value != initialDistance)
+                double valueM = value * conversionFactor; // the typed distance in metres
+                if (Math.Abs(valueM - initialDistance) > 0.0005 * conversionFactor) // the text shows 3 decimals
                 {
                     offsetDistanceEntry.Status = CustomFormEntryAbstract.EntryStatusEnum.CHANGED;
                 }
@@ -152,11 +155,11 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                 {
                     offsetDistanceEntry.Status = CustomFormEntryAbstract.EntryStatusEnum.UNCHANGED;
                 }
-                if (value < MINIMUM_OFFSET_DISTANCE_M || value > MAXIMUM_OFFSET_DISTANCE_M)
+                if (valueM < MINIMUM_OFFSET_DISTANCE_M || valueM > MAXIMUM_OFFSET_DISTANCE_M)
                 {
                     offsetDistanceEntry.Status |= CustomFormEntryAbstract.EntryStatusEnum.INVALID;
                 }
-                offsetValues.Distance = value * conversionFactor;
+                offsetValues.Distance = valueM;
             }
             else
             {

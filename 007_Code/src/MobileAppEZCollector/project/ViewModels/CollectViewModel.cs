@@ -165,7 +165,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
             if (bProjectChanged && this.CurrentFeatureList.Count == 0 && this.GNSSAvailable)
             {
                 // center the map on the user when there are no features present for the new project
-                await m_JS?.EvalJavaScriptCommand("centerMapOnUser(15)", false);
+                await (m_JS ?? s_NoMap).EvalJavaScriptCommand("centerMapOnUser(15)", false);
             }
 
             await AddWmsAndOfflineMaps(true);
@@ -640,7 +640,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
             UseValidObsForPosition = !CurrentFeature.FeatureClass.RecordingParameters.PointAverage || (CurrentFeature.FeatureClass.RecordingParameters.PointAverageType == PointAverageType.ValidPositions);
 
             // Update display of the main feature being edited
-            await m_JS?.EvalJavaScriptCommand(string.Format("setFeatureToAddOrEdit(\"{0}\")", CurrentFeature.FeatureGUID), false);
+            await (m_JS ?? s_NoMap).EvalJavaScriptCommand(string.Format("setFeatureToAddOrEdit(\"{0}\")", CurrentFeature.FeatureGUID), false);
 
             if (CurrentFeature.LocationObject.Locations.Count > 0)
             {
@@ -648,7 +648,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                 string Command = String.Format("setVertexMarker(\"{0}\",{1},{2})", CurrentFeature.FeatureGUID,
                     CollectingStatusCurrentFeature.CurrentVertexIndex,
                     CollectingStatusCurrentFeature.EditGeometryMode ? "true" : "false");
-                await m_JS?.EvalJavaScriptCommand(Command, false);
+                await (m_JS ?? s_NoMap).EvalJavaScriptCommand(Command, false);
             }
 
             // Restore deferred new points
@@ -697,7 +697,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
             try
             {
                 if (IsInCollectMode)
-                    await m_JS?.EvalJavaScriptCommand(String.Format("removeFeatureToAddOrEdit(\"{0}\")", CurrentFeature.FeatureGUID), false);
+                    await (m_JS ?? s_NoMap).EvalJavaScriptCommand(String.Format("removeFeatureToAddOrEdit(\"{0}\")", CurrentFeature.FeatureGUID), false);
 
                 this.CancelGeometryCollect();
 
@@ -708,7 +708,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                 {
                     // remove the selected vertex (last added nested feature)
                     if (CurrentFeature.LocationObject.Locations.Count > 0)
-                        await m_JS?.EvalJavaScriptCommand(String.Format("deletePointInFeature(\"{0}\",{1})", MyFeature.FeatureGUID,
+                        await (m_JS ?? s_NoMap).EvalJavaScriptCommand(String.Format("deletePointInFeature(\"{0}\",{1})", MyFeature.FeatureGUID,
                             (CollectingStatusMainFeature.CurrentVertexIndex + 1)), false);
 
                     string createdUtcDateTime = !wasCancelled ? CurrentFeature.CreatedUtcDateTime : null;

@@ -156,6 +156,10 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
             {
                 bleAdapter.StopScanningForDevicesAsync();
             }
+        
+            // the adapter is a singleton: let go of this popup's handlers
+            bleAdapter.DeviceDiscovered -= Adapter_DeviceDiscovered;
+            ble.StateChanged -= Ble_StateChanged;
         }
 
         private void Adapter_DeviceDiscovered(object sender, Plugin.BLE.Abstractions.EventArgs.DeviceEventArgs e)

@@ -178,6 +178,10 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
         {
             if (bleAdapter.IsScanning)
                 bleAdapter.StopScanningForDevicesAsync();
+        
+            // the adapter is a singleton: let go of this popup's handlers
+            bleAdapter.DeviceDiscovered -= Adapter_DeviceDiscovered;
+            ble.StateChanged -= Ble_StateChanged;
         }
 
 

@@ -135,7 +135,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                             (Manager.MySelectedProject.ID,
                             imageFileName,
                             false,
-                            DataManagement.AttributeFileTypeEnum.Photo);
+                            isVideo ? DataManagement.AttributeFileTypeEnum.Video : DataManagement.AttributeFileTypeEnum.Photo);
                         if (attrIFile != null)
                         {
                             imagePath = attrIFile.Path;
@@ -147,7 +147,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                             (Manager.MySelectedProject.ID,
                             imageFileName,
                             false,
-                            DataManagement.AttributeFileTypeEnum.Photo);
+                            isVideo ? DataManagement.AttributeFileTypeEnum.Video : DataManagement.AttributeFileTypeEnum.Photo);
 
                             if (candidateFile != null)
                                 imagePath = candidateFile.Path;

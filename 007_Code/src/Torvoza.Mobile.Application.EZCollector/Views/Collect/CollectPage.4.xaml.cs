@@ -15,6 +15,13 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
         /// </summary>
         void ConstructFeatureClassRibbon()
         {
+            // Its callers may run off the main thread: the ribbon is built on it
+            if (Device.IsInvokeRequired)
+            {
+                Device.BeginInvokeOnMainThread(ConstructFeatureClassRibbon);
+                return;
+            }
+
             // Horizontal grid
             var grid = new Grid
             {

@@ -35,6 +35,14 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
     {
         private static readonly object m_threadLock2 = new Object();
 
+        // Stands for the map while no page runs it (m_JS is null): the commands are dropped, so that "await" never meets a null task
+        private static readonly IJavaSriptCommand s_NoMap = new NoMapJavaScriptCommand();
+
+        private class NoMapJavaScriptCommand : IJavaSriptCommand
+        {
+            public Task<bool> EvalJavaScriptCommand(string Command, bool OnlyIfVisible = false) => Task.FromResult(false);
+        }
+
         public override void OnResume()
         {
             if (!CollectingStatusCurrentFeature.IsCollectingGNSS)
@@ -83,18 +91,18 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
             if (Manager.MySelectedProject.TagCollection == null ||
                 Manager.MySelectedProject.TagCollection.Count() == 0)
             {
-                await m_JS?.EvalJavaScriptCommand("deleteAllFeatures()");
-                await m_JS?.EvalJavaScriptCommand($"addForms({formsJson})");
+                await (m_JS ?? s_NoMap).EvalJavaScriptCommand("deleteAllFeatures()");
+                await (m_JS ?? s_NoMap).EvalJavaScriptCommand($"addForms({formsJson})");
             }
             else
             {
                 if (Device.RuntimePlatform == Device.iOS)
                 {
-                    await m_JS?.EvalJavaScriptCommand($"addFeaturesForProject({Manager.MySelectedProject.ID.ToString()},{formsJson}, {(withFitAll ? "true" : "false")}, true)");
+                    await (m_JS ?? s_NoMap).EvalJavaScriptCommand($"addFeaturesForProject({Manager.MySelectedProject.ID.ToString()},{formsJson}, {(withFitAll ? "true" : "false")}, true)");
                 }
                 else
                 {
-                    await m_JS?.EvalJavaScriptCommand($"addFeaturesForProject({Manager.MySelectedProject.ID.ToString()},{formsJson}, {(withFitAll ? "true" : "false")}, false)");
+                    await (m_JS ?? s_NoMap).EvalJavaScriptCommand($"addFeaturesForProject({Manager.MySelectedProject.ID.ToString()},{formsJson}, {(withFitAll ? "true" : "false")}, false)");
                 }
 
                 if (Device.RuntimePlatform != Device.iOS)
@@ -110,25 +118,25 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                     CurrentFeature.SerializeGeoJson();
                     await Task.Run(async () =>
                     {
-                        await m_JS?.EvalJavaScriptCommand($"setFeatureToAddOrEdit(\"{CurrentFeature.FeatureGUID}\",{CurrentFeature.GeoJsonGeometry})");
+                        await (m_JS ?? s_NoMap).EvalJavaScriptCommand($"setFeatureToAddOrEdit(\"{CurrentFeature.FeatureGUID}\",{CurrentFeature.GeoJsonGeometry})");
 
                         if (CurrentFeature.LocationObject.Locations.Count > 0 &&
                                 CollectingStatusCurrentFeature.IsValidVertexIndex(CurrentFeature))
                         {
 
                             string command = $"setVertexMarker(\"{CurrentFeature.FeatureGUID}\",{CollectingStatusCurrentFeature.CurrentVertexIndex},{( CollectingStatusCurrentFeature.EditGeometryMode ? "true" : "false" )},\"{HtmlFormatHelper.CreateHtmlPopupForLocation( CurrentFeature.LocationObject, CollectingStatusCurrentFeature.CurrentVertexIndex, Manager.MySelectedProject.ProjectParameters.Presentation, Manager.MySelectedProject.GeoidManager )}\")";
-                            await m_JS?.EvalJavaScriptCommand(command);
+                            await (m_JS ?? s_NoMap).EvalJavaScriptCommand(command);
                         }
-                        await m_JS?.EvalJavaScriptCommand($"centerMapOnFeature(\"{CurrentFeature.FeatureGUID}\")");
+                        await (m_JS ?? s_NoMap).EvalJavaScriptCommand($"centerMapOnFeature(\"{CurrentFeature.FeatureGUID}\")");
                         if (IsNestedFeature)
                         {
                             MyFeature.SerializeGeoJson();
-                            await m_JS?.EvalJavaScriptCommand($"setFeatureToAddOrEdit(\"{MyFeature.FeatureGUID}\",{MyFeature.GeoJsonGeometry})");
+                            await (m_JS ?? s_NoMap).EvalJavaScriptCommand($"setFeatureToAddOrEdit(\"{MyFeature.FeatureGUID}\",{MyFeature.GeoJsonGeometry})");
                             if (MyFeature.LocationObject.Locations.Count > 0 &&
                                  CollectingStatusMainFeature.CurrentVertexIndex < MyFeature.LocationObject.Locations.Count)
                             {
                                 string command = $"setVertexMarker(\"{MyFeature.FeatureGUID}\",{CollectingStatusMainFeature.CurrentVertexIndex},{( CollectingStatusCurrentFeature.EditGeometryMode ? "true" : "false" )},\"{HtmlFormatHelper.CreateHtmlPopupForLocation( MyFeature.LocationObject, CollectingStatusMainFeature.CurrentVertexIndex, Manager.MySelectedProject.ProjectParameters.Presentation, Manager.MySelectedProject.GeoidManager )}\")";
-                                await m_JS?.EvalJavaScriptCommand(command);
+                                await (m_JS ?? s_NoMap).EvalJavaScriptCommand(command);
                             }
                         }
                     });
@@ -143,13 +151,13 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
             string featureGuid = string.Copy(featureToAdd.FeatureGUID);
             string geoJsonGeometry = string.Copy(featureToAdd.GeoJsonGeometry);
             //Let's remove it first
-            await m_JS?.EvalJavaScriptCommand($"deleteFeature(\"{featureGuid}\")");
+            await (m_JS ?? s_NoMap).EvalJavaScriptCommand($"deleteFeature(\"{featureGuid}\")");
 
-            await m_JS?.EvalJavaScriptCommand($"addFeatures({geoJsonGeometry})");
+            await (m_JS ?? s_NoMap).EvalJavaScriptCommand($"addFeatures({geoJsonGeometry})");
 
             if (withZoomToFeature)
             {
-                await m_JS?.EvalJavaScriptCommand($"centerMapOnFeature(\"{featureGuid}\")");
+                await (m_JS ?? s_NoMap).EvalJavaScriptCommand($"centerMapOnFeature(\"{featureGuid}\")");
             }
             if (AppSettings.MapLabelsVisibility)
             {
@@ -164,19 +172,19 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
             Task.Run(async () =>
             {
                 CurrentFeature.SerializeGeoJson();
-                await m_JS?.EvalJavaScriptCommand($"setFeatureToAddOrEdit(\"{CurrentFeature.FeatureGUID}\",{CurrentFeature.GeoJsonGeometry})");
+                await (m_JS ?? s_NoMap).EvalJavaScriptCommand($"setFeatureToAddOrEdit(\"{CurrentFeature.FeatureGUID}\",{CurrentFeature.GeoJsonGeometry})");
 
                 if (CurrentFeature.LocationObject.Locations.Count > 0)
                 {
                     int lastLocationIndex = ( CurrentFeature.LocationObject.Locations.Count - 1 );
                     string command = $"setVertexMarker(\"{CurrentFeature.FeatureGUID}\",{lastLocationIndex},{( CollectingStatusCurrentFeature.EditGeometryMode ? "true" : "false" )},\"{HtmlFormatHelper.CreateHtmlPopupForLocation( CurrentFeature.LocationObject, lastLocationIndex, Manager.MySelectedProject.ProjectParameters.Presentation, Manager.MySelectedProject.GeoidManager )}\")";
-                    await m_JS?.EvalJavaScriptCommand(command);
+                    await (m_JS ?? s_NoMap).EvalJavaScriptCommand(command);
 
-                    await m_JS?.EvalJavaScriptCommand($"centerMapOnFeature(\"{CurrentFeature.FeatureGUID}\")");
-                    await m_JS?.EvalJavaScriptCommand("showVertexPopup()");
+                    await (m_JS ?? s_NoMap).EvalJavaScriptCommand($"centerMapOnFeature(\"{CurrentFeature.FeatureGUID}\")");
+                    await (m_JS ?? s_NoMap).EvalJavaScriptCommand("showVertexPopup()");
                     if (CurrentFeature.SymbolFillOverride != null && featureSvg != null)
                     {
-                        await m_JS?.EvalJavaScriptCommand($"setVertexMarkerIcon({CurrentFeature.FeatureClassID},\"{featureSvg}\")");
+                        await (m_JS ?? s_NoMap).EvalJavaScriptCommand($"setVertexMarkerIcon({CurrentFeature.FeatureClassID},\"{featureSvg}\")");
                     }
                 }
             });
@@ -185,7 +193,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
         private async Task ChangeFormInMap(int formId)
         {
             string formsJson = GeoJSONConverter.FormListToJSON(Manager.MySelectedProject.FeatureClassesList.Where(x => x.FeatureClassID == formId));
-            await m_JS?.EvalJavaScriptCommand($"changeForm({formsJson})");
+            await (m_JS ?? s_NoMap).EvalJavaScriptCommand($"changeForm({formsJson})");
             foreach( var featureItem in CurrentFeatureList )
             {
                 if( featureItem.FeatureClassID == formId )
@@ -228,7 +236,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
 
                     Task.Run(async () =>
                     {
-                        await m_JS?.EvalJavaScriptCommand($"setVectorTilesServerForProject({Manager.MySelectedProject.ID.ToString()})");
+                        await (m_JS ?? s_NoMap).EvalJavaScriptCommand($"setVectorTilesServerForProject({Manager.MySelectedProject.ID.ToString()})");
                     });
                 }
             }
@@ -242,8 +250,8 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
         {
             if (firstLoad)
             {
-                await m_JS?.EvalJavaScriptCommand("deleteAllMBTiles()");
-                await m_JS?.EvalJavaScriptCommand("deleteAllWMSTiles()");
+                await (m_JS ?? s_NoMap).EvalJavaScriptCommand("deleteAllMBTiles()");
+                await (m_JS ?? s_NoMap).EvalJavaScriptCommand("deleteAllWMSTiles()");
             }
 
             foreach (MapDefinition map in Manager.MySelectedProject.ProjectParameters.Maps)
@@ -281,15 +289,15 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                     }
                     var wmsMap = mapObj.ToString();
 
-                    await m_JS?.EvalJavaScriptCommand($"addWMSTile({wmsMap})");
+                    await (m_JS ?? s_NoMap).EvalJavaScriptCommand($"addWMSTile({wmsMap})");
 
                     if (map.Visible)
                     {
-                        await m_JS?.EvalJavaScriptCommand($"showWMSTile('{map.WMSLayer}')");
+                        await (m_JS ?? s_NoMap).EvalJavaScriptCommand($"showWMSTile('{map.WMSLayer}')");
                     }
                     else
                     {
-                        await m_JS?.EvalJavaScriptCommand($"hideWMSTile('{map.WMSLayer}')");
+                        await (m_JS ?? s_NoMap).EvalJavaScriptCommand($"hideWMSTile('{map.WMSLayer}')");
                     }
                 }
                 else if (firstLoad)
@@ -301,8 +309,8 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                     int minZoom = 0;
                     int maxZoom = 19;
                     string bounds = "";
-                    string boundsMinCord = "";
-                    string boundsMaxCord = "";
+                    string boundsMinCord = "null"; // no bounds: the map page takes the whole world
+                    string boundsMaxCord = "null";
                     try
                     {
                         using (SQLite.SQLiteConnection conn = new SQLite.SQLiteConnection(mbtilesFile.Path, SQLite.SQLiteOpenFlags.ReadOnly | SQLite.SQLiteOpenFlags.FullMutex, true))
@@ -316,7 +324,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                     {
                         // probably not a SQLite db file
                     }
-                    if (bounds != "")
+                    if (!string.IsNullOrEmpty(bounds))
                     {
                         var boundsSpl = bounds.Split(',');
                         if (boundsSpl.Length == 4)
@@ -326,15 +334,15 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                         }
                     }
                     string portalUrl = Device.RuntimePlatform == Device.iOS ? "onpoz://127.0.0.1/mbtiles/" : "http://127.0.0.1/mbtiles/";
-                    await m_JS?.EvalJavaScriptCommand(FormattableString.Invariant($"addMBTile('{map.Id}','{portalUrl}',{map.Opacity:F2},{(map.Visible ? "true" : "false")},{minZoom},{maxZoom},{boundsMinCord}, {boundsMaxCord})"));
+                    await (m_JS ?? s_NoMap).EvalJavaScriptCommand(FormattableString.Invariant($"addMBTile('{map.Id}','{portalUrl}',{map.Opacity:F2},{(map.Visible ? "true" : "false")},{minZoom},{maxZoom},{boundsMinCord}, {boundsMaxCord})"));
                 }
                 else if (map.Visible)
                 {
-                    await m_JS?.EvalJavaScriptCommand($"showMBTile('{map.Id}')");
+                    await (m_JS ?? s_NoMap).EvalJavaScriptCommand($"showMBTile('{map.Id}')");
                 }
                 else
                 {
-                    await m_JS?.EvalJavaScriptCommand($"hideMBTile('{map.Id}')");
+                    await (m_JS ?? s_NoMap).EvalJavaScriptCommand($"hideMBTile('{map.Id}')");
                 }
             }
         }
@@ -358,7 +366,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
             if (labels.Count > 0)
             {
                 string jLabels = JsonConvert.SerializeObject(labels);
-                await m_JS?.EvalJavaScriptCommand($"addLabels({jLabels}, {(featureId == null ? "false" : "true")})");
+                await (m_JS ?? s_NoMap).EvalJavaScriptCommand($"addLabels({jLabels}, {(featureId == null ? "false" : "true")})");
             }
         }
 
@@ -395,7 +403,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
             if (overrideFills.Count > 0)
             {
                 string jFillOverrides = JsonConvert.SerializeObject(overrideFills);
-                await m_JS?.EvalJavaScriptCommand($"addFillOverrides({jFillOverrides})");
+                await (m_JS ?? s_NoMap).EvalJavaScriptCommand($"addFillOverrides({jFillOverrides})");
                 return true;
             }
             return false;
@@ -405,8 +413,8 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
         {
             string command = "";
             string parameters = "";
-            int commandEndIndex = commandLine.IndexOf(':');
             commandLine = WebUtility.UrlDecode(commandLine);
+            int commandEndIndex = commandLine.IndexOf(':');
             if (commandEndIndex != -1)
             {
                 command = commandLine.Substring(0, commandEndIndex);
@@ -436,7 +444,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                                 {
                                     latClicked = snapLat;
                                     lonClicked = snapLon;
-                                    await m_JS?.EvalJavaScriptCommand(FormattableString.Invariant($"updateSnapMarker({latClicked},{lonClicked}) "));
+                                    await (m_JS ?? s_NoMap).EvalJavaScriptCommand(FormattableString.Invariant($"updateSnapMarker({latClicked},{lonClicked}) "));
 
                                     if (latlon.Length > 4)
                                     {
@@ -502,7 +510,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                         {
                             EditPointInFeature(CollectingEditAction.collectingNone, null);
                         }
-                        await m_JS?.EvalJavaScriptCommand($"setVertexDraggableProperty(false,\"{CurrentFeature.FeatureGUID}\")");
+                        await (m_JS ?? s_NoMap).EvalJavaScriptCommand($"setVertexDraggableProperty(false,\"{CurrentFeature.FeatureGUID}\")");
                     }
                     break;
                 case "MarkerDragged":
@@ -528,7 +536,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                                 CurrentFeature.UpdateCreatedTimeMetadata();
                             }
                         }
-                        await m_JS?.EvalJavaScriptCommand($"setVertexDraggableProperty(false,\"{CurrentFeature.FeatureGUID}\")");
+                        await (m_JS ?? s_NoMap).EvalJavaScriptCommand($"setVertexDraggableProperty(false,\"{CurrentFeature.FeatureGUID}\")");
                     }
                     break;
                 case "ProjectFeaturesLoadOk":

@@ -505,8 +505,8 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                                 return;
                             }
 
-                            Device.BeginInvokeOnMainThread(() => m_Model.ShowActionsForSelectedFeature(m_Model.MyFeature));
                             await EvalJavaScriptCommand($"centerMapOnFeature(\"{factureMatch.FeatureGUID}\")");
+                            Device.BeginInvokeOnMainThread(async () => { await m_Model.ShowActionsForSelectedFeature(m_Model.MyFeature); });
                         }
                     }
                     else
@@ -567,8 +567,8 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                                     return;
                                 }
 
-                                Device.BeginInvokeOnMainThread(() => m_Model.ShowActionsForSelectedFeature(m_Model.MyFeature));
                                 await EvalJavaScriptCommand($"centerMapOnFeature(\"{factureMatch.FeatureGUID}\")");
+                                Device.BeginInvokeOnMainThread(async () => { await m_Model.ShowActionsForSelectedFeature(m_Model.MyFeature); });
                             }
                         }
                         else
@@ -615,14 +615,17 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
             {
                 if (!m_boWebPageInitializedOnce)
                 {
-                    if (!JSCommand.StartsWith("updateUserPosition"))
+                    lock (m_JSCommandQueue)
                     {
-                        m_JSCommandQueue.Add(JSCommand);
-                    }
+                        if (!JSCommand.StartsWith("updateUserPosition"))
+                        {
+                            m_JSCommandQueue.Add(JSCommand);
+                        }
 
-                    if (m_JSCommandQueue.Count > 20)
-                    {
-                        m_JSCommandQueue.RemoveAt(0);
+                        if (m_JSCommandQueue.Count > 20)
+                        {
+                            m_JSCommandQueue.RemoveAt(0);
+                        }
                     }
 
                     return false;
@@ -714,7 +717,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
 
         private void WebOnNavigationError(object sender, int e)
         {
-            if (!m_boWebPageInitializedOnce && !m_UrlLoadIssue && m_LastUrl == MAIN_PAGE_URL)
+            if (!m_boWebPageInitializedOnce && !m_UrlLoadIssue && m_LastUrl != null && m_LastUrl.Contains(MAIN_PAGE_URL))
             {
                 m_UrlLoadIssue = true;
 
@@ -737,12 +740,17 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
 
         private async Task DequeueJsCommands()
         {
-            foreach (var cmd in m_JSCommandQueue)
+            // run a copy: the queue may be cleared meanwhile (new project read)
+            List<string> commands;
+            lock (m_JSCommandQueue)
+            {
+                commands = m_JSCommandQueue.ToList();
+                m_JSCommandQueue.Clear();
+            }
+            foreach (var cmd in commands)
             {
                 await EvalJavaScriptCommand(cmd);
             }
-
-            m_JSCommandQueue.Clear();
         }
     }
 }

@@ -479,6 +479,9 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
             MessagingCenter.Unsubscribe<MeasurementsView>(this, "MeasurementSettingsChanged");
             MessagingCenter.Unsubscribe<MapsSelectorPage, Dictionary<int, bool>>(this, "FormVisibilityChanged");
             MessagingCenter.Unsubscribe<MultiFeatureSelectorPopup, string>(this, "FeatureSelected");
+            MessagingCenter.Unsubscribe<CollectViewModel>(this, "GoToCollectModeHidden");
+            MessagingCenter.Unsubscribe<CollectViewModel, int>(this, "NbOfResultsForFilter");
+            MessagingCenter.Unsubscribe<DataManagement.CollectManager>(this, "SelectedProjectRemoved");
 
             if(m_webViewCollect != null)
                 m_webViewCollect.RemoveAllLocalCallbacks();
@@ -574,6 +577,13 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
             m_Model.SnapModeIsOn = !m_Model.SnapModeIsOn;
 
             SnapModeButton.Source = m_Model.SnapModeIsOn ? ImageSource.FromFile("button_Collect_Snap_On.png") : ImageSource.FromFile("button_Collect_Snap.png");
+        }
+
+        private void Slider_DragCompleted(object sender, EventArgs e)
+        {
+            // The vertex slider was let go: the view model moves to the chosen vertex
+            if (m_Model?.CommandSliderDragCompleted?.CanExecute(null) ?? false)
+                m_Model.CommandSliderDragCompleted.Execute(null);
         }
 
 #endregion

@@ -90,7 +90,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                                                      );
 
 
-                        await m_JS?.EvalJavaScriptCommand(sJScmd);
+                        await (m_JS ?? s_NoMap).EvalJavaScriptCommand(sJScmd);
 
                         DistanceToFeatureMode = true;
 
@@ -110,7 +110,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                         IDtokeneed = "\"" + MyFeature.FeatureGUID + "\"";
 
                         string sJScmd = "fitMapToFeatures([" + IDtokeneed + "])";
-                        await m_JS?.EvalJavaScriptCommand(sJScmd);
+                        await (m_JS ?? s_NoMap).EvalJavaScriptCommand(sJScmd);
                     }
                     break;
 
@@ -175,7 +175,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                 }
                 ChangeSelection("none");
 
-                await m_JS?.EvalJavaScriptCommand(String.Format("deleteFeature(\"{0}\")", MyFeature.FeatureGUID));
+                await (m_JS ?? s_NoMap).EvalJavaScriptCommand(String.Format("deleteFeature(\"{0}\")", MyFeature.FeatureGUID));
 
                 DateTime deleteUtcTimeStamp = DateTime.UtcNow + Manager.UtcTimeOffsetGPSAndDevice;
 
@@ -188,7 +188,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
 
                 HistoryItem historyEntry = MyFeature.CreateHistoryEntry(HistoryActions.Delete, null, deleteUtcTimeStamp);
                 Manager.MySelectedProject.HistoryList.Add(historyEntry);
-                Manager.MySelectedProject.CurrentSession.HasData = true;
+                if (Manager.MySelectedProject.CurrentSession != null) Manager.MySelectedProject.CurrentSession.HasData = true;
                 bool bSuccess = await Manager.MySelectedProject.InsertOrReplaceEntryToDBAsync(featureToInsert: null, historyToInsert: historyEntry, sessionToInsert: Manager.MySelectedProject.CurrentSession);
                 if (bSuccess)
                 {
@@ -545,7 +545,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
             else if (CollectingStatusCurrentFeature.Action == CollectActionEnum.COLLECTING_NEW || CollectingStatusCurrentFeature.Action == CollectActionEnum.COLLECTING_REPLACE)
             {
                 // some alarm during avg->use it 
-                bool thresholdForAvgPositionIsMet = UseValidObsForPosition ? AvgPosition.GetNumberOfPositions() == NbValidObsForPosition : AvgPosition.GetTotalDuration() >= CaptureDuration;
+                bool thresholdForAvgPositionIsMet = UseValidObsForPosition ? AvgPosition.GetNumberOfPositions(true) == NbValidObsForPosition : AvgPosition.GetTotalDuration() >= CaptureDuration;
                 string sAlarmMsg = Language.Collecting_GeometryStatus_IncompleteWarning;
                 List<string> actionList = new List<string>
                 {

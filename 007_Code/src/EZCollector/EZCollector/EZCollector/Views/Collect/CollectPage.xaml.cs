@@ -377,7 +377,10 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
 
         private void MySelectedProject_OnProjectDataRead(object sender, EventArgs e)
         {
-            m_JSCommandQueue.Clear();
+            lock (m_JSCommandQueue)
+            {
+                m_JSCommandQueue.Clear();
+            }
 
             ConstructFeatureClassRibbon();
 
