@@ -1,6 +1,7 @@
 // Stand-in for the Android host: creates the launcher activity as Android would, runs its lifecycle and main thread, prints the screen the user would see whenever it changes, and delivers the user's touches and keys read from its input, one a line.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -15,7 +16,9 @@ namespace AndroidHost
     public static class Program
     {
         // usage: AndroidHost <device folder>
-        // input, one a line: tap <x:Name or shown text> | type <x:Name or placeholder> <text> | pick <x:Name> <item> | back | answer <button> | screen
+        // input, one a line (README's Start tells each): tap <target> | type <target> <text> | pick <target> <value> | pick <value> (an open list) | back | answer <button> | screen
+        //   | web <message> | scan <image file> | nfc <text> | home | resume
+        // a target: an x:Name, a shown text or placeholder, an image's file name, a tab's title, or the caption of a control with no name of its own
         public static int Main(string[] args)
         {
             if (args.Length < 1)
@@ -28,6 +31,8 @@ namespace AndroidHost
             MainThreadDispatcher.Attach();
 
             Android.App.Activity activity = CreateLauncherActivity();
+            var scripts = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            Xam.Plugin.WebView.Abstractions.FormsWebView.ScriptInjected += (view, js) => scripts.Enqueue(js);
             var input = new Queue<string>();
             bool inputClosed = false;
             var reader = new Thread(() =>
@@ -55,6 +60,8 @@ namespace AndroidHost
                 while (true)
                 {
                     MainThreadDispatcher.RunPending();
+                    while (scripts.TryDequeue(out string js))
+                        Console.Out.WriteLine("js: " + Clip(js.Replace("\r", "").Replace("\n", " "), 120));
                     string screen = Render();
                     if (screen != shown)
                     {
@@ -84,8 +91,11 @@ namespace AndroidHost
                         break;
                     MainThreadDispatcher.WaitForWork(TimeSpan.FromMilliseconds(100));
                 }
-                activity.PerformPause();
-                activity.PerformStop();
+                if (!s_InBackground)
+                {
+                    activity.PerformPause();
+                    activity.PerformStop();
+                }
                 activity.PerformDestroy();
                 MainThreadDispatcher.RunPending();
                 return 0;
@@ -96,6 +106,10 @@ namespace AndroidHost
                 return 1;
             }
         }
+
+        static bool s_InBackground;
+
+        static string Clip(string text, int length) => text.Length <= length ? text : text.Substring(0, length) + "…";
 
         // The activity whose [Activity] attribute says MainLauncher, in the app's assemblies.
         static Android.App.Activity CreateLauncherActivity()
@@ -132,14 +146,16 @@ namespace AndroidHost
 
         // ---- what the user sees ----
 
-        // The page on screen (or the top popup above it) and the dialog shown, as text.
+        // The page on screen (or the top popup above it), the dialog, list or camera shown, as text.
         static string Render()
         {
+            if (s_InBackground)
+                return "== (the app is in the background)" + Environment.NewLine;
             var text = new StringBuilder();
-            // the pages on screen, from the top one down through the navigation and tabbed pages to the current one
+            // the pages on screen, from the top one down through the navigation and tabbed pages (with their tabs) to the current one
             var chain = new List<string>();
             for (Page shownPage = Screen.TopPage; shownPage != null; shownPage = (shownPage as IPageContainer<Page>)?.CurrentPage)
-                chain.Add(Describe(shownPage));
+                chain.Add(Describe(shownPage) + (shownPage is TabbedPage tabbed ? " [" + string.Join(" | ", tabbed.Children.Select(t => t.Title)) + "]" : ""));
             Page page = Screen.CurrentPage;
             text.AppendLine("== " + (chain.Count == 0 ? "(no page)" : string.Join(" > ", chain)));
             if (page != null)
@@ -151,8 +167,15 @@ namespace AndroidHost
             }
             foreach (Dialog dialog in Dialogs.Pending)
                 text.AppendLine("-- dialog " + dialog.Kind + ": \"" + dialog.Title + "\" \"" + dialog.Message + "\" [" + string.Join("] [", dialog.Buttons.Where(b => b != null)) + "]");
+            if (OpenList() is View open)
+                text.AppendLine("-- open " + Describe(open) + (open is Picker picker ? " [" + string.Join("] [", picker.Items) + "]" : ""));
+            if (ZXing.Mobile.BarcodeCamera.Current != null)
+                text.AppendLine("-- camera: " + ZXing.Mobile.BarcodeCamera.Current);
             return text.ToString();
         }
+
+        // A picker whose dialog is open (the app or a tap focused it).
+        static View OpenList() => VisualElement.FocusedElement is View view && (view is Picker || view is DatePicker || view is TimePicker) ? view : null;
 
         // The popups shown above the page: Rg's popup pages, then the toolkit's popups (their content).
         static IEnumerable<Element> Popups()
@@ -194,7 +217,7 @@ namespace AndroidHost
             }
         }
 
-        // What an element shows: its text, its placeholder when empty, its choice or state.
+        // What an element shows: its text, its placeholder when empty, its choice, value or state, else its image's file name.
         static string Shown(Element element)
         {
             switch (element)
@@ -202,7 +225,17 @@ namespace AndroidHost
                 case Entry entry:
                     return string.IsNullOrEmpty(entry.Text) ? "[" + entry.Placeholder + "]" : "\"" + (entry.IsPassword ? new string('*', entry.Text.Length) : entry.Text) + "\"";
                 case Picker picker:
-                    return "(" + (picker.SelectedItem == null ? picker.Title : picker.ItemsSource == null ? picker.Items.ElementAtOrDefault(picker.SelectedIndex) : picker.SelectedItem.ToString()) + ")";
+                    return "(" + (picker.SelectedIndex >= 0 && picker.SelectedIndex < picker.Items.Count ? picker.Items[picker.SelectedIndex] : picker.Title) + ")";
+                case DatePicker date:
+                    return "(" + date.Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + ")";
+                case TimePicker time:
+                    return "(" + time.Time.ToString(@"hh\:mm", CultureInfo.InvariantCulture) + ")";
+                case Slider slider:
+                    return "(" + slider.Value.ToString(CultureInfo.InvariantCulture) + ")";
+                case Stepper stepper:
+                    return "(" + stepper.Value.ToString(CultureInfo.InvariantCulture) + ")";
+                case Plugin.Segmented.Control.SegmentedControl segments:
+                    return "(" + string.Join(" | ", segments.Children.Select((option, index) => (index == segments.SelectedSegment ? "*" : "") + option.Text)) + ")";
                 case Switch toggle:
                     return toggle.IsToggled ? "(on)" : "(off)";
                 case ActivityIndicator indicator:
@@ -210,7 +243,24 @@ namespace AndroidHost
             }
             PropertyInfo textProperty = element.GetType().GetProperty("Text", typeof(string));
             string value = textProperty?.GetValue(element) as string;
-            return string.IsNullOrEmpty(value) ? null : "\"" + value.Replace("\n", "\\n") + "\"";
+            if (!string.IsNullOrEmpty(value))
+                return "\"" + value.Replace("\n", "\\n") + "\"";
+            string image = ImageFile(element);
+            return image == null ? null : "<" + image + ">";
+        }
+
+        // The file an image-only element shows (its Source, or an SVG source's file), if it comes from a file.
+        static string ImageFile(Element element)
+        {
+            foreach (PropertyInfo property in element.GetType().GetProperties().Where(p => (p.Name == "Source" || p.Name == "SvgSource") && typeof(ImageSource).IsAssignableFrom(p.PropertyType)))
+            {
+                for (object source = property.GetValue(element); source is ImageSource image; source = image.GetType().GetProperty("ImageSource")?.GetValue(image))
+                {
+                    if (image is FileImageSource file && !file.File.TrimStart().StartsWith("<"))
+                        return file.File;
+                }
+            }
+            return null;
         }
 
         // ---- what the user does ----
@@ -223,19 +273,33 @@ namespace AndroidHost
             {
                 case "screen":
                     return true;
+                case "home":
+                    activity.PerformPause();
+                    activity.PerformStop();
+                    s_InBackground = true;
+                    return true;
+                case "resume":
+                    s_InBackground = false;
+                    activity.PerformRestart();
+                    activity.PerformStart();
+                    activity.PerformResume();
+                    return true;
                 case "back":
-                    if (!Xamarin.CommunityToolkit.UI.Views.ShownPopups.SendBackPressed() && !ZXing.Mobile.BarcodeCamera.SendBackPressed())
+                    if (OpenList() is View open)
+                        open.Unfocus();
+                    else if (!Xamarin.CommunityToolkit.UI.Views.ShownPopups.SendBackPressed() && !ZXing.Mobile.BarcodeCamera.SendBackPressed())
                         activity.OnBackPressed();
                     return true;
                 case "answer":
                     return Dialogs.Answer(rest);
                 case "tap":
-                    return Find(rest) is Element target && Tap(target);
+                    // a control by its own name, else a tab, else a text (the touch goes to what holds it), else a control by its caption
+                    List<Element> named = Named(rest).Where(t => t.Name == rest).Select(t => t.Element).ToList();
+                    return named.Where(IsControl).Any(Tap) || SelectTab(rest) || named.Where(e => !IsControl(e)).Any(Tap) || Captioned(rest).Any(t => t.Name == rest && Tap(t.Element));
                 case "type":
-                    foreach (Element element in Visible())
+                    foreach ((Element element, string name) in Targets(rest))
                     {
-                        string name = Matches(element, rest);
-                        if (name != null && element is InputView input)
+                        if (element is InputView input)
                         {
                             input.Focus();
                             input.Text = rest.Substring(name.Length).TrimStart();
@@ -246,21 +310,34 @@ namespace AndroidHost
                     }
                     return false;
                 case "pick":
-                    foreach (Element element in Visible())
-                    {
-                        string name = Matches(element, rest);
-                        if (name != null && element is Picker picker)
-                        {
-                            string item = rest.Substring(name.Length).TrimStart();
-                            IList<string> items = picker.ItemsSource == null ? picker.Items : picker.ItemsSource.Cast<object>().Select(o => o?.ToString()).ToList();
-                            int index = items.IndexOf(item);
-                            if (index < 0)
-                                return false;
-                            picker.SelectedIndex = index;
-                            return true;
-                        }
-                    }
-                    return false;
+                    return (OpenList() is View list && Choose(list, rest)) || Targets(rest).Any(t => t.Element is View view && Choose(view, rest.Substring(t.Name.Length).TrimStart()));
+                case "web":
+                    var webView = Visible().OfType<Xam.Plugin.WebView.Abstractions.FormsWebView>().FirstOrDefault();
+                    string callback = webView?.LocalCallbackNames.FirstOrDefault();
+                    if (callback == null)
+                        return false;
+                    // the page calls the app from the web view's own thread, not the main one
+                    System.Threading.Tasks.Task.Run(() => webView.InvokeLocalCallback(callback, rest));
+                    return true;
+                case "scan":
+                    if (ZXing.Mobile.BarcodeCamera.Current == null || !File.Exists(rest))
+                        return false;
+                    Console.Out.WriteLine("camera: " + (ZXing.Mobile.BarcodeCamera.ShowImageFile(rest)?.Text is string code ? "read \"" + code + "\"" : "no code in the image"));
+                    return true;
+                case "nfc":
+                    // a tag comes near the phone and goes: a blank one while the app waits to write, else one holding the text
+                    Plugin.NFC.NFCImplementation reader = Plugin.NFC.CrossNFC.StandIn;
+                    if (!reader.IsListening && !reader.IsWriting)
+                        return false;
+                    bool writing = reader.IsWriting;
+                    var tag = new Plugin.NFC.StandInTag(System.Security.Cryptography.MD5.HashData(Encoding.UTF8.GetBytes(rest)).Take(7).ToArray());
+                    if (!writing)
+                        tag.Records = new[] { Plugin.NFC.StandInTag.TextRecord(rest) };
+                    reader.PresentTag(tag);
+                    reader.RemoveTag();
+                    if (writing)
+                        Console.Out.WriteLine("nfc: the tag holds [" + string.Join("] [", tag.Records.Select(r => r.Message)) + "]");
+                    return true;
             }
             return false;
         }
@@ -284,19 +361,112 @@ namespace AndroidHost
             }
         }
 
-        // The x:Name or the shown text (or placeholder) the words start with, if this element has it.
-        static string Matches(Element element, string words)
+        // The elements on screen that the words start with a name of, with that name: by their own names, then by their captions.
+        static IEnumerable<(Element Element, string Name)> Targets(string words) => Named(words).Concat(Captioned(words));
+
+        // By their own names: controls first, the longest name first.
+        static IEnumerable<(Element Element, string Name)> Named(string words) => Visible().Select(e => (Element: e, Name: Matching(OwnNames(e), words))).Where(t => t.Name != null)
+            .OrderBy(t => IsControl(t.Element) ? 0 : 1).ThenByDescending(t => t.Name.Length);
+
+        // The controls with no x:Name, by their caption, else by their type as the screen shows it.
+        static IEnumerable<(Element Element, string Name)> Captioned(string words) => Visible().Where(e => IsControl(e) && string.IsNullOrEmpty(e.StyleId))
+            .Select(e => (Element: e, Name: Matching(new[] { Caption(e), e.GetType().Name }, words))).Where(t => t.Name != null);
+
+        // The longest of the names that the words are, or start with followed by a space.
+        static string Matching(IEnumerable<string> names, string words) => names.Where(n => !string.IsNullOrEmpty(n) && (words == n || words.StartsWith(n + " "))).OrderByDescending(n => n.Length).FirstOrDefault();
+
+        // An element's own names: its x:Name, what it shows (text, choice, image file) and its placeholder.
+        static IEnumerable<string> OwnNames(Element element)
         {
-            var names = new List<string> { element.StyleId };
+            yield return element.StyleId;
             string shown = Shown(element);
             if (shown != null)
-                names.Add(shown.Trim('"', '[', ']', '(', ')'));
+                yield return shown.Trim('"', '[', ']', '(', ')', '<', '>');
             if (element is Entry entry)
-                names.Add(entry.Placeholder);
-            return names.Where(n => !string.IsNullOrEmpty(n) && (words == n || words.StartsWith(n + " "))).OrderByDescending(n => n.Length).FirstOrDefault();
+                yield return entry.Placeholder;
         }
 
-        static Element Find(string words) => Visible().FirstOrDefault(e => Matches(e, words) == words);
+        // What a finger acts on: buttons, inputs, pickers, sliders, switches, segments, views with a tap gesture or a renderer of the app's.
+        static bool IsControl(Element element) => element is Button || element is ImageButton || element is InputView || element is Picker || element is DatePicker || element is TimePicker
+            || element is Slider || element is Stepper || element is Switch || element is CheckBox || element is Plugin.Segmented.Control.SegmentedControl
+            || (element is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any())
+            || (element is VisualElement visual && Xamarin.Forms.Platform.Android.Platform.GetRenderer(visual) != null);
+
+        // A control's caption: the first label beside it in the nearest layout around it that holds one (in a grid, one in its column, else its row, first).
+        static string Caption(Element control)
+        {
+            for (Element child = control, layout = control.Parent; layout != null && !(layout is Page); child = layout, layout = layout.Parent)
+            {
+                var labels = layout.LogicalChildren.Where(c => c != child).SelectMany(c => Labels(c).Select(label => (Label: label, Under: c))).ToList();
+                if (labels.Count == 0)
+                    continue;
+                if (layout is Grid)
+                    labels = labels.OrderBy(l => Grid.GetColumn(l.Under) == Grid.GetColumn(child) ? 0 : Grid.GetRow(l.Under) == Grid.GetRow(child) ? 1 : 2).ToList();
+                return labels[0].Label.Text;
+            }
+            return null;
+        }
+
+        // The visible labels with text under an element, not inside another control.
+        static IEnumerable<Label> Labels(Element element)
+        {
+            if ((element is VisualElement visual && !visual.IsVisible) || element is Page || IsControl(element))
+                return Enumerable.Empty<Label>();
+            if (element is Label label && !string.IsNullOrEmpty(label.Text))
+                return new[] { label };
+            return element.LogicalChildren.SelectMany(Labels);
+        }
+
+        // The tab of a tabbed page on screen with that title becomes the current page, as a touch on the tab bar does.
+        static bool SelectTab(string title)
+        {
+            for (Page page = Screen.TopPage; page != null; page = (page as IPageContainer<Page>)?.CurrentPage)
+            {
+                if (page is TabbedPage tabbed && tabbed.Children.FirstOrDefault(t => t.Title == title) is Page tab)
+                {
+                    tabbed.CurrentPage = tab;
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        // A value chosen in a control as its dialog or a finger gives it: an item of a picker, a date, a time, a slider's or stepper's value, a segment.
+        static bool Choose(View control, string value)
+        {
+            switch (control)
+            {
+                case Picker picker:
+                    int index = picker.Items.IndexOf(value);
+                    if (index < 0)
+                        return false;
+                    picker.Focus();
+                    picker.SelectedIndex = index;
+                    picker.Unfocus();
+                    return true;
+                case DatePicker date when DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime day):
+                    date.Focus();
+                    date.Date = day;
+                    date.Unfocus();
+                    return true;
+                case TimePicker time when TimeSpan.TryParse(value, CultureInfo.InvariantCulture, out TimeSpan at):
+                    time.Focus();
+                    time.Time = at;
+                    time.Unfocus();
+                    return true;
+                case Slider slider when double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double position):
+                    slider.SendDragStarted();
+                    slider.Value = position;
+                    slider.SendDragCompleted();
+                    return true;
+                case Stepper stepper when double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double step):
+                    stepper.Value = step;
+                    return true;
+                case Plugin.Segmented.Control.SegmentedControl segments:
+                    return segments.SendSegmentTapped(value);
+            }
+            return false;
+        }
 
         // A finger down and up on the element, as Android delivers it: to its renderer's native view when the app renders it itself, else to the control.
         static bool Tap(Element target)
@@ -320,6 +490,15 @@ namespace AndroidHost
                     case Switch toggle:
                         toggle.IsToggled = !toggle.IsToggled;
                         return true;
+                    case CheckBox check:
+                        check.IsChecked = !check.IsChecked;
+                        return true;
+                    // an input takes the focus (the keyboard opens); a picker opens its dialog
+                    case InputView _:
+                    case Picker _:
+                    case DatePicker _:
+                    case TimePicker _:
+                        return ((VisualElement)element).Focus();
                     case View view when view.GestureRecognizers.OfType<TapGestureRecognizer>().Any():
                         return view.SendTap();
                     case Cell cell when cell.Parent is ListView list:

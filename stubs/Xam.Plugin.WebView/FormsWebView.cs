@@ -1,4 +1,4 @@
-// Stands in for Xam.Plugin.WebView's FormsWebView: it keeps the page it is given, the scripts it is asked to run and the callbacks and intercepts the app registers; nothing is loaded or run, and a run raises its navigation events and calls its callbacks.
+// Stands in for Xam.Plugin.WebView's FormsWebView: it keeps the page it is given, the scripts it is asked to run and the callbacks and intercepts the app registers; nothing is run. A page given as Source reports itself loaded, as the Android view does; a run raises the other navigation events and calls its callbacks.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -34,7 +34,8 @@ namespace Xam.Plugin.WebView.Abstractions
 {
     public class FormsWebView : View
     {
-        public static readonly BindableProperty SourceProperty = BindableProperty.Create(nameof(Source), typeof(string), typeof(FormsWebView), null);
+        public static readonly BindableProperty SourceProperty = BindableProperty.Create(nameof(Source), typeof(string), typeof(FormsWebView), null,
+            propertyChanged: (bindable, oldValue, newValue) => Device.BeginInvokeOnMainThread(() => ((FormsWebView)bindable).LoadSource()));
         public static readonly BindableProperty ContentTypeProperty = BindableProperty.Create(nameof(ContentType), typeof(WebViewContentType), typeof(FormsWebView), WebViewContentType.Internet);
         public static readonly BindableProperty BaseUrlProperty = BindableProperty.Create(nameof(BaseUrl), typeof(string), typeof(FormsWebView), null);
         public static readonly BindableProperty NavigatingProperty = BindableProperty.Create(nameof(Navigating), typeof(bool), typeof(FormsWebView), false);
@@ -81,6 +82,9 @@ namespace Xam.Plugin.WebView.Abstractions
         public event EventHandler<string> OnNavigationCompleted;
         public event EventHandler<int> OnNavigationError;
         public event EventHandler OnContentLoaded;
+
+        // Every script any web view is asked to run, as it is asked (the host shows them).
+        public static event Action<FormsWebView, string> ScriptInjected;
 
         // Every script given to InjectJavascriptAsync, in order.
         public IReadOnlyList<string> InjectedScripts
@@ -130,6 +134,7 @@ namespace Xam.Plugin.WebView.Abstractions
         {
             lock (m_Lock)
                 m_Scripts.Add(js);
+            ScriptInjected?.Invoke(this, js);
             return Task.FromResult(ScriptResponder?.Invoke(js) ?? string.Empty);
         }
 
@@ -236,6 +241,13 @@ namespace Xam.Plugin.WebView.Abstractions
             SendNavigationCompleted(url);
             SendContentLoaded();
             return true;
+        }
+
+        // The page given as Source has loaded (a local file from the app's assets, as Android names it).
+        void LoadSource()
+        {
+            if (Source != null)
+                SendPageLoaded(ContentType == WebViewContentType.LocalFile ? "file:///android_asset/" + Source : Source);
         }
 
         public override string ToString() => "WebView: " + Source;

@@ -656,7 +656,8 @@ namespace Xamarin.Forms
         {
             if (IsFocused)
                 return true;
-            if (!IsEnabled || !IsVisible)
+            // Android's picker renderers open their dialog even for a hidden picker
+            if (!IsEnabled || (!IsVisible && !(this is Picker || this is DatePicker || this is TimePicker)))
                 return false;
             VisualElement previous = s_focused;
             s_focused = this;

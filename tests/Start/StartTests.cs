@@ -52,7 +52,7 @@ namespace Start.Tests
                 host.StandardInput.WriteLine("type entryUsername surveyor@example.com");
                 host.StandardInput.WriteLine("type entryPassword collect123");
                 host.StandardInput.WriteLine("tap Log in");
-                WaitFor(screen, "MainView > ProjectPage");
+                WaitFor(screen, "> ProjectPage projectPage");
                 WaitFor(screen, "AutoSizeLabel: \"Sample survey\"");
                 host.StandardInput.Close();
                 Assert.True(host.WaitForExit(30000), "the host did not end when its input closed");
