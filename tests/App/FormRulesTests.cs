@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -82,7 +83,7 @@ namespace App.Tests
         }
 
         [Theory]
-        [InlineData(TreeForm, GeometryType.Point, 8)]
+        [InlineData(TreeForm, GeometryType.Point, 10)]
         [InlineData(FenceForm, GeometryType.Line, 7)]
         [InlineData(FieldForm, GeometryType.Polygon, 7)]
         public void TheSampleFormsReadAsValidFormsWithNothingUnknown(int formId, GeometryType geometry, int attributeCount)
@@ -262,22 +263,44 @@ namespace App.Tests
         }
 
         [Fact]
-        public void AConditionalNodeIsTrueFalseOrUndecidedFromTheAnswers()
+        public void AConditionComparesAnEmptyAnswerLikeAnyValueAndIsUndecidedOnlyWhenItCannotBeEvaluated()
         {
-            // Tree: the acorns are asked when the species is Oak
             var tree = ReadForm(TreeForm);
-            var isOak = Conditional(tree, 5).ConditionItems;
-            Assert.True(ConditionalEvaluator.EvaluateCondition(isOak, new List<AttributeItem> { Answer(tree, 1, "Oak") }));
-            Assert.False(ConditionalEvaluator.EvaluateCondition(isOak, new List<AttributeItem> { Answer(tree, 1, "Pine") }));
-            Assert.Null(ConditionalEvaluator.EvaluateCondition(isOak, new List<AttributeItem> { Answer(tree, 1, null) }));
-            Assert.Null(ConditionalEvaluator.EvaluateCondition(isOak, new List<AttributeItem> { Answer(tree, 2, 3.0) }));
-
-            // Fence: notes when the material is not wire, a video when it is
             var fence = ReadForm(FenceForm);
+            bool? OnTree(ConditionItem item, int attributeId, object value)
+            {
+                return ConditionalEvaluator.EvaluateCondition(new Collection<ConditionItem> { item }, new List<AttributeItem> { Answer(tree, attributeId, value) });
+            }
+
+            // Tree: the acorns are asked when the species is Oak; Fence: the notes when the material is not wire
+            var isOak = Conditional(tree, 5).ConditionItems.Single();
             var notWire = Conditional(fence, 5).ConditionItems;
+            Assert.True(OnTree(isOak, 1, "Oak"));
+            Assert.False(OnTree(isOak, 1, "Pine"));
             Assert.True(ConditionalEvaluator.EvaluateCondition(notWire, new List<AttributeItem> { Answer(fence, 1, "Wood") }));
             Assert.False(ConditionalEvaluator.EvaluateCondition(notWire, new List<AttributeItem> { Answer(fence, 1, "Wire") }));
-            Assert.Null(ConditionalEvaluator.EvaluateCondition(notWire, new List<AttributeItem> { Answer(fence, 1, "") }));
+
+            // An empty answer (none yet, or an emptied text) is decided: it equals only an empty text, and comes before any value
+            foreach (var empty in new object[] { null, "" })
+            {
+                Assert.False(OnTree(isOak, 1, empty));
+                Assert.True(ConditionalEvaluator.EvaluateCondition(notWire, new List<AttributeItem> { Answer(fence, 1, empty) }));
+                Assert.True(OnTree(new ConditionItem(1, ConditionOperator.EQ, ""), 1, empty));
+                Assert.False(OnTree(new ConditionItem(1, ConditionOperator.NE, ""), 1, empty));
+                Assert.True(OnTree(new ConditionItem(1, ConditionOperator.LT, "Maple"), 1, empty));
+                Assert.False(OnTree(new ConditionItem(1, ConditionOperator.Contains, "a"), 1, empty));
+                Assert.True(OnTree(new ConditionItem(1, ConditionOperator.IsEmpty), 1, empty));
+            }
+            // ...for a number too, against a number
+            Assert.False(OnTree(new ConditionItem(2, ConditionOperator.GE, "2.5"), 2, null));
+            Assert.True(OnTree(new ConditionItem(2, ConditionOperator.NE, "2.5"), 2, null));
+
+            // Undecided: the attribute not in the feature, an unknown operator, a right value not of the attribute's type (answered or not)
+            Assert.Null(OnTree(isOak, 2, 3.0));
+            Assert.Null(OnTree(new ConditionItem(1, ConditionOperator.Unknown, "Oak"), 1, "Oak"));
+            Assert.Null(OnTree(new ConditionItem(2, ConditionOperator.EQ, "tall"), 2, 3.0));
+            Assert.Null(OnTree(new ConditionItem(2, ConditionOperator.GT, "tall"), 2, null));
+            Assert.Null(OnTree(new ConditionItem(3, ConditionOperator.EQ, "yes"), 3, null));
         }
 
         [Fact]
@@ -298,12 +321,16 @@ namespace App.Tests
             // Numbers compare as numbers (10 > 2.5, though "10" < "2.5" as texts)
             Assert.False(ConditionalEvaluator.EvaluateCondition(sown, Answers("Wheat", 2.4, true)));
             Assert.False(ConditionalEvaluator.EvaluateCondition(sown, Answers("Wheat", 3, false)));
-            // One false item decides, even with another one unanswered; otherwise an unanswered item leaves it undecided
-            Assert.False(ConditionalEvaluator.EvaluateCondition(sown, Answers("Fallow", null, true)));
-            Assert.Null(ConditionalEvaluator.EvaluateCondition(sown, Answers("Wheat", null, true)));
+            // An unanswered number is not at least 2.5
+            Assert.False(ConditionalEvaluator.EvaluateCondition(sown, Answers("Wheat", null, true)));
+            // One false item decides, even beside one that cannot be evaluated (its attribute missing); otherwise that one leaves it undecided
+            var withoutYield = Answers("Fallow", null, true).Where(a => a.Id != 3).ToList();
+            Assert.False(ConditionalEvaluator.EvaluateCondition(sown, withoutYield));
+            withoutYield[0].AttributeValue = "Wheat";
+            Assert.Null(ConditionalEvaluator.EvaluateCondition(sown, withoutYield));
 
             // Emptiness is decided on an unanswered attribute
-            var empty = new System.Collections.ObjectModel.Collection<ConditionItem> { new ConditionItem(3, ConditionOperator.IsEmpty) };
+            var empty = new Collection<ConditionItem> { new ConditionItem(3, ConditionOperator.IsEmpty) };
             Assert.True(ConditionalEvaluator.EvaluateCondition(empty, Answers("Wheat", null, null)));
             Assert.False(ConditionalEvaluator.EvaluateCondition(empty, Answers("Wheat", 1, null)));
         }

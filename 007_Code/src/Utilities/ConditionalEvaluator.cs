@@ -10,14 +10,16 @@ namespace Torvoza.Mobile.Application.EZCollector.Utilities
 {
     /// <summary>
     /// Evaluates the conditions of the conditional form nodes and of the conditional fill of a symbology.
-    /// A condition is true, false, or undecidable (null) while the attribute it tests has no answer.
+    /// A condition is true or false, an empty answer comparing like any other value (it equals only an empty text);
+    /// it is undecidable (null) when it cannot be evaluated: its attribute is not in the feature, its operator is unknown,
+    /// or its right value is missing or not of the attribute's type.
     /// </summary>
     public static class ConditionalEvaluator
     {
         /// <summary>
         /// Evaluates the items of a conditional node on the attributes of a feature: all the items must hold.
         /// </summary>
-        /// <returns>true or false, or null when the answer depends on an attribute not answered (or not in the list)</returns>
+        /// <returns>true or false, or null when an item cannot be evaluated (its attribute not in the list...) and none is false</returns>
         public static bool? EvaluateCondition(Collection<ConditionItem> conditionItems, List<AttributeItem> attributes)
         {
             bool? result = true;
@@ -29,7 +31,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Utilities
             foreach (var item in conditionItems)
             {
                 var attribute = attributes?.FirstOrDefault(x => x.Id == item.LeftAttributeID);
-                bool? itemResult = attribute == null ? null : Evaluate(attribute.AttributeValue, item.Operator, item.RightValue);
+                bool? itemResult = attribute == null ? null : Evaluate(attribute.AttributeValue, attribute.AttrDef?.Format ?? AttributeFormat.None, item.Operator, item.RightValue);
 
                 if (itemResult == false)
                 {
@@ -44,14 +46,14 @@ namespace Torvoza.Mobile.Application.EZCollector.Utilities
         }
 
         /// <summary>
-        /// Evaluates one condition on the text of a value (an empty text being no answer).
+        /// Evaluates one condition on the text of a value.
         /// </summary>
         public static bool? EvaluateSingleCondition(string value, ConditionOperator conditionOperator, string rightValue)
         {
-            return Evaluate(string.IsNullOrEmpty(value) ? null : value, conditionOperator, rightValue);
+            return Evaluate(value, AttributeFormat.Text, conditionOperator, rightValue);
         }
 
-        private static bool? Evaluate(object value, ConditionOperator conditionOperator, string rightValue)
+        private static bool? Evaluate(object value, AttributeFormat format, ConditionOperator conditionOperator, string rightValue)
         {
             bool isEmpty = value == null || (value is string text && text.Length == 0);
 
@@ -74,10 +76,19 @@ namespace Torvoza.Mobile.Application.EZCollector.Utilities
                     return null;
             }
 
-            // No answer yet: neither branch of the condition applies
-            if (isEmpty || rightValue == null)
+            if (rightValue == null)
             {
                 return null;
+            }
+
+            if (isEmpty)
+            {
+                // No answer yet: the empty text, once the right value is of the attribute's type
+                if (!IsOfType(rightValue, format))
+                {
+                    return null;
+                }
+                value = string.Empty;
             }
 
             if (conditionOperator == ConditionOperator.Contains)
@@ -86,6 +97,10 @@ namespace Torvoza.Mobile.Application.EZCollector.Utilities
             }
 
             int? comparison = Compare(value, rightValue);
+            if (!comparison.HasValue)
+            {
+                return null;
+            }
             switch (conditionOperator)
             {
                 case ConditionOperator.EQ:
@@ -93,13 +108,33 @@ namespace Torvoza.Mobile.Application.EZCollector.Utilities
                 case ConditionOperator.NE:
                     return comparison != 0;
                 case ConditionOperator.LT:
-                    return comparison.HasValue ? comparison < 0 : (bool?)null;
+                    return comparison < 0;
                 case ConditionOperator.LE:
-                    return comparison.HasValue ? comparison <= 0 : (bool?)null;
+                    return comparison <= 0;
                 case ConditionOperator.GT:
-                    return comparison.HasValue ? comparison > 0 : (bool?)null;
+                    return comparison > 0;
                 default:
-                    return comparison.HasValue ? comparison >= 0 : (bool?)null;
+                    return comparison >= 0;
+            }
+        }
+
+        /// <summary>
+        /// Whether the text of the right operand is a value of the attribute's format (any text for the others).
+        /// </summary>
+        private static bool IsOfType(string rightValue, AttributeFormat format)
+        {
+            switch (format)
+            {
+                case AttributeFormat.Double:
+                    return TryParseNumber(rightValue, out _);
+                case AttributeFormat.Bool:
+                    return bool.TryParse(rightValue.Trim(), out _);
+                case AttributeFormat.Date:
+                    return DateTime.TryParse(rightValue, CultureInfo.InvariantCulture, DateTimeStyles.None, out _);
+                case AttributeFormat.Time:
+                    return TimeSpan.TryParse(rightValue, CultureInfo.InvariantCulture, out _);
+                default:
+                    return true;
             }
         }
 
