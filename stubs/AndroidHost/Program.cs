@@ -436,24 +436,12 @@ namespace AndroidHost
         {
             switch (control)
             {
-                case Picker picker:
-                    int index = picker.Items.IndexOf(value);
-                    if (index < 0)
-                        return false;
-                    picker.Focus();
-                    picker.SelectedIndex = index;
-                    picker.Unfocus();
-                    return true;
+                case Picker picker when picker.Items.IndexOf(value) is int index && index >= 0:
+                    return InDialog(picker, () => picker.SelectedIndex = index);
                 case DatePicker date when DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime day):
-                    date.Focus();
-                    date.Date = day;
-                    date.Unfocus();
-                    return true;
+                    return InDialog(date, () => date.Date = day);
                 case TimePicker time when TimeSpan.TryParse(value, CultureInfo.InvariantCulture, out TimeSpan at):
-                    time.Focus();
-                    time.Time = at;
-                    time.Unfocus();
-                    return true;
+                    return InDialog(time, () => time.Time = at);
                 case Slider slider when double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double position):
                     slider.SendDragStarted();
                     slider.Value = position;
@@ -466,6 +454,15 @@ namespace AndroidHost
                     return segments.SendSegmentTapped(value);
             }
             return false;
+        }
+
+        // A picker's dialog opens (the picker takes the focus), the value is chosen in it, and it closes.
+        static bool InDialog(VisualElement picker, Action choose)
+        {
+            picker.Focus();
+            choose();
+            picker.Unfocus();
+            return true;
         }
 
         // A finger down and up on the element, as Android delivers it: to its renderer's native view when the app renders it itself, else to the control.
