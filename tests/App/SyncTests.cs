@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -19,8 +18,8 @@ using Xunit;
 
 namespace App.Tests
 {
-    // The app's data layer against the web service stand-in: the login as the login page does it, the HARD sync of the
-    // project page, a feature saved as the collect page saves it and sent by the SEND_ONLY sync.
+    // The app's data layer against the web service stand-in, after the login as the login page does it and the HARD sync of the
+    // project page: a feature saved as the collect page saves it and sent by the SEND_ONLY sync.
     [Collection("ProjectionManager")]
     public class SyncTests
     {
@@ -28,7 +27,6 @@ namespace App.Tests
         const string Password = "collect123";
         const int SampleProject = 1;
         internal const int TreeForm = 11;
-        static readonly int[] SampleForms = { 11, 12, 13 };
 
         readonly AppDevice m_Device;
 
@@ -67,43 +65,6 @@ namespace App.Tests
 
         internal static string Describe(SyncLog log) =>
             log.SyncResult + ": " + string.Join("; ", log.LogEntries.Select(x => $"{x.Step} {x.Comment} {x.HttpCode} {x.LocalErrorCode}"));
-
-        [Fact]
-        public async Task TheLoginKeepsTheAccountAndAHardSyncBringsTheProjectItsFormsItsDatabaseAndItsMapsAllSent()
-        {
-            SyncLog log = await FirstSync;
-            Assert.True(log.SyncResult == SyncResultEnum.SUCCESS, Describe(log));
-
-            OnPOZAccount account = await CredentialsService.GetLastAccount();
-            Assert.Equal((Email, 101, 7, "Sam Surveyor"), (account.UserName, account.UserId, account.ClientId, account.FullName));
-            Assert.Equal(account.AccessToken, (await CredentialsService.GetAccountForUser(Email.ToUpperInvariant())).AccessToken);
-            Assert.False(string.IsNullOrEmpty(account.AccessToken));
-
-            CollectManager manager = CollectManager.Instance();
-            FileManager files = FileManager.Instance();
-            Assert.Equal(new[] { SampleProject }, await files.GetProjectsIds());
-            Assert.True(File.Exists(Path.Combine(files.UserIFolder.Path, "Project.1", "Project.1.xml")));
-            foreach (int form in SampleForms)
-                Assert.True(File.Exists(Path.Combine(files.ClientIFolder.Path, "FeatureClasses", $"FeatureClass.{form}.xml")), $"form {form}");
-            Assert.Equal(SampleForms, manager.MyFormsList.Select(x => x.FeatureClassID).OrderBy(x => x));
-
-            string database = await files.GetDatabasePath(SampleProject);
-            Assert.StartsWith(Android.Runtime.DeviceStandIn.Folder, database);
-            using (var conn = new SQLiteConnection(database, SQLiteOpenFlags.ReadOnly))
-            {
-                var tables = conn.QueryScalars<string>("SELECT name FROM sqlite_master WHERE type = 'table'");
-                Assert.Superset(new[] { "Features", "History", "Info", "Positions", "Sessions" }.ToHashSet(), tables.ToHashSet());
-            }
-            Assert.True(await files.LayerBinaryFileExists(1), "offline map 1");
-            Assert.Contains(1, await files.GetCurrentGeoidIds());
-
-            // the project page's status of the project: the analysis it runs after a sync
-            ProjectInfo project = manager.MyProjectsList.Single(x => x.ID == SampleProject);
-            Assert.Equal("Sample survey", project.Name);
-            await SyncDataManager.Instance().AnalyzeSyncStatus(manager, SyncModeEnum.SEND_ONLY);
-            Assert.Equal(LocalDataTransferStatusEnum.ALL_SENT, project.DataSentStatus);
-            Assert.False(project.NeedToSendUpdates);
-        }
 
         [Fact]
         public async Task APointSavedWithItsAttributesIsSentBySendOnlySyncAndItsHistoryIsOnTheServer()

@@ -17,6 +17,7 @@ namespace Start.Tests
         readonly List<Process> m_Processes = new List<Process>();
         readonly StringBuilder m_Output = new StringBuilder();
         Process m_Host;
+        Process m_Server;
         int m_Read;
 
         public string Device { get; }
@@ -30,7 +31,8 @@ namespace Start.Tests
             Device = Path.Combine(Path.GetTempPath(), "start-tests-" + Guid.NewGuid().ToString("N"));
             ServerData = Path.Combine(Device, "server");
             CopyFolder(Built("WebService", "data"), ServerData);
-            ServerUrl = FirstLine(Launch(Built("WebService", "WebService.dll"), "0 \"" + ServerData + "\"")).Split(' ')[3];
+            m_Server = Launch(Built("WebService", "WebService.dll"), "0 \"" + ServerData + "\"");
+            ServerUrl = FirstLine(m_Server).Split(' ')[3];
             string log = receiverLog == null ? "" : " \"" + Built("GnssReceiver", receiverLog) + "\"";
             ReceiverPort = int.Parse(FirstLine(Launch(Built("GnssReceiver", "GnssReceiver.dll"), "0" + log)).Split(':', ',')[1]);
 
@@ -137,6 +139,20 @@ namespace Start.Tests
         {
             Do("CollectPage collectPage", "tap Sample survey");
             WaitFor("AutoSizeLabel: \"Tree\"");
+        }
+
+        // The web service goes down: the phone gets no answer.
+        public void StopServer()
+        {
+            m_Server.Kill(true);
+            m_Server.WaitForExit();
+        }
+
+        // The web service comes up again on its port; it reads its data folder anew (accounts, settings, projects and forms are read once, at its start).
+        public void StartServer()
+        {
+            m_Server = Launch(Built("WebService", "WebService.dll"), new Uri(ServerUrl).Port + " \"" + ServerData + "\"");
+            FirstLine(m_Server);
         }
 
         public void Dispose()
