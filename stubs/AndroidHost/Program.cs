@@ -240,6 +240,8 @@ namespace AndroidHost
                     return toggle.IsToggled ? "(on)" : "(off)";
                 case ActivityIndicator indicator:
                     return indicator.IsRunning ? "(busy)" : null;
+                case Label label when !string.IsNullOrEmpty(label.FormattedText?.ToString()):
+                    return "\"" + label.FormattedText.ToString().Replace("\n", "\\n") + "\"";
             }
             PropertyInfo textProperty = element.GetType().GetProperty("Text", typeof(string));
             string value = textProperty?.GetValue(element) as string;
