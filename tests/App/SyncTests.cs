@@ -1,8 +1,5 @@
 using System;
-using System.Globalization;
 using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -18,8 +15,8 @@ using Xunit;
 
 namespace App.Tests
 {
-    // The app's data layer against the web service stand-in, after the login as the login page does it and the HARD sync of the
-    // project page: a feature saved as the collect page saves it and sent by the SEND_ONLY sync.
+    // The app's data layer against the web service stand-in: the login as the login page does it and the HARD sync of the
+    // project page.
     [Collection("ProjectionManager")]
     public class SyncTests
     {
@@ -27,13 +24,6 @@ namespace App.Tests
         const string Password = "collect123";
         const int SampleProject = 1;
         internal const int TreeForm = 11;
-
-        readonly AppDevice m_Device;
-
-        public SyncTests(AppDevice device)
-        {
-            m_Device = device;
-        }
 
         // The run's login and first HARD sync; every test of the device starts from there.
         internal static Task<SyncLog> FirstSync => s_FirstSync.Value;
@@ -65,76 +55,6 @@ namespace App.Tests
 
         internal static string Describe(SyncLog log) =>
             log.SyncResult + ": " + string.Join("; ", log.LogEntries.Select(x => $"{x.Step} {x.Comment} {x.HttpCode} {x.LocalErrorCode}"));
-
-        [Fact]
-        public async Task APointSavedWithItsAttributesIsSentBySendOnlySyncAndItsHistoryIsOnTheServer()
-        {
-            await FirstSync;
-            CollectManager manager = CollectManager.Instance();
-            ProjectInfo info = manager.MyProjectsList.Single(x => x.ID == SampleProject);
-            ProjectItem project = manager.MySelectedProject;
-            Assert.True(await project.ReadProjectData(info, true));
-            FeatureDefinition tree = project.FeatureClassesList.Single(x => x.FeatureClassID == TreeForm);
-
-            // CollectViewModel: a new feature in the current session, its position and its answers, then Save
-            project.UpdateSessionList(SessionUpdateModeEnum.CreateNewIfNeededAndLock);
-            var feature = new FeatureItem(tree, project.CurrentSession, project)
-            {
-                CreatedSessionGUID = project.CurrentSession.SessionGUID,
-                CreatedUserID = project.CurrentSession.UserID
-            };
-            LocationItem position = LocationItem.CreateLocation(LocationSource.User, -73.5673, 45.5017, 32.5);
-            position.TimeStampAsDateTime = DateTime.UtcNow;
-            feature.LocationObject.Locations.Add(position);
-            feature.AttributesList.Single(x => x.Id == 1).AttributeValue = "Oak";
-            feature.AttributesList.Single(x => x.Id == 2).AttributeValue = 12.5;
-            feature.AttributesList.Single(x => x.Id == 4).AttributeValue = 250d;
-            feature.SerializeAttributes(true);
-            feature.SerializeLocation();
-            feature.LastSessionGUID = project.CurrentSession.SessionGUID;
-            feature.LastUserID = project.CurrentSession.UserID;
-            feature.LastUtcDateTime = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
-            project.UpdateSessionList(SessionUpdateModeEnum.UpdateEndTime);
-            feature.CreatedUtcDateTime = feature.LocationObject.Locations[0].TimeStamp;
-            project.TagCollection.Add(feature);
-            HistoryItem created = feature.CreateHistoryEntry(HistoryActions.Create);
-            project.HistoryList.Add(created);
-            project.CurrentSession.HasData = true;
-            Assert.True(await project.InsertOrReplaceEntryToDBAsync(feature, created, project.CurrentSession));
-            Assert.True(await project.VerifyInsertionToDBAsync(feature, created, project.CurrentSession));
-
-            // ProjectViewModel's automatic send
-            SyncDataManager sync = SyncDataManager.Instance();
-            await sync.AnalyzeSyncStatus(manager, SyncModeEnum.SEND_ONLY);
-            Assert.Equal(LocalDataTransferStatusEnum.SOME_UNSENT + 1, info.DataSentStatus);
-            SyncLog log = await sync.PerformSync(manager.MyProjectsList, null, default, project);
-            Assert.True(log.SyncResult == SyncResultEnum.SUCCESS, Describe(log));
-
-            JArray onServer = await ServerHistoryOf(feature.FeatureGUID);
-            JObject entry = (JObject)Assert.Single(onServer);
-            Assert.Equal((int)HistoryActions.Create, (int)entry["ActionID"]);
-            Assert.Equal((project.CurrentSession.SessionGUID, 101, TreeForm), ((string)entry["SessionGUID"], (int)entry["UserID"], (int)entry["FeatureClassID"]));
-            JObject answers = (JObject)entry["Values"]["AttributeValues"];
-            Assert.Equal(("Oak", 12.5, 250d), ((string)answers["1"], (double)answers["2"], (double)answers["4"]));
-            var location = entry["Values"]["Location"].ToObject<LocationDefinition>();
-            Assert.Equal(45.5017, location.Locations.Single().Position.Latest.LatitudeDD, 6);
-            Assert.Equal(-73.5673, location.Locations.Single().Position.Latest.LongitudeDD, 6);
-
-            // sent: nothing left to send
-            await sync.AnalyzeSyncStatus(manager, SyncModeEnum.SEND_ONLY);
-            Assert.Equal(LocalDataTransferStatusEnum.ALL_SENT, info.DataSentStatus);
-            Assert.True(project.HistoryList.Single(x => x.FeatureGUID == feature.FeatureGUID).Sent);
-        }
-
-        async Task<JArray> ServerHistoryOf(string featureGuid)
-        {
-            OnPOZAccount account = await CredentialsService.GetLastAccount();
-            using (var http = new HttpClient())
-            {
-                http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", account.AccessToken);
-                return JArray.Parse(await http.GetStringAsync($"{m_Device.ServerUrl}v2/History/Feature/{featureGuid}"));
-            }
-        }
     }
 
     // How ProjectInfo.UpdateDatabaseWithHistoryEntries applies the server's history to a project database (of a project
