@@ -295,9 +295,9 @@ namespace AndroidHost
                 case "answer":
                     return Dialogs.Answer(rest);
                 case "tap":
-                    // a control by its own name, else a tab, else a text (the touch goes to what holds it), else a control by its caption
+                    // a control by its own name, else a tab, else a control by its caption, else a text (the touch goes to what holds it)
                     List<Element> named = Named(rest).Where(t => t.Name == rest).Select(t => t.Element).ToList();
-                    return named.Where(IsControl).Any(Tap) || SelectTab(rest) || named.Where(e => !IsControl(e)).Any(Tap) || Captioned(rest).Any(t => t.Name == rest && Tap(t.Element));
+                    return named.Where(IsControl).Any(Tap) || SelectTab(rest) || Captioned(rest).Any(t => t.Name == rest && Tap(t.Element)) || named.Where(e => !IsControl(e)).Any(Tap);
                 case "type":
                     foreach ((Element element, string name) in Targets(rest))
                     {
