@@ -217,7 +217,7 @@ namespace AndroidHost
             }
         }
 
-        // What an element shows: its text, its placeholder when empty, its choice, value or state, else its image's file name.
+        // What an element shows: its text, its placeholder when empty, its choice, value or state, else its image's file name or its colour.
         static string Shown(Element element)
         {
             switch (element)
@@ -248,7 +248,10 @@ namespace AndroidHost
             if (!string.IsNullOrEmpty(value))
                 return "\"" + value.Replace("\n", "\\n") + "\"";
             string image = ImageFile(element);
-            return image == null ? null : "<" + image + ">";
+            if (image != null)
+                return "<" + image + ">";
+            // a colour box the user picks: its colour
+            return (element is BoxView || element is Frame) && IsControl(element) && ((VisualElement)element).BackgroundColor != Color.Default ? ((VisualElement)element).BackgroundColor.ToHex() : null;
         }
 
         // The file an image-only element shows (its Source, or an SVG source's file), if it comes from a file.
