@@ -50,6 +50,7 @@ namespace AndroidHost
             }) { IsBackground = true };
 
             string shown = null;
+            int shared = 0, opened = 0;
             try
             {
                 activity.PerformCreate(null);
@@ -62,6 +63,15 @@ namespace AndroidHost
                     MainThreadDispatcher.RunPending();
                     while (scripts.TryDequeue(out string js))
                         Console.Out.WriteLine("js: " + Clip(js.Replace("\r", "").Replace("\n", " "), 120));
+                    // the share sheet and the browser the app opens: what it hands them
+                    IReadOnlyList<Xamarin.Essentials.ShareFileRequest> requests = Xamarin.Essentials.Share.Requests;
+                    foreach (Xamarin.Essentials.ShareFileRequest request in requests.Skip(shared))
+                        Console.Out.WriteLine("share: \"" + request.Title + "\" " + request.File.FullPath);
+                    shared = requests.Count;
+                    IReadOnlyList<Uri> addresses = Xamarin.Essentials.Browser.Opened;
+                    foreach (Uri address in addresses.Skip(opened))
+                        Console.Out.WriteLine("browser: " + address);
+                    opened = addresses.Count;
                     string screen = Render();
                     if (screen != shown)
                     {
