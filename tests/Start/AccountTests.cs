@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
-using System.Threading;
 using Xunit;
 
 namespace Start.Tests
@@ -22,8 +21,7 @@ namespace Start.Tests
             phone.WaitFor("LoginView");
             // the login screen has the server's versions once it keeps the maintenance window it asks for next
             string preferences = Path.Combine(phone.Device, "data", "shared_prefs", "com.torvoza.onpozcollect.xamarinessentials.json");
-            for (DateTime until = DateTime.UtcNow.AddSeconds(30); !File.ReadAllText(preferences).Contains("ServerMaintenanceStart"); Thread.Sleep(100))
-                Assert.True(DateTime.UtcNow < until, "the login screen never asked the server for its versions");
+            Phone.Until(() => File.ReadAllText(preferences).Contains("ServerMaintenanceStart"), "the login screen never asked the server for its versions");
             LoginScreenShows(phone, "Enter your email address.", "tap Log in");
             LoginScreenShows(phone, "Invalid email address.", "type entryUsername surveyor", "tap Log in");
             LoginScreenShows(phone, "This version of OnPOZ Collect is no longer supported.", "type entryUsername surveyor@example.com", "type entryPassword collect123", "tap Log in");

@@ -56,12 +56,6 @@ namespace Start.Tests
             TapMap(phone, "45.5014,-73.5675");
         }
 
-        static void Until(Func<bool> done, string what, int seconds = 30)
-        {
-            for (DateTime until = DateTime.UtcNow.AddSeconds(seconds); !done(); Thread.Sleep(200))
-                Assert.True(DateTime.UtcNow < until, what);
-        }
-
         [Fact]
         public void ATreeWithAPositionAveragedOverThreeValidEpochsIsSavedWithItsAnswersAndItsHistoryReachesTheServer()
         {
@@ -93,12 +87,12 @@ namespace Start.Tests
 
             // the app sends it at once: the server keeps the history entry, and the local one is marked sent
             string history = Path.Combine(phone.Uploads, "history.jsonl");
-            Until(() => File.Exists(history) && File.ReadAllText(history).Contains(tree.FeatureGUID), "the server never got the tree's history");
+            Phone.Until(() => File.Exists(history) && File.ReadAllText(history).Contains(tree.FeatureGUID), "the server never got the tree's history");
             JsonNode sent = File.ReadAllLines(history).Select(l => JsonNode.Parse(l)["Item"]).Single(i => (string)i["FeatureGUID"] == tree.FeatureGUID);
             Assert.Equal((1, 11, 101), ((int)sent["ActionID"], (int)sent["FeatureClassID"], (int)sent["UserID"]));
             Assert.Equal(answers.ToJsonString(), sent["Values"]["AttributeValues"].ToJsonString());
             Assert.Equal(3, (int)sent["Values"]["Location"]["Locations"][0]["ValidPos"]);
-            Until(() =>
+            Phone.Until(() =>
             {
                 using var db = phone.Database();
                 History created = db.Query<History>("SELECT * FROM History WHERE FeatureGUID = ?", tree.FeatureGUID).Single();
@@ -175,8 +169,7 @@ namespace Start.Tests
             Assert.Equal(new byte[] { 0xFF, 0xD8 }, File.ReadAllBytes(photo).Take(2));
             photo = Path.GetFileName(photo);
             phone.Do("-- camera", "tap icon_Collect_Scan.png");
-            string root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", ".."));
-            phone.Do("Entry: \"TREE-0001\"", "scan " + Path.Combine(root, "stubs", "ZXing.Net.Mobile", "barcode.png"));
+            phone.Do("Entry: \"TREE-0001\"", "scan " + Phone.Barcode);
             phone.Do("Entry: \"N-42\"", "type NFC tag N-42");
             phone.Do("Ready to scan and write", "tap Save");
             phone.Do("nfc: the tag holds [N-42]", "nfc x");
@@ -204,8 +197,8 @@ namespace Start.Tests
 
             // the sync that follows each save sends the media files
             string media = Path.Combine(phone.Uploads, "media");
-            Until(() => File.Exists(Path.Combine(media, "13", sound)), "the voice note never reached the server");
-            Until(() => File.Exists(Path.Combine(media, "11", photo)), "the photo never reached the server");
+            Phone.Until(() => File.Exists(Path.Combine(media, "13", sound)), "the voice note never reached the server");
+            Phone.Until(() => File.Exists(Path.Combine(media, "11", photo)), "the photo never reached the server");
             Assert.Equal(new byte[] { 0xFF, 0xD8 }, File.ReadAllBytes(Path.Combine(media, "11", photo)).Take(2));
             phone.Stop();
         }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Text.RegularExpressions;
-using System.Threading;
 using Xunit;
 
 namespace Start.Tests
@@ -10,8 +9,6 @@ namespace Start.Tests
     // and finding it by its barcode or NFC tag.
     public class FeatureActionTests
     {
-        static readonly string Barcode = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "ZXing.Net.Mobile", "barcode.png"));
-
         [Fact]
         public void ASavedFeatureIsEditedSharedNavigatedToAndDeletedThroughItsActions()
         {
@@ -63,11 +60,11 @@ namespace Start.Tests
             phone.Do("js: deleteFeature(\"" + guid + "\")", "answer OK");
             Assert.DoesNotContain("\"Oak\"", Screen(phone));
             // (the row goes once the deletion is in its history, after the map's script)
-            Assert.True(SpinWait.SpinUntil(() =>
+            Phone.Until(() =>
             {
                 using var database = phone.Database();
                 return database.ExecuteScalar<int>("SELECT COUNT(*) FROM Features") == 0;
-            }, 10000), "the feature is still in the SQLite file");
+            }, "the feature is still in the SQLite file", 10);
             using (var database = phone.Database())
                 Assert.Equal(3, database.ExecuteScalar<int>("SELECT ActionID FROM History WHERE FeatureGUID = ? ORDER BY HistoryID DESC LIMIT 1", guid));
             phone.Stop();
@@ -82,7 +79,7 @@ namespace Start.Tests
             phone.OpenProject();
             phone.Do("\"Averaging...\"", "tap Tree");
             phone.Do("-- camera: Barcode scanner", "pick Species Oak", "tap Switch", "tap icon_Collect_Scan.png");
-            phone.Do("camera: read \"TREE-0001\"", "scan " + Barcode);
+            phone.Do("camera: read \"TREE-0001\"", "scan " + Phone.Barcode);
             phone.WaitFor("\"Collected\"");
             phone.Send("type NFC tag N-42", "tap Save");
             phone.WaitFor("js: removeFeatureToAddOrEdit(");
@@ -109,7 +106,7 @@ namespace Start.Tests
             // scan and search: the barcode, then the NFC tag, finds the oak and shows its actions
             phone.Do("AutoSizeLabel: \"Barcode\"", "tap ScanAndSearchButton");
             phone.Do("-- camera: Barcode scanner", "tap Barcode");
-            phone.Send("scan " + Barcode);
+            phone.Send("scan " + Phone.Barcode);
             Assert.Matches("-- popup Frame\\s+AutoSizeLabel: \"Oak\"\\s+Image: <icon_Collect_Edit.png>", phone.WaitFor("AutoSizeLabel: \"Distance to\""));
             phone.Send("back");
             phone.Do("AutoSizeLabel: \"NFC tag\"", "tap ScanAndSearchButton");

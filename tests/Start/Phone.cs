@@ -110,6 +110,16 @@ namespace Start.Tests
             }
         }
 
+        // Waits until done holds, failing with what it waits for after that many seconds.
+        public static void Until(Func<bool> done, string what, int seconds = 30)
+        {
+            for (DateTime until = DateTime.UtcNow.AddSeconds(seconds); !done(); Thread.Sleep(200))
+                Assert.True(DateTime.UtcNow < until, what);
+        }
+
+        // The barcode image beside the scanner stand-in (a Code 128 of TREE-0001), for the host's scan.
+        public static string Barcode => Path.Combine(Root, "stubs", "ZXing.Net.Mobile", "barcode.png");
+
         // Sends the commands and waits for the text.
         public string Do(string text, params string[] commands)
         {
@@ -179,12 +189,9 @@ namespace Start.Tests
             return line;
         }
 
-        static string Built(string project, string file)
-        {
-            string configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
-            string root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", ".."));
-            return Path.Combine(root, "stubs", project, "bin", configuration, "net10.0", file);
-        }
+        static string Root => Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", ".."));
+
+        static string Built(string project, string file) => Path.Combine(Root, "stubs", project, "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0", file);
 
         static void CopyFolder(string from, string to)
         {

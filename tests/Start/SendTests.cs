@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using System.Threading;
 using Xunit;
 
 namespace Start.Tests
@@ -113,12 +112,7 @@ namespace Start.Tests
         // Waits until a line of the server's upload file holds all the texts.
         static void WaitForUpload(Phone phone, string file, params string[] texts)
         {
-            DateTime until = DateTime.UtcNow.AddSeconds(30);
-            while (!Uploaded(phone, file).Split('\n').Any(line => texts.All(line.Contains)))
-            {
-                Assert.True(DateTime.UtcNow < until, "the server never got " + string.Join(" ", texts) + " in " + file);
-                Thread.Sleep(200);
-            }
+            Phone.Until(() => Uploaded(phone, file).Split('\n').Any(line => texts.All(line.Contains)), "the server never got " + string.Join(" ", texts) + " in " + file);
         }
     }
 }
