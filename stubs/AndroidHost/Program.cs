@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Android.Runtime;
 using Xamarin.Forms;
@@ -18,7 +19,7 @@ namespace AndroidHost
         // usage: AndroidHost <device folder>
         // input, one a line (README's Start tells each): tap <target> | type <target> <text> | pick <target> <value> | pick <value> (an open list) | back | answer <button> | screen
         //   | web <message> | scan <image file> | nfc <text> | home | resume
-        // a target: an x:Name, a shown text or placeholder, an image's file name, a tab's title, or the caption of a control with no name of its own
+        // a target: an x:Name, a shown text or placeholder, an image's file name, a colour box's colour, a tab's title, or the caption (or type) of a control with no name of its own
         public static int Main(string[] args)
         {
             if (args.Length < 1)
@@ -264,15 +265,18 @@ namespace AndroidHost
             return (element is BoxView || element is Frame) && IsControl(element) && ((VisualElement)element).BackgroundColor != Color.Default ? ((VisualElement)element).BackgroundColor.ToHex() : null;
         }
 
-        // The file an image-only element shows (its Source, or an SVG source's file), if it comes from a file.
+        // The file an image-only element shows (its Source, or an SVG source's file), if it comes from a file; svg for an SVG drawn from its text.
         static string ImageFile(Element element)
         {
             foreach (PropertyInfo property in element.GetType().GetProperties().Where(p => (p.Name == "Source" || p.Name == "SvgSource") && typeof(ImageSource).IsAssignableFrom(p.PropertyType)))
             {
                 for (object source = property.GetValue(element); source is ImageSource image; source = image.GetType().GetProperty("ImageSource")?.GetValue(image))
                 {
-                    if (image is FileImageSource file && !file.File.TrimStart().StartsWith("<"))
-                        return file.File;
+                    // an SVG drawn from its text shows as svg
+                    if (image is FileImageSource file)
+                        return file.File.TrimStart().StartsWith("<") ? "svg" : file.File;
+                    if (image.GetType().GetProperty("SvgString")?.GetValue(image) != null)
+                        return "svg";
                 }
             }
             return null;
@@ -308,6 +312,10 @@ namespace AndroidHost
                 case "answer":
                     return Dialogs.Answer(rest);
                 case "tap":
+                    // "<target> #n": the n-th element on screen that answers to the target, as the user sees several alike
+                    Match nth = Regex.Match(rest, @"^(.+) #(\d+)$");
+                    if (nth.Success)
+                        return Targets(nth.Groups[1].Value).Where(t => t.Name == nth.Groups[1].Value).Select(t => t.Element).Distinct().ElementAtOrDefault(int.Parse(nth.Groups[2].Value) - 1) is Element alike && Tap(alike);
                     // a control by its own name, else a tab, else a control by its caption, else a text (the touch goes to what holds it)
                     List<Element> named = Named(rest).Where(t => t.Name == rest).Select(t => t.Element).ToList();
                     return named.Where(IsControl).Any(Tap) || SelectTab(rest) || Captioned(rest).Any(t => t.Name == rest && Tap(t.Element)) || named.Where(e => !IsControl(e)).Any(Tap);

@@ -76,7 +76,7 @@ namespace Start.Tests
             phone.Do("AutoSizeLabel: \"Acorns\"", "type Height (m) 9.5", "pick Healthy No");
             phone.Do("CustomNumericEntry: \"250\"", "type Acorns 250");
             phone.Do("Switch: (off)", "tap Switch");
-            phone.Do("ListView FeatureListView\n        AutoSizeLabel: \"Oak\"", "tap Save");
+            phone.Do("ListView FeatureListView\n        SvgCachedImage: <svg>\n        AutoSizeLabel: \"Oak\"", "tap Save");
 
             Feature tree = Assert.Single(Features(phone, 11));
             JsonNode answers = JsonNode.Parse(tree.AttributeValues);
@@ -125,12 +125,12 @@ namespace Start.Tests
             phone.Do("Slider: (0)", "tap SliderMinusButton");
             phone.Do(Vertices(3), "tap button_Collecting_Delete_Point.png");
             phone.Do("Picker: (Wood)", "pick Material Wood");
-            phone.Do("ListView FeatureListView\n        AutoSizeLabel: \"Wood\"", "tap Save");
+            phone.Do("ListView FeatureListView\n        SvgCachedImage: <svg>\n        AutoSizeLabel: \"Wood\"", "tap Save");
 
             phone.Do("Position not collected", "tap Field");
             TapField(phone);
             phone.Do("Picker: (Fallow)", "pick Crop Fallow");
-            phone.Do("ListView FeatureListView\n        AutoSizeLabel: \"Fallow\"", "tap Save");
+            phone.Do("ListView FeatureListView\n        SvgCachedImage: <svg>\n        AutoSizeLabel: \"Fallow\"", "tap Save");
 
             Feature fence = Assert.Single(Features(phone, 12));
             double[][] line = Coordinates(fence);
@@ -173,7 +173,7 @@ namespace Start.Tests
             phone.Do("Entry: \"N-42\"", "type NFC tag N-42");
             phone.Do("Ready to scan and write", "tap Save");
             phone.Do("nfc: the tag holds [N-42]", "nfc x");
-            phone.Do("ListView FeatureListView\n        AutoSizeLabel: \"Pine\"", "answer OK");
+            phone.Do("ListView FeatureListView\n        SvgCachedImage: <svg>\n        AutoSizeLabel: \"Pine\"", "answer OK");
 
             phone.Do("Position not collected", "tap Field");
             phone.Do("Picker: (Wheat)", "pick Crop Wheat");
@@ -183,7 +183,7 @@ namespace Start.Tests
             Assert.Equal("RIFF", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(sound), 0, 4));
             sound = Path.GetFileName(sound);
             TapField(phone);
-            phone.Do("ListView FeatureListView\n        AutoSizeLabel: \"Wheat\"", "tap Save");
+            phone.Do("ListView FeatureListView\n        SvgCachedImage: <svg>\n        AutoSizeLabel: \"Wheat\"", "tap Save");
 
             // the refused saves left no trace: one tree, created once
             Feature tree = Assert.Single(Features(phone, 11));

@@ -107,12 +107,12 @@ namespace Start.Tests
             phone.Do("AutoSizeLabel: \"Barcode\"", "tap ScanAndSearchButton");
             phone.Do("-- camera: Barcode scanner", "tap Barcode");
             phone.Send("scan " + Phone.Barcode);
-            Assert.Matches("-- popup Frame\\s+AutoSizeLabel: \"Oak\"\\s+Image: <icon_Collect_Edit.png>", phone.WaitFor("AutoSizeLabel: \"Distance to\""));
+            Assert.Matches("-- popup Frame\\s+SvgCachedImage: <svg>\\s+AutoSizeLabel: \"Oak\"\\s+Image: <icon_Collect_Edit.png>", phone.WaitFor("AutoSizeLabel: \"Distance to\""));
             phone.Send("back");
             phone.Do("AutoSizeLabel: \"NFC tag\"", "tap ScanAndSearchButton");
             phone.Do("\"Ready to scan\"", "tap NFC tag");
             phone.Send("nfc N-42");
-            Assert.Matches("-- popup Frame\\s+AutoSizeLabel: \"Oak\"\\s+Image: <icon_Collect_Edit.png>", phone.WaitFor("AutoSizeLabel: \"Distance to\""));
+            Assert.Matches("-- popup Frame\\s+SvgCachedImage: <svg>\\s+AutoSizeLabel: \"Oak\"\\s+Image: <icon_Collect_Edit.png>", phone.WaitFor("AutoSizeLabel: \"Distance to\""));
             phone.Stop();
         }
 
