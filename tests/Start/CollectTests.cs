@@ -45,6 +45,25 @@ namespace Start.Tests
         static string Vertices(int count) => "CustomFormEntryReadOnly: \"" + count + "\"\n            AutoSizeLabel: \"Vertices\"";
 
         // A tap on the map, handled once the map is told the vertices are no longer draggable.
+        // A file's bytes once the app has written it and let it go.
+        static byte[] Written(string path)
+        {
+            byte[] bytes = null;
+            Phone.Until(() =>
+            {
+                try
+                {
+                    bytes = File.ReadAllBytes(path);
+                    return bytes.Length > 0;
+                }
+                catch (IOException)
+                {
+                    return false;
+                }
+            }, path + " was never written");
+            return bytes;
+        }
+
         static void TapMap(Phone phone, string latLon) => phone.Do("setVertexDraggableProperty(false", "web MapClicked:" + latLon);
 
         // A field of three vertices tapped on the map.
@@ -166,7 +185,7 @@ namespace Start.Tests
             // the camera's photo and the microphone's recording wait in the device folder until the feature is saved
             phone.Do("CachedImage: <", "tap button_Take_Photo.png");
             string photo = Directory.GetFiles(Path.Combine(phone.Files, "Pictures", "Candidates"), "File.11.*.jpg").Single();
-            Assert.Equal(new byte[] { 0xFF, 0xD8 }, File.ReadAllBytes(photo).Take(2));
+            Assert.Equal(new byte[] { 0xFF, 0xD8 }, Written(photo).Take(2));
             photo = Path.GetFileName(photo);
             phone.Do("-- camera", "tap icon_Collect_Scan.png");
             phone.Do("Entry: \"TREE-0001\"", "scan " + Phone.Barcode);
@@ -180,7 +199,7 @@ namespace Start.Tests
             phone.Do("AutoSizeLabel: \"00:00:01", "tap button_Record_Sound.png");
             phone.Do("icon_Play_White.png", "tap button_Record_Stop.png");
             string sound = Directory.GetFiles(Path.Combine(phone.Files, "Documents", "Recordings", "Candidates"), "File.13.*").Single();
-            Assert.Equal("RIFF", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(sound), 0, 4));
+            Assert.Equal("RIFF", System.Text.Encoding.ASCII.GetString(Written(sound), 0, 4));
             sound = Path.GetFileName(sound);
             TapField(phone);
             phone.Do("ListView FeatureListView\n        SvgCachedImage: <svg>\n        AutoSizeLabel: \"Wheat\"", "tap Save");
