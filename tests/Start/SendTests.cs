@@ -86,7 +86,11 @@ namespace Start.Tests
             phone.Do("RoundButtonSvg buttonSync", "tap Projects");
             phone.Do("Have you finished collecting with this receiver?", "tap buttonSync");
             phone.Do("AutoSizeLabel: \"Sync completed\"", "answer Yes");
+            // the closed session's raw data is written in the background, so it may only go with the next sync
             string name = "Raw.1." + session + ".bin";
+            Phone.Until(() => File.Exists(Path.Combine(phone.Files, "GNSSData", name)), "the session's raw data was never written");
+            phone.Do("RoundButtonSvg buttonSync", "screen");
+            phone.Do("SvgCachedImage: <button_Project_SyncCompleted.svg>", "tap buttonSync");
             byte[] raw = File.ReadAllBytes(Path.Combine(phone.Files, "GNSSData", name));
             Assert.Equal(raw, File.ReadAllBytes(Path.Combine(phone.Uploads, "gnss", session, name)));
             Assert.True(Convert.ToHexString(raw).Split("B5620215").Length > 2, "the raw data holds no u-blox RXM-RAWX frames");
