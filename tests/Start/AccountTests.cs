@@ -45,7 +45,7 @@ namespace Start.Tests
             phone.Do("Do you really want to log out?", "tap Log out");
             phone.Do("LoginView", "answer OK");
             phone.StopServer();
-            LoginScreenShows(phone, "The server cannot be reached. Continue offline?", "type entryPassword collect123", "tap Log in");
+            LoginScreenShows(phone, "The server cannot be reached. Continue offline?", "type entryUsername surveyor@example.com", "type entryPassword collect123", "tap Log in");
             phone.Do("ProjectPage projectPage", "answer OK");
             phone.WaitFor("AutoSizeLabel: \"Sample survey\"");
             phone.Stop();

@@ -29,6 +29,8 @@ namespace Start.Tests
             phone.Do("RoundButtonSvg buttonSync", "tap Projects");
             phone.Send("tap buttonSync");
             phone.WaitFor("-- popup LoginPopup popupLogin");
+            // (the popup fills in the stored account in the background)
+            phone.WaitFor("Label: \"surveyor@example.com\"");
             phone.WaitFor("Label: \"Your session has expired. Please log in again.\"");
             Assert.DoesNotContain(guid, Uploaded(phone, "history.jsonl"));
 
@@ -71,7 +73,7 @@ namespace Start.Tests
             phone.Do("BTDeviceSelectorPage \"RTK rover\"", "tap RTK rover");
             phone.Do("AutoSizeLabel: \"With post-processing\"", "pick Receiver model UBloxM8 compatible");
             phone.Do("Switch: (on)", "tap Switch");
-            phone.Do("AutoSizeLabel: \"Connecting...\"\n  AutoSizeLabel: \"PP\"", "tap Connect");
+            phone.Send("tap Connect");
             phone.WaitFor("AutoSizeLabel: \"Connected\"\n  AutoSizeLabel: \"PP\"");
             phone.Send("back");
             phone.Do("AutoSizeLabel: \"Sample survey\"", "tap Projects");
