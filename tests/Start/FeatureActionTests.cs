@@ -16,11 +16,7 @@ namespace Start.Tests
             phone.Start();
             phone.LogIn();
             phone.OpenProject();
-            phone.Do("\"Averaging...\"", "tap Tree");
-            phone.Do("\"Collected\"", "pick Species Oak", "type Height (m) 9.5", "tap Switch");
-            phone.Send("tap Save");
-            string guid = Regex.Match(phone.WaitFor("js: removeFeatureToAddOrEdit(\""), "deleteFeature\\(\"([^\"]+)\"\\)").Groups[1].Value;
-            phone.WaitFor("ListView FeatureListView");
+            string guid = phone.SaveTree("Oak", "type Height (m) 9.5");
             Match position = Regex.Match(phone.Output, "js: addFeatures\\(.*\"coordinates\":\\[(-?[\\d.]+),(-?[\\d.]+)");
 
             // edit: the new height in the project's SQLite file

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -149,6 +150,16 @@ namespace Start.Tests
         {
             Do("CollectPage collectPage", "tap Sample survey");
             WaitFor("AutoSizeLabel: \"Tree\"");
+        }
+
+        // A tree of that species is collected and saved with the other answers given, with no NFC tag written; its GUID.
+        public string SaveTree(string species, params string[] answers)
+        {
+            Do("\"Averaging...\"", "tap Tree");
+            Do("\"Collected\"", answers.Prepend("pick Species " + species).Append("tap Switch").ToArray());
+            string saved = Do("js: removeFeatureToAddOrEdit(", "tap Save");
+            WaitFor("ListView FeatureListView");
+            return Regex.Match(saved, "deleteFeature\\(\"([^\"]+)\"\\)").Groups[1].Value;
         }
 
         // The web service goes down: the phone gets no answer.

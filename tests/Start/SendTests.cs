@@ -25,7 +25,7 @@ namespace Start.Tests
             phone.Start();
             phone.WaitFor("AutoSizeLabel: \"Sample survey\"");
             phone.OpenProject();
-            string guid = SaveTree(phone, "Pine");
+            string guid = phone.SaveTree("Pine");
             phone.Do("RoundButtonSvg buttonSync", "tap Projects");
             phone.Send("tap buttonSync");
             phone.WaitFor("-- popup LoginPopup popupLogin");
@@ -47,10 +47,8 @@ namespace Start.Tests
             phone.Start();
             phone.LogIn();
             phone.OpenProject();
-            string guid = SaveTree(phone, "Oak");
-            string session;
-            using (var database = phone.Database())
-                session = database.ExecuteScalar<string>("SELECT CreatedSessionGUID FROM Features WHERE FeatureGUID = ?", guid);
+            string guid = phone.SaveTree("Oak");
+            string session = Session(phone, guid);
             // the save sends the feature with its session still open
             WaitForUpload(phone, "history.jsonl", guid);
             Assert.DoesNotContain("\"SessionGUID\":\"" + session + "\"", Uploaded(phone, "sessions.jsonl").Split('\n').Where(line => line.Contains("\"Closed\":true")));
@@ -78,10 +76,8 @@ namespace Start.Tests
             phone.Send("back");
             phone.Do("AutoSizeLabel: \"Sample survey\"", "tap Projects");
             phone.OpenProject();
-            string guid = SaveTree(phone, "Maple");
-            string session;
-            using (var database = phone.Database())
-                session = database.ExecuteScalar<string>("SELECT CreatedSessionGUID FROM Features WHERE FeatureGUID = ?", guid);
+            string guid = phone.SaveTree("Maple");
+            string session = Session(phone, guid);
 
             // the sync asks whether the collect is finished: yes closes the session, which writes its raw data, then sent
             WaitForUpload(phone, "history.jsonl", guid);
@@ -99,14 +95,11 @@ namespace Start.Tests
             phone.Stop();
         }
 
-        // A tree of that species is collected and saved, with no NFC tag written; its GUID.
-        static string SaveTree(Phone phone, string species)
+        // The GNSS session the feature was created in.
+        static string Session(Phone phone, string guid)
         {
-            phone.Do("\"Averaging...\"", "tap Tree");
-            phone.Do("\"Collected\"", "pick Species " + species, "tap Switch");
-            string saved = phone.Do("js: removeFeatureToAddOrEdit(", "tap Save");
-            phone.WaitFor("ListView FeatureListView");
-            return Regex.Match(saved, "deleteFeature\\(\"([^\"]+)\"\\)").Groups[1].Value;
+            using (var database = phone.Database())
+                return database.ExecuteScalar<string>("SELECT CreatedSessionGUID FROM Features WHERE FeatureGUID = ?", guid);
         }
 
         static string Uploaded(Phone phone, string file)
