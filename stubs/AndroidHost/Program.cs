@@ -51,7 +51,7 @@ namespace AndroidHost
             }) { IsBackground = true };
 
             string shown = null;
-            int shared = 0, opened = 0;
+            int shared = 0, opened = 0, started = 0;
             try
             {
                 activity.PerformCreate(null);
@@ -64,7 +64,7 @@ namespace AndroidHost
                     MainThreadDispatcher.RunPending();
                     while (scripts.TryDequeue(out string js))
                         Console.Out.WriteLine("js: " + Clip(js.Replace("\r", "").Replace("\n", " "), 120));
-                    // the share sheet and the browser the app opens: what it hands them
+                    // the share sheet, the browser and the activities the app opens: what it hands them
                     IReadOnlyList<Xamarin.Essentials.ShareFileRequest> requests = Xamarin.Essentials.Share.Requests;
                     foreach (Xamarin.Essentials.ShareFileRequest request in requests.Skip(shared))
                         Console.Out.WriteLine("share: \"" + request.Title + "\" " + request.File.FullPath);
@@ -73,6 +73,13 @@ namespace AndroidHost
                     foreach (Uri address in addresses.Skip(opened))
                         Console.Out.WriteLine("browser: " + address);
                     opened = addresses.Count;
+                    // (a service's intent names its class, not an action)
+                    lock (Android.Content.Context.Started)
+                    {
+                        foreach (Android.Content.Intent intent in Android.Content.Context.Started.Skip(started).Where(i => i.Action != null))
+                            Console.Out.WriteLine("intent: " + intent.Action + (intent.Data == null ? "" : " " + intent.Data));
+                        started = Android.Content.Context.Started.Count;
+                    }
                     string screen = Render();
                     if (screen != shown)
                     {
@@ -501,10 +508,15 @@ namespace AndroidHost
                 }
                 switch (element)
                 {
+                    // a finger on a button: pressed, released, then the click
                     case Button button:
+                        button.SendPressed();
+                        button.SendReleased();
                         button.SendClicked();
                         return true;
                     case ImageButton imageButton:
+                        imageButton.SendPressed();
+                        imageButton.SendReleased();
                         imageButton.SendClicked();
                         return true;
                     case Switch toggle:

@@ -25,7 +25,7 @@ namespace Start.Tests
             LoginScreenShows(phone, "Enter your email address.", "tap Log in");
             LoginScreenShows(phone, "Invalid email address.", "type entryUsername surveyor", "tap Log in");
             LoginScreenShows(phone, "This version of OnPOZ Collect is no longer supported.", "type entryUsername surveyor@example.com", "type entryPassword collect123", "tap Log in");
-            phone.Do("> answer Cancel", "answer Cancel");
+            phone.Do("intent: android.intent.action.VIEW market://details?id=com.torvoza.onpozcollect", "answer Download");
             phone.Stop();
             Assert.DoesNotContain("MainView", phone.Output);
 
