@@ -129,7 +129,9 @@ namespace Start.Tests
             phone.OpenProject();
 
             phone.Do("Position not collected", "tap Fence");
-            phone.Do("to add vertex 1", "tap button_Collecting_Tap.png");
+            // snapping starts on, and the snap button turns it off
+            Assert.Contains("SnapModeButton: <button_Collect_Snap_On.png>", phone.Do("to add vertex 1", "tap button_Collecting_Tap.png"));
+            phone.Do("SnapModeButton: <button_Collect_Snap.png>", "tap SnapModeButton");
             TapMap(phone, "45.502,-73.567");
             TapMap(phone, "45.5022,-73.5665");
             phone.Do(Vertices(3), "tap button_Collecting_Manual.png");
@@ -150,6 +152,12 @@ namespace Start.Tests
             TapField(phone);
             phone.Do("Picker: (Fallow)", "pick Crop Fallow");
             phone.Do("ListView FeatureListView\n        SvgCachedImage: <svg>\n        AutoSizeLabel: \"Fallow\"", "tap Save");
+
+            // a line of one vertex is refused as incomplete (one Fence below)
+            phone.Do("Position not collected", "tap Fence");
+            phone.Do("to add vertex 1", "tap button_Collecting_Tap.png");
+            TapMap(phone, "45.503,-73.567");
+            phone.Do("The feature is incomplete: a line needs at least two vertices", "tap Save");
 
             Feature fence = Assert.Single(Features(phone, 12));
             double[][] line = Coordinates(fence);

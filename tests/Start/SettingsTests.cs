@@ -18,8 +18,12 @@ namespace Start.Tests
             phone.OpenProject();
             GnssTests.Loaded(phone);
 
-            // the Fence's stroke: the first colour of the picker (black) at half opacity, one pixel wider
-            phone.Do("ColorPickerView", "tap Settings", "tap Fence", "tap Stroke");
+            // after the Tree's page (every form's page shares one model), the Fence's own symbology;
+            // its stroke: the first colour of the picker (black) at half opacity, one pixel wider
+            phone.Do("FormEditPage \"Tree\"", "tap Settings", "tap Tree");
+            phone.Do("MainSettingsPage", "back");
+            phone.Do("Frame: #FF6D4C41\n  AutoSizeLabel: \"Stroke\"", "tap Fence");
+            phone.Do("ColorPickerView", "tap Stroke");
             phone.Do("Slider: (128)", "tap Frame", "pick Slider 128");
             phone.Do("FormEditPage \"Fence\"", "back");
             phone.Do("AutoSizeLabel: \"4\"", "tap button_Plus.svg");

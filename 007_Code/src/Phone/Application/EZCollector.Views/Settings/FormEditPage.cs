@@ -78,6 +78,8 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
         private SvgCachedImage shapeSampleSvg;
         private readonly SvgCachedImage shapeSelectorSvg;
         private readonly CustomFormNumericEntry recordingIntervalEntry;
+        private readonly CustomFormPicker shapeSizePicker;
+        private readonly CustomFormPicker labelPicker;
         private readonly CustomFormNumericEntry autoVertexSecondsEntry;
         private readonly CustomFormNumericEntry autoVertexDistanceEntry;
         private bool isMetric = true;
@@ -203,6 +205,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
                                     .Column(1)
                                     .Bind(CustomFormPicker.SelectedItemProperty, "MarkerScale")
                                     .Invoke(x => x.SelectedIndexChanged += ShapeSizePickerIndexChanged)
+                                    .Assign(out shapeSizePicker)
                             }
                         }.Assign(out shapeGridContainer),
                         new CustomFormView
@@ -294,7 +297,8 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
                         }
                             .Bind(CustomFormPicker.ItemsSourceProperty, "AttributesList", BindingMode.OneWay)
                             .Bind(CustomFormPicker.SelectedItemProperty, "AttributeForLabel", BindingMode.TwoWay)
-                            .Invoke(x => x.SelectedIndexChanged += LabelSelectorIndexChanged),
+                            .Invoke(x => x.SelectedIndexChanged += LabelSelectorIndexChanged)
+                            .Assign(out labelPicker),
                         new CustomFormView
                         {
                             Title = isLine ? Language.Setting_FC_GNSSVertex : Language.Setting_FC_GNSSPosition,
@@ -627,8 +631,12 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
             }
             finally
             {
-                // the model is shared by every FormEditPage (ViewModelManager): this page no longer listens once it leaves
+                // the model is shared by every FormEditPage (ViewModelManager): this page no longer listens once it leaves,
+                // nor do its controls (their pickers' handlers go first, as letting the model go empties the pickers)
                 m_Model.PropertyChanged -= Model_PropertyChanged;
+                shapeSizePicker.ClearAllEventHandlers();
+                labelPicker.ClearAllEventHandlers();
+                BindingContext = null;
 
                 if (Device.RuntimePlatform != Device.UWP)
                 {
