@@ -96,7 +96,15 @@ namespace Torvoza.Mobile.Library.AudioRecorder.Droid
 
         public void Stop()
         {
-            StopRecorder();
+            try
+            {
+                StopRecorder();
+            }
+            catch (System.Exception ex)
+            {
+                _recordTask?.TrySetException(ex);
+                throw;
+            }
             FileStream stream = File.Exists(_filePath) ? File.OpenRead(_filePath) : null;
             stream?.Seek(0, SeekOrigin.Begin);
             _recordTask.TrySetResult(stream);
