@@ -41,11 +41,11 @@ namespace Torvoza.Mobile.Library.FileAccess {
             return false;
         }
 
-        /// <summary>   Gets the last time the last accessed asynchronously. </summary>
+        /// <summary>   Gets the last time the file was modified asynchronously. </summary>
         /// <returns>   The last modified asynchronous result that yields the last modified time. </returns>
 
         public async Task<DateTimeOffset> GetLastModifiedAsync() {
-            return await Task.Run(() => new DateTimeOffset(m_File.LastAccessTimeUtc, TimeSpan.Zero));
+            return await Task.Run(() => new DateTimeOffset(m_File.LastWriteTimeUtc, TimeSpan.Zero));
         }
 
         /// <summary>   Gets the length in an asynchronous manner. </summary>
