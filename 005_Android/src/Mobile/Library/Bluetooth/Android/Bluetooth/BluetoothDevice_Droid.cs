@@ -91,7 +91,7 @@ namespace Torvoza.Mobile.Library.Bluetooth.Droid
         //----------------------------------------------------------------------
         public void Disconnect()
         {
-            if (!m_boConnected)
+            if ((null == m_Adapter) && (null == m_Device) && (null == m_Socket))
                 return;
             vCleanup();
         }
