@@ -28,12 +28,12 @@ namespace Torvoza.Mobile.Library.GNSSDriver.Dalnofen
             lastProcessed = DateTime.Now;
             String command = String.Format(CultureInfo.InvariantCulture, "$JBIN,{0},1", LogId);  // Generate binary message ASCII command string
             Byte[] data = Encoding.UTF8.GetBytes(command);
-            Byte[] full_command = new byte[14];    // Add preceding and trailing CRLF.
+            Byte[] full_command = new byte[data.Length + 4];    // Add preceding and trailing CRLF.
             full_command[0] = (Byte)'\r';
             full_command[1] = (Byte)'\n';
             Array.ConstrainedCopy(data, 0, full_command, 2, data.Length);
-            full_command[12] = (Byte)'\r';
-            full_command[13] = (Byte)'\n';
+            full_command[data.Length + 2] = (Byte)'\r';
+            full_command[data.Length + 3] = (Byte)'\n';
 
             return full_command; 
         }
