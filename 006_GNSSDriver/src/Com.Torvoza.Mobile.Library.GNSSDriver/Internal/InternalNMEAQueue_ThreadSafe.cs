@@ -56,7 +56,7 @@ namespace Torvoza.Mobile.Library.GNSSDriver.Internal
             String retVal;
             lock(m_ReceivedQueueLock)
             {
-                retVal = m_ReceivedNMEA.Dequeue();
+                retVal = m_ReceivedNMEA.Count > 0 ? m_ReceivedNMEA.Dequeue() : null;
             }
 
             return retVal;
