@@ -40,6 +40,10 @@ namespace Torvoza.Mobile.Library.GNSSDriver.Internal
 
             lock(m_ReceivedQueueLock)
             {
+                if(m_ReceivedPositions.Count <= 0)
+                {
+                    return null;
+                }
                 return m_ReceivedPositions.Dequeue();
             }
         }
