@@ -71,5 +71,15 @@ namespace GNSSDriver.Tests
                 Assert.DoesNotContain(link.Data.OfType<DecodedPosition>(), p => p.LatitudeDegree == 10.0);
             }
         }
+
+        [Fact]
+        public void AReceiverSwitchedOnAfterTheDriverStartedIsReachedOnALaterTry()
+        {
+            using (var link = new ReceiverLink(GNSSDriverReceiverType.ceNMEA, startsLate: true))
+            {
+                link.Send(Nmea("GPGGA,000003.00,2000.0000,N,01000.0000,E,4,05,1.0,10.0,M,0.0,M,,"));
+                Assert.Equal(20.0, link.WaitForData<DecodedPosition>().LatitudeDegree, 6);
+            }
+        }
     }
 }

@@ -24,7 +24,7 @@ namespace GNSSDriver.Tests
     // and reads what the driver sent to it, and the driver's events are collected.
     sealed class ReceiverLink : IDisposable
     {
-        readonly TcpListener m_Listener = new TcpListener(IPAddress.Loopback, 0);
+        TcpListener m_Listener = new TcpListener(IPAddress.Loopback, 0);
         TcpClient m_Client;
         readonly MemoryStream m_FromDriver = new MemoryStream();
 
@@ -32,18 +32,28 @@ namespace GNSSDriver.Tests
         public ConcurrentQueue<GNSSDriverStatus> Statuses { get; } = new ConcurrentQueue<GNSSDriverStatus>();
         public ConcurrentQueue<DecodedInfoFromLogAbstract> Data { get; } = new ConcurrentQueue<DecodedInfoFromLogAbstract>();
 
-        public ReceiverLink(GNSSDriverReceiverType receiver)
+        // A receiver that starts late is switched on two seconds after the driver: its first tries are refused.
+        public ReceiverLink(GNSSDriverReceiverType receiver, bool startsLate = false)
         {
             m_Listener.Start();
+            int port = ((IPEndPoint)m_Listener.LocalEndpoint).Port;
             var config = new NetworkConfig
             {
                 DriverType = receiver,
-                ConnectionParameters = new NetworkDeviceInfo { Name = "test", ServerName = "127.0.0.1", Port = ((IPEndPoint)m_Listener.LocalEndpoint).Port },
+                ConnectionParameters = new NetworkDeviceInfo { Name = "test", ServerName = "127.0.0.1", Port = port },
             };
+            if (startsLate)
+                m_Listener.Stop();
             Driver = new GNSSDriverManagerCreator().GetDriver(config);
             Driver.StatusEvent += (s, e) => Statuses.Enqueue(e.Status);
             Driver.DataEvent += (s, e) => Data.Enqueue(e.Data);
             Driver.Connect();
+            if (startsLate)
+            {
+                Thread.Sleep(2000);
+                m_Listener = new TcpListener(IPAddress.Loopback, port);
+                m_Listener.Start();
+            }
             var accept = m_Listener.AcceptTcpClientAsync();
             Assert.True(accept.Wait(10000), "the driver did not connect");
             m_Client = accept.Result;

@@ -65,6 +65,11 @@ namespace Torvoza.Mobile.Library.GNSSDriver
 		{
 			try
 			{
+				if (myTcpClient == null || !myTcpClient.Connected)
+				{
+					myTcpClient?.Dispose();
+					myTcpClient = new TcpClient();
+				}
 				await myTcpClient.ConnectAsync(ServerName, Port);
 			}
 			catch
