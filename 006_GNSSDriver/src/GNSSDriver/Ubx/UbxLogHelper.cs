@@ -44,6 +44,8 @@ namespace Torvoza.Mobile.Library.GNSSDriver.Ubx
 			{
 				if (i < data.Length - 1 && IsLogPrefixStart(data[i], data[i + 1]))
 				{
+					if (HasLogStart(data, i, useableBytes) && i + GetLogLength(data, i) > useableBytes)
+						return null;
 					if (ChecksumIsValid(data, i, useableBytes))
 					{
 						short logID = GetLogId(data, i, useableBytes);
