@@ -92,7 +92,7 @@ namespace Torvoza.Common.GNSS
             Res.CopyFrom(time);
            
             Double Temp = Res.Second + delta;
-            Int64 iSec = (Int64)Temp;
+            Int64 iSec = (Int64)Math.Floor(Temp);
             Double fracSec = Temp - iSec;
 
             while (iSec < 0)
