@@ -10,7 +10,7 @@ namespace Torvoza.Mobile.Include.Unit
 											  1609.344,	// UL_SurveyMile
 											  1852.0,		// UL_NauticalMile
 											  1.8288,	  	// UL_Fathom
-                                              201.1680,    // UL_Chain
+                                              20.1168,     // UL_Chain
                                               20.1168,     // UL_SurveyChain
                                               0.01,
                                               0.001,
