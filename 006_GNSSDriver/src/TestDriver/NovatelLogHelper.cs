@@ -61,6 +61,9 @@ namespace Torvoza.Mobile.Library.GNSSDriver.Novatel
                 // verify prefix part
                 if (i < useableBytes - 2 && !IsLogPrefixStart(data[i], data[i + 1], data[i + 2]))
                     continue;
+                // have we read the whole thing ?
+                if (HasLogStart(data, i, useableBytes) && i + GetLogLength(data, i, useableBytes) > useableBytes)
+                    return null;
                 // check crc
                 if (!CRCIsValid(data, i, useableBytes))
                     continue;
