@@ -58,6 +58,10 @@ namespace Torvoza.Mobile.Library.GNSSDriver.Septentrio
                 // start finding one of the prefixes
                 if (!IsLogPrefixStart(data[i]))
                     continue;
+                // wait for the rest of a block whose header has been received
+                if (useableBytes - i >= ciHeaderLength && HasLogStart(data, i, useableBytes)
+                    && i + GetPayloadLength(data, i, useableBytes) > useableBytes)
+                    return null;
                 // verify crc
                 if (!CRCIsValid(data, i, useableBytes))
                     continue;
