@@ -509,7 +509,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Web
                 {
                     System.Diagnostics.Stopwatch stopWatch = new System.Diagnostics.Stopwatch();
                     stopWatch.Start();
-                    using (var response = await client.PostAsync(fullUrl, multipartContent))
+                    using (var response = await client.PostAsync(fullUrl, multipartContent, cancelToken))
                     {
                         // don't waste time streaming any output from result
                         stopWatch.Stop();
