@@ -57,7 +57,7 @@ namespace Torvoza.Mobile.Application.EZCollector.CustomControls
             _loadingIcon = new CustomActivityIndicator { HeightRequest = 30, WidthRequest = 30 };
             _mainImage = new CachedImage { HeightRequest = Device.Idiom == TargetIdiom.Phone ? 128 : 192, WidthRequest = Device.Idiom == TargetIdiom.Phone ? 128 : 192, IsVisible = false};
             _mainImage.BindingContext = this;
-            _mainImage.SetBinding(Image.IsLoadingProperty, nameof(IsLoading), BindingMode.OneWayToSource);
+            _mainImage.SetBinding(CachedImage.IsLoadingProperty, nameof(IsLoading), BindingMode.OneWayToSource);
             _contentGridView.Children.Add(_loadingIcon);
             _contentGridView.Children.Add(_mainImage);
 
