@@ -21,6 +21,7 @@ namespace Torvoza.Mobile.Application.EZCollector.CustomControls
         private readonly CustomTimePicker _contentTimePicker;
         private readonly Entry _timeEntry;
         private readonly ImageButton _clearButton;
+        private TimeSpan? _pickerSeedTime;
         
         public event EventHandler TimeChanged;
 
@@ -100,12 +101,14 @@ namespace Torvoza.Mobile.Application.EZCollector.CustomControls
 
         private void ContentTimePicker_Unfocused(object sender, FocusEventArgs e)
         {
-            Time = _contentTimePicker.Time;
+            if (_contentTimePicker.Time != _pickerSeedTime)
+                Time = _contentTimePicker.Time;
         }
 
         private void ContentTimePicker_Focused(object sender, FocusEventArgs e)
         {
-            _contentTimePicker.Time = Time ?? DateTime.Now.TimeOfDay;
+            _pickerSeedTime = Time.HasValue ? (TimeSpan?)null : DateTime.Now.TimeOfDay;
+            _contentTimePicker.Time = Time ?? _pickerSeedTime.Value;
         }
 
         private void TimeEntry_Focused(object sender, FocusEventArgs e)
