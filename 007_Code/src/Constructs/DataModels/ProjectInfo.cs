@@ -198,6 +198,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataModels
                 {
                     // Init
                     DateTime lastHistoryTimeSavedOnServer = DateTime.MinValue;
+                    bool historyEntryFailed = false;
                     List<FeatureItem> currentFeaturesList = conn.Query<FeatureItem>("SELECT * FROM Features");
 
                     // Cannot use upsert as sqlite-net bundled with library does not have it
@@ -361,6 +362,8 @@ namespace Torvoza.Mobile.Application.EZCollector.DataModels
                                 // Wipe features
                                 conn.Execute("DELETE FROM Features WHERE FeatureClassID = ? AND CreatedUtcDateTime < ?",
                                              historyEntry.FeatureClassID.ToString(), historyEntry.UtcDateTime);
+                                featuresToBulkAdd.RemoveAll(x => x.FeatureClassID == historyEntry.FeatureClassID &&
+                                                                 string.CompareOrdinal(x.CreatedUtcDateTime, historyEntry.UtcDateTime) < 0);
                                 if (DateTime.TryParse(historyEntry.UtcDateTime, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out DateTime utcDateTime))
                                 {
                                     // Wipe any remaining linked media files if they exist
@@ -369,14 +372,14 @@ namespace Torvoza.Mobile.Application.EZCollector.DataModels
                                 }
                             }
 
-                            // Update the latest update time
-                            if (DateTime.TryParse(historyEntry.UtcDateTimeSavedOnServer, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out DateTime newTime) &&
+                            // Update the latest update time, up to the first entry that could not be applied
+                            if (!historyEntryFailed && DateTime.TryParse(historyEntry.UtcDateTimeSavedOnServer, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out DateTime newTime) &&
                                 lastHistoryTimeSavedOnServer < newTime.ToUniversalTime())
                             {
                                 lastHistoryTimeSavedOnServer = newTime.ToUniversalTime();
                             }
                         }
-                        catch (Exception) { }
+                        catch (Exception) { historyEntryFailed = true; }
                     }
 
                     // Bulk add (replace) every new or updated features
