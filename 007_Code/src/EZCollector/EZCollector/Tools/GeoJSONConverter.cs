@@ -94,7 +94,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Utilities
                         List<Position> positions = new List<Position>();
                         foreach (LocationItem li in FeatureToConvert.LocationObject.Locations)
                         {
-                            positions.Add(new Position(li.Position.Latest.LatitudeDD, li.Position.Latest.LongitudeDD, li.Position.Latest.EllipsoidHeightM));
+                            positions.Add(CreateGeoJsonPosition(li, FeatureToConvert.LocationObject.DatumShiftLatLonH));
                         }
                         feature = new Feature(new LineString(positions), null, null);
                     }
