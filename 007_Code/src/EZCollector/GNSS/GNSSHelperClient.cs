@@ -574,8 +574,9 @@ namespace Torvoza.Mobile.Application.EZCollector.GNSS
 					await m_FileMngr.SaveRawGNSSData(Element.Key, Element.Value.ToArray());
 				}
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				Trace.TraceError("Saving raw GNSS data failed: " + ex);
 			}
 			finally
 			{
