@@ -204,7 +204,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataModels
             if (definition != null && definition.ReferenceSystem.UseDatumShift)
             {
                 //  we get the parameters of the project mapping
-                if (LocationObject.Locations.Count > 0)
+                if (LocationObject != null && LocationObject.Locations.Count > 0)
                 {
                     var datumModel = collectManager.DatumShiftList?.Get(
                         collectManager.MySelectedProject.ProjectParameters.Presentation.Mapping.DatumName);
@@ -234,7 +234,8 @@ namespace Torvoza.Mobile.Application.EZCollector.DataModels
             else
             {
                 //  if the user has bypassed the datum shift, we remove it
-                LocationObject.DatumShiftLatLonH = null;
+                if (LocationObject != null)
+                    LocationObject.DatumShiftLatLonH = null;
             }
         }
 
@@ -429,7 +430,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataModels
             foreach (var currentAttribute in this.AttributesList)
             {
                 // First we look for the definition
-                var attrDef = this.FeatureClass.Attributes.ToList().Find(x => x.ID == currentAttribute.Id);
+                var attrDef = this.FeatureClass.Attributes.ToList().Find(x => x.ID == currentAttribute.Id) ?? currentAttribute.AttrDef;
 
                 if (!attrDef.HasMetadata)
                 {
