@@ -87,6 +87,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
             catch (Exception ex)
             {
                 strError = ex.Message;
+                typeError = 69; //invalid CAB characters
             }
 
             return typeError == 0;
