@@ -462,7 +462,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.Settings
                 m_NoData = false;
             }
 
-            if (_status is GNSSDriverStatus.ceConnected && !CurrentGNSSConnection.Available)
+            if (_status is GNSSDriverStatus.ceConnected && CurrentGNSSConnection != null && !CurrentGNSSConnection.Available)
             {
                 CurrentGNSSConnection.Available = true;
             }
