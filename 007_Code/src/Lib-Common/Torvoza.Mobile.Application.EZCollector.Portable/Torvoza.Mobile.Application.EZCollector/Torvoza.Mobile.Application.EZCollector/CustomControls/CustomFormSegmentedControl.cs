@@ -137,12 +137,18 @@ namespace Torvoza.Mobile.Application.EZCollector.CustomControls
             {
                 segCtrl.Children.Clear();
                 segCtrl.ItemsSource = ItemsSource;
-                bool IsValueInList = (ItemsSource?.Contains(SelectedText) ?? false);
+                int itemsIndex = ItemsSource?.IndexOf(SelectedText) ?? -1;
+                bool IsValueInList = itemsIndex > -1;
 
                 dummyGrid.IsVisible = !IsValueInList;
                 segCtrl.IsVisible = !dummyGrid.IsVisible;
 
                 dummyEntry.Text = (!IsValueInList ? SelectedText : string.Empty) ?? "";
+
+                if (IsValueInList && itemsIndex != segCtrl.SelectedSegment)
+                {
+                    segCtrl.SelectedSegment = itemsIndex;
+                }
             }
             else
               if (propertyName == SelectedTextProperty.PropertyName)
