@@ -159,21 +159,25 @@ namespace Torvoza.Mobile.Application.EZCollector.Helpers
 
             if (featureToShare.LocationObject.Locations.Count > 0)
             {
-                var positionToUse = featureToShare.LocationObject.Locations[0].Position.Latest;
+                var firstLocation = featureToShare.LocationObject.Locations[0];
+                var positionToUse = firstLocation.Position.Latest;
+                DatumShiftUtility datumShiftUtility = new DatumShiftUtility(firstLocation, featureToShare.LocationObject.DatumShiftLatLonH);
+                var shiftedPosition = datumShiftUtility.GetShiftedPosition();
+                double ellipsoidHeight = shiftedPosition.EllipsoidHeightM - firstLocation.AntennaHeightM;
                 double? mslHeight = null;
                 if (geoidManager != null)
                 {
                     double? undulation = geoidManager.GetUndulation(positionToUse.LatitudeDD, positionToUse.LongitudeDD);
                     if (undulation != null)
                     {
-                        mslHeight = positionToUse.EllipsoidHeightM - undulation;
+                        mslHeight = ellipsoidHeight - undulation;
                     }
                 }
 
                
 
                 var formattedCoordinates = CoordinateFormatHelper.GetFormattedCoordinatesForCurrentMapping
-                    (positionToUse.LatitudeDD, positionToUse.LongitudeDD, positionToUse.EllipsoidHeightM, mslHeight, heightUnit, 5, 
+                    (shiftedPosition.LatitudeDD, shiftedPosition.LongitudeDD, ellipsoidHeight, mslHeight, heightUnit, 5, 
                         false);
                 if (featureToShare.LocationObject.Geometry == GeometryType.Line ||
                     featureToShare.LocationObject.Geometry == GeometryType.Polygon)
