@@ -79,6 +79,10 @@ namespace Torvoza.Mobile.Application.EZCollector.CustomControls
                     {
                         Value = entryValue;
                     }
+                    else
+                    {
+                        OnPropertyChanged(ValueProperty.PropertyName);
+                    }
                 }
                 else
                 {
@@ -128,6 +132,17 @@ namespace Torvoza.Mobile.Application.EZCollector.CustomControls
 
         bool initialized;
         int initialValue;
+
+        protected override void OnBindingContextChanged()
+        {
+            base.OnBindingContextChanged();
+
+            if (!this.initialized)
+            {
+                this.initialValue = this.Value;
+                this.initialized = true;
+            }
+        }
 
         protected override void OnPropertyChanged(string propertyName = null)
         {
