@@ -58,8 +58,8 @@ namespace Start.Tests
             phone.OpenProject();
             GnssTests.Loaded(phone);
 
-            // feet; an antenna height of 500 ft is refused with its bounds, and stays 0
-            phone.Do("Antenna height (ft)", "tap Settings", "tap Units", "pick Units Feet");
+            // feet: the 2 m typed before shows in feet; an antenna height of 500 ft is refused with its bounds, and stays 0
+            phone.Do("CustomFormNumericEntry: \"6.562\"\n      AutoSizeLabel: \"Antenna height (ft)\"", "tap Settings", "tap Units", "type Antenna height (m) 2", "pick Units Feet");
             phone.Do("AutoSizeLabel: \"The antenna height must be between -0.7 and 328.\"", "type Antenna height (ft) 500");
             phone.Send("back");
             phone.WaitFor("AutoSizeLabel: \"Minimum accuracy\"\n  AutoSizeLabel: \"32.81 ft\"");

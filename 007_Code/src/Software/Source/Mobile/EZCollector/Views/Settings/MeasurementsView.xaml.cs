@@ -55,10 +55,12 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
 				if (u_IsUS)
 				{
 					AntennaHeightFt = Math.Round(AntennaHeightM / ONE_FEET_IN_METER, 3);
+					if (m_AntennaHeightEntryFt != null) m_AntennaHeightEntryFt.Text = string.Format("{0:F3}", AntennaHeightFt);
 				}
 				else
 				{
 					AntennaHeightM = Math.Round(AntennaHeightFt * ONE_FEET_IN_METER, 3);
+					if (m_AntennaHeightEntryM != null) m_AntennaHeightEntryM.Text = string.Format("{0:F3}", AntennaHeightM);
 				}
 			}
 		}
