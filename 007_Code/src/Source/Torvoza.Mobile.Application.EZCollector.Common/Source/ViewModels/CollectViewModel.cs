@@ -316,7 +316,9 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                         using (SQLite.SQLiteConnection conn = new SQLite.SQLiteConnection(mbtilesFile.Path, SQLite.SQLiteOpenFlags.ReadOnly | SQLite.SQLiteOpenFlags.FullMutex, true))
                         {
                             minZoom = conn.ExecuteScalar<int>("SELECT value FROM metadata WHERE name = 'minzoom'");
-                            maxZoom = conn.ExecuteScalar<int>("SELECT value FROM metadata WHERE name = 'maxzoom'");
+                            string maxZoomValue = conn.ExecuteScalar<string>("SELECT value FROM metadata WHERE name = 'maxzoom'");
+                            if (int.TryParse(maxZoomValue, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedMaxZoom))
+                                maxZoom = parsedMaxZoom;
                             bounds = conn.ExecuteScalar<string>("SELECT value FROM metadata WHERE name = 'bounds'");
                         }
                     }
