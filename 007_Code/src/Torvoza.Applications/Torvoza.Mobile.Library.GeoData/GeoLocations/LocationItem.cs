@@ -66,7 +66,7 @@ namespace Torvoza.Common.Location
 				DateTime tStamp;
 				if (m_TimeStampAsDateTime == DateTime.MinValue && !string.IsNullOrWhiteSpace(TimeStamp))
 				{
-					if (DateTime.TryParseExact(TimeStamp, TimeStampFormat, null, DateTimeStyles.None, out tStamp))
+					if (DateTime.TryParseExact(TimeStamp, TimeStampFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out tStamp))
 					{
 						m_TimeStampAsDateTime = tStamp;
 					}
