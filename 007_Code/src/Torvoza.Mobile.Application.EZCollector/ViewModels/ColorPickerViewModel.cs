@@ -74,6 +74,8 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
 
         void ChangeOpacityInCurrentColor()
         {
+            if (RGBHexCode == null)
+                return;
             RGBHexCode = RGBHexCode.Replace(RGBHexCode.Substring(0, 3), string.Format("#{0:X2}", Alpha));
            
         }
