@@ -276,7 +276,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
             {
                 using var cts = new CancellationTokenSource(20000);//20 second timeout
                 await bleAdapter.StartScanningForDevicesAsync(scanFilerOptions, null, false, cts.Token);
-                cts.Token.Register(() => throw new TimeoutException());
+                cts.Token.Register(() => bleAdapter.StopScanningForDevicesAsync());
                 do { } while (!cts.IsCancellationRequested && bleAdapter.IsScanning);
             }
             catch (Exception) { await bleAdapter.StopScanningForDevicesAsync(); }
