@@ -125,6 +125,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                     else if (formNode.Format == Common.Dictionary.NodeFormat.Conditional && formNode.Conditional.Active)
                     {
                         bool isConditionMet = true;
+                        bool isConditionKnown = true;
                         // Dynamic Form case
                         if (formNode.Conditional.ConditionItems != null && formNode.Conditional.ConditionItems.Count > 0)
                         {
@@ -134,9 +135,9 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                                         m_Model.CurrentFeature.AttributesList);
                             if (!result.HasValue)
                             {
-                                continue;
+                                isConditionKnown = false;
                             }
-                            isConditionMet = result.Value;
+                            isConditionMet = result.GetValueOrDefault();
                         } // else we are using the legacy form where all nodes are populated in ConditionTrueNodes and ConditionFalseNodes
 
                         if (formNode.Conditional.HasConditionTrueNodes)
@@ -151,7 +152,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                                     {
                                         if (!item.AttrDef.Hidden)
                                         {
-                                            AddAttributeView(item, isConditionMet);
+                                            AddAttributeView(item, isConditionKnown && isConditionMet);
                                         }
                                         else
                                         {
@@ -164,7 +165,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                                     string strHeader = trueNode.Header.Translations != null && trueNode.Header.Translations.Count > 0
                                         ? trueNode.Header.Translations[0].Text
                                         : "";
-                                    AddHeaderView(strHeader, nHeaderIndex, isConditionMet);
+                                    AddHeaderView(strHeader, nHeaderIndex, isConditionKnown && isConditionMet);
                                     nHeaderIndex++;
                                 }
                             }
@@ -182,7 +183,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                                     {
                                         if (!item.AttrDef.Hidden)
                                         {
-                                            AddAttributeView(item, !isConditionMet);
+                                            AddAttributeView(item, isConditionKnown && !isConditionMet);
                                         }
                                         else
                                         {
@@ -195,7 +196,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                                     string strHeader = falseNode.Header.Translations != null && falseNode.Header.Translations.Count > 0
                                         ? falseNode.Header.Translations[0].Text
                                         : "";
-                                    AddHeaderView(strHeader, nHeaderIndex, !isConditionMet);
+                                    AddHeaderView(strHeader, nHeaderIndex, isConditionKnown && !isConditionMet);
                                     nHeaderIndex++;
                                 }
                             }
@@ -284,6 +285,8 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                                         m_Model.CurrentFeature.AttributesList);
                             if (!result.HasValue)
                             {
+                                nHeaderIndex += (formNode.Conditional.HasConditionTrueNodes ? formNode.Conditional.ConditionTrueNodes.Count(n => n.Attribute == null && n.Header != null) : 0)
+                                    + (formNode.Conditional.HasConditionFalseNodes ? formNode.Conditional.ConditionFalseNodes.Count(n => n.Attribute == null && n.Header != null) : 0);
                                 continue;
                             }
 
