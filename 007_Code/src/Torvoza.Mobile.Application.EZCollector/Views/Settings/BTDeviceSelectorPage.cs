@@ -93,7 +93,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
 
             m_SelectedDevice = pickerDrivers.SelectedItem as GNSSDevice;
 
-            if (isCurrentlySelected == true)
+            if (isCurrentlySelected == true && switchPostProcess.IsEnabled)
             {
                 switchPostProcess.IsOn = BTDriver.ConnectionType == GNSSDriverConnectionType.ceBluetooth &&
                     (int)AppSettings.GNSS.DriverType >= 100;
