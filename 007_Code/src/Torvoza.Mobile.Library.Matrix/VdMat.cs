@@ -236,6 +236,9 @@ internal class VdMat
 
 	public static bool operator ==(VdMat vdMat1, VdMat vdMat2)
 	{
+		if (ReferenceEquals(vdMat1, null) || ReferenceEquals(vdMat2, null))
+			return ReferenceEquals(vdMat1, vdMat2);
+
 		if ((vdMat1.NbRows != vdMat2.NbRows) || (vdMat1.NbCols != vdMat2.NbCols))
 			return false;
 
