@@ -229,7 +229,7 @@ namespace Torvoza.Mobile.Application.EZCollector.CustomControls
             {
                 if (_contentEntry.Text != Text)
                 {
-                    _contentEntry.Text = Text; 
+                    _contentEntry.Text = Text ?? string.Empty; 
                 }
             }
             else if (propertyName == CustomFormNumericEntry.KeyboardProperty.PropertyName)
