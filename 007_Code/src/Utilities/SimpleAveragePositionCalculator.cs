@@ -25,11 +25,14 @@ namespace Torvoza.Mobile.Application.EZCollector.Utilities
 
         public int GetNumberOfPositions(bool validOnly = false)
         {
-            if (validOnly)
+            lock (m_PositionsLock)
             {
-                return m_Positions.Where(x => !x.Position.RT.CollectedWithAlarm).Count();
+                if (validOnly)
+                {
+                    return m_Positions.Where(x => !x.Position.RT.CollectedWithAlarm).Count();
+                }
+                return m_Positions.Count;
             }
-            return m_Positions.Count;
         }
 
         public void AddPosition(LocationItem NewLocation)
