@@ -25,11 +25,11 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
             // This approach ensures we are able to parse and convert the string in any situations.
             string Value = (string)value;
 
-            if (double.TryParse(Value, System.Globalization.NumberStyles.Any, culture, out double Result))
+            if (double.TryParse(Value, System.Globalization.NumberStyles.Float, culture, out double Result))
             {
                 return Result;
             }
-            else if (double.TryParse(Value, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out Result))
+            else if (double.TryParse(Value.Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out Result))
             {
                 return Result;
             }
