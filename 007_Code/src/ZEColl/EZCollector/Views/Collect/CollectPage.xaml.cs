@@ -725,15 +725,18 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                 {
                     await Task.Delay(2000);
                     m_UrlLoadIssue = false;
-                    if (m_webViewCollect.Source == MAIN_PAGE_URL)
+                    await Device.InvokeOnMainThreadAsync(() =>
                     {
-                        m_webViewCollect.Refresh();
-                    }
-                    else if (m_webViewCollect.Source == null)
-                    {
-                        m_webViewCollect.Source = MAIN_PAGE_URL;
-                        m_webViewCollect.AddLocalCallback("SendDataToCSharp", new Action<string>(OnDataReceivedFromJS));
-                    }
+                        if (m_webViewCollect.Source == MAIN_PAGE_URL)
+                        {
+                            m_webViewCollect.Refresh();
+                        }
+                        else if (m_webViewCollect.Source == null)
+                        {
+                            m_webViewCollect.Source = MAIN_PAGE_URL;
+                            m_webViewCollect.AddLocalCallback("SendDataToCSharp", new Action<string>(OnDataReceivedFromJS));
+                        }
+                    });
                 });
             }
         }
