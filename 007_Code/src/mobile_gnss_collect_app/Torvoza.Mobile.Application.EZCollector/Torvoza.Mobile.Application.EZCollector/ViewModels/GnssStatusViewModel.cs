@@ -158,7 +158,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.GNSS
                 GNSSProjectedToXYVisible = true;
             }
 
-            HeightOrthoVisible = (Manager.MySelectedProject.GeoidManager != null);
+            HeightOrthoVisible = (Manager.MySelectedProject != null && Manager.MySelectedProject.GeoidManager != null);
         }
 
         private void UpdateGNSSSource()
