@@ -116,8 +116,8 @@ namespace Torvoza.Mobile.Application.EZCollector.Droid.CustomRenderers
             if (e.OldElement != null || this.Element == null)
             { return; }
 
-            Control.KeyListener = Android.Text.Method.DigitsKeyListener.GetInstance("1234567890" + System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator + "-");
             Control.InputType = Android.Text.InputTypes.ClassNumber | Android.Text.InputTypes.NumberFlagDecimal | Android.Text.InputTypes.NumberFlagSigned;
+            Control.KeyListener = Android.Text.Method.DigitsKeyListener.GetInstance("1234567890" + System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator + "-");
         }
     }
 
@@ -206,6 +206,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Droid.CustomRenderers
                     }
                     break;
                 case MotionEventActions.Up:
+                case MotionEventActions.Cancel:
                     Control.SetTextColor(Color.Black);
 
                     foreach (var gest in Element.GestureRecognizers.Where(x => x.GetType() == typeof(ReleasedGestureRecognizer)))
