@@ -18,7 +18,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Droid.Interface
             MediaMetadataRetriever mediaMetadataRetriever = new MediaMetadataRetriever();
             mediaMetadataRetriever.SetDataSource(filePath);
 
-            Bitmap frameAtTime = mediaMetadataRetriever.GetFrameAtTime(frameLocationInSeconds);
+            Bitmap frameAtTime = mediaMetadataRetriever.GetFrameAtTime(frameLocationInSeconds * 1000000);
 
             if (frameAtTime != null)
             {
