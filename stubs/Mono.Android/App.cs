@@ -57,6 +57,15 @@ namespace Android.Content.PM
 
     public enum Permission { Denied = -1, Granted = 0 }
 
+    [Flags]
+    public enum ApplicationInfoFlags { Debuggable = 2 }
+
+    /// <summary>The installed app's flags: an installed release build, not debuggable.</summary>
+    public class ApplicationInfo : Java.Lang.Object
+    {
+        public ApplicationInfoFlags Flags { get; internal set; }
+    }
+
     public class PackageInfo : Java.Lang.Object
     {
         public string VersionName { get; internal set; }

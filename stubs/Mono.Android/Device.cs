@@ -80,6 +80,8 @@ namespace Android.Content
 
         public PM.PackageManager PackageManager { get; } = new PM.PackageManager();
 
+        public PM.ApplicationInfo ApplicationInfo { get; } = new PM.ApplicationInfo();
+
         public Res.AssetManager Assets { get; } = new Res.AssetManager();
 
         public Res.Resources Resources { get; } = new Res.Resources();

@@ -50,7 +50,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Droid
 
 
             #region ENABLE WEBVIEW DEBUGGING
-            Android.Webkit.WebView.SetWebContentsDebuggingEnabled(true);
+            Android.Webkit.WebView.SetWebContentsDebuggingEnabled((ApplicationInfo.Flags & Android.Content.PM.ApplicationInfoFlags.Debuggable) != 0);
             #endregion
 
             Forms.Init(this, bundle);
