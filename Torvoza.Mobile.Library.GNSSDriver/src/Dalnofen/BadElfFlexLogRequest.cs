@@ -27,7 +27,7 @@ namespace Torvoza.Mobile.Library.GNSSDriver.Dalnofen
             Byte[] commandbytes;
             String Checksum;
             Int32 iCheckSum;
-            if(LogId == 901)
+            if(LogId == DalnofenLogHelper.csLog_BadElfIosProtocol)
             {
                 //configure bexf for iOS
                 command = @"$PBEJS,{""method"":""writeSettings"",""params"":{""session.appName"":""OnPOZ Collect"",""session.appId"":""com.torvoza.onpozcollect"",""session.appVersion"":""1.4"",""session.appBuild:"":165, ""session.nmea"":true}}*";

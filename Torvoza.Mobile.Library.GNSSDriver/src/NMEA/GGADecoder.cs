@@ -11,7 +11,7 @@ namespace Torvoza.Mobile.Library.GNSSDriver.NMEA
             NMEAHeaderInfo lineInfo = NMEALogHelper.GetInfoFromID(InputLog.ID);
             if (lineInfo.Unknown)
                 return false;
-            if (lineInfo.Suffix != 1)
+            if (lineInfo.Suffix != NMEALogHelper.ciNMEA_SUFFIX_GGA_LogID)
                 return false;
             if (!NMEALogHelper.HasLogStart(InputLog.Data) ||
                 !NMEALogHelper.HasLogEnd(InputLog.Data))

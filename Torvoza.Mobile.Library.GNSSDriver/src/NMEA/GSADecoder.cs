@@ -9,7 +9,7 @@ namespace Torvoza.Mobile.Library.GNSSDriver.NMEA
             NMEAHeaderInfo lineInfo = NMEALogHelper.GetInfoFromID(InputLog.ID);
             if (lineInfo.Unknown)
                 return false;
-            if (lineInfo.Suffix != 5)
+            if (lineInfo.Suffix != NMEALogHelper.ciNMEA_SUFFIX_GSA_LogID)
                 return false;
             if (!NMEALogHelper.HasLogStart(InputLog.Data) ||
                 !NMEALogHelper.HasLogEnd(InputLog.Data))

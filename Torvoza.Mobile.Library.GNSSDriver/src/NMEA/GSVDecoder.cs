@@ -23,7 +23,7 @@ namespace Torvoza.Mobile.Library.GNSSDriver.NMEA
                 return false;
             if (lineInfo.Prefix==0)
                 return false;
-            if (lineInfo.Suffix != 6)
+            if (lineInfo.Suffix != NMEALogHelper.ciNMEA_SUFFIX_GSV_LogID)
                 return false;
             if (!NMEALogHelper.HasLogStart(InputLog.Data) ||
                 !NMEALogHelper.HasLogEnd(InputLog.Data))

@@ -221,31 +221,31 @@ namespace Torvoza.Mobile.Library.GNSSDriver.NMEA
 
             switch(iLogPrefix)
             {
-                case 10:
+                case NMEALogHelper.ciNMEA_PREFIX_GP_ID:
                     constel = Constellation.GPS;
                     src = SatelliteSource.NMEA_GPS;
                     break;
-                case 20:
+                case NMEALogHelper.ciNMEA_PREFIX_GN_ID:
                     constel = Constellation.GPS;
                     src = SatelliteSource.NMEA_MixedGPS;
                     break;
-                case 30:
+                case NMEALogHelper.ciNMEA_PREFIX_GL_ID:
                     constel = Constellation.GLONASS;
                     src = SatelliteSource.NMEA_GLONASS;
                     break;
-                case 40:
+                case NMEALogHelper.ciNMEA_PREFIX_GA_ID:
                     constel = Constellation.Galileo;
                     src = SatelliteSource.NMEA_GALILEO;
                     break;
-                case 50:
+                case NMEALogHelper.ciNMEA_PREFIX_GB_ID:
                     constel = Constellation.BEIDOU;
                     src = SatelliteSource.NMEA_BeiDou;
                     break;
-                case 60:
+                case NMEALogHelper.ciNMEA_PREFIX_BD_ID:
                     constel = Constellation.BEIDOU;
                     src = SatelliteSource.NMEA_BeiDou;
                     break;
-                case 70:
+                case NMEALogHelper.ciNMEA_PREFIX_QZ_ID:
                     constel = Constellation.QZSS;
                     src = SatelliteSource.NMEA_QZSS;
                     break;

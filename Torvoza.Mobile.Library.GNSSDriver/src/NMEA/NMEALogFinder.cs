@@ -10,7 +10,7 @@ namespace Torvoza.Mobile.Library.GNSSDriver.NMEA
             {
                 byte Value = DataStream[i];
 
-                if ((Value == (byte)10) || (Value == (byte)13))
+                if ((Value == NMEALogHelper.cbNMEA_LF) || (Value == NMEALogHelper.cbNMEA_CR))
                 {
                     if ((iSyncBytePos >= 0) && ((i - iSyncBytePos) > 10))
                     {
@@ -42,7 +42,7 @@ namespace Torvoza.Mobile.Library.GNSSDriver.NMEA
                         iSyncBytePos = -1;
                     }
                 }
-                else if (Value == '$')
+                else if (Value == NMEALogHelper.cbNMEAFirstChar)
                 {
                     iSyncBytePos = i;
                 }

@@ -12,21 +12,21 @@ namespace Torvoza.Mobile.Library.GNSSDriver.Novatel
 
             switch (novatelID)
             {
-                case 43:
-                case 140:
+                case NovatelLogHelper.csLog_RANGEB:
+                case NovatelLogHelper.csLog_RANGECMPB:
                     break;
                 default:
                     switch (novatelID)
                     {
-                        case 41:
-                        case 792:
+                        case NovatelLogHelper.csLog_RAWEPHEMB:
+                        case NovatelLogHelper.csLog_GLORAWPHEMB:
                             break;
                         default:
                             switch (novatelID)
                             {
-                                case 413:
-                                case 42:
-                                case 37:
+                                case NovatelLogHelper.csLog_BD2RAWEPHEMB:
+                                case NovatelLogHelper.csLog_BESTPOSB:
+                                case NovatelLogHelper.csLog_VERSIONB:
                                     break;
                                 default:
                                     return false;
@@ -53,10 +53,10 @@ namespace Torvoza.Mobile.Library.GNSSDriver.Novatel
 
             switch(novatelID)
             {
-                case 43:
-                case 140:
-                    double milliseconds = Convert.ToDouble(BitConverter.ToUInt32(InputLog.Data, 16)) / 1000.0;
-                    GNSSTime time = new GNSSTime(Convert.ToInt32(BitConverter.ToUInt16(InputLog.Data, 14)), milliseconds);
+                case NovatelLogHelper.csLog_RANGEB:
+                case NovatelLogHelper.csLog_RANGECMPB:
+                    double secondsOfWeek = Convert.ToDouble(BitConverter.ToUInt32(InputLog.Data, NovatelLogHelper.ciLogGPSMSOffset)) / 1000.0;
+                    GNSSTime time = new GNSSTime(Convert.ToInt32(BitConverter.ToUInt16(InputLog.Data, NovatelLogHelper.ciLogGPSWeekOffset)), secondsOfWeek);
                     decodedLog.Add(new PostProcessingData(InputLog.Data) { Time = time });
                     var decodedTime = new DecodedPPTime();
                     decodedTime.Time = time;

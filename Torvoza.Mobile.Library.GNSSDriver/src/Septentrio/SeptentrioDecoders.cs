@@ -47,7 +47,7 @@ namespace Torvoza.Mobile.Library.GNSSDriver.Septentrio
             {
                 // skip header (8)
                 // TOW: u4 (ms)
-                int offset = 8;
+                int offset = SeptentrioLogHelper.ciHeaderLength;
                 double tow = Convert.ToDouble(BitConverter.ToUInt32(InputLog.Data, offset)) / 1000;
                 offset += 4;
                 // WN: u2

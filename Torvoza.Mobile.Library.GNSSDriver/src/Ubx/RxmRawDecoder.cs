@@ -22,7 +22,7 @@ namespace Torvoza.Mobile.Library.GNSSDriver.Ubx
 				return null;
 
 			DecodedLog result = new DecodedLog() { Raw = InputLog };
-			int dataOffset = 6;
+			int dataOffset = UbxLogHelper.ciHeaderLength;
 			int weekOffset = dataOffset + 4;
 			double ms = Convert.ToDouble(BitConverter.ToUInt32(InputLog.Data, dataOffset)) / 1000.0;
 			GNSSTime time = new GNSSTime(Convert.ToInt32(BitConverter.ToUInt16(InputLog.Data, weekOffset)), ms);
@@ -51,7 +51,7 @@ namespace Torvoza.Mobile.Library.GNSSDriver.Ubx
 				return null;
 
 			DecodedLog result = new DecodedLog() { Raw = InputLog };
-			int dataOffset = 6;
+			int dataOffset = UbxLogHelper.ciHeaderLength;
 			int weekOffset = dataOffset + 8;
 			double s = BitConverter.ToDouble(InputLog.Data, dataOffset);
 			GNSSTime time = new GNSSTime(Convert.ToInt32(BitConverter.ToUInt16(InputLog.Data, weekOffset)), s);

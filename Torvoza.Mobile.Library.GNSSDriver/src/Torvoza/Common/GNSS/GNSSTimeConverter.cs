@@ -172,17 +172,17 @@ namespace Torvoza.Common.GNSS
 
                 // Get day and delta
                 Double dDeltaSecond = julian.Second;
-                if (dDeltaSecond > 86400.0)
+                if (dDeltaSecond > lSECONDES_JOURNEE)
                 {
                     /* Take into consideration the leap second add a day to the Julian day and a day to GNSS day */
-                    dDeltaSecond -= 86400;
+                    dDeltaSecond -= lSECONDES_JOURNEE;
                     iGNSSDay++;
                     iJulianDay++;
                 }
                 else if (dDeltaSecond < 0.0)
                 {
                     /* Take into consideration the leap second remove a day to the Julian day and  and remove a day to GNSS day */
-                    dDeltaSecond += 86400;
+                    dDeltaSecond += lSECONDES_JOURNEE;
                     iGNSSDay--;
                     iJulianDay--;
                 }
