@@ -62,7 +62,7 @@ namespace Torvoza.Mobile.Library.GNSSDriver
  
         private DateTime m_LastNmeaTime=DateTime.MinValue; 
  
-        private DateTime m_LastPotionReceiveTime=DateTime.MinValue; 
+        private DateTime m_LastPositionReceiveTime=DateTime.MinValue; 
         private DateTime m_LastPositionTransmitTime=DateTime.MinValue; 
         private InternalPosition m_LastPositionReceived; 
         private void SplitPositionAndTransmit(InternalPosition ToSend) 
@@ -154,8 +154,8 @@ namespace Torvoza.Mobile.Library.GNSSDriver
                     { 
                         SplitPositionAndTransmit(aPosition); 
                         m_LastPositionReceived=aPosition; 
-                        m_LastPotionReceiveTime=DateTime.Now; 
-                        m_LastPositionTransmitTime=m_LastPotionReceiveTime; 
+                        m_LastPositionReceiveTime=DateTime.Now; 
+                        m_LastPositionTransmitTime=m_LastPositionReceiveTime; 
  
                         aPosition=Accessor.ReceivePosition(); 
                     } 
@@ -163,7 +163,7 @@ namespace Torvoza.Mobile.Library.GNSSDriver
                     if(m_LastPositionReceived!=null) 
                     { 
                         DateTime aNow=DateTime.Now; 
-                        if((aNow-m_LastPotionReceiveTime).TotalMilliseconds>1250.0) 
+                        if((aNow-m_LastPositionReceiveTime).TotalMilliseconds>1250.0) 
                         { 
                             TimeSpan aTemp=aNow-m_LastPositionTransmitTime; 
                             if(aTemp.TotalMilliseconds>=1000.0) 

@@ -8,19 +8,19 @@ namespace Torvoza.Mobile.Library.GNSSDriver
 	{
 		private byte[] m_Data;
 		private int m_iDataPointer;
-		private int m_OutputBuffer;
+		private int m_iChunkSize;
 
 		public PlaybackDataStream(byte[] Data, int outputSize = 2048)
 		{
 			m_Data = Data;
-			m_OutputBuffer = outputSize;
+			m_iChunkSize = outputSize;
 		}
 
 		private int BytesLeft
 		{
 			get
 			{
-				return Math.Min(m_OutputBuffer, (m_Data.Length - m_iDataPointer));
+				return Math.Min(m_iChunkSize, (m_Data.Length - m_iDataPointer));
 			}
 		}
 

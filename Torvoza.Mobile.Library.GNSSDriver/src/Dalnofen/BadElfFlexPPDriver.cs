@@ -67,8 +67,8 @@ namespace Torvoza.Mobile.Library.GNSSDriver.Dalnofen
 
                     while (m_CommandsToSendToReceiverStack.Count > 0)
                     {
-                        CommandRequiredEventArgs stack = m_CommandsToSendToReceiverStack.Pop();
-                        dataStream.SendAsync(stack.Command).Wait();
+                        CommandRequiredEventArgs command = m_CommandsToSendToReceiverStack.Pop();
+                        dataStream.SendAsync(command.Command).Wait();
                     }
                 }
             }

@@ -49,10 +49,10 @@ namespace Torvoza.Mobile.Library.GNSSDriver.Dalnofen
             GNSSTime oTime = new GNSSTime(Convert.ToInt32(iWeek), dGPSseconds);
 
             // Page Count
-            byte iPageCount = Convert.ToByte(((UInt32)(iShifted & (UInt32)(0b1111110000000000000000))) >> cPageCount);
+            byte iPageCount = Convert.ToByte((iShifted & (UInt32)(0b1111110000000000000000)) >> cPageCount);
 
             // Page #
-            byte iPageNum = Convert.ToByte(((UInt32)(iShifted & (UInt32)(0b1111110000000000000000000000))) >> cPage);
+            byte iPageNum = Convert.ToByte((iShifted & (UInt32)(0b1111110000000000000000000000)) >> cPage);
 
             if (iPageNum >= iPageCount)
             {

@@ -31,7 +31,7 @@ namespace Torvoza.Mobile.Library.GNSSDriver.NMEA
             double dLon = decodeLine.GetDegreeFromDegMin(4,0);
             char cVLat = decodeLine.GetChar(3, 'N');
             char cVLon = decodeLine.GetChar(5, 'E');
-            int solidity = decodeLine.GetInt(6, 0);
+            int fixQuality = decodeLine.GetInt(6, 0);
             int iNumSat = decodeLine.GetInt(7,0);
             double dHDOP = decodeLine.GetDouble(8,0);
             double dMSLHeight = decodeLine.GetDouble(9,0);
@@ -66,7 +66,7 @@ namespace Torvoza.Mobile.Library.GNSSDriver.NMEA
 
             // Create the Solution type info and add it
             DecodedSolutionType solutionType = new DecodedSolutionType();
-            switch (solidity)
+            switch (fixQuality)
             {
                 case 0:
                     solutionType.SolutionType = GNSSSolutionTypeEnum.ceNoPositionFix;

@@ -323,7 +323,7 @@ namespace Torvoza.Mobile.Library.GNSSDriver.NMEA
         private static Byte ComputeCRC(Byte[] data, Int32 start, Int32 end)
         {
             bool aggregateCRC = false;
-            Byte Retval = (byte)0;
+            Byte Retval = 0;
 
             for (int iIndex = start; iIndex < end; iIndex++)
             {
@@ -353,8 +353,8 @@ namespace Torvoza.Mobile.Library.GNSSDriver.NMEA
             // data[end-1] is the second hex char
             // data[end-2] is the first hex char
             // data[end-3] is the * char
-            Byte b = (Byte)HexCharToByte(data[end - 2]);
-            Byte a = (Byte)HexCharToByte(data[end - 1]);
+            Byte b = HexCharToByte(data[end - 2]);
+            Byte a = HexCharToByte(data[end - 1]);
 
             return (byte)(b * 16 + a);
 

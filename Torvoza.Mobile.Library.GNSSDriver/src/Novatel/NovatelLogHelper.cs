@@ -164,7 +164,7 @@ namespace Torvoza.Mobile.Library.GNSSDriver.Novatel
         private static int GetLogLength(byte[] data, int start, int end)
         {
             UInt16 sLogLength = GetPayloadLength(data, start);
-            return Convert.ToInt32(GetHeaderLength(data, start) + ciFooterLength + Convert.ToInt32(sLogLength));
+            return GetHeaderLength(data, start) + ciFooterLength + sLogLength;
         }
 
         #endregion

@@ -53,7 +53,7 @@ namespace Torvoza.Mobile.Library.GNSSDriver.Septentrio
                 // WN: u2
                 int wn = Convert.ToInt32(BitConverter.ToUInt16(InputLog.Data, offset));
                 // build gnss time
-                GNSSTime time = new GNSSTime((int)wn, tow);
+                GNSSTime time = new GNSSTime(wn, tow);
                 // add to our decoded
                 decodedLog.Add(new PostProcessingData(InputLog.Data) { Time = time });
                 decodedLog.Add(new DecodedPPTime() { Time = time });

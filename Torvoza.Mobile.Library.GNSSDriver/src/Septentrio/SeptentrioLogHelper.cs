@@ -174,7 +174,7 @@ namespace Torvoza.Mobile.Library.GNSSDriver.Septentrio
             int dataStart = start + 4;
             // algorithm from interface description
             UInt16 crc = 0;
-            UInt16 crctable = 0x1021;
+            UInt16 crcPolynomial = 0x1021;
             for (int i = 0; i < sLength; i++)
             {
                 for (int bit = 0; bit < 8; bit++)
@@ -183,7 +183,7 @@ namespace Torvoza.Mobile.Library.GNSSDriver.Septentrio
                     bool fLeftBit = ((crc >> 15 & 1) == 1);
                     crc <<= 1;
                     if (fLeftBit ^ fDataBit)
-                        crc ^= crctable;
+                        crc ^= crcPolynomial;
                 }
             }
             crc &= 0xffff;

@@ -24,8 +24,8 @@ namespace Torvoza.Mobile.Library.GNSSDriver.Ubx
 			DecodedLog result = new DecodedLog() { Raw = InputLog };
 			int dataOffset = UbxLogHelper.ciHeaderLength;
 			int weekOffset = dataOffset + 4;
-			double ms = Convert.ToDouble(BitConverter.ToUInt32(InputLog.Data, dataOffset)) / 1000.0;
-			GNSSTime time = new GNSSTime(Convert.ToInt32(BitConverter.ToUInt16(InputLog.Data, weekOffset)), ms);
+			double secondsOfWeek = Convert.ToDouble(BitConverter.ToUInt32(InputLog.Data, dataOffset)) / 1000.0;
+			GNSSTime time = new GNSSTime(Convert.ToInt32(BitConverter.ToUInt16(InputLog.Data, weekOffset)), secondsOfWeek);
 			result.Add(new PostProcessingData(InputLog.Data) { Time = time });
 			result.Add(new DecodedPPTime() { Time = time });
 			return result;

@@ -131,7 +131,7 @@ namespace Torvoza.Mobile.Library.GNSSDriver.Ubx
 			int iPayloadLength = GetPayloadLength(data, start);
 			int iChecksumOffset = start + ciLogIdOffset;
 			var result = new Byte[2];
-			int iEnd = start + ciHeaderLength + Convert.ToInt32(iPayloadLength);
+			int iEnd = start + ciHeaderLength + iPayloadLength;
 			for (int i = iChecksumOffset; i < iEnd; i++)
 			{
 				result[0] += data[i];
