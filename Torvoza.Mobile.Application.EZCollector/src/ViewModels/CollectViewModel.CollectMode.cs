@@ -727,7 +727,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
 
                     if (m_ContinuousModeIsPaused)
                     {
-                        // bug-fix (#26020): weakness in iOS keeping location updates from the BT receiver.
+                        // Weakness in iOS keeping location updates from the BT receiver.
                         // Ensures that there is some delay between location updates.
                         if (Xamarin.Essentials.DeviceInfo.Platform == Xamarin.Essentials.DevicePlatform.iOS &&
                             (int)AppSettings.GNSS.DriverType >= (int)GNSSDriverReceiverType.ceDalnofenPP &&

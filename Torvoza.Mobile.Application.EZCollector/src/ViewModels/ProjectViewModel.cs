@@ -387,7 +387,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                 return;
             }
 
-            //Can get the session is open warning for instance if we are using some other collection software (POZ-511)
+            //Can get the session is open warning for instance if we are using some other collection software
             if (AppSettings.GNSS.GNSSDriverConnectionTypeIsExternal && AppSettings.GNSS.DriverType >= Torvoza.Mobile.Library.GNSSDriver.GNSSDriverReceiverType.ceDalnofenPP &&
                 collectManager.MySelectedProject.SessionIsOpen && collectManager.MySelectedProject.CurrentSession.HasData)
             {

@@ -201,7 +201,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                             if (m_Model.CollectingStatusCurrentFeature.Action == CollectActionEnum.NONE
                                 && m_Model.CollectingStatusCurrentFeature.VertexEditMode)
                             {
-                                //move req 4.5.8 <- we want to be able to move 
+                                //we want to be able to move 
                                 Device.BeginInvokeOnMainThread(() =>
                                 {
                                     // IF the same index was selected again, toggle EDIT mode
@@ -221,7 +221,6 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                             }
 
                             //We need to save old position and display this point
-                            //Description v4.5.8 and v4.6
                             else
                             {
                                 if (desiredVertexNumber < m_Model.CurrentFeature.LocationObject.Locations.Count)

@@ -378,7 +378,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
 
         private void ConstructNestedFormsRibbon()
         {
-            // The nested forms ribbon is built by ConstructNestedFeatureClassRibbon (CollectPage.4), on the main thread
+            // The nested forms ribbon is built by ConstructNestedFeatureClassRibbon (CollectPage.Ribbons.cs), on the main thread
             Device.BeginInvokeOnMainThread(() =>
             {
                 lock (m_ConstructRibbonLock)
