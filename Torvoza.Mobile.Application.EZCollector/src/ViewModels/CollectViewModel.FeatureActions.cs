@@ -16,33 +16,33 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
             selectedFeature.JustScanned = featureWasScanned;
 
             var featureClassDefinition = Manager.MySelectedProject.ProjectParameters.FeatureClasses.FirstOrDefault(x => x.Id == selectedFeature.FeatureClass.FeatureClassID);
-            int accessLevel = 0;
+            int actionsToShow = 0;
             if (featureClassDefinition?.ReadOnly ?? true)
             {
-                accessLevel |= 1;
+                actionsToShow |= (int)FeatureAction.VIEW_FEATURE;
             }
             else
             {
-                accessLevel |= 2;
+                actionsToShow |= (int)FeatureAction.EDIT_FEATURE;
                 if (GNSSAvailable && selectedFeature.FeatureClass.Geometry == Common.Dictionary.GeometryType.Point)
                 {
-                    accessLevel |= 128;
+                    actionsToShow |= (int)FeatureAction.RETAKE_POSITION;
                 }
-                accessLevel |= 4;
+                actionsToShow |= (int)FeatureAction.DELETE_FEATURE;
             }
 
             if (selectedFeature.FeatureClass.Geometry == Common.Dictionary.GeometryType.Point)
             {
-                accessLevel |= 64;
+                actionsToShow |= (int)FeatureAction.SHARE_FEATURE;
             }
 
             if (GNSSAvailable)
             {
-                accessLevel |= 16;
-                accessLevel |= 32;
+                actionsToShow |= (int)FeatureAction.DIRECTIONSTO_FEATURE;
+                actionsToShow |= (int)FeatureAction.DISTANCETO_FEATURE;
             }
 
-            var result = await Xamarin.Forms.Application.Current.MainPage?.Navigation.ShowPopupAsync(new FeatureActionsPopup(selectedFeature, accessLevel));
+            var result = await Xamarin.Forms.Application.Current.MainPage?.Navigation.ShowPopupAsync(new FeatureActionsPopup(selectedFeature, actionsToShow));
             if (result is FeatureAction actionSelected)
             {
                 if (selectedFeature != null)

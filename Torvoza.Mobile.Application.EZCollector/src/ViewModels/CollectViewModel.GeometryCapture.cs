@@ -106,10 +106,10 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                 case FeatureAction.ZOOMTO_FEATURE:
                     if (MyFeature != null)
                     {
-                        string IDtokeneed;
-                        IDtokeneed = "\"" + MyFeature.FeatureGUID + "\"";
+                        string quotedFeatureId;
+                        quotedFeatureId = "\"" + MyFeature.FeatureGUID + "\"";
 
-                        string sJScmd = "fitMapToFeatures([" + IDtokeneed + "])";
+                        string sJScmd = "fitMapToFeatures([" + quotedFeatureId + "])";
                         await (m_JS ?? s_NoMap).EvalJavaScriptCommand(sJScmd);
                     }
                     break;

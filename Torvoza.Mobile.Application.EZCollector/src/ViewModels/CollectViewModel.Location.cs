@@ -166,7 +166,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
             }
 
             // Compose time stamp string
-            string TimeStamp2 = RoundDateTimeToNearestSecond(ReceivedLocation.TimeStampAsDateTime).ToString("yyyy-MM-dd HH:mm:ss");
+            string roundedTimeStamp = RoundDateTimeToNearestSecond(ReceivedLocation.TimeStampAsDateTime).ToString("yyyy-MM-dd HH:mm:ss");
 
             // Save the received position into database if session is open
             var IsValidForTrace = true;
@@ -193,7 +193,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                 if (createNewTrail)
                 {
                     string GeoJsonGeometry = GeoJSONConverter.CoordinatesListToGeoJSONGeometry(new List<DataModels.LatLonHItem>() { CurrentLocation }, GeometryType.Point);
-                    var isAdded = Manager.MySelectedProject.AddPositionToCurrentSession(TimeStamp2, GeoJsonGeometry, distanceFromPrevious, out var trail, IsInCollectMode);
+                    var isAdded = Manager.MySelectedProject.AddPositionToCurrentSession(roundedTimeStamp, GeoJsonGeometry, distanceFromPrevious, out var trail, IsInCollectMode);
 
                     if (trail != null)
                     {
@@ -299,7 +299,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                         }
                         else
                         {//Emlid time-based
-                            CollectingStatusCurrentFeature.CollectProgress = (double)AvgPosition.GetTotalDuration() / CaptureDuration;
+                            CollectingStatusCurrentFeature.CollectProgress = AvgPosition.GetTotalDuration() / CaptureDuration;
                         }
                     });
                     
@@ -451,23 +451,23 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
             var isInternalGNSS = (AppSettings.GNSS.DriverType == GNSSDriverReceiverType.ceInternalAPI);
 
             // Computing and updating the accuracy
-            var accuracyMeters = avgLocationCalculator.GetAverage();
+            var averagePosition = avgLocationCalculator.GetAverage();
 
             var completedLocation = Torvoza.Common.Location.LocationItem.CreateLocation(isInternalGNSS == true ? LocationSource.GNSSInternal : LocationSource.GNSSExternal,
-                accuracyMeters.LongitudeDD, accuracyMeters.LatitudeDD, accuracyMeters.EllipsoidHeightM);
+                averagePosition.LongitudeDD, averagePosition.LatitudeDD, averagePosition.EllipsoidHeightM);
 
-            if (accuracyMeters.HorizontalAccuracyM != 0 )
+            if (averagePosition.HorizontalAccuracyM != 0 )
             {
-                if ( (accuracyMeters.StdDev == null) || 
-                     (accuracyMeters.StdDev?.LatitudeM == accuracyMeters.StdDev?.LongitudeM))
+                if ( (averagePosition.StdDev == null) || 
+                     (averagePosition.StdDev?.LatitudeM == averagePosition.StdDev?.LongitudeM))
                 {
-                        completedLocation.Position.RT.HorizontalAccuracyM = accuracyMeters.HorizontalAccuracyM;
+                        completedLocation.Position.RT.HorizontalAccuracyM = averagePosition.HorizontalAccuracyM;
                 }
             }
 
-            if (accuracyMeters.StdDev != null && !accuracyMeters.StdDev.Empty)
+            if (averagePosition.StdDev != null && !averagePosition.StdDev.Empty)
             {
-                completedLocation.Position.RT.StdDev = new StdDevItem(accuracyMeters.StdDev);
+                completedLocation.Position.RT.StdDev = new StdDevItem(averagePosition.StdDev);
             }
 
             // Filling in missing information in completedLocation
@@ -511,7 +511,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                 }
             }
 
-            completedLocation.Position.RT.SolutionType = accuracyMeters.SolutionType;
+            completedLocation.Position.RT.SolutionType = averagePosition.SolutionType;
             AttributeItem antennaHeightAttr = CurrentFeature.AttributesList.FirstOrDefault(x => x.AttrDef.HasMetadata && x.AttrDef.Metadata.Info == MetadataInfo.AntennaHeightM);
 
             completedLocation.AntennaHeightM = antennaHeightAttr != null && antennaHeightAttr.AttributeValue != null ? Convert.ToDouble(antennaHeightAttr.AttributeValue) : AppSettings.AntennaHeightMeters;

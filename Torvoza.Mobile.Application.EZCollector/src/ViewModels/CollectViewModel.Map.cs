@@ -33,7 +33,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
 {
     internal partial class CollectViewModel : ViewModelBase
     {
-        private static readonly object m_threadLock2 = new Object();
+        private static readonly object m_GeometryStatusLabelLock = new Object();
 
         // Stands for the map while no page runs it (m_JS is null): the commands are dropped, so that "await" never meets a null task
         private static readonly IJavaSriptCommand s_NoMap = new NoMapJavaScriptCommand();
@@ -51,9 +51,8 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
 
         private DateTime RoundDateTimeToNearestSecond(DateTime dt)
         {
-            var m = 10000000L;
-            var t = (long)(Math.Round(dt.Ticks / (double)m) * m);
-            return new DateTime(t);
+            var roundedTicks = (long)(Math.Round(dt.Ticks / (double)TimeSpan.TicksPerSecond) * TimeSpan.TicksPerSecond);
+            return new DateTime(roundedTicks);
         }
 
         private void ShutUpAlarms()

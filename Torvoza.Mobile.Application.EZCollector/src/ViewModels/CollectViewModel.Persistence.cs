@@ -340,9 +340,9 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                     MyFeature.CopyFrom(CurrentFeature);
 
                     // Detects changes between the current feature being edited and the original one to record them into history
-                    string oldValues = GetChangedValuesAsJson();
+                    string changedValues = GetChangedValuesAsJson();
 
-                    historyEntry = CurrentFeature.CreateHistoryEntry(HistoryActions.Modify, oldValues);
+                    historyEntry = CurrentFeature.CreateHistoryEntry(HistoryActions.Modify, changedValues);
                 }
                 Manager.MySelectedProject.HistoryList.Add(historyEntry);
                 Manager.MySelectedProject.CurrentSession.HasData = true;

@@ -434,7 +434,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
         /// </summary>
         private void UpdateGeometryStatusLabel()
         {
-            lock (m_threadLock2)
+            lock (m_GeometryStatusLabelLock)
             {
                 string collectStatus = "";
                 Color textColor = Color.Black;

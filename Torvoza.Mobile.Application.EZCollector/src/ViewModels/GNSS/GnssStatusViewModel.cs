@@ -440,7 +440,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.GNSS
             int cpt = 0;
             while (cpt < m_SkyPlotListAll.Count)
             {
-                if (((SatelliteInfo)(m_SkyPlotListAll[cpt])).Constel == constel)
+                if (m_SkyPlotListAll[cpt].Constel == constel)
                     m_SkyPlotListAll.RemoveAt(cpt);
                 else
                     cpt++;
@@ -454,14 +454,14 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.GNSS
             {
                 if (satInfo.Constel == Constellation.SBAS)
                 {
-                    if (((SatelliteInfo)(m_SkyPlotListAll[cpt])).GetSBASConstellation() == satInfo.GetSBASConstellation())
+                    if (m_SkyPlotListAll[cpt].GetSBASConstellation() == satInfo.GetSBASConstellation())
                         m_SkyPlotListAll.RemoveAt(cpt);
                     else
                         cpt++;
                 }
                 else
                 {
-                    if (((SatelliteInfo)(m_SkyPlotListAll[cpt])).Constel == satInfo.Constel)
+                    if (m_SkyPlotListAll[cpt].Constel == satInfo.Constel)
                         m_SkyPlotListAll.RemoveAt(cpt);
                     else
                         cpt++;
@@ -697,8 +697,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.GNSS
                 {
                     resp.Add(new SkyPlotInfo4Display() { Info = obj });
                 }
-                var toAdd = new List<SkyPlotInfo4Display>(resp.OrderBy(x => x.OrderKey).ToList());
-                SkyPlotList = new ObservableCollection<SkyPlotInfo4Display>(toAdd);
+                SkyPlotList = new ObservableCollection<SkyPlotInfo4Display>(new List<SkyPlotInfo4Display>(resp.OrderBy(x => x.OrderKey).ToList()));
                 SetSatelliteTotalCount();
             }
             return Task.CompletedTask;

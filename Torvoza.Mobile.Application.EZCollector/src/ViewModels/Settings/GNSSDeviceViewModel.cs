@@ -112,7 +112,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.Settings
                 Description = Language.Setting_GNSS_InternalReceiver,
                 ImageFilename = "icon_smartphone.svg"
             };
-            var description = AppSettings.GNSS.NetworkIP == "" || AppSettings.GNSS.NetworkPort == 0 ?
+            var networkDescription = AppSettings.GNSS.NetworkIP == "" || AppSettings.GNSS.NetworkPort == 0 ?
                 Language.Setting_GNSS_Configure :
                 AppSettings.GNSS.NetworkIP + ":" + AppSettings.GNSS.NetworkPort;
 
@@ -120,7 +120,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.Settings
             {
                 ConnectionType = GNSSDriverConnectionType.ceNetwork,
                 ReceiverType = GNSSDriverReceiverType.ceUbloxM8PP,
-                Description = description,
+                Description = networkDescription,
                 ImageFilename = "icon_TCPIP_Network.png",
                 NetworkInfo = new NetworkDeviceInfo()
             };
@@ -130,14 +130,14 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.Settings
                 Id = AppSettings.GNSS.SerialPortId,
                 BaudRate = AppSettings.GNSS.SerialPortBaudRate
             };
-            var description2 = device.Id == "" ?
+            var serialDescription = device.Id == "" ?
                 Language.Setting_GNSS_Configure : device.Id;
 
             SerialConnection = new GNSSDriverInfo
             {
                 ConnectionType = GNSSDriverConnectionType.ceSerial,
                 ReceiverType = GNSSDriverReceiverType.ceUbloxM8PP,
-                Description = description2,
+                Description = serialDescription,
                 ImageFilename = "icon_Settings_SerialPort.svg",
                 SerialInfo = device
             };

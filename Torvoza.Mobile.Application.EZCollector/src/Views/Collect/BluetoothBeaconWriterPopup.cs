@@ -104,7 +104,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                 }
             };
 
-            Dismissed += BluetoothLEScanPopup_Dismissed;
+            Dismissed += BluetoothBeaconWriterPopup_Dismissed;
             bleAdapter.DeviceDiscovered += Adapter_DeviceDiscovered;
             ble.StateChanged += Ble_StateChanged;
             
@@ -150,7 +150,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
             }
         }
 
-        private void BluetoothLEScanPopup_Dismissed(object sender, PopupDismissedEventArgs e)
+        private void BluetoothBeaconWriterPopup_Dismissed(object sender, PopupDismissedEventArgs e)
         {
             if (bleAdapter.IsScanning)
             {
@@ -302,8 +302,8 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                     if (service != null)
                     {
                         var eddyStoneCharacteristic = await service.GetCharacteristicAsync(Guid.Parse("EF680105-9B35-4933-9B10-52FFA9740042"));
-                        var eieioWriteCharacteristic = await service.GetCharacteristicAsync(Guid.Parse("EF680101-9B35-4933-9B10-52FFA9740042"));
-                        await eieioWriteCharacteristic.WriteAsync(UTF8Encoding.ASCII.GetBytes(featureItemToWrite.FeatureGUID.Substring(0, 8)));
+                        var deviceNameCharacteristic = await service.GetCharacteristicAsync(Guid.Parse("EF680101-9B35-4933-9B10-52FFA9740042"));
+                        await deviceNameCharacteristic.WriteAsync(UTF8Encoding.ASCII.GetBytes(featureItemToWrite.FeatureGUID.Substring(0, 8)));
 
                         var encodedData = Utilities.EddystoneParser.GetEncodedDataFromEddystoneInfo(new Utilities.EddystoneInfo
                         {

@@ -497,8 +497,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
 
                     attributeContainer.BindingContext = currentAttribute;
 
-                    var b1 = new Binding("AttributeValue", BindingMode.OneWay, converter, converterp);
-                    attributeContainer.SetBinding(CustomFormEntryReadOnly.TextProperty, b1);
+                    attributeContainer.SetBinding(CustomFormEntryReadOnly.TextProperty, new Binding("AttributeValue", BindingMode.OneWay, converter, converterp));
 
                     ((CustomFormEntryAbstract)attributeContainer).Status = m_Model != null && m_Model.CheckIfAttributeChanged(currentAttribute.Id) ? CustomFormEntryAbstract.EntryStatusEnum.CHANGED : CustomFormEntryAbstract.EntryStatusEnum.UNCHANGED;
                 }

@@ -110,7 +110,6 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
 
         private void EditAttribute_EditAttributeNumberCompleted(object sender, EventArgs e)
         {
-            _ = (CustomFormNumericEntry)sender;
             this.m_Model?.CheckIfAnyAttributeHasChanged();
         }
 
@@ -221,7 +220,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
 
         private Stream GetFeatureClassSymbolStream(FeatureDefinition FeatureClass, int FCButtonWidth)
         {
-            return new MemoryStream(GetSymbolAsBmpStream(FeatureClass.Symbology, FCButtonWidth));
+            return new MemoryStream(GetSymbolAsPngBytes(FeatureClass.Symbology, FCButtonWidth));
         }
     }
 

@@ -57,9 +57,9 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
             RemoveAttributeViews();
             
             // Check if layout should display NFC write toggle
-            bool projectHasNfcAttribute = m_Model.CurrentFeature.AttributesList.Any(x =>
+            bool featureHasNfcAttribute = m_Model.CurrentFeature.AttributesList.Any(x =>
                 !x.AttrDef.Deleted && !x.AttrDef.Hidden && x.AttrDef.NFCIndex > 0);
-            if (projectHasNfcAttribute)
+            if (featureHasNfcAttribute)
             {
                 // Add matching toggle to switch between activating/deactivation NFC writing after feature save
                 bool IsWindows = Device.RuntimePlatform == "UWP";
@@ -382,13 +382,13 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
             Device.BeginInvokeOnMainThread(() =>
             {
                 // Check if layout should display NFC write toggle
-                bool projectHasNfcAttribute = m_Model.CurrentFeature.AttributesList.Any(x =>
+                bool featureHasNfcAttribute = m_Model.CurrentFeature.AttributesList.Any(x =>
                     !x.AttrDef.Deleted && !x.AttrDef.Hidden && x.IsVisible && x.AttrDef.NFCIndex > 0);
                 foreach (View currentView in m_AttributesListView.Children)
                 {
                     if (visibleViewsClassIds.Any(x => x == currentView.ClassId) || 
                         currentView.ClassId == "AlwaysVisible" ||
-                        currentView.ClassId == "NFCWriteSwitch" && projectHasNfcAttribute ||
+                        currentView.ClassId == "NFCWriteSwitch" && featureHasNfcAttribute ||
                         currentView.ClassId == "BLEWriteSwitch")
                     {
                         currentView.IsVisible = true;

@@ -52,11 +52,11 @@ public partial class CollectPage : ContentPage
 			if (attributeItem.AttrDef.Double != null && attributeItem.AttrDef.Double.Default != null)
 			{
 				string value = string.Format($"{{0:F{attributeItem.AttrDef.Double.Decimals}}}", attributeItem.AttrDef.Double.Default.Value);
-				foreach (string item2 in customFormPicker.ContentPicker.Items)
+				foreach (string pickerItem in customFormPicker.ContentPicker.Items)
 				{
-					if (item2 == value)
+					if (pickerItem == value)
 					{
-						customFormPicker.SelectedItem = item2;
+						customFormPicker.SelectedItem = pickerItem;
 						return;
 					}
 				}
@@ -109,7 +109,7 @@ public partial class CollectPage : ContentPage
 			View view = m_AttributesListView.Children[m_AttributesListView.Children.Count - 1];
 			if (view is CustomFormEntryAbstract)
 			{
-				((CustomFormEntryAbstract)(object)view).ClearAllEventHandlers();
+				((CustomFormEntryAbstract)view).ClearAllEventHandlers();
 			}
 			m_AttributesListView.Children.RemoveAt(m_AttributesListView.Children.Count - 1);
 			view = null;
@@ -118,7 +118,7 @@ public partial class CollectPage : ContentPage
 
 	private void FocusOnNextAttributeIfPossible(CustomFormEntryAbstract currentEntry)
 	{
-		bool flag = false;
+		bool currentEntryFound = false;
 		foreach (View child in m_AttributesListView.Children)
 		{
 			if (!(child is CustomFormEntryAbstract customFormEntryAbstract))
@@ -127,9 +127,9 @@ public partial class CollectPage : ContentPage
 			}
 			if (customFormEntryAbstract == currentEntry)
 			{
-				flag = true;
+				currentEntryFound = true;
 			}
-			else if (flag && ((VisualElement)customFormEntryAbstract).IsVisible)
+			else if (currentEntryFound && customFormEntryAbstract.IsVisible)
 			{
 				customFormEntryAbstract.FocusEntry();
 				break;

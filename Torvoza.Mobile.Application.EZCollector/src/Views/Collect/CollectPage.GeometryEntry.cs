@@ -170,7 +170,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
             }
         }
 
-        private byte[] GetSymbolAsBmpStream(SymbologyDefinition symbol, int width)
+        private byte[] GetSymbolAsPngBytes(SymbologyDefinition symbol, int width)
         {
             byte[] svgContent = System.Text.Encoding.UTF8.GetBytes(SVGSymbolGenerator.GenerateSVGContent(symbol, width, 0, false, RGBCubeTypeEnum.Small, null));
 
@@ -179,7 +179,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
             {
                 svg.Load(source);
             }
-            var bmpStream = new MemoryStream();
+            var pngStream = new MemoryStream();
             using (SKBitmap bitmap = new SKBitmap((int)svg.CanvasSize.Width, (int)svg.CanvasSize.Height, isOpaque: false))
             {
                 using (var canvas = new SKCanvas(bitmap))
@@ -191,12 +191,12 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                     {
                         using (var data = image.Encode(SKEncodedImageFormat.Png, 100))
                         {
-                            data.SaveTo(bmpStream);
+                            data.SaveTo(pngStream);
                         }
                     }
                 }
             }
-            return bmpStream.ToArray();
+            return pngStream.ToArray();
         }
 
         private void NestedFormSwitch_Toggled(object sender, ToggledEventArgs e)

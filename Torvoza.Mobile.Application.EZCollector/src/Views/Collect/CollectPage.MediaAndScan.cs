@@ -377,8 +377,8 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
         {
             if ((projectHasBarcodeAttribute ? 1 : 0) + (projectHasNFCAttribute ? 1 : 0) + (projectHasBluetoothTagAttribute ? 1 : 0) > 1)
             {
-                if (await (Xamarin.Forms.Application.Current.MainPage.Navigation
-                    .ShowPopupAsync(new ScanMethodSelectorPopup(projectHasBarcodeAttribute, projectHasNFCAttribute, projectHasBluetoothTagAttribute)) as Task<object>) is string selectedMethod)
+                if (await Xamarin.Forms.Application.Current.MainPage.Navigation
+                    .ShowPopupAsync(new ScanMethodSelectorPopup(projectHasBarcodeAttribute, projectHasNFCAttribute, projectHasBluetoothTagAttribute)) is string selectedMethod)
                 {
                     if (selectedMethod == "barcode")
                     {
@@ -443,18 +443,18 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                             }
                             else if (matches.Count() == 1)
                             {
-                                var factureMatch = matches.FirstOrDefault();
+                                var featureMatch = matches.FirstOrDefault();
 
-                                if (factureMatch != null)
+                                if (featureMatch != null)
                                 {
-                                    m_Model.ChangeSelection(factureMatch.FeatureGUID);
+                                    m_Model.ChangeSelection(featureMatch.FeatureGUID);
 
                                     if (m_Model.SelectedFeatureInList == null)
                                     {
                                         return;
                                     }
 
-                                    await EvalJavaScriptCommand($"centerMapOnFeature(\"{factureMatch.FeatureGUID}\")");
+                                    await EvalJavaScriptCommand($"centerMapOnFeature(\"{featureMatch.FeatureGUID}\")");
                                     Device.BeginInvokeOnMainThread(async () => { await m_Model.ShowActionsForSelectedFeature(m_Model.MyFeature); });
                                 }
                             }
@@ -494,18 +494,18 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                     }
                     else if (matches.Count() == 1)
                     {
-                        var factureMatch = matches.FirstOrDefault();
+                        var featureMatch = matches.FirstOrDefault();
 
-                        if (factureMatch != null)
+                        if (featureMatch != null)
                         {
-                            m_Model.ChangeSelection(factureMatch.FeatureGUID);
+                            m_Model.ChangeSelection(featureMatch.FeatureGUID);
 
                             if (m_Model.SelectedFeatureInList == null)
                             {
                                 return;
                             }
 
-                            await EvalJavaScriptCommand($"centerMapOnFeature(\"{factureMatch.FeatureGUID}\")");
+                            await EvalJavaScriptCommand($"centerMapOnFeature(\"{featureMatch.FeatureGUID}\")");
                             Device.BeginInvokeOnMainThread(async () => { await m_Model.ShowActionsForSelectedFeature(m_Model.MyFeature); });
                         }
                     }
@@ -556,18 +556,18 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                         }
                         else if (matches.Count() == 1)
                         {
-                            var factureMatch = matches.FirstOrDefault();
+                            var featureMatch = matches.FirstOrDefault();
 
-                            if (factureMatch != null)
+                            if (featureMatch != null)
                             {
-                                m_Model.ChangeSelection(factureMatch.FeatureGUID);
+                                m_Model.ChangeSelection(featureMatch.FeatureGUID);
 
                                 if (m_Model.SelectedFeatureInList == null)
                                 {
                                     return;
                                 }
 
-                                await EvalJavaScriptCommand($"centerMapOnFeature(\"{factureMatch.FeatureGUID}\")");
+                                await EvalJavaScriptCommand($"centerMapOnFeature(\"{featureMatch.FeatureGUID}\")");
                                 Device.BeginInvokeOnMainThread(async () => { await m_Model.ShowActionsForSelectedFeature(m_Model.MyFeature); });
                             }
                         }
@@ -582,8 +582,8 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
 
         private async Task SearchForBluetoothTags()
         {
-            var scanResult = await (Navigation
-                .ShowPopupAsync(new BluetoothLEScanPopup()) as Task<object>);
+            var scanResult = await Navigation
+                .ShowPopupAsync(new BluetoothLEScanPopup());
 
             var tagMatch = scanResult as FeatureItem;
             if (tagMatch != null)

@@ -30,7 +30,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
             };
 
             grid.Children.Clear();
-            int line = 0;
+            int column = 0;
 
             grid.RowDefinitions.Clear();
             grid.RowDefinitions.Add(new RowDefinition());
@@ -106,8 +106,8 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                         );
 
 
-                    grid.Children.Add(panel, line, 0);
-                    line++;
+                    grid.Children.Add(panel, column, 0);
+                    column++;
                 }
             }
 
@@ -128,7 +128,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                 return;
             }
 
-            int line = 0;
+            int column = 0;
 
             viewNestedFormsRibbon.RowDefinitions.Clear();
             viewNestedFormsRibbon.RowDefinitions.Add(new RowDefinition());
@@ -211,8 +211,8 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
                         );
 
 
-                    viewNestedFormsRibbon.Children.Add(panel, line, 0);
-                    line++;
+                    viewNestedFormsRibbon.Children.Add(panel, column, 0);
+                    column++;
                 }
             }
         }

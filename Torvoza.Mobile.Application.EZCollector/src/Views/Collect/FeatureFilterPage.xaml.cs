@@ -667,8 +667,8 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Collect
             }
             else
             {
-                List<FeatureItem> ofiFiltered = FeatureFilterUtility.ApplyFilter(collectManager.MySelectedProject.TagCollection, myFilter);
-                MessagingCenter.Send<FeatureFilterPage, IEnumerable<FeatureItem>>(this, "FeaturesFiltered", ofiFiltered);
+                List<FeatureItem> filteredFeatures = FeatureFilterUtility.ApplyFilter(collectManager.MySelectedProject.TagCollection, myFilter);
+                MessagingCenter.Send<FeatureFilterPage, IEnumerable<FeatureItem>>(this, "FeaturesFiltered", filteredFeatures);
             }
         }
 

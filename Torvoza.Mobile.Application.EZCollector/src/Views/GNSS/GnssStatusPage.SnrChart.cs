@@ -138,7 +138,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.GNSS
                         float xLabelMax = 0;
                         foreach (PRNInfoForSkyPlot info in sortedprns)
                         {
-                            float val = (float)info.SNo;
+                            float val = info.SNo;
 
                             if (val < 0.0f)
                             {

@@ -306,7 +306,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.GNSS
             else
             {
                 upperLine = Y;
-                lowerLine = upperLine - 1.3f * (float)MeasurementOfStr2.Height;
+                lowerLine = upperLine - 1.3f * MeasurementOfStr2.Height;
             }
             canvas.DrawText(str1, newx + extraX1, lowerLine, Paint);
             canvas.DrawText(str2, newx + extraX2, upperLine, Paint);
@@ -378,7 +378,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.GNSS
 			        Typeface = SKTypeface.FromFamilyName("Arial"),
 			        TextSize = newFontSize*1.6f
 		        };
-		        var paint_red = new SKPaint
+		        var satellitePaint = new SKPaint
 		        {
 			        IsAntialias = true,
 			        Style = SKPaintStyle.Fill,
@@ -434,13 +434,13 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.GNSS
                     }
                     var allConstelListFinal = allConstelList.OrderBy(o=>o.PrnCircleDisplayOrder).ToList();
                     foreach (var satellite in allConstelListFinal) {
-                        paint_red.Color = GetConstelColor(satellite.constel);
-                        canvas.DrawCircle(satellite.X, satellite.Y, newFontSize - 1.0f, paint_red);
+                        satellitePaint.Color = GetConstelColor(satellite.constel);
+                        canvas.DrawCircle(satellite.X, satellite.Y, newFontSize - 1.0f, satellitePaint);
                     }
 
                     foreach (var satellite in allConstelListFinal) {
-                        paint_red.Color = GetConstelColor(satellite.constel);
-                        canvas.DrawText(satellite.PRN, satellite.X, satellite.Y - (newFontSize * 1.5f), paint_red);
+                        satellitePaint.Color = GetConstelColor(satellite.constel);
+                        canvas.DrawText(satellite.PRN, satellite.X, satellite.Y - (newFontSize * 1.5f), satellitePaint);
                     }
                 }
             }

@@ -42,9 +42,9 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
             get => m_PDOP;
             set
             {
-                bool _ = m_PDOP != value;
+                bool hasChanged = m_PDOP != value;
                 m_PDOP = value;
-                if (_)
+                if (hasChanged)
                 {
                     OnPropertyChanged();
                 }
@@ -56,9 +56,9 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
             get => m_HDOP;
             set
             {
-                bool _ = m_HDOP != value;
+                bool hasChanged = m_HDOP != value;
                 m_HDOP = value;
-                if (_)
+                if (hasChanged)
                 {
                     OnPropertyChanged();
                 }
@@ -74,9 +74,9 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
             get => m_MinimumAccuracy;
             set
             {
-                bool _ = m_MinimumAccuracy != value;
+                bool hasChanged = m_MinimumAccuracy != value;
                 m_MinimumAccuracy = value;
-                if (_)
+                if (hasChanged)
                 {
                     OnPropertyChanged();
                 }
@@ -180,8 +180,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
                 };
             }
 
-            var m_MinAccBinding = new Binding(nameof(MinimumAccuracy), BindingMode.OneWayToSource, new ConverterDoubleToCurrentCultureString());
-            m_MinimumAccuracyEntry.SetBinding(CustomFormNumericEntry.TextProperty, m_MinAccBinding);
+            m_MinimumAccuracyEntry.SetBinding(CustomFormNumericEntry.TextProperty, new Binding(nameof(MinimumAccuracy), BindingMode.OneWayToSource, new ConverterDoubleToCurrentCultureString()));
 
             m_MinimumAccuracyEntry.IsEnabled = !Manager.MySelectedProject.ProjectParameters.Alarms.Locked;
 

@@ -156,8 +156,8 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
                 return;
             }
 
-            bool connectProject = Manager.MySelectedProject.SessionIsOpen;
-            if (connectProject)
+            bool wasSessionOpen = Manager.MySelectedProject.SessionIsOpen;
+            if (wasSessionOpen)
             {
                 Manager.MySelectedProject.CloseSession();    //if device is stopped in the middle of a session
 
@@ -188,7 +188,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
                 await Navigation.PopAsync();
             });
 
-            if (connectProject)
+            if (wasSessionOpen)
             {
                 Manager.MySelectedProject.UpdateSessionList(SessionUpdateModeEnum.CreateNewIfNeededAndNoLock); //set back to the last session
             }

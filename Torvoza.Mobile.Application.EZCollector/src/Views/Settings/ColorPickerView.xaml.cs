@@ -56,7 +56,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
         void ConstructColorGrid()
         {
             int columnCount = 6;
-            int rowCount = (int)Math.Ceiling((double)AvailableColors.Count / (double)(columnCount));
+            int rowCount = (int)Math.Ceiling((double)AvailableColors.Count / columnCount);
 
             //populate column and row definitions
             for (int col = 0; col < columnCount; col++)

@@ -900,8 +900,6 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
 
             var strokeColor = 0;
 
-            double Stroke_Opacity = 1.0;
-
             var tempSymbology = new SymbologyDefinition()
             {
                 Geometry = symbol.Geometry,
@@ -915,7 +913,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
                 {
                     Color = strokeColor,
                     Weight = strokeWeight,
-                    Opacity = (float)Stroke_Opacity,
+                    Opacity = 1f,
                 }
             };
 

@@ -385,7 +385,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
 					this.listBluetoothDevices.Children.Add(Line);
 
 					var ListItem = new CustomListItem() { ImageFileName = "Bluetooth.svg", Title = item.Description };
-					var BTDShowDetails = new TapGestureRecognizer() { CommandParameter = item, Command = new Command<GNSSDriverInfo>((GNSSDriverInfo FormDef) =>
+					var BTDShowDetails = new TapGestureRecognizer() { CommandParameter = item, Command = new Command<GNSSDriverInfo>((GNSSDriverInfo btDriver) =>
 															{
 																if (userTappedItem == true)
 																{
@@ -420,7 +420,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
 																			IReadOnlyList<Page> NavStack = Navigation.NavigationStack;
 																			if (NavStack.Count == 0 || NavStack[NavStack.Count - 1].GetType() != typeof(BTDeviceSelectorPage))
 																			{
-																				await Navigation.PushAsync(new BTDeviceSelectorPage(FormDef, false));
+																				await Navigation.PushAsync(new BTDeviceSelectorPage(btDriver, false));
 																			}
 																		}
 																	});

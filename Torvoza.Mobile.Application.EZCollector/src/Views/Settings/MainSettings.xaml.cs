@@ -351,7 +351,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
 
             aboutItem.TapGesture.Tapped += About_Tapped;
 
-            var oCodeLabel = new AutoSizeLabel()
+            var versionLabel = new AutoSizeLabel()
             {
                 HorizontalOptions = LayoutOptions.End,
                 VerticalOptions = LayoutOptions.Center,
@@ -359,8 +359,8 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
                 TextColor = Color.FromHex("#555555"),
             };
 
-            oCodeLabel.SetBinding(Label.TextProperty, "CurrentVersion");
-            aboutItem.Children.Add(oCodeLabel);
+            versionLabel.SetBinding(Label.TextProperty, "CurrentVersion");
+            aboutItem.Children.Add(versionLabel);
             MainLayout.Children.Add(aboutItem);
 
             if (Device.RuntimePlatform == "iOS")

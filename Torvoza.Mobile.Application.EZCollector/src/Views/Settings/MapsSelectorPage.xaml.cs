@@ -222,7 +222,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
                 formsMenu.Children.Add(new ListSeparator());
                 var itemContainer = new StackLayout()
                 {
-                    HeightRequest = Device.Idiom == TargetIdiom.Phone || Device.Idiom == TargetIdiom.Tablet ? 50 : 75,
+                    HeightRequest = UnitContainerHeight,
                     Orientation = StackOrientation.Horizontal
                 };
 
@@ -268,7 +268,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
 
             var trackContainer = new StackLayout()
             {
-                HeightRequest = Device.Idiom == TargetIdiom.Phone || Device.Idiom == TargetIdiom.Tablet ? 50 : 75,
+                HeightRequest = UnitContainerHeight,
                 Orientation = StackOrientation.Horizontal
             };
 

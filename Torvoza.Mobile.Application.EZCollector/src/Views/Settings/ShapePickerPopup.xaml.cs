@@ -50,7 +50,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Views.Settings
         {
             int shapeCount = 15;
             int columnCount = Device.Idiom == TargetIdiom.Phone ? 3 : 6;
-            int rowCount = (int)Math.Ceiling((double)shapeCount / (double)columnCount);
+            int rowCount = (int)Math.Ceiling((double)shapeCount / columnCount);
             for (int i = 0; i < rowCount; i++)
             {
                 gridShapes.RowDefinitions.Add(new RowDefinition() { Height = new GridLength(1, GridUnitType.Auto) });
