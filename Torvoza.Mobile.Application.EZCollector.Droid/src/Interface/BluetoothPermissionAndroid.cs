@@ -11,16 +11,12 @@ namespace Torvoza.Mobile.Application.EZCollector.Droid.Interface
     {
         async Task<PermissionStatus> IBluetoothPermission.CheckStatusAsync()
         {
-            var status = await Permissions.CheckStatusAsync<BluetoothAndroid12Permission>();
-
-            return status;
+            return await Permissions.CheckStatusAsync<BluetoothAndroid12Permission>();
         }
 
         async Task<PermissionStatus> IBluetoothPermission.RequestAsync()
         {
-            var status = await Permissions.RequestAsync<BluetoothAndroid12Permission>();
-
-            return status; 
+            return await Permissions.RequestAsync<BluetoothAndroid12Permission>();
         }
     }
 

@@ -23,7 +23,7 @@ namespace Torvoza.Mobile.Application.EZCollector.CustomControls
             VerticalTextAlignment = TextAlignment.Center,
             HorizontalOptions = LayoutOptions.FillAndExpand,
             HeightRequest = Device.Idiom == TargetIdiom.Phone ? 40 : 60,
-            PhoneFontSize = 16,
+            PhoneFontSize = ENTRY_FONT_SIZE,
             Margin = new Thickness(3, 0, 0, 0)
         };
 

@@ -55,9 +55,9 @@ namespace Torvoza.Mobile.Application.EZCollector.CustomControls
 
             PlusCommand = new Command(() =>
             {
-                int divRemainder = Value - (Value % Step);
+                int roundedDown = Value - (Value % Step);
 
-                Value = (divRemainder + Step > Maximum) ? Maximum : divRemainder + Step;
+                Value = (roundedDown + Step > Maximum) ? Maximum : roundedDown + Step;
             });
 
             _valueEntry = new Entry

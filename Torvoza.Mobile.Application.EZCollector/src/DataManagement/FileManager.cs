@@ -498,9 +498,9 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
                 IFolder FCIFolder = await this.UserIFolder.GetFolderAsync(FEATURE_CLASSES_FOLDER, false);
                 if (FCIFolder != null)
                 {
-                    IEnumerable<IFile> squieList = await FCIFolder.GetFilesAsync();
+                    IEnumerable<IFile> featureClassFiles = await FCIFolder.GetFilesAsync();
 
-                    foreach (IFile FCFile in squieList)
+                    foreach (IFile FCFile in featureClassFiles)
                     {
                         if (FCFile.Name.StartsWith(FEATURE_CLASS_PREFIX))
                             await FCFile.DeleteAsync();
@@ -664,16 +664,16 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
 
             // Get the Download IFolder
             IFolder downloadsIFolder = await this.FileAccessSys.GetFolderAsync(FileAccessor_FolderEnum.Layers, this.AppSettings.UseRemovableStorage);
-            IEnumerable<IFile> layerFiles = await downloadsIFolder.GetFilesAsync();
+            IEnumerable<IFile> geoidFiles = await downloadsIFolder.GetFilesAsync();
 
-            foreach (IFile layerFile in layerFiles)
+            foreach (IFile layerFile in geoidFiles)
             {
                 string[] nameParts = layerFile.Name.Split(new char[] { '.' });
 
                 // Validate if the format is like "Geoid.16.bin" or "Geoid.16.surfer" and get the Id from the file name                
-                if (nameParts.Length > 2 && nameParts[0] == GEOID_PREFIX && int.TryParse(nameParts[1], out int layerId))
+                if (nameParts.Length > 2 && nameParts[0] == GEOID_PREFIX && int.TryParse(nameParts[1], out int geoidId))
                 {
-                    listToReturn.Add(layerId);
+                    listToReturn.Add(geoidId);
                 }
             }
 
@@ -754,10 +754,10 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
 
         public async Task<String> GetDatumShiftFileContents()
         {
-            var layerBinaryFile = await this.GetDatumShiftFile();
-            if (layerBinaryFile != null)
+            var datumShiftFile = await this.GetDatumShiftFile();
+            if (datumShiftFile != null)
             {
-                using (Stream stream = await layerBinaryFile.OpenAsync(OpenFileAccess.Read))
+                using (Stream stream = await datumShiftFile.OpenAsync(OpenFileAccess.Read))
                 using (StreamReader reader = new StreamReader(stream))
                     return reader.ReadToEnd();
             }
@@ -1128,8 +1128,8 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
                     if (VideoFilesIFolder != null)
                     {
                         // Delete the video files one by one
-                        IEnumerable<IFile> squieVideo = await VideoFilesIFolder.GetFilesAsync();
-                        foreach (IFile DelVidFile in squieVideo)
+                        IEnumerable<IFile> candidateVideoFiles = await VideoFilesIFolder.GetFilesAsync();
+                        foreach (IFile DelVidFile in candidateVideoFiles)
                             await DelVidFile.DeleteAsync();
                     }
                 }
@@ -1142,8 +1142,8 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
                     if (RecordFilesIFolder != null)
                     {
                         // Delete the recording files one by one
-                        IEnumerable<IFile> squieRecord = await RecordFilesIFolder.GetFilesAsync();
-                        foreach (IFile DelRecFile in squieRecord)
+                        IEnumerable<IFile> candidateRecordingFiles = await RecordFilesIFolder.GetFilesAsync();
+                        foreach (IFile DelRecFile in candidateRecordingFiles)
                             await DelRecFile.DeleteAsync();
                     }
                 }

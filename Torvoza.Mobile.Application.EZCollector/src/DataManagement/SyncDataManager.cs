@@ -234,7 +234,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
                                 SQLiteOpenFlags.FullMutex, storeDateTimeAsTicks: true))
                             {
 
-                                var sentHistoryEntries = conn.Query<HistoryItem>("SELECT DISTINCT FeatureGUID FROM History WHERE Sent = 0");
+                                var unsentHistoryEntries = conn.Query<HistoryItem>("SELECT DISTINCT FeatureGUID FROM History WHERE Sent = 0");
 
                                 var deletedHistoryEntries = conn.Query<HistoryItem>("SELECT * FROM History WHERE ActionID = 3 AND Sent = 0");
                                 var sessionToSend = conn.Query<SessionItem>("SELECT * FROM Sessions WHERE Closed = 1 AND HasData = 1");
@@ -253,9 +253,9 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
                                     }
                                 }
                                 //if no remaining features to send update the project status for datatranferred
-                                var remainingGUIDs = sentHistoryEntries.Select(x => x.FeatureGUID).Except(deletedHistoryEntries.Select(x => x.FeatureGUID));
+                                var remainingGUIDs = unsentHistoryEntries.Select(x => x.FeatureGUID).Except(deletedHistoryEntries.Select(x => x.FeatureGUID));
 
-                                currentProject.NeedToSendUpdates = sentHistoryEntries.Count > 0 | sessionsExistsInProject | sessionToSend.Any(x => (x.Flags & SessionItem.FLAG_IS_SENT) == (0));
+                                currentProject.NeedToSendUpdates = unsentHistoryEntries.Count > 0 | sessionsExistsInProject | sessionToSend.Any(x => (x.Flags & SessionItem.FLAG_IS_SENT) == (0));
 
                                 //check media files to send
 
@@ -267,10 +267,8 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
                                     {
                                         var mediaFilesInDir = await mediaFilesIFolder.GetFilesAsync();
 
-                                        foreach (var file in mediaFilesInDir)
+                                        foreach (var mediaFile in mediaFilesInDir)
                                         {
-                                            var mediaFile = file;
-
                                             //if the file doesn't have a sent file its added to the to be sent list
                                             if (!mediaFile.Name.ToLower().EndsWith(@".sent"))
                                             {
@@ -300,10 +298,9 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
                                 if (rawGNSSFileFolder != null)
                                 {
                                     var rawDataFiles = await rawGNSSFileFolder.GetFilesAsync();
-                                    foreach (var file in rawDataFiles)
+                                    foreach (var rawFile in rawDataFiles)
                                     {
 
-                                        var rawFile = file;
                                         if (FileMngr.GetInfoFromGNSSFileName(rawFile.Name, out int rawProjectId, out string rawFileSessionGUID)
                                             && currentProject.ID == rawProjectId)
                                         {
@@ -571,8 +568,8 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
                     SyncProgressReport.SetReceivedBytes(args.BytesReceived, args.TotalBytes);
                     ProgressReporter?.Report(SyncProgressReport);
                 };
-                bool useCellularForOfflineMapsAndGeoidsSync = false;
-                bool useCellularForMediaSync = false;
+                bool skipMapsAndGeoidsOnCellular = false;
+                bool skipMediaOnCellular = false;
                 var current = Connectivity.ConnectionProfiles;
                 var isPocketOnCellularOnly = (Connectivity.NetworkAccess == NetworkAccess.Internet
                         && current.Contains(ConnectionProfile.Cellular)
@@ -580,8 +577,8 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
                         && !current.Contains(ConnectionProfile.Bluetooth)
                         && !current.Contains(ConnectionProfile.Ethernet));
 
-                useCellularForOfflineMapsAndGeoidsSync = !(AppSettings.UseCellularForOfflineMapsAndGeoids) && isPocketOnCellularOnly;
-                useCellularForMediaSync = !(AppSettings.UseCellularForMedia) && isPocketOnCellularOnly;
+                skipMapsAndGeoidsOnCellular = !(AppSettings.UseCellularForOfflineMapsAndGeoids) && isPocketOnCellularOnly;
+                skipMediaOnCellular = !(AppSettings.UseCellularForMedia) && isPocketOnCellularOnly;
 
                 try
                 {
@@ -596,7 +593,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
                         {
                             var sendDataFormat = new UploadDataFormat();
                             var sessionGUIDToSendPositions = new List<string>();
-                            var medataObjectToSave = new Dictionary<int, List<HistoryItem>>(); //dictonary of <projectId, <listOfHistories>>
+                            var historiesToMarkSent = new Dictionary<int, List<HistoryItem>>(); //dictonary of <projectId, <listOfHistories>>
                             var dupProjCheck = new List<int>();
 
                             foreach (var currentProject in projectsListCopy)
@@ -632,11 +629,11 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
                                                 {
                                                     sendDataFormat.History.AddRange(historiesInSession);
                                                     //copy will be used to update sent flag later in case the update is successful
-                                                    if (!medataObjectToSave.ContainsKey(currentProject.ID))
+                                                    if (!historiesToMarkSent.ContainsKey(currentProject.ID))
                                                     {
-                                                        medataObjectToSave[currentProject.ID] = new List<HistoryItem>();
+                                                        historiesToMarkSent[currentProject.ID] = new List<HistoryItem>();
                                                     }
-                                                    medataObjectToSave[currentProject.ID].AddRange(historiesInSession);
+                                                    historiesToMarkSent[currentProject.ID].AddRange(historiesInSession);
                                                 }
 
                                                 var tracesInSession = conn.Query<TraceItem>("SELECT * FROM Positions WHERE SessionGuid = ? ORDER BY UtcDateTime", session.SessionGUID);
@@ -697,10 +694,10 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
                                                 conn.Execute("DELETE FROM Sessions WHERE Closed = 1 AND HasData = 0");
 
                                                 //when successful mark all Local updates in the project's database as "Sent"
-                                                if (medataObjectToSave.ContainsKey(currentProject.ID) && medataObjectToSave[currentProject.ID].Count > 0)
+                                                if (historiesToMarkSent.ContainsKey(currentProject.ID) && historiesToMarkSent[currentProject.ID].Count > 0)
                                                 {
-                                                    medataObjectToSave[currentProject.ID].ForEach(x => x.Sent = true);
-                                                    conn.UpdateAll(medataObjectToSave[currentProject.ID]);
+                                                    historiesToMarkSent[currentProject.ID].ForEach(x => x.Sent = true);
+                                                    conn.UpdateAll(historiesToMarkSent[currentProject.ID]);
                                                 }
 
                                             }
@@ -758,10 +755,8 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
 
                     if (BinaryFilesToSend.Count > 0 && !syncErrorsOccured)
                     {
-                        foreach (var file in BinaryFilesToSend)
+                        foreach (var mediaFile in BinaryFilesToSend)
                         {
-                            var mediaFile = file;
-
                             if (FileMngr.GetInfoFromGNSSFileName(mediaFile.Name, out int projectId, out string sessionGUID)) //RawGNSS data to send
                             {
                                 if (SelectedProject != null && SelectedProject.SessionIsOpen)
@@ -838,9 +833,9 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
                                 var infoResult = new SyncLogItem(SyncStepEnum.FILE_UPLOAD, uploadResponse.HttpCode, uploadResponse.LocalErrorCode, @"Raw gnss file sending", mediaFile.Name);
                                 syncLog.LogEntries.Add(infoResult);
                             }
-                            else if (FileMngr.GetInfoFromMediaFileName(mediaFile.Name, out int mediaProjectId, out string extension, out int formFeatureClassId, out string fileType)) //Attribute data to send
+                            else if (FileMngr.GetInfoFromMediaFileName(mediaFile.Name, out int mediaFormId, out string extension, out int formFeatureClassId, out string fileType)) //Attribute data to send
                             {
-                                if (useCellularForMediaSync)
+                                if (skipMediaOnCellular)
                                 {
                                     syncErrorsOccured = true; //not an issue; this is the purpose of the option
                                     var errors = new SyncLogItem(SyncStepEnum.FILE_UPLOAD, 0, SyncErrorEnum.NOWIFI, @"Binary file to send", mediaFile.Name);
@@ -848,7 +843,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
                                 }
                                 else
                                 {
-                                    var uploadResponse = await m_WebManager.UploadMediaFile(mediaFile, mediaProjectId, dowProgress, cancelToken);
+                                    var uploadResponse = await m_WebManager.UploadMediaFile(mediaFile, mediaFormId, dowProgress, cancelToken);
 
                                     if (uploadResponse.IsSuccess())
                                     {
@@ -870,7 +865,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
                                         }
                                     }
 
-                                    var infoResult = new SyncLogItem(SyncStepEnum.FILE_UPLOAD, uploadResponse.HttpCode, uploadResponse.LocalErrorCode, $@"Upload media file for project {mediaProjectId}", mediaFile.Name);
+                                    var infoResult = new SyncLogItem(SyncStepEnum.FILE_UPLOAD, uploadResponse.HttpCode, uploadResponse.LocalErrorCode, $@"Upload media file for project {mediaFormId}", mediaFile.Name);
                                     syncLog.LogEntries.Add(infoResult);
                                 }
                             }
@@ -923,14 +918,14 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
                                 //save previous project definition for new project def comparaison
                                 PreviousProjectDef = await FileMngr.GetProjectDefinitionFromXmlFile(fileInfo.Id);
 
-                                var uploadResponse = await m_WebManager.GetProjectXml(fileInfo.Id, cancelToken);
-                                if (uploadResponse.IsSuccess())
+                                var xmlResponse = await m_WebManager.GetProjectXml(fileInfo.Id, cancelToken);
+                                if (xmlResponse.IsSuccess())
                                 {
-                                    if (uploadResponse.Data != null)
+                                    if (xmlResponse.Data != null)
                                     {
                                         try
                                         {
-                                            var projectXmlFileContent = (string)uploadResponse.Data[@"ProjectXml"];
+                                            var projectXmlFileContent = (string)xmlResponse.Data[@"ProjectXml"];
 
                                             await FileMngr.SaveProjectXmlFile(fileInfo.Id, projectXmlFileContent);
 
@@ -959,7 +954,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
                                 }
                                 else
                                 {
-                                    if (uploadResponse.LocalErrorCode == SyncErrorEnum.CANCELLED)
+                                    if (xmlResponse.LocalErrorCode == SyncErrorEnum.CANCELLED)
                                     {
                                         var errInfo = new SyncLogItem(SyncStepEnum.XML_DOWNLOAD, 0, SyncErrorEnum.CANCELLED, @"Xml file download");
                                         syncLog.LogEntries.Add(errInfo);
@@ -970,20 +965,20 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
                                         syncErrorsOccured = true;
                                     }
                                 }
-                                var result = new SyncLogItem(SyncStepEnum.XML_DOWNLOAD, uploadResponse.HttpCode, uploadResponse.LocalErrorCode, @"Xml file download id " + fileInfo.Id);
+                                var result = new SyncLogItem(SyncStepEnum.XML_DOWNLOAD, xmlResponse.HttpCode, xmlResponse.LocalErrorCode, @"Xml file download id " + fileInfo.Id);
                                 syncLog.LogEntries.Add(result);
                             }
                             else if (fileInfo.FileType == UpdateItemType.Form)
                             {
-                                var uploadResponse = await m_WebManager.GetFeatureClassXml(fileInfo.Id, cancelToken);
+                                var xmlResponse = await m_WebManager.GetFeatureClassXml(fileInfo.Id, cancelToken);
 
-                                if (uploadResponse.IsSuccess())
+                                if (xmlResponse.IsSuccess())
                                 {
-                                    if (uploadResponse.Data != null)
+                                    if (xmlResponse.Data != null)
                                     {
                                         try
                                         {
-                                            var formXmlFileContent = (string)uploadResponse.Data[@"FeatureClassXml"];
+                                            var formXmlFileContent = (string)xmlResponse.Data[@"FeatureClassXml"];
 
                                             var serializer = new XmlSerializer(typeof(FeatureDefinition));
                                             using (var reader = new StringReader(formXmlFileContent))
@@ -1028,7 +1023,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
                                 }
                                 else
                                 {
-                                    if (uploadResponse.LocalErrorCode == SyncErrorEnum.CANCELLED)
+                                    if (xmlResponse.LocalErrorCode == SyncErrorEnum.CANCELLED)
                                     {
                                         var errInfo = new SyncLogItem(SyncStepEnum.XML_DOWNLOAD, 0, SyncErrorEnum.CANCELLED, @"Xml file download cancelled");
                                         syncLog.LogEntries.Add(errInfo);
@@ -1039,7 +1034,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
                                         syncErrorsOccured = true;
                                     }
                                 }
-                                var result = new SyncLogItem(SyncStepEnum.XML_DOWNLOAD, uploadResponse.HttpCode, uploadResponse.LocalErrorCode, @"Xml file download id " + fileInfo.Id);
+                                var result = new SyncLogItem(SyncStepEnum.XML_DOWNLOAD, xmlResponse.HttpCode, xmlResponse.LocalErrorCode, @"Xml file download id " + fileInfo.Id);
                                 syncLog.LogEntries.Add(result);
                             }
 
@@ -1242,7 +1237,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
 
                     if (GeoidIdsToRequest.Count > 0)
                     {
-                        if (useCellularForOfflineMapsAndGeoidsSync)
+                        if (skipMapsAndGeoidsOnCellular)
                         {
                             syncErrorsOccured = true;
                             var resultInfo = new SyncLogItem(SyncStepEnum.FILE_DOWNLOAD, 0, SyncErrorEnum.NOWIFI,
@@ -1329,7 +1324,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataManagement
 
                     if (OfflineMapIdsToRequest.Count > 0)
                     {
-                        if (useCellularForOfflineMapsAndGeoidsSync)
+                        if (skipMapsAndGeoidsOnCellular)
                         {
                             syncErrorsOccured = true;
                             var resultInfo = new SyncLogItem(SyncStepEnum.FILE_DOWNLOAD, 0, SyncErrorEnum.NOWIFI,

@@ -219,12 +219,11 @@ namespace Torvoza.Mobile.Application.EZCollector.DataModels
             ulong ID = (seconds | subID);
 
             byte[] temp = new byte[9];
-            var tempIPTime = BitConverter.GetBytes(ID);
-            Array.Copy(tempIPTime, 0, temp, 1, 8);
+            var idBytes = BitConverter.GetBytes(ID);
+            Array.Copy(idBytes, 0, temp, 1, 8);
             temp[0] = (byte)userID;
 
-            string b = Convert.ToBase64String(temp).Replace('/', '_').Replace('+', '-');
-            return b;
+            return Convert.ToBase64String(temp).Replace('/', '_').Replace('+', '-');
         }
 
         public static DateTime? GetTimeStamp(string sessionGUID)
@@ -730,14 +729,12 @@ namespace Torvoza.Mobile.Application.EZCollector.DataModels
 
             if (AttrDef.Format == AttributeFormat.Bool && AttributeValue is bool boolAnswer)
             {
-                bool value = boolAnswer;
-                return value.ToString();
+                return boolAnswer.ToString();
             }
 
             if (AttrDef.Format == AttributeFormat.Date && AttributeValue is DateTime dateTimeAnswer)
             {
-                DateTime value = dateTimeAnswer;
-                return value.ToString("yyyy-MM-dd");
+                return dateTimeAnswer.ToString("yyyy-MM-dd");
             }
 
             if (AttrDef.Format == AttributeFormat.Double && AttributeValue is double doubleAnswer)

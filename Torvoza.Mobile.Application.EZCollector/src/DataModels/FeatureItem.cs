@@ -244,7 +244,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataModels
         {
             try
             {
-                var AttrValuePairs = JsonConvert.DeserializeObject<Dictionary<string, Object>>(this.AttributeValues as string);
+                var AttrValuePairs = JsonConvert.DeserializeObject<Dictionary<string, Object>>(this.AttributeValues);
 
                 // First we refresh the list of values
                 this.AttributesList.Clear();
@@ -257,7 +257,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataModels
                 foreach (var AttrValuePair in AttrValuePairs)
                 {
                     // First we create the AttributeItem and find the corresponding Attribute Definition
-                    if (int.TryParse(AttrValuePair.Key as string, out int AttribID))
+                    if (int.TryParse(AttrValuePair.Key, out int AttribID))
                     {
                         var attrDef = this.FeatureClass.Attributes.ToList().Find(x => x.ID == AttribID);
 
@@ -705,29 +705,29 @@ namespace Torvoza.Mobile.Application.EZCollector.DataModels
             if (shifted == null)
                 return;
                     
-            MappingSystemCoordinate samcoord;
+            MappingSystemCoordinate mappingCoord;
             
             try
             {
-                samcoord = ProjectionManager.Singleton().ITRF2000ToCurrentMapping(shifted.LatitudeDD, shifted.LongitudeDD, shifted.EllipsoidHeightM);
+                mappingCoord = ProjectionManager.Singleton().ITRF2000ToCurrentMapping(shifted.LatitudeDD, shifted.LongitudeDD, shifted.EllipsoidHeightM);
             }
             catch
             {
-                samcoord = null;
+                mappingCoord = null;
             }
 
             
             if (currentAttribute.AttrDef.Metadata.Info == MetadataInfo.LatY)
             {
-                currentAttribute.AttributeValue = samcoord == null ? shifted.LatitudeDD : (samcoord.IsLatLon ? samcoord.Latitude : samcoord.Y) ;
+                currentAttribute.AttributeValue = mappingCoord == null ? shifted.LatitudeDD : (mappingCoord.IsLatLon ? mappingCoord.Latitude : mappingCoord.Y) ;
             }
             else if (currentAttribute.AttrDef.Metadata.Info == MetadataInfo.LonX)
             {
-                currentAttribute.AttributeValue = samcoord == null ? shifted.LongitudeDD : (samcoord.IsLatLon ? samcoord.Longitude : samcoord.X);
+                currentAttribute.AttributeValue = mappingCoord == null ? shifted.LongitudeDD : (mappingCoord.IsLatLon ? mappingCoord.Longitude : mappingCoord.X);
             }
             else if (currentAttribute.AttrDef.Metadata.Info == MetadataInfo.EllipsoidHeight)
             {
-                currentAttribute.AttributeValue = samcoord?.EllipsHeight ?? shifted.EllipsoidHeightM;
+                currentAttribute.AttributeValue = mappingCoord?.EllipsHeight ?? shifted.EllipsoidHeightM;
             }
             else
             {
@@ -736,7 +736,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataModels
                     var undulation = this.CurrentProject?.GeoidManager?.GetUndulation(shifted.LatitudeDD, shifted.LongitudeDD);
                     if (undulation != null)
                     {
-                        currentAttribute.AttributeValue =(samcoord?.EllipsHeight ?? shifted.EllipsoidHeightM) - undulation;
+                        currentAttribute.AttributeValue =(mappingCoord?.EllipsHeight ?? shifted.EllipsoidHeightM) - undulation;
                     }
                 }
                 else if(currentAttribute.AttrDef.Metadata.Info == MetadataInfo.GeoidUndulation)

@@ -189,13 +189,13 @@ namespace Torvoza.Mobile.Application.EZCollector.DataModels
                     return 0;
                 else
                 {
-                    if (this.DistanceOffset < -3 * this.CurrentHorizStdDev)
+                    if (this.DistanceOffset < -High_Offset_Threshold_Sigmas * this.CurrentHorizStdDev)
                         return -2;
-                    else if (this.DistanceOffset < -2 * this.CurrentHorizStdDev)
+                    else if (this.DistanceOffset < -Low_Offset_Threshold_Sigmas * this.CurrentHorizStdDev)
                         return -1;
-                    else if (this.DistanceOffset > 3 * this.CurrentHorizStdDev)
+                    else if (this.DistanceOffset > High_Offset_Threshold_Sigmas * this.CurrentHorizStdDev)
                         return 2;
-                    else if (this.DistanceOffset > 2 * this.CurrentHorizStdDev)
+                    else if (this.DistanceOffset > Low_Offset_Threshold_Sigmas * this.CurrentHorizStdDev)
                         return 1;
                     else 
                         return 0;
@@ -213,11 +213,11 @@ namespace Torvoza.Mobile.Application.EZCollector.DataModels
                 {
                     if (this.IsImperial)
                     { 
-                        return UnitFormatHelper.FormatLength(this.DistanceToGo, (Unit_Length)(4), 1, UnitFormatHelper.OutputType.ShortUnit, true);
+                        return UnitFormatHelper.FormatLength(this.DistanceToGo, Unit_Length.Feet, 1, UnitFormatHelper.OutputType.ShortUnit, true);
                     }
                     else
                     {
-                        return UnitFormatHelper.FormatLength(this.DistanceToGo, (Unit_Length)(1), 2, UnitFormatHelper.OutputType.ShortUnit, true);
+                        return UnitFormatHelper.FormatLength(this.DistanceToGo, Unit_Length.Meter, 2, UnitFormatHelper.OutputType.ShortUnit, true);
                     }
                 }
             }

@@ -203,7 +203,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataModels
 
                     // Cannot use upsert as sqlite-net bundled with library does not have it
                     List<FeatureItem> featuresToBulkAdd = new List<FeatureItem>();
-                    List<HistoryItem> historyEntries = ((JToken)jHistoryEntries).ToObject<List<HistoryItem>>();
+                    List<HistoryItem> historyEntries = jHistoryEntries.ToObject<List<HistoryItem>>();
                     if (historyEntries.Count == 0)
                     {
                         lastHistoryTimeSavedOnServer = LastServerDataBaseUpdate;
@@ -315,7 +315,7 @@ namespace Torvoza.Mobile.Application.EZCollector.DataModels
                                         if (historyRes.Data != null && historyRes.Data is JArray jArr) 
                                         { 
                                             // Create Web services am local histories
-                                            List<HistoryItem> webHistories = ((JToken) jArr).ToObject<List<HistoryItem>>();
+                                            List<HistoryItem> webHistories = jArr.ToObject<List<HistoryItem>>();
                                             List<HistoryItem> localHistories = new List<HistoryItem>();
                                             if (featureToEdit != null)
                                             {

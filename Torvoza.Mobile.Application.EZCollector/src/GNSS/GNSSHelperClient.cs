@@ -276,19 +276,19 @@ namespace Torvoza.Mobile.Application.EZCollector.GNSS
 				//Make sure we are in an exception due to BT connection not just some random error
 				System.Collections.ObjectModel.Collection<Library.Bluetooth.BluetoothDeviceInfo> deviceInfo = await m_BTHelper.GetPairedDevicesAsync();
 
-				bool isDeviceInError = false;
+				bool isDeviceStillPaired = false;
 
 				foreach (Library.Bluetooth.BluetoothDeviceInfo info in deviceInfo)
 				{
 					if ((info.ConnectID == AppSettings.GNSS.BluetoothConnectString)
 						|| (info.Name == AppSettings.GNSS.BluetoothDeviceName))
 					{
-						isDeviceInError = true;
+						isDeviceStillPaired = true;
 						break;
 					}
 				}
 
-				if (!isDeviceInError)
+				if (!isDeviceStillPaired)
 				{
 					GNSSManager.Singleton().Stop();
 				}

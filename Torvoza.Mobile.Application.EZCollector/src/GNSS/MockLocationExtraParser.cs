@@ -45,8 +45,8 @@ namespace Torvoza.Mobile.Application.EZCollector.GNSS
         {
             if(locationExtras.ContainsKey("hrms"))
             {
-                if(double.TryParse(locationExtras["hrms"], NumberStyles.Float, CultureInfo.InvariantCulture, out double hdop))
-                    return hdop;
+                if(double.TryParse(locationExtras["hrms"], NumberStyles.Float, CultureInfo.InvariantCulture, out double hrms))
+                    return hrms;
             }
 
             return 0;
@@ -75,8 +75,8 @@ namespace Torvoza.Mobile.Application.EZCollector.GNSS
         {
             if(locationExtras.ContainsKey("vrms"))
             {
-                if(double.TryParse(locationExtras["vrms"], NumberStyles.Float, CultureInfo.InvariantCulture, out double vdop))
-                    return vdop;
+                if(double.TryParse(locationExtras["vrms"], NumberStyles.Float, CultureInfo.InvariantCulture, out double vrms))
+                    return vrms;
             }
 
             return 0;

@@ -336,8 +336,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Helpers
 
             body.Append("</dl>\n");
 
-            var htmlFile = htmlTemplate.Replace("{script}", "").Replace("{style}", style).Replace("{body}", body.ToString());
-            return htmlFile;
+            return htmlTemplate.Replace("{script}", "").Replace("{style}", style).Replace("{body}", body.ToString());
         }
 
         private static string GetHtmlStringForAttribute(AttributeItem attributeItem, string apiServer, string clientGUID, int formId, PresentationDefinition presentationDefinition)

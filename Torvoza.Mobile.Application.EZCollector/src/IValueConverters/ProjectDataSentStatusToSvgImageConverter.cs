@@ -27,9 +27,9 @@ namespace Torvoza.Mobile.Application.EZCollector.IValueConverters
                 {
                     return SvgImageSource.FromFile("status_Project_RemoteOnly.svg");
                 }
-                else if((int)projDataSendStatus >= 10)
+                else if((int)projDataSendStatus >= (int)LocalDataTransferStatusEnum.SOME_UNSENT)
                 {
-                    int nbPS = (int)projDataSendStatus - 10;
+                    int nbPS = (int)projDataSendStatus - (int)LocalDataTransferStatusEnum.SOME_UNSENT;
                     string nbPSStr = nbPS.ToString();
                     if (nbPS > 99)
                         nbPSStr = "99+";

@@ -15,8 +15,7 @@ namespace Torvoza.Mobile.Application.EZCollector.IValueConverters
 		{
 			SymbologyDefinition symbol = (SymbologyDefinition)value;
 			
-			SvgImageSource svgImg = SvgImageSource.FromSvgString(SVGSymbolGenerator.GenerateSVGContent(symbol));
-			return svgImg;
+			return SvgImageSource.FromSvgString(SVGSymbolGenerator.GenerateSVGContent(symbol));
 		}
 
 		public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

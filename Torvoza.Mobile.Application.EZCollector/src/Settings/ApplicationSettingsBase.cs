@@ -10,9 +10,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Settings
         {
             try
             {
-                double ret = Preferences.Get(settingName, defaultValue);
-
-                return ret;
+                return Preferences.Get(settingName, defaultValue);
             }
             catch
             {
@@ -24,8 +22,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Settings
         {
             try
             {
-                DateTime ret = Preferences.Get(settingName, defaultValue);
-                return ret;
+                return Preferences.Get(settingName, defaultValue);
             }
             catch
             {
@@ -37,8 +34,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Settings
         {
             try
             {
-                int ret = Preferences.Get(settingName, defaultValue);
-                return ret;
+                return Preferences.Get(settingName, defaultValue);
             }
             catch
             {
@@ -51,8 +47,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Settings
         {
             try
             {
-                string ret = Preferences.Get(settingName, defaultValue);
-                return ret;
+                return Preferences.Get(settingName, defaultValue);
             }
             catch
             {
@@ -64,8 +59,7 @@ namespace Torvoza.Mobile.Application.EZCollector.Settings
         {
             try
             {
-                bool ret = Preferences.Get(settingName, defaultValue);
-                return ret;
+                return Preferences.Get(settingName, defaultValue);
             }
             catch
             {

@@ -44,11 +44,11 @@ namespace Torvoza.Common.Dictionary
             Minor = 0;
             if ( !string.IsNullOrEmpty ( Version ) )
             {
-                int Streck = Version.IndexOf ( '.' );
-                if ( Streck > 0 )
+                int dotIndex = Version.IndexOf ( '.' );
+                if ( dotIndex > 0 )
                 {
-                    if ( !int.TryParse ( Version.Substring(0,Streck)  , NumberStyles.Any  , CultureInfo.InvariantCulture,out Major) ||
-                         !int.TryParse ( Version.Substring(Streck + 1), NumberStyles.Any  , CultureInfo.InvariantCulture,out Minor) )
+                    if ( !int.TryParse ( Version.Substring(0,dotIndex)  , NumberStyles.Any  , CultureInfo.InvariantCulture,out Major) ||
+                         !int.TryParse ( Version.Substring(dotIndex + 1), NumberStyles.Any  , CultureInfo.InvariantCulture,out Minor) )
                     {
                         Major = 0;
                         Minor = 0;

@@ -12,9 +12,7 @@ namespace Torvoza.Common.Geodesy
             //transforme un angle en radians (0 - * 2Pi)
             //rad = deg * (Pi/180) 
 
-            double result = (x * Math.PI) / 180.0d;
-
-            return result;
+            return (x * Math.PI) / 180.0d;
         }//end of Radians
 
         public static double DistanceBetweenPoints(
@@ -66,9 +64,7 @@ namespace Torvoza.Common.Geodesy
             double y = Math.Sin(dLon) * Math.Cos(Radians(latitudeDD2));
             double x = Math.Cos(Radians(latitudeDD1)) * Math.Sin(Radians(latitudeDD2)) - Math.Sin(Radians(latitudeDD1)) * Math.Cos(Radians(latitudeDD2)) * Math.Cos(dLon);
 
-            var orient = (Math.Atan2(y, x) / Radians(1) + 360) % 360;
-
-            return orient;
+            return (Math.Atan2(y, x) / Radians(1) + 360) % 360;
         }
 
         public static double DistanceBetweenPointAndSegment(
@@ -115,27 +111,27 @@ namespace Torvoza.Common.Geodesy
                 distance6 *= -1.0d;
             }
 
-            double num = distance * distance5 + distance2 * distance6;
-            double num2 = distance5 * distance5 + distance6 * distance6;
-            double num3 = -1.0;
-            if(num2 != 0.0)
+            double dot = distance * distance5 + distance2 * distance6;
+            double segmentLengthSquared = distance5 * distance5 + distance6 * distance6;
+            double ratio = -1.0;
+            if(segmentLengthSquared != 0.0)
             {
-                num3 = num / num2;
+                ratio = dot / segmentLengthSquared;
             }
 
-            if(num3 < 0.0)
+            if(ratio < 0.0)
             {
                 return Math.Sqrt(distance * distance + distance2 * distance2);
             }
 
-            if(num3 > 1.0)
+            if(ratio > 1.0)
             {
                 return Math.Sqrt(distance3 * distance3 + distance4 * distance4);
             }
 
-            double num4 = 0.0 - distance + num3 * distance5;
-            double num5 = 0.0 - distance2 + num3 * distance6;
-            return Math.Sqrt(num4 * num4 + num5 * num5);
+            double dx = 0.0 - distance + ratio * distance5;
+            double dy = 0.0 - distance2 + ratio * distance6;
+            return Math.Sqrt(dx * dx + dy * dy);
         }
     }//end of DistanceCalculator
 }

@@ -25,9 +25,9 @@ namespace Torvoza.Common.Geodesy
 
             double radius = RadiusOfCurv(Radians(latitudeDeg), Radians(offsetAzimuthDeg));
 
-            double early = geodesicLength * ellHeightM / (radius + ellHeightM);
+            double heightCorrection = geodesicLength * ellHeightM / (radius + ellHeightM);
 
-            double geodesicLength2 = geodesicLength - early;
+            double geodesicLength2 = geodesicLength - heightCorrection;
 
             double z = offsetDistanceM * System.Math.Sin(Radians(offsetElevDeg));
 
@@ -45,9 +45,7 @@ namespace Torvoza.Common.Geodesy
             //transforme un angle en radians (0 - * 2Pi)
             //rad = deg * (Pi/180) 
 
-            double result = (x * System.Math.PI) / 180.0d;
-
-            return result;
+            return (x * System.Math.PI) / 180.0d;
         }//end of Radians
 
         // Parallel scale

@@ -180,29 +180,29 @@ namespace Torvoza.Common.Grid
 
             int gridSizeOnY = (int)(180 / m_NSSpacing) + 1;
 
-            double tmp = (latitudeDegrees - ((-90))) / this.m_NSSpacing;
-            int tmp2 = (int)tmp;
-            tmp2 = gridSizeOnY - tmp2 - 1;
+            double rowsFromSouth = (latitudeDegrees - ((-90))) / this.m_NSSpacing;
+            int rowFromNorth = (int)rowsFromSouth;
+            rowFromNorth = gridSizeOnY - rowFromNorth - 1;
 
-            if (tmp2 <= 0)
-                tmp2 = 1;
+            if (rowFromNorth <= 0)
+                rowFromNorth = 1;
 
-            if (tmp2 >= (gridSizeOnY - 1))
-                tmp2 = gridSizeOnY - 2;
+            if (rowFromNorth >= (gridSizeOnY - 1))
+                rowFromNorth = gridSizeOnY - 2;
 
-            double tmp3 = (latitudeDegrees - this.m_NSSpacing * ((gridSizeOnY - tmp2) - 1) - (-90)) / this.m_NSSpacing;
-            tmp3 = 1 - tmp3;
+            double northingInCell = (latitudeDegrees - this.m_NSSpacing * ((gridSizeOnY - rowFromNorth) - 1) - (-90)) / this.m_NSSpacing;
+            northingInCell = 1 - northingInCell;
 
-            if (tmp3 < 0.5 && tmp2 > 1)
+            if (northingInCell < 0.5 && rowFromNorth > 1)
             {
-                tmp2 -= 1;
-                tmp3 += 1;
+                rowFromNorth -= 1;
+                northingInCell += 1;
             }
 
-            int tmp8 = (int)((90 - m_NorthLimit) / this.m_NSSpacing);
+            int rowsAboveGrid = (int)((90 - m_NorthLimit) / this.m_NSSpacing);
 
-            p.Row = tmp2 - tmp8;
-            p.NorthingWithinCell = tmp3;
+            p.Row = rowFromNorth - rowsAboveGrid;
+            p.NorthingWithinCell = northingInCell;
 
             if (p.Row <= 0)
             {

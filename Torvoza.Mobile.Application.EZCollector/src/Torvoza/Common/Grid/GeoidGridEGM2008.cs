@@ -197,11 +197,11 @@ namespace Torvoza.Common.Grid
             p.Column = (int)lColumn;           
             p.EastingWithinCell = lDx2;
 
-            double tmp = (latitudeDegrees - this.m_SouthLimit) / this.m_NSSpacing;
-            int tmp2 = (int)tmp;
-            tmp2 = (int)m_NbNSCotations - tmp2 - 1;
+            double rowsFromSouth = (latitudeDegrees - this.m_SouthLimit) / this.m_NSSpacing;
+            int rowFromNorth = (int)rowsFromSouth;
+            rowFromNorth = (int)m_NbNSCotations - rowFromNorth - 1;
 
-            p.Row = tmp2;
+            p.Row = rowFromNorth;
 
             if (p.Row + 1 > m_NbNSCotations)
                 p.Row -= 1;
@@ -368,13 +368,13 @@ namespace Torvoza.Common.Grid
             if (dyMin >= dNorthLat || dxMin >= dxMax)
                 return 0;
 
-            int NbSEWCotations = Convert.ToInt32(Math.Round((dNorthLat - dyMin) / this.m_NSSpacing)) + 1;
+            int NbNSCotations = Convert.ToInt32(Math.Round((dNorthLat - dyMin) / this.m_NSSpacing)) + 1;
             int NbEWCotations = Convert.ToInt32(Math.Round((dxMax - dxMin) / this.m_EWSpacing)) + 1;
 
-            if (NbSEWCotations < 5 || NbEWCotations < 5)
+            if (NbNSCotations < 5 || NbEWCotations < 5)
                 return 0;
 
-            return NbSEWCotations * NbEWCotations * 4 + 44;
+            return NbNSCotations * NbEWCotations * 4 + 44;
         }
 
         internal SubCompRes GenerateBIN2008Subset(string FileName, int NorthLatLimitDeg, int WestLonLimitDeg, int SouthLatLimitDeg, int EastLonLimitDeg)
@@ -438,11 +438,11 @@ namespace Torvoza.Common.Grid
                     }
 
                     // Validate the results
-                    GeoidGridBinEGM2008Based n2 = new GeoidGridBinEGM2008Based();
-                    if (!n2.SetGridFile(FileName))
+                    GeoidGridBinEGM2008Based subsetGrid = new GeoidGridBinEGM2008Based();
+                    if (!subsetGrid.SetGridFile(FileName))
                         return null;                    
 
-                    System.Console.WriteLine("{0} {1} {2} {3}", n2.GridParams.NorthLimit, n2.GridParams.SouthLimit, n2.GridParams.EastLimit, n2.GridParams.WestLimit);
+                    System.Console.WriteLine("{0} {1} {2} {3}", subsetGrid.GridParams.NorthLimit, subsetGrid.GridParams.SouthLimit, subsetGrid.GridParams.EastLimit, subsetGrid.GridParams.WestLimit);
 
 
                     int stepY = Convert.ToInt32(Convert.ToDouble(NbNSCotations) / 60);
@@ -474,7 +474,7 @@ namespace Torvoza.Common.Grid
                                     dLong += 360;
 
                                 double? val1 = GetUndulation(dLat, dLong);
-                                double? val2 = n2.GetUndulation(dLat, dLong);
+                                double? val2 = subsetGrid.GetUndulation(dLat, dLong);
 
                                 lVarRes.TotalValidatedPoints++;
 

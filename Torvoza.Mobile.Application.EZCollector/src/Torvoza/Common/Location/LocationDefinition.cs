@@ -71,7 +71,7 @@ namespace Torvoza.Common.Location
 			{
 				this.Version = 1;
 			}
-			else if (this.Version >= 4)
+			else if (this.Version >= locationVersion)
 			{
 				return;
 			}

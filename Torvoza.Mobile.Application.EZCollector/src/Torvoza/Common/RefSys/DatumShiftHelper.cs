@@ -254,16 +254,16 @@ namespace Torvoza.Common.RefSys
 
 				if (m_Params.RefYear > 0 && ReferenceYear != m_Params.RefYear)
 				{
-					double DX = (ReferenceYear - m_Params.RefYear);
-					X += m_Params.DX * DX;
-					Y += m_Params.DY * DX;
-					Z += m_Params.DZ * DX;
+					double yearsElapsed = (ReferenceYear - m_Params.RefYear);
+					X += m_Params.DX * yearsElapsed;
+					Y += m_Params.DY * yearsElapsed;
+					Z += m_Params.DZ * yearsElapsed;
 
-					rX += m_Params.rDX * DX;
-					rY += m_Params.rDY * DX;
-					rZ += m_Params.rDZ * DX;
+					rX += m_Params.rDX * yearsElapsed;
+					rY += m_Params.rDY * yearsElapsed;
+					rZ += m_Params.rDZ * yearsElapsed;
 
-					Scale += m_Params.DScale * DX;
+					Scale += m_Params.DScale * yearsElapsed;
 				}
 
 				ParamsForShift NewParams = new ParamsForShift()

@@ -142,8 +142,8 @@ namespace Torvoza.Common.SVG
             {
                 int viewBoxWidth = imageSize;
                 int viewBoxHeight = imageSize;
-                int ypos = -(100 + strokeWidth);
-                int ryfpos = ypos;
+                int viewBoxMinX = -(100 + strokeWidth);
+                int viewBoxMinY = viewBoxMinX;
                 int width = vbBreadth;
                 int height = vbBreadth;
                 if (ForGeoServer)
@@ -154,11 +154,11 @@ namespace Torvoza.Common.SVG
                     height += 2 * Math.Abs(shiftY);
                     if (shiftX < 0)
                     {
-                        ypos += shiftX * 2;
+                        viewBoxMinX += shiftX * 2;
                     }
                     if (shiftY < 0)
                     {
-                        ryfpos += shiftY * 2;
+                        viewBoxMinY += shiftY * 2;
                     }
                 }
                 if (ForGeoServer)
@@ -170,7 +170,7 @@ namespace Torvoza.Common.SVG
                     bounds = "<svg xmlns='http://www.w3.org/2000/svg' ";
                 }
                 bounds += string.Format(CultureInfo.InvariantCulture, "width='{0}' height='{1}' viewBox='{2} {3} {4} {5}'>",
-                    viewBoxWidth, viewBoxHeight, ypos, ryfpos, width, height);
+                    viewBoxWidth, viewBoxHeight, viewBoxMinX, viewBoxMinY, width, height);
             }
 
             if (symbol.HasFill)
@@ -261,8 +261,7 @@ namespace Torvoza.Common.SVG
             double x2 = radius * Math.Cos(endPoint) + anchorX;
             double y2 = radius * Math.Sin(endPoint) + anchorY;
 
-            var distance = $"M{(int)x1},{(int)y1} A{(int)radius}, {(int)radius}, 0, 0, 1, {(int)x2}, {(int)y2} L {(int)anchorX}, {(int)anchorY} Z";
-            return distance;
+            return $"M{(int)x1},{(int)y1} A{(int)radius}, {(int)radius}, 0, 0, 1, {(int)x2}, {(int)y2} L {(int)anchorX}, {(int)anchorY} Z";
         }
     }
 }

@@ -20,8 +20,8 @@ namespace Torvoza.Mobile.Library.Projection
                     {
                         var rest = code.Substring ( endPos );
                         if ( rest == "\"]]" )
-                            if ( int.TryParse ( code.Substring ( 0, code.Length - rest.Length ), out int wkt ) )
-                                return wkt;
+                            if ( int.TryParse ( code.Substring ( 0, code.Length - rest.Length ), out int epsgCode ) )
+                                return epsgCode;
                     }
                 }
             }
