@@ -184,13 +184,13 @@ namespace DotSpatial.Projections
                 double rz = m_ToWGS84[5] * cdArcSecondToRadian;
                 double m = 1.0 + m_ToWGS84[6] * 1e-6;
 
-                double xTmp = (x - m_ToWGS84[0]) / m;
-                double yTmp = (y - m_ToWGS84[1]) / m;
-                double zTmp = (z - m_ToWGS84[2]) / m;
+                double xUnscaled = (x - m_ToWGS84[0]) / m;
+                double yUnscaled = (y - m_ToWGS84[1]) / m;
+                double zUnscaled = (z - m_ToWGS84[2]) / m;
 
-                x = xTmp + rz * yTmp - ry * zTmp;
-                y = -rz * xTmp + yTmp + rx * zTmp;
-                z = ry * xTmp - rx * yTmp + zTmp;
+                x = xUnscaled + rz * yUnscaled - ry * zUnscaled;
+                y = -rz * xUnscaled + yUnscaled + rx * zUnscaled;
+                z = ry * xUnscaled - rx * yUnscaled + zUnscaled;
             }
         }
     }

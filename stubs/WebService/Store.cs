@@ -82,31 +82,31 @@ namespace WebService
             foreach (var file in XmlFiles("projects"))
             {
                 var xml = File.ReadAllText(file);
-                var root2 = XDocument.Parse(xml).Root;
+                var projectRoot = XDocument.Parse(xml).Root;
                 var p = new ProjectFile
                 {
-                    Id = (int)root2.Attribute("ProjectID"),
-                    Name = (string)root2.Attribute("Name") ?? "",
-                    Version = (string)root2.Attribute("Version") ?? "",
+                    Id = (int)projectRoot.Attribute("ProjectID"),
+                    Name = (string)projectRoot.Attribute("Name") ?? "",
+                    Version = (string)projectRoot.Attribute("Version") ?? "",
                     Xml = xml
                 };
-                p.FormIds = root2.Elements("FeatureClasses").Elements("FeatureClass").Select(x => (int)x.Attribute("Id")).ToList();
-                p.OfflineMaps = root2.Elements("Maps").Elements("Map")
+                p.FormIds = projectRoot.Elements("FeatureClasses").Elements("FeatureClass").Select(x => (int)x.Attribute("Id")).ToList();
+                p.OfflineMaps = projectRoot.Elements("Maps").Elements("Map")
                     .Where(x => string.Equals((string)x.Attribute("AvailableOffline"), "true", StringComparison.OrdinalIgnoreCase))
                     .Select(x => ((int)x.Attribute("Id"), (string)x.Attribute("Name") ?? "")).ToList();
-                p.UserIds = root2.Elements("Users").Elements("User").Select(x => (int)x.Attribute("Id")).ToList();
+                p.UserIds = projectRoot.Elements("Users").Elements("User").Select(x => (int)x.Attribute("Id")).ToList();
                 m_Projects[p.Id] = p;
             }
             foreach (var file in XmlFiles("forms"))
             {
                 var xml = File.ReadAllText(file);
-                var root2 = XDocument.Parse(xml).Root;
+                var formRoot = XDocument.Parse(xml).Root;
                 var f = new FormFile
                 {
-                    Id = (int)root2.Attribute("FeatureClassID"),
-                    Name = (string)root2.Attribute("Name") ?? "",
-                    Version = (string)root2.Attribute("Version") ?? "",
-                    Geometry = (string)root2.Attribute("Geometry") ?? "",
+                    Id = (int)formRoot.Attribute("FeatureClassID"),
+                    Name = (string)formRoot.Attribute("Name") ?? "",
+                    Version = (string)formRoot.Attribute("Version") ?? "",
+                    Geometry = (string)formRoot.Attribute("Geometry") ?? "",
                     Xml = xml
                 };
                 m_Forms[f.Id] = f;

@@ -277,8 +277,7 @@ namespace Xamarin.Forms
         {
             if (property.CoerceValue == null)
                 return;
-            object value = GetValue(property);
-            SetValueCore(property, value, manual: false, fromBinding: true);
+            SetValueCore(property, GetValue(property), manual: false, fromBinding: true);
         }
 
         public void SetBinding(BindableProperty targetProperty, BindingBase binding)

@@ -84,8 +84,7 @@ namespace Xamarin.Forms
             {
                 try
                 {
-                    T result = await funcTask().ConfigureAwait(false);
-                    tcs.SetResult(result);
+                    tcs.SetResult(await funcTask().ConfigureAwait(false));
                 }
                 catch (Exception ex)
                 {

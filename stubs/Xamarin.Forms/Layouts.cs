@@ -973,8 +973,7 @@ namespace Xamarin.Forms
 
         public static BoundsConstraint FromExpression(Expression<Func<Rectangle>> expression, IEnumerable<View> parents = null)
         {
-            Func<Rectangle> compiled = expression.Compile();
-            return new BoundsConstraint { m_Measure = compiled };
+            return new BoundsConstraint { m_Measure = expression.Compile() };
         }
 
         internal Rectangle Compute() => m_Measure();

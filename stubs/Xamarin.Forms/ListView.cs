@@ -908,12 +908,12 @@ namespace Xamarin.Forms
                 cell = (Cell)GroupHeaderTemplate.CreateContent(group, this);
             else
             {
-                var text = new TextCell();
+                var headerCell = new TextCell();
                 if (GroupDisplayBinding != null)
-                    text.SetBinding(TextCell.TextProperty, GroupDisplayBinding);
+                    headerCell.SetBinding(TextCell.TextProperty, GroupDisplayBinding);
                 else
-                    text.Text = group?.ToString();
-                cell = text;
+                    headerCell.Text = group?.ToString();
+                cell = headerCell;
             }
             cell.BindingContext = group;
             AddLogicalChild(cell);

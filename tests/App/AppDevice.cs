@@ -79,8 +79,8 @@ namespace App.Tests
 
     // The tests on the app's singletons (the ProjectionManager, which reading a project sets too, the settings, the file and web
     // managers, the GNSS manager) run one after the other, on this one device: the device folder is set once for them all.
-    [CollectionDefinition("ProjectionManager")]
-    public class ProjectionManagerCollection : ICollectionFixture<AppDevice>
+    [CollectionDefinition("AppDevice")]
+    public class AppDeviceCollection : ICollectionFixture<AppDevice>
     {
     }
 }

@@ -17,7 +17,7 @@ namespace App.Tests
 {
     // Projections, datum shifts, geoid grids and unit formatting, through the classes the app calls.
     // The tests set the ProjectionManager singleton: other tests that use it belong in the same collection.
-    [Collection("ProjectionManager")]
+    [Collection("AppDevice")]
     public class ProjectionTests
     {
         const string GCS_NAD83 = "GEOGCS[\"GCS_North_American_1983\",DATUM[\"D_North_American_1983\",SPHEROID[\"GRS_1980\",6378137.0,298.257222101]],PRIMEM[\"Greenwich\",0.0],UNIT[\"Degree\",0.0174532925199433]]";
@@ -138,7 +138,7 @@ namespace App.Tests
         [Fact]
         public void GeoidIsReadFromEachGridFormat()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "c1-geoid-" + Guid.NewGuid().ToString("N"));
+            string folder = Path.Combine(Path.GetTempPath(), "app-tests-geoid-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             try
             {

@@ -17,7 +17,7 @@ namespace App.Tests
 {
     // The app's data layer against the web service stand-in: the login as the login page does it and the HARD sync of the
     // project page.
-    [Collection("ProjectionManager")]
+    [Collection("AppDevice")]
     public class SyncTests
     {
         internal const string Email = "surveyor@example.com";
@@ -59,7 +59,7 @@ namespace App.Tests
 
     // How ProjectInfo.UpdateDatabaseWithHistoryEntries applies the server's history to a project database (of a project
     // the server does not know, so that nothing else touches it).
-    [Collection("ProjectionManager")]
+    [Collection("AppDevice")]
     public class HistoryMergeTests
     {
         const string Session = "ServerSess01";

@@ -83,14 +83,14 @@ namespace Platform.Tests
         {
             BluetoothDeviceInfo rover = (await new BluetoothAccessHelper().GetPairedDevicesAsync()).Single();
             Assert.Equal("RTK rover", rover.Name);
-            var position = Positions(new GnssConfig { ConnectedThrough = GNSSDriverConnectionType.ceBluetooth, ConnectionParameters = rover });
+            var position = FirstPosition(new GnssConfig { ConnectedThrough = GNSSDriverConnectionType.ceBluetooth, ConnectionParameters = rover });
             Assert.Equal(45.5017, position.LatitudeDegree, 3);
         }
 
         [Fact]
         public void ThePhoneReceiverGivesPositionsThroughTheLocatorAndTheInternalDriver()
         {
-            var position = Positions(new GnssConfig { ConnectedThrough = GNSSDriverConnectionType.ceInternalAPI, DriverType = GNSSDriverReceiverType.ceInternalAPI });
+            var position = FirstPosition(new GnssConfig { ConnectedThrough = GNSSDriverConnectionType.ceInternalAPI, DriverType = GNSSDriverReceiverType.ceInternalAPI });
             Assert.Equal(-73.5673, position.LongitudeDegree, 3);
         }
 
@@ -99,7 +99,7 @@ namespace Platform.Tests
         {
             IFolder data = await FileSystem.GetFolderAsync(FileAccessor_FolderEnum.eGNSSData);
             File.Copy(Path.Combine(AppContext.BaseDirectory, "receiver.nmea"), Path.Combine(data.Path, "session.nmea"), true);
-            var position = Positions(new GnssConfig { ConnectedThrough = GNSSDriverConnectionType.cePlayback, PlaybackFolder = FileAccessor_FolderEnum.eGNSSData, PlaybackFile = "session.nmea", PlaybackBytesPersSecond = 1000 });
+            var position = FirstPosition(new GnssConfig { ConnectedThrough = GNSSDriverConnectionType.cePlayback, PlaybackFolder = FileAccessor_FolderEnum.eGNSSData, PlaybackFile = "session.nmea", PlaybackBytesPersSecond = 1000 });
             Assert.Equal(45.5017, position.LatitudeDegree, 3);
         }
 
@@ -118,7 +118,7 @@ namespace Platform.Tests
             }
         }
 
-        static DecodedPosition Positions(GnssConfig config)
+        static DecodedPosition FirstPosition(GnssConfig config)
         {
             var positions = new BlockingCollection<DecodedPosition>();
             IGNSSDriverManager driver = new GNSSDriverManagerCreator().GetDriver(config);

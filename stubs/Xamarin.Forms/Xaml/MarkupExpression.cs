@@ -28,8 +28,7 @@ namespace Xamarin.Forms.Xaml.Internals
         {
             int pos = 0;
             SkipWs(text, ref pos);
-            MarkupExpression m = ParseMarkup(text, ref pos);
-            return m;
+            return ParseMarkup(text, ref pos);
         }
 
         static MarkupExpression ParseMarkup(string s, ref int pos)

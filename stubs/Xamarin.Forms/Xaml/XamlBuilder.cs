@@ -367,18 +367,17 @@ namespace Xamarin.Forms.Xaml.Internals
                     continue;
                 if (consumed != null && attr.Name.Namespace == XNamespace.None && consumed.Contains(attr.Name.LocalName))
                     continue;
-                XAttribute a = attr;
                 try
                 {
-                    ApplyAttribute(instance, el, a, ctx, node);
+                    ApplyAttribute(instance, el, attr, ctx, node);
                 }
                 catch (DeferredReference)
                 {
-                    ctx.Fixups.Add(() => ApplyAttribute(instance, el, a, ctx, node));
+                    ctx.Fixups.Add(() => ApplyAttribute(instance, el, attr, ctx, node));
                 }
                 catch (Exception e) when (!(e is XamlParseException) && !Strict)
                 {
-                    Warn(ctx, a, $"Cannot set {a.Name.LocalName}=\"{a.Value}\" on {instance.GetType().Name}", e);
+                    Warn(ctx, attr, $"Cannot set {attr.Name.LocalName}=\"{attr.Value}\" on {instance.GetType().Name}", e);
                 }
             }
         }
@@ -1104,7 +1103,7 @@ namespace Xamarin.Forms.Xaml.Internals
                     case "Static":
                         return StaticMember(ArgString(m, "Member", ctx, node, el, targetObject, target), el, ctx);
                     case "Type":
-                        return (object)ResolveTypeName(ArgString(m, "TypeName", ctx, node, el, targetObject, target), el, ctx) ?? NoValue;
+                        return ResolveTypeName(ArgString(m, "TypeName", ctx, node, el, targetObject, target), el, ctx) ?? NoValue;
                     case "Reference":
                         {
                             string refName = ArgString(m, "Name", ctx, node, el, targetObject, target)?.Trim();

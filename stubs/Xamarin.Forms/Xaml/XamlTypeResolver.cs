@@ -154,11 +154,11 @@ namespace Xamarin.Forms.Xaml.Internals
                     Type at = attr.GetType();
                     if (at.Name != "XmlnsDefinitionAttribute")
                         continue;
-                    string x = at.GetProperty("XmlNamespace")?.GetValue(attr) as string;
-                    string c = at.GetProperty("ClrNamespace")?.GetValue(attr) as string;
-                    string an = at.GetProperty("AssemblyName")?.GetValue(attr) as string;
-                    if (x == xmlns && c != null)
-                        yield return (c, an ?? a.GetName().Name);
+                    string xmlNamespace = at.GetProperty("XmlNamespace")?.GetValue(attr) as string;
+                    string clrNamespace = at.GetProperty("ClrNamespace")?.GetValue(attr) as string;
+                    string assemblyName = at.GetProperty("AssemblyName")?.GetValue(attr) as string;
+                    if (xmlNamespace == xmlns && clrNamespace != null)
+                        yield return (clrNamespace, assemblyName ?? a.GetName().Name);
                 }
             }
         }

@@ -381,13 +381,13 @@ namespace Xamarin.Forms.Xaml.Internals
             a = 1;
             if (h.Length == 0 || !h.All(Uri.IsHexDigit))
                 return false;
-            Func<int, int, double> two = (i, n) => int.Parse(h.Substring(i, n), NumberStyles.HexNumber, Inv) / (n == 1 ? 15.0 : 255.0);
+            Func<int, int, double> channel = (i, n) => int.Parse(h.Substring(i, n), NumberStyles.HexNumber, Inv) / (n == 1 ? 15.0 : 255.0);
             switch (h.Length)
             {
-                case 3: r = two(0, 1); g = two(1, 1); b = two(2, 1); return true;
-                case 4: a = two(0, 1); r = two(1, 1); g = two(2, 1); b = two(3, 1); return true;
-                case 6: r = two(0, 2); g = two(2, 2); b = two(4, 2); return true;
-                case 8: a = two(0, 2); r = two(2, 2); g = two(4, 2); b = two(6, 2); return true;
+                case 3: r = channel(0, 1); g = channel(1, 1); b = channel(2, 1); return true;
+                case 4: a = channel(0, 1); r = channel(1, 1); g = channel(2, 1); b = channel(3, 1); return true;
+                case 6: r = channel(0, 2); g = channel(2, 2); b = channel(4, 2); return true;
+                case 8: a = channel(0, 2); r = channel(2, 2); g = channel(4, 2); b = channel(6, 2); return true;
                 default: return false;
             }
         }
