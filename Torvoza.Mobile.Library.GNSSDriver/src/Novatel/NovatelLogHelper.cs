@@ -71,9 +71,6 @@ namespace Torvoza.Mobile.Library.GNSSDriver.Novatel
                 Int16 id = GetLogId(data, i, useableBytes);
                 // the length of the complete log (with prefix)
                 int iLogLength = GetLogLength(data, i, useableBytes);
-                // have we read the whole thing ?
-                if (i + iLogLength > useableBytes)
-                    return null;
                 // verify this is one of the ids we know how to process
                 if (!IsKnownLog(id))
                     continue;

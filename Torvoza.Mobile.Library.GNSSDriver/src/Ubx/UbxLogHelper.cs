@@ -50,8 +50,6 @@ namespace Torvoza.Mobile.Library.GNSSDriver.Ubx
 					{
 						short logID = GetLogId(data, i, useableBytes);
 						int len = GetLogLength(data, i);
-						if (i + len > useableBytes)
-							return null;
 						if (IsKnownLog(logID))
 							return new UbxLogInfo() { Id = logID, StartIndex = i, LogLength = len };
 					}
