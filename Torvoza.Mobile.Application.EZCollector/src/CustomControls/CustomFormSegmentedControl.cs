@@ -137,35 +137,12 @@ namespace Torvoza.Mobile.Application.EZCollector.CustomControls
             {
                 segCtrl.Children.Clear();
                 segCtrl.ItemsSource = ItemsSource;
-                int itemsIndex = ItemsSource?.IndexOf(SelectedText) ?? -1;
-                bool IsValueInList = itemsIndex > -1;
-
-                dummyGrid.IsVisible = !IsValueInList;
-                segCtrl.IsVisible = !dummyGrid.IsVisible;
-
-                dummyEntry.Text = (!IsValueInList ? SelectedText : string.Empty) ?? "";
-
-                if (IsValueInList && itemsIndex != segCtrl.SelectedSegment)
-                {
-                    segCtrl.SelectedSegment = itemsIndex;
-                }
+                ShowSelectedText();
             }
             else
               if (propertyName == SelectedTextProperty.PropertyName)
             {
-                int itemsIndex = ItemsSource?.IndexOf(SelectedText) ?? -1;
-
-                bool IsValueInList = itemsIndex > -1;
-
-                dummyGrid.IsVisible = !IsValueInList;
-                segCtrl.IsVisible = !dummyGrid.IsVisible;
-
-                dummyEntry.Text = (!IsValueInList ? SelectedText : string.Empty) ?? "";
-
-                if (IsValueInList && itemsIndex != segCtrl.SelectedSegment)
-                {
-                    segCtrl.SelectedSegment = itemsIndex;
-                }
+                ShowSelectedText();
 
                 SelectedTextChanged?.Invoke(this, null);
             }
@@ -175,6 +152,25 @@ namespace Torvoza.Mobile.Application.EZCollector.CustomControls
                 segCtrl.SelectedSegment = SelectedSegment;
             }
         }
+
+        // Shows the selected text: its segment when it is one of the items, else the read-only entry
+        private void ShowSelectedText()
+        {
+            int itemsIndex = ItemsSource?.IndexOf(SelectedText) ?? -1;
+
+            bool IsValueInList = itemsIndex > -1;
+
+            dummyGrid.IsVisible = !IsValueInList;
+            segCtrl.IsVisible = !dummyGrid.IsVisible;
+
+            dummyEntry.Text = (!IsValueInList ? SelectedText : string.Empty) ?? "";
+
+            if (IsValueInList && itemsIndex != segCtrl.SelectedSegment)
+            {
+                segCtrl.SelectedSegment = itemsIndex;
+            }
+        }
+
         public override void ClearAllEventHandlers()
         {
             if (SelectedTextChanged != null)
