@@ -697,7 +697,7 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels.GNSS
                 {
                     resp.Add(new SkyPlotInfo4Display() { Info = obj });
                 }
-                SkyPlotList = new ObservableCollection<SkyPlotInfo4Display>(new List<SkyPlotInfo4Display>(resp.OrderBy(x => x.OrderKey).ToList()));
+                SkyPlotList = new ObservableCollection<SkyPlotInfo4Display>(resp.OrderBy(x => x.OrderKey));
                 SetSatelliteTotalCount();
             }
             return Task.CompletedTask;
