@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 
 namespace Start.Tests
@@ -34,6 +35,15 @@ namespace Start.Tests
             Assert.Matches("^\\{\"type\":\"Feature\",\"geometry\":\\{\"type\":\"Point\",\"coordinates\":\\[-73\\.\\d+,45\\.\\d+,[\\d.]+\\]\\},\"properties\":", phone.WaitFor("\n"));
             phone.WaitFor("js: addLabels({\"" + guid + "\":\"Oak\"}, true)");
             phone.WaitFor("js: removeFeatureToAddOrEdit(\"" + guid + "\")");
+
+            // the locate button: on, the map follows the user; tapped off and again within half a second, the second tap
+            // is ignored as the command is, so the button stays off with the map
+            phone.Do("js: stopMeasuringTool()", "tap CenterToPositionButton");
+            Thread.Sleep(1000);
+            phone.Do("js: resetAutoCenterOnUser()", "tap CenterToPositionButton", "tap CenterToPositionButton", "screen");
+            phone.WaitFor("> screen");
+            phone.WaitFor("CenterToPositionButton: ");
+            Assert.Equal("<button_Collect_Locate.png>", phone.WaitFor(">"));
             phone.Stop();
 
             // the app started again, the project opened: the base map, the features with the forms keyed by id, the offline map, the labels

@@ -34,7 +34,7 @@ namespace Torvoza.Mobile.Application.EZCollector.CustomControls
             Clicked += RoundButton_Clicked;
         }
 
-        bool isTapped = false;
+        protected bool isTapped = false;
         protected virtual async void RoundButton_Clicked(object sender, EventArgs e)
         {
             if (isTapped) return;

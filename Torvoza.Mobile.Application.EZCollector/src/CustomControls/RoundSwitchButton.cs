@@ -69,7 +69,7 @@ namespace Torvoza.Mobile.Application.EZCollector.CustomControls
 
         protected override void RoundButton_Clicked(object sender, EventArgs e)
         {
-            if (SwitchWithTap) IsOn = !IsOn;
+            if (SwitchWithTap && !isTapped) IsOn = !IsOn;
 
             base.RoundButton_Clicked(sender, e);
         }
