@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -10,6 +11,7 @@ using Torvoza.Common.Location;
 using Torvoza.Mobile.Application.EZCollector.DataManagement;
 using Torvoza.Mobile.Application.EZCollector.DataModels;
 using Torvoza.Mobile.Application.EZCollector.Utilities;
+using Torvoza.Mobile.Application.EZCollector.ViewModels;
 using Torvoza.Mobile.Application.EZCollector.Web;
 using Xunit;
 
@@ -55,6 +57,24 @@ namespace App.Tests
 
         internal static string Describe(SyncLog log) =>
             log.SyncResult + ": " + string.Join("; ", log.LogEntries.Select(x => $"{x.Step} {x.Comment} {x.HttpCode} {x.LocalErrorCode}"));
+
+        // The timer's and a saved feature's SEND_ONLY syncs started together: the second waits for the first, then shows
+        // itself as syncing until it ends.
+        [Fact]
+        public async Task TwoSyncsStartedTogetherEachShowAsSyncingWhileItRuns()
+        {
+            await FirstSync;
+            var model = new ProjectViewModel(null);
+            var shown = new List<bool>();
+            model.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName == nameof(ProjectViewModel.IsSyncing))
+                    lock (shown)
+                        shown.Add(model.IsSyncing);
+            };
+            await Task.WhenAll(model.DoSyncProcess(SyncModeEnum.SEND_ONLY, false), model.DoSyncProcess(SyncModeEnum.SEND_ONLY, false));
+            Assert.Equal(new[] { true, false, true, false }, shown);
+        }
     }
 
     // How ProjectInfo.UpdateDatabaseWithHistoryEntries applies the server's history to a project database (of a project

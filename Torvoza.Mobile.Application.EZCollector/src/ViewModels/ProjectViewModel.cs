@@ -554,11 +554,11 @@ namespace Torvoza.Mobile.Application.EZCollector.ViewModels
                 return syncAnalysisResult;
             }
 
+            await m_SyncSemaphore.WaitAsync();
+
             SyncCancellationTokenSource = new CancellationTokenSource();
             IsSyncing = true;
             LastSyncResult = SyncResultEnum.SYNCING;
-
-            await m_SyncSemaphore.WaitAsync();
 
             //To avoid the sometimes freezing intermediary screens; should be an option really
             if (Device.RuntimePlatform == "iOS")
